@@ -1,0 +1,133 @@
+namespace XivAccess.World;
+
+/// <summary>
+/// Splits a straight horizontal run into sub-steps of at most 0.2 yalms each, certifies them one by
+/// one through StepTest, and appends a RouteStep per certified sub-step.
+/// </summary>
+internal sealed class ChainCertifier
+{
+    /// <summary>
+    /// The number of sub-steps beyond the nominal count that MeasuredSubSteps may try before it
+    /// gives up.
+    /// </summary>
+    public const int MaxExtraSubSteps = 2;
+
+    private readonly StepTest steps;
+
+    public ChainCertifier(StepTest steps)
+    {
+        this.steps = steps;
+    }
+
+    public ChainOutcome Certify(System.Numerics.Vector3 from, System.Numerics.Vector3 target, bool grounded, long tick, System.Collections.Generic.List<RouteStep> into, int maxSubSteps)
+    {
+        // Marks where this call's steps begin, so a refusal can roll back exactly what this call
+        // appended and nothing before it.
+        int length_at = into.Count;
+
+        int nominal = ChainCertifier.NominalSubSteps(from, target);
+        if (nominal < 0) {
+            return new ChainOutcome(false, from, 0, 0, 0, StepVerdict.Unknown, "the run's length is not a finite distance", string.Empty, default, default, false, default, string.Empty, null, float.NaN);
+        }
+
+        int subs = ChainCertifier.MeasuredSubSteps(from, target, nominal);
+        if (subs < 0) {
+            return new ChainOutcome(false, from, 0, 0, 0, StepVerdict.Unknown, $"the run could not be split into sub-steps that all measure within {0.2f:R} yalms, even with {ChainCertifier.MaxExtraSubSteps} spare", string.Empty, default, default, false, default, string.Empty, null, float.NaN);
+        }
+
+        // Checked before any step is evaluated, so a run over budget costs no queries and leaves
+        // the list unchanged.
+        if (subs > maxSubSteps) {
+            return new ChainOutcome(false, from, subs, 0, 0, StepVerdict.Unknown, $"the run needs {subs} sub-steps and only {maxSubSteps} were allowed, so it was " + "refused before spending anything rather than half-walked", string.Empty, default, default, false, default, string.Empty, null, float.NaN);
+        }
+
+        System.Numerics.Vector3 anchor = from;
+        int nQueriesRun = 0;
+
+        for (int i = 1; i <= subs; ++i) {
+            float frac = (float)i / subs;
+            // Only X and Z are interpolated. Y comes from the previous grounded point, so each
+            // sub-step starts at the height the last one actually reached.
+            System.Numerics.Vector3 to = new(float.Lerp(from.X, target.X, frac), anchor.Y, float.Lerp(from.Z, target.Z, frac));
+
+            StepResult r = this.steps.Evaluate(anchor, to, grounded);
+            nQueriesRun += r.QueriesUsed;
+
+            if (!r.Walkable) {
+                RouteStep[] appendedSoFar = null;
+                // The steps certified so far are copied out before the rollback only for a height
+                // change that found valid support, so the caller can still see the partial walk.
+                if (r.Verdict == StepVerdict.HeightChange && r.Support.HasValidSupport) {
+                    appendedSoFar = into.GetRange(length_at, into.Count - length_at).ToArray();
+                }
+
+                // Any refusal removes every step this call added, so the list never holds a
+                // half-walked run.
+                into.RemoveRange(length_at, into.Count - length_at);
+                return new ChainOutcome(false, from, subs, i, nQueriesRun, r.Verdict, r.Detail, r.Blocker.MeshPath ?? string.Empty, anchor, to, r.Support.HasSupport, r.GroundedTarget, r.Support.Selected.Surface.MeshPath ?? string.Empty, appendedSoFar, r.SlopeDegrees);
+            }
+
+            into.Add(new RouteStep(anchor, r.GroundedTarget, RouteEdgeKind.Walk, r.HeightChange, r.SlopeDegrees, r.RiseCertified, tick));
+            // The next sub-step starts from the grounded point rather than the interpolated one,
+            // which carries terrain height forward.
+            anchor = r.GroundedTarget;
+        }
+
+        return new ChainOutcome(true, anchor, subs, subs, nQueriesRun, StepVerdict.Walkable, string.Empty, string.Empty, default, default, false, default, string.Empty, null, float.NaN);
+    }
+
+    /// <summary>
+    /// The nominal count can leave one float gap slightly over 0.2, so up to MaxExtraSubSteps extra
+    /// splits are tried. Returns -1 if none of them fits.
+    /// </summary>
+    public static int MeasuredSubSteps(System.Numerics.Vector3 from, System.Numerics.Vector3 target, int nominal)
+    {
+        for (int extra = 0; extra <= ChainCertifier.MaxExtraSubSteps; ++extra) {
+            int subs = nominal + extra;
+            if (ChainCertifier.GapsFit(from, target, subs)) {
+                return subs;
+            }
+        }
+
+        return -1;
+    }
+
+    public static int NominalSubSteps(System.Numerics.Vector3 from, System.Numerics.Vector3 target)
+    {
+        float distance = ChainCertifier.Horizontal(from, target);
+        if (!float.IsFinite(distance)) {
+            return -1;
+        }
+
+        // For example, 1.0 yalms gives ceil(5) = 5. A zero distance still gives 1, so there is
+        // never a zero divisor.
+        return System.Math.Max(1, (int)float.Ceiling(distance / 0.2f));
+    }
+
+    private static bool GapsFit(System.Numerics.Vector3 from, System.Numerics.Vector3 target, int n)
+    {
+        System.Numerics.Vector3 previous = from;
+
+        for (int i = 1; i <= n; i++) {
+            float frac = (float)i / n;
+            // The gaps are measured on the same lerped X and Z points that Certify walks, so a
+            // count accepted here gives the same float gaps there.
+            System.Numerics.Vector3 point = new(float.Lerp(from.X, target.X, frac), 0, float.Lerp(from.Z, target.Z, frac));
+
+            if (ChainCertifier.Horizontal(previous, point) > 0.2f) {
+                return false;
+            }
+
+            previous = point;
+        }
+
+        return true;
+    }
+
+    private static float Horizontal(System.Numerics.Vector3 a, System.Numerics.Vector3 b)
+    {
+        System.Numerics.Vector3 delta = new(b.X - a.X, 0, b.Z - a.Z);
+
+        return ClientGeometry.Length(delta);
+    }
+}
