@@ -1,0 +1,3 @@
+using XivAccess.Setup;
+
+return SetupRunner.Run(SetupAction.Install, args);

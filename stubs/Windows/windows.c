@@ -1,0 +1,47 @@
+/* Stand-in for Windows itself (kernel32 GetStdHandle, user32 MessageBoxW), which the Setup
+ * programs call through DllImport. Built twice, as libkernel32.dll.so and libuser32.dll.so (names .NET probes for "kernel32.dll"), beside the
+ * program so that .NET on this machine resolves "kernel32.dll" and "user32.dll" to it. */
+#include <fcntl.h>
+#include <stdint.h>
+#include <stdio.h>
+
+/* -10, -11 and -12 name standard input, output and error. A closed stream answers zero, as
+ * Windows does when no console is attached; an open one answers a non-zero handle. */
+void *GetStdHandle(int handle)
+{
+    int fd = -10 - handle;
+    if (fd < 0 || fd > 2 || fcntl(fd, F_GETFD) == -1)
+        return 0;
+    return (void *)(intptr_t)(fd + 1);
+}
+
+/* Writes UTF-16 text, as .NET hands it over, to standard error as UTF-8. */
+static void write_utf16(const uint16_t *text)
+{
+    for (; text && *text; text++) {
+        uint32_t c = *text;
+        if (c >= 0xD800 && c < 0xDC00 && text[1] >= 0xDC00 && text[1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (*++text - 0xDC00);
+        if (c < 0x80)
+            fputc((int)c, stderr);
+        else if (c < 0x800)
+            fprintf(stderr, "%c%c", 0xC0 | (c >> 6), 0x80 | (c & 0x3F));
+        else if (c < 0x10000)
+            fprintf(stderr, "%c%c%c", 0xE0 | (c >> 12), 0x80 | ((c >> 6) & 0x3F), 0x80 | (c & 0x3F));
+        else
+            fprintf(stderr, "%c%c%c%c", 0xF0 | (c >> 18), 0x80 | ((c >> 12) & 0x3F), 0x80 | ((c >> 6) & 0x3F), 0x80 | (c & 0x3F));
+    }
+}
+
+/* Shows no box: the caption and text go to standard error, and the answer is OK (1). */
+int MessageBoxW(void *owner, const uint16_t *text, const uint16_t *caption, unsigned int type)
+{
+    (void)owner;
+    (void)type;
+    write_utf16(caption);
+    fputs(": ", stderr);
+    write_utf16(text);
+    fputc('\n', stderr);
+    fflush(stderr);
+    return 1;
+}
