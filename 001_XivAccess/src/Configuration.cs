@@ -1,5 +1,6 @@
 using Dalamud.Configuration;
 using Dalamud.Plugin;
+using XivAccess.Ui;
 
 namespace XivAccess;
 

@@ -1,9 +1,12 @@
-/* Stand-in for Windows itself (kernel32 GetStdHandle, user32 MessageBoxW), which the Setup
- * programs call through DllImport. Built twice, as libkernel32.dll.so and libuser32.dll.so (names .NET probes for "kernel32.dll"), beside the
- * program so that .NET on this machine resolves "kernel32.dll" and "user32.dll" to it. */
+/* Stand-in for Windows itself: kernel32 GetStdHandle and user32 MessageBoxW, which the Setup
+ * programs call, and user32 GetForegroundWindow and GetWindowThreadProcessId, with which the
+ * plugin asks whether the game is in front. Built twice, as libkernel32.dll.so and
+ * libuser32.dll.so, beside each program: the names .NET on this machine probes for "kernel32.dll"
+ * and "user32.dll". */
 #include <fcntl.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <unistd.h>
 
 /* -10, -11 and -12 name standard input, output and error. A closed stream answers zero, as
  * Windows does when no console is attached; an open one answers a non-zero handle. */
@@ -44,4 +47,28 @@ int MessageBoxW(void *owner, const uint16_t *text, const uint16_t *caption, unsi
     fputc('\n', stderr);
     fflush(stderr);
     return 1;
+}
+
+/* The desktop here holds one window for each process, its handle the process id. The calling
+ * process's window is in front unless StandIn_SetForeground has put another process's there. */
+static unsigned int foreground;
+
+void *GetForegroundWindow(void)
+{
+    return (void *)(intptr_t)(foreground ? foreground : (unsigned int)getpid());
+}
+
+unsigned int GetWindowThreadProcessId(void *window, unsigned int *process)
+{
+    if (!window)
+        return 0;
+    if (process)
+        *process = (unsigned int)(intptr_t)window;
+    return 1;
+}
+
+/* Puts the window of process id `process` in front; 0 puts the calling process's back. */
+void StandIn_SetForeground(unsigned int process)
+{
+    foreground = process;
 }

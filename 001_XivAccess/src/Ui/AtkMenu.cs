@@ -4,16 +4,6 @@ using FFXIVClientStructs.FFXIV.Component.GUI;
 
 namespace XivAccess.Ui;
 
-/// <summary>Which routes the position lookup may take.</summary>
-internal enum PositionScope
-{
-    /// <summary>Every route, down to counting all named controls across the window.</summary>
-    List,
-
-    /// <summary>Every route except the whole-window count of named controls.</summary>
-    Subtree
-}
-
 /// <summary>
 /// Works out where a control stands among its peers in a game window, and logs what was counted.
 /// </summary>
