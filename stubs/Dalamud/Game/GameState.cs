@@ -17,7 +17,7 @@ using Lumina.Excel;
 namespace Dalamud.Game.Text.SeStringHandling
 {
     /// <summary>Game text; the stand-in keeps plain text.</summary>
-    public sealed class SeString
+    public sealed partial class SeString
     {
         public SeString(string text)
         {
@@ -65,7 +65,7 @@ namespace Dalamud.Game.ClientState.Objects.Enums
 
 namespace Dalamud.Game.ClientState.Objects.Types
 {
-    public interface IGameObject
+    public partial interface IGameObject
     {
         nint Address { get; }
 
@@ -88,14 +88,14 @@ namespace Dalamud.Game.ClientState.Objects.Types
         bool IsValid();
     }
 
-    public interface ICharacter : IGameObject
+    public partial interface ICharacter : IGameObject
     {
         uint CurrentHp { get; }
 
         uint MaxHp { get; }
     }
 
-    public interface IBattleChara : ICharacter
+    public partial interface IBattleChara : ICharacter
     {
         uint CastActionId { get; }
 
@@ -107,7 +107,7 @@ namespace Dalamud.Game.ClientState.Objects.Types
     }
 
     /// <summary>One object of the stand-in game: the host sets what the game would.</summary>
-    public class GameObject : IBattleChara
+    public partial class GameObject : IBattleChara
     {
         public nint Address { get; set; }
 
@@ -148,13 +148,13 @@ namespace Dalamud.Game.ClientState.Objects.Types
 
 namespace Dalamud.Game.ClientState.Objects.SubKinds
 {
-    public interface IPlayerCharacter : IBattleChara
+    public partial interface IPlayerCharacter : IBattleChara
     {
         StatusFlags StatusFlags { get; }
     }
 
     /// <summary>The stand-in game's player.</summary>
-    public sealed class PlayerCharacter : GameObject, IPlayerCharacter
+    public sealed partial class PlayerCharacter : GameObject, IPlayerCharacter
     {
         public PlayerCharacter()
         {
@@ -210,7 +210,7 @@ namespace Dalamud.Game.ClientState.GamePad
 namespace Dalamud.Game.NativeWrapper
 {
     /// <summary>The address of one of the game's windows (an AtkUnitBase).</summary>
-    public readonly record struct AtkUnitBasePtr(nint Address)
+    public readonly partial record struct AtkUnitBasePtr(nint Address)
     {
         public bool IsNull => Address == 0;
     }
@@ -251,7 +251,7 @@ namespace Dalamud.Game.Addon.Lifecycle
 namespace Dalamud.Game.Addon.Lifecycle.AddonArgTypes
 {
     /// <summary>Which window an addon event is about.</summary>
-    public class AddonArgs
+    public partial class AddonArgs
     {
         public string AddonName { get; init; } = string.Empty;
 
@@ -261,35 +261,35 @@ namespace Dalamud.Game.Addon.Lifecycle.AddonArgTypes
 
 namespace Dalamud.Plugin.Services
 {
-    public interface IObjectTable : IEnumerable<IGameObject>
+    public partial interface IObjectTable : IEnumerable<IGameObject>
     {
         IPlayerCharacter? LocalPlayer { get; }
 
         IGameObject? SearchById(ulong gameObjectId);
     }
 
-    public interface IClientState
+    public partial interface IClientState
     {
         ushort TerritoryType { get; }
 
         uint MapId { get; }
     }
 
-    public interface ICondition
+    public partial interface ICondition
     {
         bool this[ConditionFlag flag] { get; }
 
         bool Any(params ConditionFlag[] flags);
     }
 
-    public interface ITargetManager
+    public partial interface ITargetManager
     {
         IGameObject? Target { get; }
 
         IGameObject? SoftTarget { get; }
     }
 
-    public interface IGamepadState
+    public partial interface IGamepadState
     {
         bool EnableGamepadNav { get; set; }
 
@@ -300,7 +300,7 @@ namespace Dalamud.Plugin.Services
         float Raw(GamepadButtons button);
     }
 
-    public interface IAddonLifecycle
+    public partial interface IAddonLifecycle
     {
         delegate void AddonEventDelegate(AddonEvent type, AddonArgs args);
 
@@ -309,7 +309,7 @@ namespace Dalamud.Plugin.Services
         void UnregisterListener(AddonEvent eventType, AddonEventDelegate handler);
     }
 
-    public interface IDataManager
+    public partial interface IDataManager
     {
         ExcelModule Excel { get; }
 
@@ -318,7 +318,7 @@ namespace Dalamud.Plugin.Services
     }
 
     /// <summary>The stand-in game's objects; the player is the local player.</summary>
-    public sealed class ObjectTable : IObjectTable
+    public sealed partial class ObjectTable : IObjectTable
     {
         public List<IGameObject> Objects { get; } = new();
 
@@ -333,14 +333,14 @@ namespace Dalamud.Plugin.Services
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public sealed class ClientState : IClientState
+    public sealed partial class ClientState : IClientState
     {
         public ushort TerritoryType { get; set; }
 
         public uint MapId { get; set; }
     }
 
-    public sealed class Condition : ICondition
+    public sealed partial class Condition : ICondition
     {
         public HashSet<ConditionFlag> Set { get; } = new();
 
@@ -349,7 +349,7 @@ namespace Dalamud.Plugin.Services
         public bool Any(params ConditionFlag[] flags) => flags.Any(Set.Contains);
     }
 
-    public sealed class TargetManager : ITargetManager
+    public sealed partial class TargetManager : ITargetManager
     {
         public IGameObject? Target { get; set; }
 
@@ -357,7 +357,7 @@ namespace Dalamud.Plugin.Services
     }
 
     /// <summary>The controller: the host holds buttons down and lets them go; a press lasts one frame.</summary>
-    public sealed class GamepadState : IGamepadState
+    public sealed partial class GamepadState : IGamepadState
     {
         private GamepadButtons held;
         private GamepadButtons pressed;
@@ -382,7 +382,7 @@ namespace Dalamud.Plugin.Services
     }
 
     /// <summary>Keeps the registered addon listeners and calls them when the host raises an event.</summary>
-    public sealed class AddonLifecycle : IAddonLifecycle
+    public sealed partial class AddonLifecycle : IAddonLifecycle
     {
         private readonly List<(AddonEvent Type, IAddonLifecycle.AddonEventDelegate Handler)> listeners = new();
 
@@ -403,7 +403,7 @@ namespace Dalamud.Plugin.Services
     }
 
     /// <summary>The game's data: its sheets.</summary>
-    public sealed class DataManager : IDataManager
+    public sealed partial class DataManager : IDataManager
     {
         public ExcelModule Excel { get; } = new();
 

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace Dalamud.Configuration
 {
     /// <summary>A plugin's saved settings.</summary>
-    public interface IPluginConfiguration
+    public partial interface IPluginConfiguration
     {
         int Version { get; set; }
     }
@@ -14,12 +14,12 @@ namespace Dalamud.Configuration
 namespace Dalamud.Plugin
 {
     /// <summary>What the framework creates and disposes.</summary>
-    public interface IDalamudPlugin : IDisposable
+    public partial interface IDalamudPlugin : IDisposable
     {
     }
 
     /// <summary>The framework's handle for one loaded plugin.</summary>
-    public interface IDalamudPluginInterface
+    public partial interface IDalamudPluginInterface
     {
         FileInfo AssemblyLocation { get; }
 
@@ -33,7 +33,7 @@ namespace Dalamud.Plugin
     }
 
     /// <summary>The plugin's drawing and window-button events.</summary>
-    public interface IUiBuilder
+    public partial interface IUiBuilder
     {
         event Action Draw;
 
@@ -47,7 +47,7 @@ namespace Dalamud.Plugin
     /// the file beside the plugin's config directory (<c>pluginConfigs/XivAccess.json</c> for
     /// <c>pluginConfigs/XivAccess</c>).
     /// </summary>
-    public sealed class DalamudPluginInterface : IDalamudPluginInterface
+    public sealed partial class DalamudPluginInterface : IDalamudPluginInterface
     {
         private static readonly JsonSerializerSettings Settings = new()
         {
@@ -87,7 +87,7 @@ namespace Dalamud.Plugin
     }
 
     /// <summary>The stand-in's UI builder: the host raises the events.</summary>
-    public sealed class UiBuilder : IUiBuilder
+    public sealed partial class UiBuilder : IUiBuilder
     {
         public event Action? Draw;
 

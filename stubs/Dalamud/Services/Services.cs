@@ -6,7 +6,7 @@ using Dalamud.Game.Command;
 namespace Dalamud.Game.Command
 {
     /// <summary>A chat command's handler and help text.</summary>
-    public sealed class CommandInfo
+    public sealed partial class CommandInfo
     {
         public delegate void HandlerDelegate(string command, string arguments);
 
@@ -23,7 +23,7 @@ namespace Dalamud.Game.Command
 
 namespace Dalamud.Plugin.Services
 {
-    public interface IPluginLog
+    public partial interface IPluginLog
     {
         void Error(string message);
 
@@ -34,19 +34,19 @@ namespace Dalamud.Plugin.Services
         void Warning(string message);
     }
 
-    public interface ICommandManager
+    public partial interface ICommandManager
     {
         bool AddHandler(string command, CommandInfo info);
 
         bool RemoveHandler(string command);
     }
 
-    public interface IChatGui
+    public partial interface IChatGui
     {
         void Print(string message);
     }
 
-    public interface IFramework
+    public partial interface IFramework
     {
         delegate void OnUpdateDelegate(IFramework framework);
 
@@ -57,13 +57,13 @@ namespace Dalamud.Plugin.Services
         bool IsInFrameworkUpdateThread { get; }
     }
 
-    public interface ISigScanner
+    public partial interface ISigScanner
     {
         nint[] ScanAllText(string signature);
     }
 
     /// <summary>The log: each line goes to standard error with its level.</summary>
-    public sealed class PluginLog : IPluginLog
+    public sealed partial class PluginLog : IPluginLog
     {
         public void Error(string message) => Console.Error.WriteLine("[log error] " + message);
 
@@ -75,7 +75,7 @@ namespace Dalamud.Plugin.Services
     }
 
     /// <summary>Keeps the registered commands and hands a typed line to its handler.</summary>
-    public sealed class CommandManager : ICommandManager
+    public sealed partial class CommandManager : ICommandManager
     {
         private readonly Dictionary<string, CommandInfo> commands = new(StringComparer.OrdinalIgnoreCase);
 
@@ -99,13 +99,13 @@ namespace Dalamud.Plugin.Services
     }
 
     /// <summary>The chat log: printed lines go to standard output.</summary>
-    public sealed class ChatGui : IChatGui
+    public sealed partial class ChatGui : IChatGui
     {
         public void Print(string message) => Console.WriteLine("[chat] " + message);
     }
 
     /// <summary>The game's frame loop: the host calls <see cref="Tick"/> for each frame.</summary>
-    public sealed class Framework : IFramework
+    public sealed partial class Framework : IFramework
     {
         private int updateThread;
 
@@ -134,7 +134,7 @@ namespace Dalamud.Plugin.Services
     /// The signature scanner. The game's code is not loaded here, so every search fails as the
     /// framework's does when a signature is not found: by throwing.
     /// </summary>
-    public sealed class SigScanner : ISigScanner
+    public sealed partial class SigScanner : ISigScanner
     {
         public nint[] ScanAllText(string signature) =>
             throw new KeyNotFoundException($"Can't find a signature of {signature}: the game module is not loaded.");

@@ -5,13 +5,13 @@ using System.Collections;
 namespace Lumina.Excel
 {
     /// <summary>A sheet's row: every row has its id.</summary>
-    public interface IExcelRow
+    public partial interface IExcelRow
     {
         uint RowId { get; }
     }
 
     /// <summary>The game's sheets, each a list of rows of one row type.</summary>
-    public sealed class ExcelModule
+    public sealed partial class ExcelModule
     {
         private readonly Dictionary<Type, object> sheets = new();
 
@@ -31,7 +31,7 @@ namespace Lumina.Excel
     }
 
     /// <summary>The rows of one sheet, in row-id order.</summary>
-    public sealed class ExcelSheet<T> : IEnumerable<T>
+    public sealed partial class ExcelSheet<T> : IEnumerable<T>
         where T : struct, IExcelRow
     {
         private readonly SortedDictionary<uint, T> rows = new();
@@ -53,7 +53,7 @@ namespace Lumina.Excel
     }
 
     /// <summary>A reference from one row to a row of another sheet, resolved through the module.</summary>
-    public readonly struct RowRef<T>
+    public readonly partial struct RowRef<T>
         where T : struct, IExcelRow
     {
         private readonly ExcelModule? module;
@@ -77,7 +77,7 @@ namespace Lumina.Excel
 namespace Lumina.Text.ReadOnly
 {
     /// <summary>Game text as a sheet holds it; the stand-in keeps plain text.</summary>
-    public readonly struct ReadOnlySeString
+    public readonly partial struct ReadOnlySeString
     {
         private readonly string? text;
 
