@@ -12,6 +12,8 @@ using Dalamud.Game.ClientState.Objects.SubKinds;
 using Dalamud.Game.ClientState.Objects.Types;
 using Dalamud.Game.NativeWrapper;
 using Dalamud.Game.Text.SeStringHandling;
+using Lumina;
+using Lumina.Data;
 using Lumina.Excel;
 
 namespace Dalamud.Game.Text.SeStringHandling
@@ -313,8 +315,14 @@ namespace Dalamud.Plugin.Services
     {
         ExcelModule Excel { get; }
 
+        GameData GameData { get; }
+
         ExcelSheet<T>? GetExcelSheet<T>()
             where T : struct, IExcelRow;
+
+        /// <summary>Reads a file of the game's archive; a missing file faults the task with FileNotFoundException.</summary>
+        Task<T> GetFileAsync<T>(string path, CancellationToken cancellationToken)
+            where T : FileResource;
     }
 
     /// <summary>The stand-in game's objects; the player is the local player.</summary>
@@ -402,12 +410,32 @@ namespace Dalamud.Plugin.Services
         }
     }
 
-    /// <summary>The game's data: its sheets.</summary>
+    /// <summary>The game's data: its sheets, and the archive's files by path.</summary>
     public sealed partial class DataManager : IDataManager
     {
         public ExcelModule Excel { get; } = new();
 
+        public GameData GameData { get; set; } = new(new DirectoryInfo(Path.Combine(AppContext.BaseDirectory, "game", "sqpack")));
+
+        /// <summary>The archive's files, by their path in the archive.</summary>
+        public Dictionary<string, byte[]> Files { get; } = new(StringComparer.OrdinalIgnoreCase);
+
         public ExcelSheet<T>? GetExcelSheet<T>()
             where T : struct, IExcelRow => Excel.GetSheet<T>();
+
+        public Task<T> GetFileAsync<T>(string path, CancellationToken cancellationToken)
+            where T : FileResource
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (!Files.TryGetValue(path, out var data))
+            {
+                return Task.FromException<T>(new FileNotFoundException("The game archive has no file " + path, path));
+            }
+            var file = Activator.CreateInstance<T>();
+            file.Data = data;
+            file.FilePath = path;
+            file.LoadFile();
+            return Task.FromResult(file);
+        }
     }
 }
