@@ -321,6 +321,125 @@ internal sealed unsafe partial class AtkFocusWatcher
         }
     }
 
+    // One audit per tick: settle what windows went away, let the two controller editors claim the
+    // frame, then find the node the game has focused and speak it when it moved, or when its value,
+    // its text or its window changed underneath it.
+    private void Sample()
+    {
+        ticks++;
+        ProcessPendingTeardowns();
+        RaptureAtkUnitManager* manager = RaptureAtkUnitManager.Instance();
+        if ((nint)manager == 0)
+        {
+            HeartbeatLine("no UI manager yet");
+            return;
+        }
+        ReportAddonInventory(manager);
+        if (ReadActionCrossEditor(manager) || ReadMainCross(manager))
+        {
+            return;
+        }
+
+        AtkUnitBase* focusedAddon = manager->FocusedAddon;
+        AtkResNode* cursorFocusNode = manager->CursorFocusNode;
+        AtkResNode* cursorTarget = (nint)focusedAddon == 0 ? null : focusedAddon->CursorTarget;
+        AtkResNode* focusNode = (nint)focusedAddon == 0 ? null : focusedAddon->FocusNode;
+        // The manager's cursor node first, then the focused window's cursor target, then its focus
+        // node; failing all three, the focused-units list.
+        AtkResNode* chosen;
+        string rule;
+        if ((nint)cursorFocusNode != 0)
+        {
+            chosen = cursorFocusNode;
+            rule = "CursorFocusNode";
+        }
+        else if ((nint)cursorTarget != 0)
+        {
+            chosen = cursorTarget;
+            rule = "CursorTarget";
+        }
+        else if ((nint)focusNode != 0)
+        {
+            chosen = focusNode;
+            rule = "FocusNode";
+        }
+        else
+        {
+            chosen = FromFocusedUnits(manager, out rule);
+        }
+        if ((nint)chosen == 0)
+        {
+            SettlePending(null, 0);
+            HeartbeatLine(rule + "; " + Describe(manager, focusedAddon, cursorFocusNode, cursorTarget, focusNode));
+            return;
+        }
+
+        AtkUnitBase* owner = OwnerOf(manager, chosen);
+        if ((nint)owner == 0)
+        {
+            owner = focusedAddon;
+        }
+        // A node of a window that is not on screen is not where the player is.
+        if ((nint)owner == 0 || !owner->IsReady || !owner->IsVisible)
+        {
+            HeartbeatLine($"node {chosen->NodeId} ({rule}) belongs to no window on screen");
+            return;
+        }
+        string ownerName = NameOf(owner);
+        uint chosenId = chosen->NodeId;
+        SettlePending(chosen, chosenId);
+
+        bool focusMoved = (nint)chosen != lastFocusNode || chosenId != lastFocusNodeId;
+        // Both run on every audit, so a node reached for the first time records its starting
+        // value and text.
+        bool valueChanged = ValueChanged(chosen, owner);
+        bool textChanged = TextChanged(chosen, owner);
+        if (!focusMoved && !valueChanged && !textChanged && !handlers.WindowChanged(owner, ownerName))
+        {
+            HeartbeatLine($"{ownerName} node {chosenId} ({rule}) unchanged");
+            return;
+        }
+
+        AtkResNode* widget = NodeText.ResolveFocusTarget(chosen, owner);
+        if (!handlers.ReadyForSpeech(ownerName, owner, chosen, widget, out string reason))
+        {
+            // The focus is not taken as spoken, so the next audit asks again. Each reason is
+            // logged once while it lasts.
+            if (reason != pendingReadiness)
+            {
+                pendingReadiness = reason;
+                log.Line($"    [waiting] {reason}");
+            }
+            return;
+        }
+        pendingReadiness = string.Empty;
+        lastFocusNode = (nint)chosen;
+        lastFocusNodeId = chosenId;
+        log.Line($"[focus] {ownerName} node {chosenId} via {rule}" + (focusMoved ? string.Empty : " (changed in place)"));
+        Describe(chosen, owner, ownerName, focusMoved);
+    }
+
+    // The loaded window whose node tree holds the node: the one whose root the node's parents lead to.
+    private static AtkUnitBase* OwnerOf(RaptureAtkUnitManager* manager, AtkResNode* node)
+    {
+        AtkResNode* top = node;
+        for (int depth = 0; depth < 64 && (nint)top->ParentNode != 0; depth++)
+        {
+            top = top->ParentNode;
+        }
+        Span<Pointer<AtkUnitBase>> units = manager->AllLoadedUnitsList.Entries;
+        int count = Math.Min((int)manager->AllLoadedUnitsList.Count, units.Length);
+        for (int i = 0; i < count; i++)
+        {
+            AtkUnitBase* unit = units[i].Value;
+            if ((nint)unit != 0 && (nint)unit->RootNode == (nint)top)
+            {
+                return unit;
+            }
+        }
+        return null;
+    }
+
     private void Describe(AtkResNode* chosen, AtkUnitBase* owner, string ownerName, bool focusMoved)
     {
         AtkResNode* focusTarget = NodeText.ResolveFocusTarget(chosen, owner);

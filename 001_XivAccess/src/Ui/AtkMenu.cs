@@ -254,6 +254,51 @@ internal static partial class AtkMenu
     }
 
     /// <summary>
+    /// Position of a list row, or of a focused list's selected row, from the list's own length.
+    /// <paramref name="index"/> is 1-based.
+    /// </summary>
+    private static unsafe bool TryPositionInList(AtkResNode* node, AtkUnitBase* addon, Journalist log,
+                                                 out int index, out int count)
+    {
+        index = 0;
+        count = 0;
+        if ((nint)node == 0 || (nint)addon == 0) return false;
+        AtkComponentList* List;
+        int Slot = -1;
+        if (Widget.TryResolve(node, out AtkComponentBase* Base, out ComponentType Type)
+            && Type is ComponentType.List or ComponentType.TreeList)
+        {
+            // The list itself has focus: its selected row is the one the player is on.
+            List = (AtkComponentList*)Base;
+            Slot = List->SelectedItemIndex;
+        }
+        else
+        {
+            List = ListOwning(node, addon);
+            if ((nint)List == 0) return false;
+            int Length = List->ListLength;
+            for (int Candidate = 0; Candidate < Length && Candidate < MaxSiblings; Candidate++)
+            {
+                AtkComponentListItemRenderer* Renderer = List->GetItemRenderer(Candidate);
+                if ((nint)Renderer != 0 && (nint)Renderer->OwnerNode == (nint)node)
+                {
+                    Slot = Candidate;
+                    break;
+                }
+            }
+        }
+        int Total = List->ListLength;
+        if (Slot < 0 || Slot >= Total)
+        {
+            log($"    [list] row {Slot} is outside the list's {Total} rows");
+            return false;
+        }
+        index = Slot + 1;
+        count = Total;
+        return true;
+    }
+
+    /// <summary>
     /// Position among every visible, choosable, named component node in the window's node list, in
     /// reading order (top to bottom, then left to right).
     /// </summary>

@@ -138,4 +138,38 @@ internal static partial class IconPicture
             Collect((AtkResNode*)address, depth, found, rejected, limit);
         }
     }
+
+    // One picture node: the part it draws, the icon that part's texture came from and the texture's
+    // path. False for a node that is not a picture, or one whose part cannot be found; why says what
+    // was wrong, and stays null for a node that simply is not a picture.
+    private static unsafe bool TryRead(AtkResNode* node, out Found found, out string? why)
+    {
+        found = default;
+        why = null;
+        var image = node->GetAsAtkImageNode();
+        if (image == null)
+            return false;
+        var list = image->PartsList;
+        if (list == null || list->Parts == null || image->PartId >= list->PartCount)
+        {
+            why = $"picture part {image->PartId} is outside its parts list";
+            return false;
+        }
+
+        var visible = NodeText.IsVisibleWithAncestors(node);
+        var asset = list->Parts[image->PartId].UldAsset;
+        var resource = asset == null ? null : asset->AtkTexture.Resource;
+        if (resource == null)
+        {
+            found = new Found(node->NodeId, image->PartId, 0, string.Empty, visible);
+            why = "its texture is not loaded";
+            return true;
+        }
+
+        var path = NodeText.ReadRaw(resource->FileName.Value);
+        found = new Found(node->NodeId, image->PartId, resource->IconId, path, visible);
+        if (path.Length == 0)
+            why = "its path could not be read";
+        return true;
+    }
 }

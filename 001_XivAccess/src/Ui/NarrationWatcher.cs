@@ -216,6 +216,30 @@ internal sealed partial class NarrationWatcher
         log.Debug($"[dialogue] {window}: {text}");
     }
 
+    /// <summary>The window's line: the dialogue box through its speaker and words fields, every other window (and a
+    /// dialogue box whose fields failed to read) through its visible text children. Empty while there is nothing to
+    /// read.</summary>
+    private unsafe string ReadWindow(string window, AtkUnitBase* addon)
+    {
+        segments.Clear();
+        if (window == "Talk" && TryReadTalk((AddonTalk*)addon, out string line))
+        {
+            return line;
+        }
+        CollectSegments(window, addon);
+        return JoinSegments();
+    }
+
+    /// <summary>A text field's text while it and every container above it are shown; empty otherwise.</summary>
+    private static unsafe string ReadIfVisible(AtkTextNode* node)
+    {
+        if (node == null || !NodeText.IsVisibleWithAncestors((AtkResNode*)node))
+        {
+            return string.Empty;
+        }
+        return NodeText.Read(node);
+    }
+
     /// <summary>Speaker then words when both readable; the words alone when there is no speaker or it is not to be
     /// spoken; nothing while the words are empty; false means the fields failed to read, and the caller falls back to
     /// collecting every text child.</summary>

@@ -778,6 +778,68 @@ internal static unsafe partial class NodeText
     }
 
     /// <summary>
+    /// Text as it is to be spoken: the unspeakable characters dropped, every run of spaces and line
+    /// breaks made one space, and the ends trimmed.
+    /// </summary>
+    public static string Clean(string text)
+    {
+        if (string.IsNullOrEmpty(text))
+        {
+            return string.Empty;
+        }
+
+        var builder = new System.Text.StringBuilder(text.Length);
+        var space = false;
+        foreach (var c in text)
+        {
+            if (IsUnspeakable(c) || char.IsControl(c) && !char.IsWhiteSpace(c))
+            {
+                continue;
+            }
+            if (char.IsWhiteSpace(c))
+            {
+                space = builder.Length > 0;
+                continue;
+            }
+            if (space)
+            {
+                builder.Append(' ');
+                space = false;
+            }
+            builder.Append(c);
+        }
+        return builder.ToString();
+    }
+
+    /// <summary>
+    /// The text of a game string, parsed as a SeString; false when there is none or it cannot be read.
+    /// </summary>
+    public static bool TryRead(Utf8String* text, out string value)
+    {
+        value = string.Empty;
+        if ((nint)text == 0)
+        {
+            return false;
+        }
+
+        try
+        {
+            var span = text->AsSpan();
+            if (span.IsEmpty)
+            {
+                return false;
+            }
+            value = Clean(SeString.Parse(span).TextValue);
+            return value.Length > 0;
+        }
+        catch
+        {
+            value = string.Empty;
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Characters the game renders but which must never be spoken.
     /// <para>
     /// Private-use glyphs (the game's icon fonts), a few symbol marks, and U+FEFF.

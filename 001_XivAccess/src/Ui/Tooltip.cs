@@ -133,4 +133,61 @@ internal static unsafe partial class Tooltip
         source = "none";
         return string.Empty;
     }
+
+    /// <summary>
+    /// The tooltip text the game has attached to exactly this node, or empty.
+    /// </summary>
+    public static string For(AtkResNode* node)
+    {
+        if ((nint)node == 0)
+        {
+            return string.Empty;
+        }
+
+        var stage = AtkStage.Instance();
+        if ((nint)stage == 0 || (nint)stage->TooltipManager.Tooltips == 0)
+        {
+            return string.Empty;
+        }
+
+        for (var i = 0; i < stage->TooltipManager.TooltipCount; i++)
+        {
+            ref var tooltip = ref stage->TooltipManager.Tooltips[i];
+            if ((nint)tooltip.Node == (nint)node)
+            {
+                return NodeText.ReadRaw(tooltip.Text.Value);
+            }
+        }
+
+        return string.Empty;
+    }
+
+    /// <summary>
+    /// The collision node in a component's own nodes: the node the game attaches a control's tooltip to.
+    /// </summary>
+    public static AtkResNode* FindCollision(AtkComponentBase* component)
+    {
+        if ((nint)component == 0 || (nint)component->UldManager.NodeList == 0)
+        {
+            return null;
+        }
+
+        for (var i = 0; i < component->UldManager.NodeListCount; i++)
+        {
+            var node = component->UldManager.NodeList[i];
+            if ((nint)node != 0 && (nint)node->GetAsAtkCollisionNode() != 0)
+            {
+                return node;
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>How many nodes have a tooltip attached, for the diagnostics.</summary>
+    public static int RegisteredCount()
+    {
+        var stage = AtkStage.Instance();
+        return (nint)stage == 0 ? 0 : stage->TooltipManager.TooltipCount;
+    }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using FFXIVClientStructs.FFXIV.Component.GUI;
 
 namespace XivAccess.Ui;
@@ -13,6 +14,135 @@ internal static class Widget
     /// Whether a disabled button is announced as unavailable.
     /// </summary>
     public static bool SpeakUnavailable { get; set; } = true;
+
+    /// <summary>
+    /// The component a node stands for, and its kind; false for a node that is not a component.
+    /// </summary>
+    public static unsafe bool TryResolve(AtkResNode* node, out AtkComponentBase* component, out ComponentType type)
+    {
+        component = null;
+        type = ComponentType.Base;
+        if (node == null)
+            return false;
+        var owner = node->GetAsAtkComponentNode();
+        if (owner == null || owner->Component == null)
+            return false;
+        component = owner->Component;
+        type = component->GetComponentType();
+        return true;
+    }
+
+    /// <summary>
+    /// The number a value-bearing widget (a slider or a number field) holds; false for any other widget.
+    /// </summary>
+    public static unsafe bool TryValue(AtkResNode* node, out int value)
+    {
+        value = 0;
+        if (!TryResolve(node, out var component, out var type))
+            return false;
+        switch (type)
+        {
+            case ComponentType.Slider:
+                value = ((AtkComponentSlider*)component)->Value;
+                return true;
+            case ComponentType.NumericInput:
+                value = ((AtkComponentNumericInput*)component)->Value;
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    /// <summary>
+    /// The text a text field holds; false for any other widget.
+    /// </summary>
+    public static unsafe bool TryText(AtkResNode* node, [NotNullWhen(true)] out string? text)
+    {
+        text = null;
+        if (!TryResolve(node, out var component, out var type) || type != ComponentType.TextInput)
+            return false;
+        text = NodeText.Read(&((AtkComponentTextInput*)component)->Text);
+        return true;
+    }
+
+    /// <summary>
+    /// The generic reading of a widget: its label, role and value by the kind of control it is. A label
+    /// already found by another route is kept; the row's caption fills in only where none was found.
+    /// </summary>
+    public static unsafe void Describe(AtkResNode* widget, Announcement announcement, Journalist log)
+    {
+        if (widget == null)
+            return;
+        if (!TryResolve(widget, out var component, out var type))
+        {
+            // A plain node says nothing of its own kind; only its row can name it.
+            LabelFromRow(widget, announcement, keepExistingName: true);
+            return;
+        }
+
+        switch (type)
+        {
+            case ComponentType.Button:
+            case ComponentType.DragDrop:
+            case ComponentType.ListItemRenderer:
+                if (!DescribeButton(type == ComponentType.DragDrop ? null : (AtkComponentButton*)component, announcement, false)
+                    && !SharesRowWithSlider(widget))
+                    LabelFromRow(widget, announcement, keepExistingName: true);
+                if (type == ComponentType.Button)
+                    announcement.Role = "button";
+                break;
+            case ComponentType.CheckBox:
+                // The check box that opens a drop-down list is the list's face, and reads as the list.
+                var dropDown = EnclosingDropDown(widget, component);
+                if (dropDown != null)
+                {
+                    DescribeDropDown(dropDown, announcement);
+                    LabelFromRow(OwnerNodeOf(dropDown), announcement, keepExistingName: true);
+                    announcement.Role = "drop-down list";
+                    break;
+                }
+                if (!DescribeButton((AtkComponentButton*)component, announcement, true))
+                    LabelFromRow(widget, announcement, keepExistingName: true);
+                announcement.Role = "check box";
+                break;
+            case ComponentType.RadioButton:
+                if (!DescribeButton((AtkComponentButton*)component, announcement, true))
+                    LabelFromRow(widget, announcement, keepExistingName: true);
+                announcement.Role = "radio button";
+                break;
+            case ComponentType.Slider:
+                DescribeSlider((AtkComponentSlider*)component, announcement);
+                LabelFromRow(widget, announcement, keepExistingName: true);
+                announcement.Role = "slider";
+                break;
+            case ComponentType.NumericInput:
+                DescribeNumeric((AtkComponentNumericInput*)component, announcement);
+                LabelFromRow(widget, announcement, keepExistingName: true);
+                announcement.Role = "number field";
+                break;
+            case ComponentType.TextInput:
+                if (TryText(widget, out var text))
+                    announcement.Value = text.Length == 0 ? "blank" : text;
+                LabelFromRow(widget, announcement, keepExistingName: true);
+                announcement.Role = "edit";
+                break;
+            case ComponentType.List:
+            case ComponentType.TreeList:
+                DescribeList((AtkComponentList*)component, announcement);
+                announcement.Role = "list";
+                break;
+            case ComponentType.DropDownList:
+                DescribeDropDown((AtkComponentDropDownList*)component, announcement);
+                LabelFromRow(widget, announcement, keepExistingName: true);
+                announcement.Role = "drop-down list";
+                break;
+            default:
+                LabelFromRow(widget, announcement, keepExistingName: true);
+                break;
+        }
+
+        log($"    [widget] {type}: label={announcement.Label ?? "(none)"} role={announcement.Role ?? "(none)"} value={announcement.Value ?? "(none)"}");
+    }
 
     /// <summary>
     /// What changed between two versions of an edited text: the inserted text, the deleted text, or else the whole new

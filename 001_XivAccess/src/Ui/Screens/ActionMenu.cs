@@ -345,4 +345,121 @@ internal sealed partial class ActionMenu : IAddonHandler
     }
 
     void IAddonHandler.Refine(in FocusContext context, Announcement announcement) => Refine(in context, announcement);
+
+    // The action a slot is bound to: the id the slot's drag-and-drop payload carries. The focused node
+    // is the slot's own collision node or the slot itself; either leads to the slot's component.
+    private static unsafe bool TryBoundAction(AtkResNode* focused, AtkResNode* slot, uint addonId, out uint actionId, out string reason)
+    {
+        actionId = 0;
+        if (slot == null || !Widget.TryResolve(slot, out var component, out var type) || type != ComponentType.DragDrop)
+        {
+            reason = $"the slot in addon {addonId} is not a drag-and-drop component";
+            return false;
+        }
+
+        var payload = ((AtkComponentDragDrop*)component)->AtkDragDropInterface.PayloadContainer;
+        if (payload == null)
+        {
+            reason = $"the slot in addon {addonId} holds no payload";
+            return false;
+        }
+
+        if (payload->Int2 <= 0)
+        {
+            reason = $"the slot in addon {addonId} is bound to no action (payload {payload->Int1}/{payload->Int2})";
+            return false;
+        }
+
+        actionId = (uint)payload->Int2;
+        reason = focused == slot ? "read from the focused slot" : "read from the focused node's slot";
+        return true;
+    }
+
+    // The slot's position among the native list's rows: the renderer whose owner node is the slot,
+    // or whose component is the slot's component. The position is 1-based.
+    private static unsafe bool TryListPosition(AtkComponentList* list, AtkComponentBase* component, AtkResNode* slot, out int index, out int count)
+    {
+        index = 0;
+        count = 0;
+        if (list == null || slot == null)
+            return false;
+
+        var length = list->ListLength;
+        // As with the grid, a list longer than 1024 rows is taken as unreadable.
+        for (var row = 0; row < length && row < 1024; row++)
+        {
+            var renderer = list->GetItemRenderer(row);
+            if (renderer == null)
+                continue;
+            if ((nint)renderer->OwnerNode == (nint)slot || (nint)renderer == (nint)component)
+            {
+                index = row + 1;
+                count = length;
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    // The detail the game displays for the action: the ActionDetail window's visible texts, in
+    // reading order, once its first line names this action. The name itself is left out, so only
+    // the detail remains.
+    private unsafe string ReadDisplayedDetail(uint addonId, uint actionId, string actionText, out string diagnostic)
+    {
+        detailFragments.Clear();
+        var manager = RaptureAtkUnitManager.Instance();
+        var detail = manager == null ? null : manager->GetAddonByName("ActionDetail");
+        if (detail == null || !detail->IsReady || !detail->IsVisible || detail->RootNode == null)
+        {
+            diagnostic = "the ActionDetail window is not on screen";
+            return string.Empty;
+        }
+
+        var nodes = detail->UldManager.NodeList;
+        var total = detail->UldManager.NodeListCount;
+        for (var i = 0; nodes != null && i < total && i < 1024; i++)
+        {
+            var node = nodes[i];
+            if (node == null || !NodeText.IsVisibleWithAncestors(node))
+                continue;
+            var text = node->GetAsAtkTextNode();
+            if (text == null)
+                continue;
+            var value = NodeText.Read(text);
+            if (value.Length > 0)
+                detailFragments.Add(((nint)node, 0, node->ScreenX, node->ScreenY, value));
+        }
+
+        if (detailFragments.Count == 0)
+        {
+            diagnostic = "the ActionDetail window shows no text";
+            return string.Empty;
+        }
+
+        // Rows top to bottom, then left to right, as the grid is ordered.
+        detailFragments.Sort((left, right) =>
+        {
+            var rowOrder = MathF.Abs(left.Y - right.Y) < 0.5f ? 0 : left.Y.CompareTo(right.Y);
+            return rowOrder == 0 ? left.X.CompareTo(right.X) : rowOrder;
+        });
+
+        // A detail still showing another action is not this action's detail.
+        var named = detailFragments.FindIndex(fragment => fragment.Text == actionText);
+        if (named < 0)
+        {
+            diagnostic = $"the ActionDetail window does not name action {actionId} (\"{actionText}\") for addon {addonId}";
+            return string.Empty;
+        }
+
+        var parts = new List<string>(detailFragments.Count);
+        for (var i = 0; i < detailFragments.Count; i++)
+        {
+            if (i != named && !parts.Contains(detailFragments[i].Text))
+                parts.Add(detailFragments[i].Text);
+        }
+
+        diagnostic = $"{parts.Count} detail lines read";
+        return string.Join(", ", parts);
+    }
 }

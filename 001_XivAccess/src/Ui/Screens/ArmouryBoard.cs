@@ -79,4 +79,49 @@ internal sealed partial class ArmouryBoard : IAddonHandler
     }
 
     void IAddonHandler.Refine(in FocusContext context, Announcement announcement) => Refine(in context, announcement);
+
+    /// <summary>
+    /// Says the category when it changes, and names an occupied slot by the tooltip the game displays
+    /// for it. What was read is kept, so <see cref="WindowChanged"/> can tell when either moves on.
+    /// </summary>
+    public unsafe void Refine(in FocusContext context, Announcement announcement)
+    {
+        if (context.Addon == null)
+            return;
+
+        var board = (AddonArmouryBoard*)context.Addon;
+        var section = board->CategoryLabelNode != null && NodeText.IsVisibleWithAncestors(&board->CategoryLabelNode->AtkResNode)
+            ? NodeText.Read(board->CategoryLabelNode)
+            : string.Empty;
+        // The category is said before the slot, once each time it changes.
+        if (section.Length > 0 && section != lastSection)
+        {
+            announcement.WindowText = string.IsNullOrWhiteSpace(announcement.WindowText)
+                ? section
+                : announcement.WindowText + ". " + section;
+            log($"[ArmouryBoard] category {section}");
+        }
+
+        lastSection = section;
+        lastTooltip = Tooltip.Displayed(context.FocusedNode, context.Widget, out _);
+        if (context.Widget == null || !Widget.TryResolve(context.Widget, out _, out var type) || type != ComponentType.DragDrop)
+            return;
+
+        if (IconPicture.ContentIcons(context.Widget).Count == 0)
+        {
+            // An empty slot draws no content icon and has no tooltip to be named by.
+            if (string.IsNullOrWhiteSpace(announcement.Label))
+                announcement.Label = "empty";
+            return;
+        }
+
+        // An occupied slot is the item the tooltip names; the tooltip already stands as the
+        // description, so it moves to the label rather than being said twice.
+        if (string.IsNullOrWhiteSpace(announcement.Label) && lastTooltip.Length > 0)
+        {
+            announcement.Label = lastTooltip;
+            if (announcement.Description == lastTooltip)
+                announcement.Description = null;
+        }
+    }
 }

@@ -512,4 +512,41 @@ internal sealed partial class CharaMakeRaceGender : IAddonHandler
             this.log.DebugTo($"    [capture]   threw {e.GetType().Name}");
         }
     }
+
+    /// <summary>
+    /// Whether the row's control with this node id and component definition is ticked. The control is
+    /// looked for among the row's own nodes; <paramref name="present"/> is false when no control of
+    /// that id and definition is there, and then the answer is false too.
+    /// </summary>
+    private static unsafe bool Ticked(AtkResNode* row, uint nodeId, ushort definition, out bool present)
+    {
+        present = false;
+        if (row == null)
+        {
+            return false;
+        }
+
+        foreach (nint address in NodeText.ChildrenOf(row))
+        {
+            AtkResNode* node = (AtkResNode*)address;
+
+            if (node->NodeId != nodeId || (ushort)node->Type != definition)
+            {
+                continue;
+            }
+
+            AtkComponentButton* button = node->GetAsAtkComponentButton();
+
+            if (button == null)
+            {
+                return false;
+            }
+
+            present = true;
+
+            return button->IsChecked;
+        }
+
+        return false;
+    }
 }

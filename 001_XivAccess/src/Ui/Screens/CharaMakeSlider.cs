@@ -109,4 +109,19 @@ internal sealed partial class CharaMakeSlider : IAddonHandler
             this.log.Invoke(line);
         }
     }
+
+    /// <summary>
+    /// The text this window prints in one of its text nodes, while it is shown; empty otherwise.
+    /// </summary>
+    private static unsafe string TextOf(AtkUnitBase* addon, uint nodeId)
+    {
+        AtkResNode* node = addon->GetNodeById(nodeId);
+
+        if (node == null || node->Type != NodeType.Text || !NodeText.IsVisibleWithAncestors(node))
+        {
+            return string.Empty;
+        }
+
+        return NodeText.Read((AtkTextNode*)node);
+    }
 }

@@ -1,3 +1,4 @@
+using FFXIVClientStructs.FFXIV.Client.UI;
 using FFXIVClientStructs.FFXIV.Component.GUI;
 
 namespace XivAccess.Ui.Screens;
@@ -124,5 +125,33 @@ internal sealed partial class CharaSelectListMenu : IAddonHandler
         {
             this.log.Invoke(line);
         }
+    }
+
+    /// <summary>
+    /// The text one of the screen's windows prints in the given node, while that window and node are
+    /// shown. A window or node that cannot be read is recorded once, by what it should hold.
+    /// </summary>
+    private unsafe string TextOf(string addon, uint node, string purpose)
+    {
+        RaptureAtkUnitManager* manager = RaptureAtkUnitManager.Instance();
+        AtkUnitBase* window = manager == null ? null : manager->GetAddonByName(addon);
+
+        if (window == null || !window->IsReady || !window->IsVisible)
+        {
+            this.Once(addon, $"    [charaselect] \"{addon}\" is not on screen, so {purpose} is not read");
+
+            return string.Empty;
+        }
+
+        AtkResNode* text = window->GetNodeById(node);
+
+        if (text == null || text->Type != NodeType.Text)
+        {
+            this.Once($"{addon}:{node}", $"    [charaselect] node {node} of \"{addon}\" is not text, so {purpose} is not read");
+
+            return string.Empty;
+        }
+
+        return NodeText.IsVisibleWithAncestors(text) ? NodeText.Read((AtkTextNode*)text) : string.Empty;
     }
 }

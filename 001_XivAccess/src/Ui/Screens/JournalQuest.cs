@@ -169,4 +169,14 @@ internal sealed unsafe partial class JournalQuest : IAddonHandler {
         }
         return null;
     }
+
+    // Whether the widget is one of the canvas's own nodes or sits under the canvas's owner node.
+    static bool IsInsideCanvas(AtkResNode* widget, AtkComponentBase* canvas) {
+        if (widget is null || canvas is null) return false;
+        if (canvas->OwnerNode is not null && IsWithin(widget, (AtkResNode*)canvas->OwnerNode)) return true;
+        if (canvas->UldManager.NodeList == null) return false;
+        for (var i = 0; i < canvas->UldManager.NodeListCount; i++)
+            if (canvas->UldManager.NodeList[i] == widget) return true;
+        return false;
+    }
 }
