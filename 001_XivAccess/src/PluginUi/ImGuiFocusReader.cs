@@ -465,7 +465,7 @@ internal sealed class ImGuiFocusReader
 
         // Position is chosen in this order. SuppressPosition gives none. Otherwise the
         // descriptor's own position is used. Failing that, the registry is asked only when the
-        // scope is Always.
+        // scope is the whole window.
         var announcement = new Announcement
         {
             WindowText = windowChanged && windowText.Length > 0 ? windowText : null,
@@ -476,7 +476,7 @@ internal sealed class ImGuiFocusReader
             Position = descriptor.SuppressPosition
                 ? null
                 : descriptor.Position
-                    ?? (config.PositionScope == PositionScope.Always
+                    ?? (config.PositionScope == PositionScope.Window
                         ? registry.PositionOf(windowId, itemId)
                         : null),
         };

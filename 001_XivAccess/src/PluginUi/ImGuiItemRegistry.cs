@@ -126,6 +126,10 @@ internal sealed class ImGuiItemRegistry
         current.Add(item);
     }
 
+    // Whether the frame being recorded is frameCount and already holds this control.
+    internal bool RecordedIn(int frameCount, uint windowId, uint itemId)
+        => frameCount == currentFrame && currentIndex.ContainsKey((windowId, itemId));
+
     // Look up an item recorded in the previous frame. A zero id fails without a reason;
     // otherwise the reason names the first check that stopped resolution.
     public bool TryResolve(uint windowId, uint itemId, out ImGuiItem item,
