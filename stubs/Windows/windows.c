@@ -1,8 +1,13 @@
 /* Stand-in for Windows itself: kernel32 GetStdHandle and user32 MessageBoxW, which the Setup
- * programs call, and user32 GetForegroundWindow and GetWindowThreadProcessId, with which the
- * plugin asks whether the game is in front. Built twice, as libkernel32.dll.so and
- * libuser32.dll.so, beside each program: the names .NET on this machine probes for "kernel32.dll"
- * and "user32.dll". */
+ * programs call, user32 GetForegroundWindow and GetWindowThreadProcessId, with which the
+ * plugin asks whether the game is in front, and kernel32 GetModuleHandleW and GetModuleFileNameW,
+ * with which it asks which native libraries the process has loaded. Built as libkernel32.dll.so,
+ * libkernel32.so and libuser32.dll.so beside each program: the names .NET on this machine probes
+ * for "kernel32.dll", "kernel32" and "user32.dll". */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <link.h>
+#include <string.h>
 #include <fcntl.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -71,4 +76,48 @@ unsigned int GetWindowThreadProcessId(void *window, unsigned int *process)
 void StandIn_SetForeground(unsigned int process)
 {
     foreground = process;
+}
+
+/* The loaded library named `name` (UTF-16, as Windows takes it), without loading anything: a name
+ * without an extension is looked for as lib<name>.so, <name>.so and <name>. Null names the program
+ * itself. Zero when no such library is loaded. */
+void *GetModuleHandleW(const uint16_t *name)
+{
+    char plain[256];
+    size_t length = 0;
+    if (!name)
+        return dlopen(NULL, RTLD_LAZY);
+    for (; name[length] && length < sizeof plain - 1; length++)
+        plain[length] = name[length] < 0x80 ? (char)name[length] : '?';
+    plain[length] = 0;
+    char candidate[300];
+    const char *forms[] = {"lib%s.so", "%s.so", "%s"};
+    for (size_t form = 0; form < sizeof forms / sizeof *forms; form++) {
+        snprintf(candidate, sizeof candidate, forms[form], plain);
+        void *module = dlopen(candidate, RTLD_LAZY | RTLD_NOLOAD);
+        if (module) {
+            dlclose(module); /* NOLOAD took a reference; the library stays loaded */
+            return module;
+        }
+    }
+    return 0;
+}
+
+/* The file a loaded library was loaded from, as UTF-16 into `buffer`, cut to `size` characters
+ * with its terminator; answers the characters written, or 0 when the module is unknown. */
+unsigned int GetModuleFileNameW(void *module, uint16_t *buffer, unsigned int size)
+{
+    struct link_map *map = 0;
+    char path[4096] = {0};
+    if (!module || !buffer || size == 0 || dlinfo(module, RTLD_DI_LINKMAP, &map) != 0 || !map)
+        return 0;
+    if (map->l_name && map->l_name[0])
+        snprintf(path, sizeof path, "%s", map->l_name);
+    else if (readlink("/proc/self/exe", path, sizeof path - 1) <= 0)
+        return 0;
+    unsigned int written = 0;
+    for (; path[written] && written < size - 1; written++)
+        buffer[written] = (unsigned char)path[written];
+    buffer[written] = 0;
+    return written;
 }
