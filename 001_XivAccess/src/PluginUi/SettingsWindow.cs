@@ -6,6 +6,7 @@ using Dalamud.Bindings.ImGui;
 using Dalamud.Plugin;
 using XivAccess;
 using XivAccess.Diagnostics;
+using XivAccess.Ui;
 
 namespace XivAccess.PluginUi;
 
