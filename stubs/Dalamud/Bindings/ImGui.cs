@@ -711,7 +711,10 @@ public static unsafe partial class ImGuiHost
     /// <summary>Closes a window from its title bar: its next Begin reports it closed.</summary>
     public static void Close(string name) => CloseRequests.Add(Hash(name, 0));
 
-    internal static bool TakeCloseRequest(ImGuiWindow* window) => CloseRequests.Remove(window->ID);
+    /// <summary>Whether the window was closed from its title bar, or its close button was activated.</summary>
+    internal static bool TakeCloseRequest(ImGuiWindow* window) =>
+        CloseRequests.Remove(window->ID)
+        | (window->HasCloseButton != 0 && Context->NavActivateId != 0 && Context->NavActivateId == Hash("#CLOSE", window->ID));
 
     internal static ImGuiWindow* FindWindow(string name)
     {
