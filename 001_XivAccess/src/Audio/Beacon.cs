@@ -23,6 +23,11 @@ internal sealed class Beacon : IDisposable
     private readonly FloatMailbox gain = new(1f);
     private readonly FloatMailbox cutoff = new(22050f);
     private readonly FloatMailbox interval = new(1.5f);
+    private readonly BeepOnsets onsets = new();
+    /// <summary>
+    /// Shared with world sound and nav injection, so a tone is only ever mixed on one path.
+    /// </summary>
+    private readonly NavRoute route;
 
     private IBeaconOutput? output;
     private SteamAudioRenderer? renderer;
@@ -39,13 +44,23 @@ internal sealed class Beacon : IDisposable
     /// </summary>
     private int mutedRequested = 1;
 
-    internal Beacon(string pluginDirectory, Journal journal)
+    internal Beacon(string pluginDirectory, Journal journal, NavRoute route)
     {
         this.pluginDirectory = Path.GetFullPath(pluginDirectory);
         this.journal = journal;
+        this.route = route;
     }
 
     public bool HasFailed => Volatile.Read(in failedForSession) != 0;
+
+    /// <summary>Tone onsets counted by every renderer this beacon has made.</summary>
+    internal BeepOnsets Onsets => onsets;
+
+    /// <summary>The running renderer's tone; null while no renderer is published.</summary>
+    internal BeaconTone? Tone => Volatile.Read(in renderer)?.Tone;
+
+    /// <summary>The latest listener-local direction; false when the last one published was zero or non-finite.</summary>
+    internal bool TryReadDirection(out Vector3 listenerLocal) => direction.TryRead(out listenerLocal);
 
     public void Start()
     {
@@ -67,7 +82,7 @@ internal sealed class Beacon : IDisposable
                 var created = new SteamAudioRenderer(
                     Path.Combine(pluginDirectory, PhononFileName),
                     Path.Combine(pluginDirectory, ToneFileName),
-                    direction, gain, interval, cutoff);
+                    direction, gain, interval, cutoff, onsets, route);
                 // Mute is applied before the renderer is published and again after, so a SetMuted
                 // call that lands in between, reading a still-null renderer, is not lost.
                 created.SetMuted(Volatile.Read(in mutedRequested) != 0);
