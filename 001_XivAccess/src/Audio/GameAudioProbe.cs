@@ -805,6 +805,118 @@ internal sealed partial class GameAudioProbe : IDisposable
         ("b0", 0x80), ("b1", 0xC0), ("b2", 0x100), ("a1", 0x000), ("a2", 0x040),
     };
 
+    // ------------------------------------------------------------------- capture (the calling thread)
+
+    /// <summary>
+    /// Records one angle-setter call into the voice's slot. A slot still being written or not yet
+    /// read by a snapshot is left alone and the call is counted as a collision.
+    /// </summary>
+    private unsafe void Capture(nint voice, float pan, float spread, float elevation, nint vector)
+    {
+        // The voice address picks the slot; its low four bits are alignment and carry nothing.
+        var index = (int)((voice >> 4) & (Slots - 1));
+        ref var r = ref slots[index];
+        if(Interlocked.CompareExchange(ref r.State, SlotWriting, SlotFree) != SlotFree)
+        {
+            Interlocked.Increment(ref collisions);
+            return;
+        }
+        r.Thread = Environment.CurrentManagedThreadId;
+        r.Voice = voice;
+        r.Vector = vector;
+        r.Pan = pan;
+        r.Spread = spread;
+        r.Elevation = elevation;
+        r.VectorRead = vector != 0;
+        if(r.VectorRead)
+        {
+            r.Vector0 = *(float*)vector;
+            r.Vector1 = *(float*)(vector + 4);
+            r.Vector2 = *(float*)(vector + 8);
+            r.VectorFlags = *(byte*)(vector + 12);
+        }
+        r.Channels = voice == 0 ? 0 : *(int*)(voice + VoiceChannels);
+        r.Source = voice == 0 ? 0 : *(nint*)(voice + VoiceSource);
+        r.SourceRead = r.Source != 0;
+        r.SendCount = 0;
+        if(r.SourceRead)
+        {
+            r.Volume = *(float*)(r.Source + SourceVolume);
+            r.SendCount = *(int*)(r.Source + SourceSendCount);
+            // Each send is a 16-byte target, level pair; a count out of range reads none.
+            var sends = r.SendCount is < 0 or > MaxSourceSends ? 0 : r.SendCount;
+            for(var s = 0; s < sends; s++)
+            {
+                r.SendTarget[s] = *(long*)(r.Source + SourceSends + s * 16);
+                r.SendLevel[s] = *(float*)(r.Source + SourceSends + s * 16 + 8);
+            }
+        }
+        Volatile.Write(ref r.State, SlotReady);
+    }
+
+    private unsafe string DescribeVoice(ref VoiceRecord record)
+    {
+        var text = new StringBuilder();
+        text.Append(CultureInfo.InvariantCulture,
+            $"[gameaudio] voice 0x{record.Voice:X}: pan {record.Pan:G6} ({record.Pan * 180f / MathF.PI:F1} deg), spread {record.Spread:G6}, elevation {record.Elevation:G6}");
+        text.Append(record.VectorRead
+            ? string.Create(CultureInfo.InvariantCulture, $", vector ({record.Vector0:G6}, {record.Vector1:G6}, {record.Vector2:G6}) flags 0x{record.VectorFlags:X2}")
+            : ", no vector");
+        text.Append(CultureInfo.InvariantCulture, $", {record.Channels} channels");
+        if(!record.SourceRead)
+            return text.Append(", no source").ToString();
+        text.Append(CultureInfo.InvariantCulture, $", source 0x{record.Source:X} volume {record.Volume:G6}");
+        if(record.SendCount is < 0 or > MaxSourceSends)
+            return text.Append(CultureInfo.InvariantCulture, $", send count {record.SendCount} out of range").ToString();
+        text.Append(CultureInfo.InvariantCulture, $", sends {record.SendCount}");
+        for(var s = 0; s < record.SendCount; s++)
+            text.Append(CultureInfo.InvariantCulture, $" [{Label((nint)record.SendTarget[s])} level {record.SendLevel[s]:G6}]");
+        return text.ToString();
+    }
+
+    /// <summary>The listener manager's selected configuration and its matrix, four rows of four.</summary>
+    private unsafe void WriteListener()
+    {
+        var manager = *(nint*)listenerSlot;
+        if(manager == 0)
+        {
+            Report(false, "listener", "listener: the listener manager does not exist");
+            return;
+        }
+        var matrix = new Span<float>((void*)(manager + ListenerMatrix), 16);
+        Report(false, "listener", $"listener 0x{manager:X}: selected {*(int*)(manager + ListenerSelected)}, matrix "
+            + $"{FormatRow(matrix, 0)} | {FormatRow(matrix, 4)} | {FormatRow(matrix, 8)} | {FormatRow(matrix, 12)}");
+    }
+
+    /// <summary>
+    /// Reports the equaliser's bands that run: each coefficient's first lane, and whether all
+    /// eight lanes carry the same value.
+    /// </summary>
+    private unsafe void CheckEqualiser(bool baseline, int bus, nint equaliser)
+    {
+        var bands = *(int*)(equaliser + EqualiserBandCount);
+        if(bands is < 0 or > EqualiserBandsRun)
+        {
+            Report(baseline, $"eq{equaliser:X}", $"equaliser 0x{equaliser:X} on bus {bus}: band count {bands} out of range, not read");
+            return;
+        }
+        for(var band = 0; band < bands; band++)
+        {
+            var stage = equaliser + EqualiserStages + band * EqualiserBandSize;
+            var text = new StringBuilder();
+            text.Append(CultureInfo.InvariantCulture, $"equaliser 0x{equaliser:X} on bus {bus} band {band}:");
+            foreach(var (name, offset) in EqualiserCoefficients)
+            {
+                var lanes = new ReadOnlySpan<float>((void*)(stage + offset), Lanes);
+                var equal = true;
+                for(var i = 1; i < Lanes; i++)
+                    equal &= BitConverter.SingleToInt32Bits(lanes[i]) == BitConverter.SingleToInt32Bits(lanes[0]);
+                text.Append(CultureInfo.InvariantCulture, $" {name} {lanes[0]:G9}{(equal ? string.Empty : " (lanes DIFFER)")}");
+            }
+            Report(baseline, $"eq{equaliser:X}.{band}", text.ToString());
+        }
+    }
+
     internal static string FormatRow(Span<float> m, int at) =>
         $"{m[at]:F4} {m[at + 1]:F4} {m[at + 2]:F4} {m[at + 3]:F4}";
 }

@@ -13,10 +13,60 @@ internal sealed class ListenerProbe
     private readonly Journal log;
     private readonly IObjectTable objects;
 
+    /// <summary>Where the character stood at the last snapshot; null before the first.</summary>
+    private Vector3? lastPosition;
+
     public ListenerProbe(Journal log, IObjectTable objects)
     {
         this.log = log;
         this.objects = objects;
+    }
+
+    /// <summary>
+    ///     Takes the character's position. From the second call on, the way the character walked
+    ///     since the previous one is the geometric forward, and each reading of the character's
+    ///     rotation as an axis is logged against it. Returns what to tell the user.
+    /// </summary>
+    public string Snapshot()
+    {
+        if (this.objects.LocalPlayer is not { } player)
+        {
+            return "there is no character in the world to measure the listener around";
+        }
+
+        var position = player.Position;
+        var previous = this.lastPosition;
+        var walked = previous is { } from ? new Vector3(position.X - from.X, 0, position.Z - from.Z) : Vector3.Zero;
+        // Under half a yalm of walking gives no usable direction, so the position is only noted.
+        if (walked.Length() < 0.5f)
+        {
+            this.lastPosition = position;
+            return "listener probe: position noted; walk straight forward a few yalms and run /xiva listener again";
+        }
+
+        this.lastPosition = position;
+        var forward = Normalise(walked);
+        var r = player.Rotation;
+        this.log.Debug($"[listener] walked ({walked.X:F2}, {walked.Z:F2}) from ({previous!.Value.X:F2}, {previous.Value.Z:F2}); rotation {r:F3} rad");
+        (string Name, Vector3 Axis)[] candidates =
+        [
+            ("(sin r, 0, cos r)", new Vector3(MathF.Sin(r), 0, MathF.Cos(r))),
+            ("(cos r, 0, sin r)", new Vector3(MathF.Cos(r), 0, MathF.Sin(r))),
+            ("(cos r, 0, -sin r)", new Vector3(MathF.Cos(r), 0, -MathF.Sin(r))),
+            ("(sin r, 0, -cos r)", new Vector3(MathF.Sin(r), 0, -MathF.Cos(r))),
+        ];
+        var best = candidates[0];
+        foreach (var candidate in candidates)
+        {
+            this.Along(candidate.Name, candidate.Axis, forward);
+            if (MathF.Abs(Dot(Normalise(candidate.Axis), forward)) > MathF.Abs(Dot(Normalise(best.Axis), forward)))
+            {
+                best = candidate;
+            }
+        }
+
+        var dot = Dot(Normalise(best.Axis), forward);
+        return $"listener probe: the closest axis to the way you walked is {(dot < 0 ? "minus " : string.Empty)}{best.Name}, dot {dot:F3}; the journal has every axis";
     }
 
     private static Vector3 Normalise(Vector3 v)
