@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using Dalamud.Game;
 using FFXIVClientStructs.FFXIV.Client.Sound;
 using FFXIVClientStructs.FFXIV.Client.System.Framework;
+using Framework = FFXIVClientStructs.FFXIV.Client.System.Framework.Framework;
 using Dalamud.Hooking;
 using Dalamud.Plugin.Services;
 using XivAccess.Diagnostics;

@@ -168,3 +168,37 @@ public sealed class AudioTests : IDisposable
         Assert.Equal((false, 0f, 0f, false), Frame(tone, [], true));
     }
 }
+
+public sealed class GameSoundTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("xivaccess-gamesound-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, recursive: true);
+
+    [Fact]
+    public void GameSoundRefusesWithTheBuildPinsReasonBeforeAnyScan()
+    {
+        var journalPath = Path.Combine(folder, "journal.log");
+        using (var journal = new Journal(journalPath))
+        {
+            // The scanner of the stand-in throws on any search, so a refusal that came from a
+            // signature rather than the pin would surface here as an exception.
+            var sound = new GameSound(new Dalamud.Plugin.Services.SigScanner(), journal, new XivAccess.Configuration(),
+                Path.GetDirectoryName(typeof(GameSound).Assembly.Location)!, () => false);
+
+            // The first tick tries the plugin's own voices once and is refused; nothing is said,
+            // and later ticks do not try again.
+            Assert.Null(sound.OnUpdate());
+            Assert.Null(sound.OnUpdate());
+            Assert.False(sound.NavArmed);
+            Assert.False(sound.On);
+            Assert.False(sound.OwnsAngleSetter);
+            sound.Dispose();
+        }
+
+        var refusal = XivAccess.World.ClientBuildPin.Refusal;
+        Assert.NotEmpty(refusal);
+        var lines = File.ReadAllLines(journalPath);
+        Assert.Single(lines, line => line.EndsWith("[navsound] the mod's sounds stay on their own streams for this session: " + refusal));
+    }
+}
