@@ -302,3 +302,58 @@ void xgs_nav_obstruct(Context *context, const VoiceIn *in, int count, VoiceOut *
         out[v].apparent = used ? record->apparent : 0;
     }
 }
+
+/* The obstruction query NavObstruction binds. */
+typedef struct
+{
+    uint32_t size, abi;
+    void **engineSlot;
+    void *driverLock, *query, *enter, *leave, *tryEnter, *counter, *engineVtable, *listenerVtable;
+    void *board, *box, *polyline, *polygon;
+    int64_t budget;
+} ObstructionConfig;
+
+typedef struct { float x, y, z, reserved; } ObstructionPoint;
+
+typedef struct
+{
+    uint32_t status, hit, candidates, queried;
+    float ga, l, gb, lb, d, reservedF[3], emitter[4], alt[4];
+    int64_t ticks, reservedT;
+    uint32_t stored, reservedC;
+    uint64_t cand[4];
+    float candEnter[4];
+    int32_t candShape[4];
+    float candT[4];
+} ObstructionResult;
+
+typedef struct
+{
+    uint32_t size, census, status, censusStatus, scenes, active, walked, queries;
+    uint32_t objects[5], measure;
+    uint64_t owner;
+    int64_t wait, held;
+    float origin[4];
+    void *shapes;
+    uint32_t shapeCapacity, shapeCount, shapeTotal, reservedS;
+} ObstructionTick;
+
+enum { OBSTRUCTION_OK = 0, OBSTRUCTION_ARGUMENTS = 2, OBSTRUCTION_NO_ENGINE = 3, OBSTRUCTION_ENGINE_CLASS = 4 };
+
+/*
+ * Asks the game's obstruction engine about each point. The stand-in knows no engine class, so an
+ * engine it is shown is refused as one of another class, and a missing one as no engine; no point
+ * is queried either way.
+ */
+uint32_t xgs_obstruct(const ObstructionConfig *config, const ObstructionPoint *points, int count, ObstructionResult *results, ObstructionTick *tick)
+{
+    if (!tick) return OBSTRUCTION_ARGUMENTS;
+    if (!config || config->abi != ABI || !points || !results || count < 0 || count > VOICES)
+        return tick->status = OBSTRUCTION_ARGUMENTS;
+    memset(results, 0, sizeof(ObstructionResult) * (size_t)count);
+    tick->shapeCount = 0;
+    tick->shapeTotal = 0;
+    if (!config->engineSlot || !*config->engineSlot)
+        return tick->status = OBSTRUCTION_NO_ENGINE;
+    return tick->status = OBSTRUCTION_ENGINE_CLASS;
+}
