@@ -385,7 +385,7 @@ internal static class ArchiveAreaSearch {
                 foreach (var index in work) Measure(index, 0);
             }
             else {
-                ArchiveTileBuildPool.RunAsync("area search", work.Count, Workers, (item, worker) => Measure(work[item], worker)).GetAwaiter().GetResult();
+                ArchiveTileBuildPool.RunAsync("area search", work.Count, Workers, (item, worker) => Measure(work[item], worker), null, null, CancellationToken.None).GetAwaiter().GetResult();
             }
 
             // Results are folded in on this thread in batch order after all workers finish. Each

@@ -57,7 +57,7 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
     // whole-zone mesh is prepared before the next plan asks for it.
     public void PrepareAhead() {
         var map = this.maps.Current;
-        if (map is null || ReferenceEquals(map, this.preparedAheadFor) || map.Purpose != ArchiveSourcePurpose.AutoWalk
+        if (map is null || ReferenceEquals(map, this.preparedAheadFor) || map.Purpose != ZoneMapPurpose.Current
             || map.State != ZoneMapState.Complete || map.Retired || map.Prepared is { Whole: true }) {
             return;
         }
@@ -338,7 +338,7 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
             var index = wanted[i];
             var (x, z) = inputs.Tile(index);
             switch (map.Store.Read(inputs.Keys[index], x, z, out var tile, out var stored, out var payload)) {
-                case TileRead.Read:
+                case TileRead.Data:
                 case TileRead.Empty:
                     data[i] = tile;
                     map.Payload[index] = ArchiveTileStore.Format1Length(payload);

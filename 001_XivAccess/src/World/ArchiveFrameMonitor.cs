@@ -172,5 +172,22 @@ internal sealed partial class ArchiveFrameMonitor
             // the idle history.
             Interlocked.Increment(ref owner.active);
         }
+
+        /// <summary>
+        /// Ends the measurement once, however often it is called: the build's note, with its time and
+        /// the collections and heap growth while it ran, waits for the frame that closes the report.
+        /// </summary>
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref this.disposed, 1) != 0)
+                return;
+            var elapsed = Stopwatch.GetElapsedTime(this.started).TotalMilliseconds;
+            this.owner.finished.Enqueue(string.Create(
+                CultureInfo.InvariantCulture,
+                $"{this.label} in {elapsed:F0} ms (collections gen0 {GC.CollectionCount(0) - this.gen0}, gen1 {GC.CollectionCount(1) - this.gen1}, "
+                + $"gen2 {GC.CollectionCount(2) - this.gen2}, paused {(GC.GetTotalPauseDuration() - this.pause).TotalMilliseconds:F0} ms, "
+                + $"heap {(GC.GetGCMemoryInfo().HeapSizeBytes - this.heap) / 1_048_576.0:+0.0;-0.0} MB)"));
+            Interlocked.Decrement(ref this.owner.active);
+        }
     }
 }

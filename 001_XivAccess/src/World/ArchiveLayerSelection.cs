@@ -97,6 +97,27 @@ internal sealed class ArchiveLayerSelection {
         return new ArchiveLayerSelection(state, null, true, keys, "no filter: the scene has none");
     }
 
+    // Whether the game creates the layer: under an exact selection by its one filter; under a fallback
+    // only when every candidate filter creates it, not when none does, and unknown in between. A
+    // festival layer the filters create then depends on the active festivals.
+    public LayerLoad Classify(ArchiveLayer layer, out string reason) {
+        LayerLoad load;
+        if (exact) {
+            load = Predicate(layer, state.LayoutType, filter?.Key, filter is not null) ? LayerLoad.Loaded : LayerLoad.NotLoaded;
+            reason = filter is { } chosen ? "filter " + chosen.Key : "no filter";
+        } else {
+            var total = Math.Max(1, candidateKeys.Length);
+            var created = candidateKeys.Length == 0
+                ? Predicate(layer, state.LayoutType, null, false) ? 1 : 0
+                : candidateKeys.Count(key => Predicate(layer, state.LayoutType, key, true));
+            load = created == total ? LayerLoad.Loaded : created == 0 ? LayerLoad.NotLoaded : LayerLoad.Unknown;
+            reason = $"layer {layer.Key} is created by {created} of {total} candidate filters";
+        }
+
+        if (load == LayerLoad.Loaded && layer.FestivalId != 0) load = Festival(layer, out reason);
+        return load;
+    }
+
     // The visibility test for one layer under one filter: variant, the byte at +0x1C, then the
     // layer's own filter operation against the filter key.
     private static bool Predicate(ArchiveLayer layer, int type, uint? key, bool haveFilter) {

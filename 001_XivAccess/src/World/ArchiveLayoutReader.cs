@@ -5,7 +5,7 @@ using Lumina.Data;
 using Lumina.Data.Files;
 using Lumina.Data.Parsing.Layer;
 using static Lumina.Data.Parsing.Layer.LayerCommon;
-using Lumina.Extensions;
+
 
 namespace XivAccess.World;
 

@@ -199,3 +199,8 @@ internal static class ArchiveMeshCache
     private static int ReadCount(BinaryReader reader)
     { int count=reader.ReadInt32();if(count<0||count>MaxEntries)throw new InvalidDataException("Archive cache entry count is invalid");return count; }
 }
+
+/// <summary>A prepared navmesh as the cache keeps it, with the archive facts the planner needs beside it.</summary>
+internal sealed record PreparedArchive(string Root, bool FullZone, float MinX, float MaxX, float MinZ, float MaxZ,
+    DtNavMesh Mesh, (string Source, Vector3 Min, Vector3 Max)[] Omitted, (string Source, Vector3 Min, Vector3 Max)[] Boxes,
+    ArchiveDoor[] Doors, string[] Unknown, int Triangles);

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Threading.Channels;
 using DotRecast.Core.Numerics;
-using XivAccess.Logging;
 
 namespace XivAccess.World;
 

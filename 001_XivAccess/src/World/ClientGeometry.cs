@@ -26,6 +26,17 @@ internal static class ClientGeometry
     /// </summary>
     public static float Length(System.Numerics.Vector3 delta) => ClientGeometry.Sqrt(ClientGeometry.Add(ClientGeometry.Add(ClientGeometry.Mul(delta.X, delta.X), ClientGeometry.Mul(delta.Y, delta.Y)), ClientGeometry.Mul(delta.Z, delta.Z)));
 
+    /// <summary>
+    /// The unit normal of a triangle as the client computes it, Cross(b - a, c - b); a degenerate
+    /// triangle gives the zero vector.
+    /// </summary>
+    public static System.Numerics.Vector3 TriangleNormal(System.Numerics.Vector3 a, System.Numerics.Vector3 b, System.Numerics.Vector3 c)
+    {
+        var area = System.Numerics.Vector3.Cross(b - a, c - b);
+        var length = area.Length();
+        return length > 0f ? area / length : System.Numerics.Vector3.Zero;
+    }
+
     public static bool TryNormalise(System.Numerics.Vector3 delta, out System.Numerics.Vector3 direction, out float length)
     {
         direction = default;

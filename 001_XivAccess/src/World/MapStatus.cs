@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using Dalamud.Plugin.Services;
-using XivAccess.Data;
-using XivAccess.Interop;
 
 namespace XivAccess.World;
 

@@ -129,6 +129,22 @@ internal static class StrictPcbReader
         return new CollisionMesh(version, visited.Count, triangles.ToArray());
     }
 
+    /// <summary>
+    /// The root node's bounds of a resource the strict parse refused, or null when even they cannot
+    /// be read: too short, or not finite and ordered.
+    /// </summary>
+    public static (Vector3 Min, Vector3 Max)? Extent(byte[] bytes)
+    {
+        if (bytes is null || bytes.Length < 64)
+            return null;
+        ReadOnlySpan<byte> data = bytes;
+        var min = new Vector3(F32(data, 32), F32(data, 36), F32(data, 40));
+        var max = new Vector3(F32(data, 44), F32(data, 48), F32(data, 52));
+        if (!Finite(min) || !Finite(max) || min.X > max.X || min.Y > max.Y || min.Z > max.Z)
+            return null;
+        return (min, max);
+    }
+
     private static float Decode(float low, float high, ushort value)
         => (float)(low + ((double)high - low) / 65535d * value);
     private static bool Finite(Vector3 value)

@@ -19,11 +19,11 @@ namespace XivAccess.World;
 /// 0x1C  uint32   always zero
 /// </code>
 /// </summary>
-internal readonly record struct TerrainList(Vector3 Min, Vector3 Max, GroundTile[] Subzones);
+internal readonly record struct TerrainList(Vector3 Min, Vector3 Max, GroundTile[] Tiles);
 
 /// <summary>A single mesh's share of the terrain list.</summary>
 /// <param name="Min">This subzone only, not the whole mesh.</param>
-internal readonly record struct GroundTile(int MeshIndex, Vector3 Min, Vector3 Max);
+internal readonly record struct GroundTile(int MeshId, Vector3 Min, Vector3 Max);
 
 /// <summary>Decodes that layout. Any file that does not match it exactly is rejected outright.</summary>
 internal static class TerrainListReader

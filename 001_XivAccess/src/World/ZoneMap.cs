@@ -331,6 +331,42 @@ internal sealed partial class ZoneMap
     }
 
     /// <summary>
+    /// The store's record of this map: every tile of the frame with input, by its place and key, so
+    /// a sweep keeps them, with what is stored and built so far. A store that cannot be written is
+    /// reported; the tiles themselves stay usable.
+    /// </summary>
+    public void WriteManifest()
+    {
+        var inputs = Inputs;
+        if (inputs is null || !inputs.Usable)
+            return;
+        var keys = new List<(int X, int Z, byte[] Data)>();
+        for (var index = 0; index < inputs.Keys.Length; index++)
+        {
+            if (inputs.Keys[index].Input != TileInput.Triangles)
+                continue;
+            var (x, z) = inputs.Tile(index);
+            keys.Add((x, z, inputs.Keys[index].Hash));
+        }
+        try
+        {
+            lock (gate)
+                Store.WriteManifest(new ArchiveZoneManifest(Root, Selection, inputs.Territory, inputs.FrameMin,
+                    inputs.FrameMax, inputs.TilesX, inputs.TilesZ, [.. keys], StoredBytes, BuildMilliseconds, DateTime.UtcNow)
+                {
+                    BuiltTiles = BuiltTiles,
+                    Workers = owner.Workers,
+                    Complete = StoredCount >= InputCount,
+                    CheckedVersion = owner.GameVersion,
+                });
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            owner.Report.Invoke($"[map store] {Root}: the manifest could not be written: {exception.GetType().Name}: {exception.Message}");
+        }
+    }
+
+    /// <summary>
     /// What the store holds for this map, one metadata read per tile: a
     /// map reused for several questions walks its directory once instead
     /// of reasking the disk for every target on the way.
@@ -459,7 +495,7 @@ internal sealed partial class ZoneMap
             // stopped set by a failing tile or write wins over the stored count, so a map halted
             // partway reports Cancelled and is not Reusable.
             State = stopped ? ZoneMapState.Cancelled
-                : StoredCount >= InputCount ? ZoneMapState.Ready : ZoneMapState.Active;
+                : StoredCount >= InputCount ? ZoneMapState.Complete : ZoneMapState.Partial;
             WriteManifest();
         }
         catch (OperationCanceledException)
@@ -499,7 +535,7 @@ internal sealed partial class ZoneMap
             order = [.. missing];
             orderAt = 0;
             exhausted = false;
-            if (Purpose == ZoneMapPurpose.CurrentZone)
+            if (Purpose == ZoneMapPurpose.Current)
                 SortByDistance();
         }
         var workers = owner.Workers;
@@ -558,7 +594,7 @@ internal sealed partial class ZoneMap
                 // the allowance through Pulse wakes them again.
                 if (worker < allowed)
                 {
-                    if (Purpose == ZoneMapPurpose.CurrentZone
+                    if (Purpose == ZoneMapPurpose.Current
                         && Stopwatch.GetElapsedTime(sortedAt) >= ResortInterval)
                         SortByDistance();
                     while (orderAt < order.Length)
@@ -622,8 +658,7 @@ internal sealed partial class ZoneMap
             var inputs = Inputs!;
             var geometry = inputs.Geometry
                 ?? throw new InvalidOperationException("the zone geometry was released during a background build");
-            var tx = index % inputs.TilesX;
-            var tz = index / inputs.TilesX;
+            var (tx, tz) = inputs.Tile(index);
             var started = Stopwatch.GetTimestamp();
             var mesh = ArchiveNavMeshBuilder.BuildTile(geometry, tx, tz, scratch);
             foreach (var note in scratch.Notes)
