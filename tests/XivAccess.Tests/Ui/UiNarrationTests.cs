@@ -300,6 +300,36 @@ public sealed unsafe class UiNarrationTests : IDisposable
     }
 
     [Fact]
+    public void TheCrossEditorIsReadAndTheMainMenuWaitsForAVerifiedBuild()
+    {
+        // The controller main menu reads the game's memory only on the audited build; here it is refused, silently.
+        var menu = StandInUi.Open("_MainCross");
+        Button(menu, null, 2, "Character");
+        StandInUi.Focus(menu, null);
+        var watcher = Watcher();
+        watcher.OnUpdate();
+        Assert.Equal(0, speech.Utterances);
+        Assert.Contains("[MainCross] no speech: ", JournalText());
+
+        // The cross-hotbar editor: heading and action on opening, then only what changes.
+        var editor = StandInUi.Open<AddonActionCrossEditor>("ActionCrossEditor");
+        var window = (AtkUnitBase*)editor;
+        editor->HeadingText = StandInUi.AddText(window, null, 3, "Set 1, left cross");
+        editor->InstructionText = StandInUi.AddText(window, null, 4, "Choose a slot.");
+        editor->SelectedActionText = StandInUi.AddText(window, null, 6, "Sprint");
+        StandInUi.Focus(window, null);
+        watcher.OnUpdate();
+        Assert.Equal(3, speech.Utterances);
+        Assert.Equal("Choose a slot.", speech.LastSpoken);
+
+        StandInUi.SetText(editor->SelectedActionText, "Return");
+        watcher.OnUpdate();
+        watcher.OnUpdate();
+        Assert.Equal(4, speech.Utterances);
+        Assert.Equal("Return", speech.LastSpoken);
+    }
+
+    [Fact]
     public void TheStructureDumpIsWrittenOnlyInDeveloperMode()
     {
         var addon = StandInUi.Open("Character");
