@@ -324,7 +324,7 @@ internal sealed class RoutePlanProbe
 
         // Refused while guidance owns the tick rather than scheduled around it: two owners of one
         // per-frame budget is how a check that is supposed to cost nothing ends up dropping a frame.
-        if (this.guide.State != RouteGuideState.Idle)
+        if (this.guide.State != GuideState.Idle)
         {
             this.log.Debug("[recheck] not run: guidance owns this frame's collision budget");
             return "guidance is running, so the re-check would spend a second frame's budget on top of it";

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Numerics;
 using Dalamud.Plugin.Services;
-using FFXIVClientStructs.FFXIV.Client.System.Framework;
+using Framework = FFXIVClientStructs.FFXIV.Client.System.Framework.Framework;
 using FFXIVClientStructs.FFXIV.Common.Component.BGCollision;
 using XivAccess.World;
 

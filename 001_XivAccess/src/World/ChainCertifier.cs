@@ -4,7 +4,7 @@ namespace XivAccess.World;
 /// Splits a straight horizontal run into sub-steps of at most 0.2 yalms each, certifies them one by
 /// one through StepTest, and appends a RouteStep per certified sub-step.
 /// </summary>
-internal sealed class ChainCertifier
+internal sealed class ChainCertifier : IStraightRuns
 {
     /// <summary>
     /// The number of sub-steps beyond the nominal count that MeasuredSubSteps may try before it
@@ -64,16 +64,24 @@ internal sealed class ChainCertifier
                 // Any refusal removes every step this call added, so the list never holds a
                 // half-walked run.
                 into.RemoveRange(length_at, into.Count - length_at);
-                return new ChainOutcome(false, from, subs, i, nQueriesRun, r.Verdict, r.Detail, r.Blocker.MeshPath ?? string.Empty, anchor, to, r.Support.HasSupport, r.GroundedTarget, r.Support.Selected.Surface.MeshPath ?? string.Empty, appendedSoFar, r.SlopeDegrees);
+                return new ChainOutcome(false, from, subs, i, nQueriesRun, r.Verdict, r.Detail, r.Blocker.MeshPath ?? string.Empty, anchor, to, r.Support.HasSupport, r.GroundedTarget, r.Support.Selected.Surface.MeshPath ?? string.Empty, appendedSoFar, r.SlopeDegrees)
+                {
+                    ProposedGround = GroundKey.Of(r.Support.Selected.Surface),
+                    BlockerLayoutId = r.Blocker.LayoutObjectId,
+                    BlockerType = r.Blocker.Type,
+                };
             }
 
-            into.Add(new RouteStep(anchor, r.GroundedTarget, RouteEdgeKind.Walk, r.HeightChange, r.SlopeDegrees, r.RiseCertified, tick));
+            into.Add(new RouteStep(anchor, r.GroundedTarget, RouteEdgeKind.Walk, r.HeightChange, r.SlopeDegrees, r.RiseCertified, tick) { Ground = GroundKey.Of(r.Support.Selected.Surface) });
             // The next sub-step starts from the grounded point rather than the interpolated one,
             // which carries terrain height forward.
             anchor = r.GroundedTarget;
         }
 
-        return new ChainOutcome(true, anchor, subs, subs, nQueriesRun, StepVerdict.Walkable, string.Empty, string.Empty, default, default, false, default, string.Empty, null, float.NaN);
+        return new ChainOutcome(true, anchor, subs, subs, nQueriesRun, StepVerdict.Walkable, string.Empty, string.Empty, default, default, false, default, string.Empty, null, float.NaN)
+        {
+            EndGround = subs > 0 && into.Count > length_at ? into[into.Count - 1].Ground : default,
+        };
     }
 
     /// <summary>
@@ -130,4 +138,53 @@ internal sealed class ChainCertifier
 
         return ClientGeometry.Length(delta);
     }
+}
+
+/// <summary>The result of certifying one straight run as sub-steps.</summary>
+/// <param name="End">Where the certified run ends (its start when it failed).</param>
+/// <param name="SubSteps">How many sub-steps the run was split into.</param>
+/// <param name="StepsEvaluated">How many sub-steps were tested.</param>
+/// <param name="Failure">The failing sub-step's verdict, or Walkable.</param>
+/// <param name="Blocker">The mesh of the surface that blocked the run, when one did.</param>
+/// <param name="FailedFrom">Where the failing sub-step started.</param>
+/// <param name="FailedTarget">Where the failing sub-step was aimed.</param>
+/// <param name="HasProposedSupport">Whether support was found under the failing sub-step's target.</param>
+/// <param name="ProposedSupport">That support, at the target.</param>
+/// <param name="SupportMesh">The mesh of that support.</param>
+/// <param name="CertifiedPrefix">The steps certified before a height change, kept for a drop.</param>
+/// <param name="ProposedSlopeDegrees">The slope of the proposed support.</param>
+internal sealed record ChainOutcome(
+    bool Certified,
+    System.Numerics.Vector3 End,
+    int SubSteps,
+    int StepsEvaluated,
+    int QueriesUsed,
+    StepVerdict Failure,
+    string Detail,
+    string Blocker,
+    System.Numerics.Vector3 FailedFrom,
+    System.Numerics.Vector3 FailedTarget,
+    bool HasProposedSupport,
+    System.Numerics.Vector3 ProposedSupport,
+    string SupportMesh,
+    System.Collections.Generic.IReadOnlyList<RouteStep>? CertifiedPrefix,
+    float ProposedSlopeDegrees)
+{
+    /// <summary>The layout instance of the blocking collider, 0 where none was named.</summary>
+    public ulong BlockerLayoutId { get; init; }
+
+    public FFXIVClientStructs.FFXIV.Common.Component.BGCollision.ColliderType? BlockerType { get; init; }
+
+    /// <summary>The ground under the proposed support.</summary>
+    public GroundKey ProposedGround { get; init; }
+
+    /// <summary>The ground the certified run ends on.</summary>
+    public GroundKey EndGround { get; init; }
+
+    /// <summary>
+    /// Whether the run certified, ended horizontally on <paramref name="target"/>, and, where
+    /// <paramref name="ground"/> is known, on that ground.
+    /// </summary>
+    public bool Landed(System.Numerics.Vector3 target, GroundKey ground) =>
+        Certified && End.X == target.X && End.Z == target.Z && (!ground.IsKnown || ground.Matches(EndGround));
 }

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using XivAccess.Diagnostics;
-using FFXIVClientStructs.FFXIV.Client.System.Framework;
+using Framework = FFXIVClientStructs.FFXIV.Client.System.Framework.Framework;
 using FFXIVClientStructs.FFXIV.Common.Component.BGCollision;
 using FFXIVClientStructs.FFXIV.Common.Component.BGCollision.Math;
 using Dalamud.Plugin.Services;
@@ -26,8 +26,8 @@ internal sealed class CollisionQuery
     private const int MovementLayerMask = 1;
 
     // The client build, from ffxivgame.ver, that the movement constants and both wrapper calls
-    // were established against. Any other build disables collision.
-    private const string PinnedGameVersion = "2026.09.15.0000.0000";
+    // were established against: the one audited build. Any other build disables collision.
+    private const string PinnedGameVersion = ClientBuildPin.AuditedVersion;
 
     /// <summary>
     /// The framework service is used only to ask whether the current thread is the update thread.
@@ -409,6 +409,18 @@ internal sealed class CollisionQuery
     }
 }
 
+/// <summary>The result of one collision sweep or raycast.</summary>
+internal enum QueryOutcome
+{
+    /// <summary>The query met a surface its material filter accepts.</summary>
+    Hit,
+    Miss,
+    /// <summary>The query was not put to the engine, or its answer could not be trusted.</summary>
+    Refused,
+    /// <summary>A contact the filter accepted: the same outcome as Hit.</summary>
+    Accepted = Hit,
+}
+
 // A collision hit as returned by the wrapper, together with the collider and mesh details of the
 // surface that was hit.
 internal readonly struct SurfaceHit
@@ -456,6 +468,40 @@ internal readonly struct SurfaceHit
         null when !HasCollider => ReportedNormal,                  // no-object default
         _ => Vector3.Zero,                                         // matched, no supporting plane
     };
+
+    /// <summary>
+    /// Maps a wrapper hit. The collider, when the hit names one, supplies the layer, object
+    /// material, layout id and, by its virtual table taken relative to <paramref name="moduleBase"/>,
+    /// its type; only a Mesh collider's type-specific fields (transform, bounds, file) are read.
+    /// The effective material is the triangle's, with the bits under the object's mask taken from
+    /// the object's value.
+    /// </summary>
+    public static unsafe SurfaceHit From(in RaycastHit hit, nint moduleBase)
+    {
+        var collider = hit.Object;
+        if (collider == null)
+        {
+            return new SurfaceHit(hit.Point, hit.V1, hit.V2, hit.V3, hit.Normal, hit.Distance,
+                hit.Material, hit.Material, 0, 0, 0, 0, 0, 0, false);
+        }
+
+        var offset = moduleBase == 0 ? 0 : collider->VirtualTable - moduleBase;
+        var type = ColliderTypes.Of(offset);
+        var effective = (hit.Material & ~collider->ObjectMaterialMask) | (collider->ObjectMaterialValue & collider->ObjectMaterialMask);
+        if (type != ColliderType.Mesh)
+        {
+            return new SurfaceHit(hit.Point, hit.V1, hit.V2, hit.V3, hit.Normal, hit.Distance,
+                hit.Material, effective, collider->LayerMask, collider->ObjectMaterialValue, collider->ObjectMaterialMask,
+                collider->LayoutObjectId, collider->VisibilityFlags, offset, true, type);
+        }
+
+        var mesh = (ColliderMesh*)collider;
+        var path = mesh->Resource == null ? null : mesh->Resource->PathString;
+        return new SurfaceHit(hit.Point, hit.V1, hit.V2, hit.V3, hit.Normal, hit.Distance,
+            hit.Material, effective, collider->LayerMask, collider->ObjectMaterialValue, collider->ObjectMaterialMask,
+            collider->LayoutObjectId, collider->VisibilityFlags, offset, true, type, mesh->World, mesh->WorldBounds,
+            mesh->Translation, mesh->Rotation, mesh->Scale, path);
+    }
 
     private SurfaceHit(
         Vector3 point, Vector3 v1, Vector3 v2, Vector3 v3,

@@ -21,7 +21,7 @@ internal static class RouteProgress
             var step = route.Steps[index];
             // Only the leading run of Walk steps is searched; progress cannot pass the first other
             // step kind.
-            if (step.Kind != RouteStepKind.Walk)
+            if (step.Kind != RouteEdgeKind.Walk)
                 break;
             var length = step.Length;
             if (!float.IsFinite(length) || length <= 0)

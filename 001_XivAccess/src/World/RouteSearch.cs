@@ -1454,3 +1454,16 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         public bool OffLattice;
     }
 }
+
+public enum RouteSearchState
+{
+    /// <summary>Nothing has been asked yet.</summary>
+    Idle,
+    /// <summary>Working.</summary>
+    Running,
+    /// <summary>Finished — read <see cref="RouteSearch.Result"/>.</summary>
+    Finished,
+}
+
+public sealed record RouteStats(int NodesExpanded, int NodesDiscovered, int EdgesCertified, int EdgesRejected, int Indeterminate, int StepsEvaluated, long QueriesUsed,
+    int Slices, double Milliseconds, int Merges, float LargestMergedHeight);

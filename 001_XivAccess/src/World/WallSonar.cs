@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using XivAccess.World.Simulation;
 
 namespace XivAccess.World;
 
