@@ -169,20 +169,25 @@ internal static class ClientSlope
         return float.IsNaN(t) || t >= 9.223372E+18f || t < -9.223372E+18f ? 0 : (uint)(long)t;
     }
 
-    private static readonly double AtanHalf;
-    private static readonly double AtanOne;
-    private static readonly double AtanOneAndHalf;
-    private static readonly double HalfPi;
+    // The offsets are the arctangents of the reduction points 0.5, 1 and 1.5, and half pi.
+    private static readonly double AtanHalf = 0.4636476090008061;
+    private static readonly double AtanOne = 0.7853981633974483;
+    private static readonly double AtanOneAndHalf = 0.982793723247329;
+    private static readonly double HalfPi = 1.5707963267948966;
 
-    private static readonly double N0;
-    private static readonly double N1;
-    private static readonly double N2;
+    // (t - atan t) / t^3 as a quotient of two quadratics in t^2: the [2/2] Pade approximant of its
+    // series 1/3 - s/5 + s^2/7 - ..., namely (1/3 + 37/165 s + 64/10395 s^2) / (1 + 14/11 s + 35/99 s^2).
+    // Over the reduced range |t| <= 0.4375 it is within 2e-8 of the arctangent, under single precision.
+    private static readonly double N0 = 1.0 / 3.0;
+    private static readonly double N1 = 37.0 / 165.0;
+    private static readonly double N2 = 64.0 / 10395.0;
 
-    private static readonly double D0;
-    private static readonly double D1;
-    private static readonly double D2;
+    private static readonly double D0 = 1.0;
+    private static readonly double D1 = 14.0 / 11.0;
+    private static readonly double D2 = 35.0 / 99.0;
 
-    private static readonly double HugeCutoff;
+    // 2^26: past it, -1/x no longer moves the single-precision result off half pi.
+    private static readonly double HugeCutoff = 67108864.0;
 
     private static readonly float Pi = BitConverter.UInt32BitsToSingle(1078530011U);
 
