@@ -8,7 +8,14 @@ internal static class RouteProgress
     public static bool TryLocate(Route route, Vector3 player, float previousAlong, float maximumAdvance, float corridorRadius, float heightTolerance, out Match match)
     {
         match = default;
-        if (!route.HasCompletePlan || !Finite(player) ||
+        return route.HasCompletePlan && TryLocate(route.Steps, player, previousAlong, maximumAdvance, corridorRadius, heightTolerance, out match);
+    }
+
+    /// <summary>The same along a chain of certified steps that is not a stored route.</summary>
+    public static bool TryLocate(IReadOnlyList<RouteStep> steps, Vector3 player, float previousAlong, float maximumAdvance, float corridorRadius, float heightTolerance, out Match match)
+    {
+        match = default;
+        if (!Finite(player) ||
             !float.IsFinite(previousAlong) || !float.IsFinite(maximumAdvance) || maximumAdvance <= 0 ||
             !float.IsFinite(corridorRadius) || corridorRadius <= 0 ||
             !float.IsFinite(heightTolerance) || heightTolerance <= 0)
@@ -16,9 +23,9 @@ internal static class RouteProgress
         var found = false;
         float traversed = 0;
         float bestDistance = float.PositiveInfinity;
-        for (var index = 0; index < route.Steps.Count; index++)
+        for (var index = 0; index < steps.Count; index++)
         {
-            var step = route.Steps[index];
+            var step = steps[index];
             // Only the leading run of Walk steps is searched; progress cannot pass the first other
             // step kind.
             if (step.Kind != RouteEdgeKind.Walk)
