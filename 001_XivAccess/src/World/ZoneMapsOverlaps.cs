@@ -2,9 +2,9 @@ using System.Numerics;
 
 namespace XivAccess.World;
 
-// Overlaps: types and members other parts own (destinations: ArrivalArea, ExitVolume; collision, steps
-// and routes: MaterialFilters, MovementRules), defined here only as far as the zone maps call them, so
-// that the zone maps build on their own. When those parts come into the build this file goes.
+// Overlaps: types the destinations part owns (ArrivalArea, ExitVolume), defined here only as far as the
+// zone maps and the route search call them, so that they build on their own. When the destinations come
+// into the build this file goes.
 
 /// <summary>The cylinder or box counted as "arrived".</summary>
 internal readonly record struct ArrivalArea(float Radius, float Above, float Below, bool HorizontalOnly = false,
@@ -14,6 +14,16 @@ internal readonly record struct ArrivalArea(float Radius, float Above, float Bel
 
     /// <summary>Whether the goal is an area to search rather than a point.</summary>
     public bool SearchArea => UseGeometry;
+
+    /// <summary>How far <paramref name="player"/> is outside the height band around <paramref name="goal"/>; 0 inside it.</summary>
+    public float VerticalGap(Vector3 player, Vector3 goal)
+    {
+        if (HorizontalOnly)
+            return 0;
+        var above = goal.Y - player.Y - Above;
+        var below = player.Y - goal.Y - Below;
+        return MathF.Max(0, MathF.Max(above, below));
+    }
 
     /// <summary>Whether a player standing at <paramref name="player"/> has arrived at <paramref name="goal"/>.</summary>
     public bool Contains(Vector3 player, Vector3 goal)
@@ -40,28 +50,4 @@ internal readonly record struct ExitVolume(Vector3 HalfExtents, Quaternion Rotat
         Quaternion.CreateFromAxisAngle(Vector3.UnitZ, euler.Z));
 
     public Vector3 World(Vector3 local, Vector3 origin) => origin + Vector3.Transform(local, Rotation);
-}
-
-internal static class MaterialFilters
-{
-    internal readonly record struct Filter(ulong Mask, ulong Value);
-
-    public static Filter BodyContact => new(0x2800, 0x2000);
-
-    public static bool Accepts(in Filter filter, ulong material)
-    {
-        ulong masked = material & filter.Mask;
-        return filter.Value == 0 ? masked != 0 : masked == filter.Value;
-    }
-}
-
-internal static partial class MovementRules
-{
-    public static float SlopeRadians(Vector3 normal)
-    {
-        // Walls and downward-facing surfaces are not standable supports.
-        if (!(normal.Y > 0f))
-            return float.NaN;
-        return ClientSlope.Angle(normal);
-    }
 }

@@ -131,12 +131,10 @@ namespace Dalamud.Plugin.Services
     }
 
     /// <summary>
-    /// The signature scanner. The game's code is not loaded here, so every search fails as the
-    /// framework's does when a signature is not found: by throwing.
+    /// The signature scanner. The game's code is not in this process, so no search finds a match.
     /// </summary>
     public sealed partial class SigScanner : ISigScanner
     {
-        public nint[] ScanAllText(string signature) =>
-            throw new KeyNotFoundException($"Can't find a signature of {signature}: the game module is not loaded.");
+        public nint[] ScanAllText(string signature) => [];
     }
 }

@@ -81,25 +81,17 @@ namespace FFXIVClientStructs.FFXIV.Client.Sound
 
 namespace FFXIVClientStructs.FFXIV.Client.System.Framework
 {
-    /// <summary>The game's framework singleton; the host sets it up with <see cref="Set"/>.</summary>
+    /// <summary>The game's framework singleton; the host gives it a sound manager with <see cref="Set"/>.</summary>
     public unsafe partial struct Framework
     {
         public FFXIVClientStructs.FFXIV.Client.Sound.SoundManager* SoundManager;
 
-        private static Framework* instance;
-
-        public static Framework* Instance() => instance;
-
-        /// <summary>Allocates the framework in native memory if needed and makes it the instance.</summary>
+        /// <summary>Gives the framework instance (Routes.Collision.cs) its sound manager.</summary>
         public static Framework* Set(FFXIVClientStructs.FFXIV.Client.Sound.SoundManager* soundManager)
         {
-            if (instance == null)
-            {
-                instance = (Framework*)NativeMemory.AllocZeroed((nuint)sizeof(Framework));
-            }
-
-            instance->SoundManager = soundManager;
-            return instance;
+            var framework = Instance();
+            framework->SoundManager = soundManager;
+            return framework;
         }
     }
 }

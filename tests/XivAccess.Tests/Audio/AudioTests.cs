@@ -176,13 +176,13 @@ public sealed class GameSoundTests : IDisposable
     public void Dispose() => Directory.Delete(folder, recursive: true);
 
     [Fact]
-    public void GameSoundRefusesWithTheBuildPinsReasonBeforeAnyScan()
+    public void GameSoundRefusesWithItsOwnReasonWhenASignatureIsMissing()
     {
         var journalPath = Path.Combine(folder, "journal.log");
         using (var journal = new Journal(journalPath))
         {
-            // The scanner of the stand-in throws on any search, so a refusal that came from a
-            // signature rather than the pin would surface here as an exception.
+            // The stand-in game stands for the audited build, so the pin lets it through to the
+            // signatures, which the stand-in scanner never finds.
             var sound = new GameSound(new Dalamud.Plugin.Services.SigScanner(), journal, new XivAccess.Configuration(),
                 Path.GetDirectoryName(typeof(GameSound).Assembly.Location)!, () => false);
 
@@ -196,9 +196,8 @@ public sealed class GameSoundTests : IDisposable
             sound.Dispose();
         }
 
-        var refusal = XivAccess.World.ClientBuildPin.Refusal;
-        Assert.NotEmpty(refusal);
+        Assert.Empty(XivAccess.World.ClientBuildPin.Refusal);
         var lines = File.ReadAllLines(journalPath);
-        Assert.Single(lines, line => line.EndsWith("[navsound] the mod's sounds stay on their own streams for this session: " + refusal));
+        Assert.Single(lines, line => line.Contains("[navsound] the mod's sounds stay on their own streams for this session: ") && line.Contains("matched 0 times, not once"));
     }
 }
