@@ -19,7 +19,7 @@ internal sealed class DalamudArchiveFileSource(IDataManager data) : IArchiveFile
     /// "a/b/level/c" becomes "bg/a/b". A match at index 0 is not cut. Each root keeps its lowest
     /// territory row, and ordinal sorting gives a stable order.
     /// </summary>
-    public IReadOnlyList<(string Root, uint Territory)> Roots()
+    public IReadOnlyList<(string, uint)> Roots()
     {
         var roots = new Dictionary<string, uint>(StringComparer.Ordinal);
         foreach (var territory in data.GetExcelSheet<TerritoryType>())

@@ -9,12 +9,12 @@ namespace XivAccess.World;
 internal sealed class DestinationSnapshot(uint territory, IReadOnlyList<Destination> quests,
     IReadOnlyList<Destination> availableQuests, IReadOnlyList<Destination> exits,
     IReadOnlyList<Destination> aetherytes, IReadOnlyList<Destination> nearby,
-    IReadOnlyList<Destination> gathering)
+    IReadOnlyList<Destination> objects, IReadOnlyList<Destination> gathering)
 {
     /// <summary>
     /// Territory 0 with every list empty stands for having no local player.
     /// </summary>
-    public readonly static DestinationSnapshot Empty = new(0, [], [], [], [], [], []);
+    public readonly static DestinationSnapshot Empty = new(0, [], [], [], [], [], [], []);
 
     public uint Territory { get; } = territory;
     public IReadOnlyList<Destination> Quests { get; } = quests;
@@ -22,6 +22,7 @@ internal sealed class DestinationSnapshot(uint territory, IReadOnlyList<Destinat
     public IReadOnlyList<Destination> Exits { get; } = exits;
     public IReadOnlyList<Destination> Aetherytes { get; } = aetherytes;
     public IReadOnlyList<Destination> Nearby { get; } = nearby;
+    public IReadOnlyList<Destination> Objects { get; } = objects;
     public IReadOnlyList<Destination> Gathering { get; } = gathering;
 
     /// <summary>
@@ -34,6 +35,24 @@ internal sealed class DestinationSnapshot(uint territory, IReadOnlyList<Destinat
         DestinationCategory.ZoneTransitions => Exits,
         DestinationCategory.Aetherytes => Aetherytes,
         DestinationCategory.Nearby => Nearby,
+        DestinationCategory.Objects => Objects,
         _ => Gathering
     };
+
+    /// <summary>The window's tabs: each category with something in it, in the category order.</summary>
+    public IReadOnlyList<DestinationCategory> NonEmptyCategories()
+    {
+        var categories = new List<DestinationCategory>();
+        foreach (var category in new[]
+        {
+            DestinationCategory.Quests, DestinationCategory.AvailableQuests, DestinationCategory.ZoneTransitions,
+            DestinationCategory.Aetherytes, DestinationCategory.Nearby, DestinationCategory.Objects,
+            DestinationCategory.Gathering,
+        })
+        {
+            if (For(category).Count > 0)
+                categories.Add(category);
+        }
+        return categories;
+    }
 }

@@ -602,7 +602,7 @@ internal sealed class NavTarget
     private bool WarpStillOffered(WarpPassage warp, Vector3 playerPosition)
     {
         var (verdict, detail) = transitions.Gate(warp);
-        if (verdict != WarpVerdict.Offered && verdict != WarpVerdict.Pending)
+        if (verdict != WarpVerdict.Allowed && verdict != WarpVerdict.Pending)
         {
             log.Debug(
                 $"[nav] {warp.Label} no longer offered ({verdict}{(detail.Length > 0 ? ": " + detail : string.Empty)}); " +
@@ -1079,7 +1079,7 @@ internal sealed class NavTarget
         string? gateReason = verdict switch
         {
             WarpVerdict.Loading => null,
-            WarpVerdict.Offered or WarpVerdict.Pending =>
+            WarpVerdict.Allowed or WarpVerdict.Pending =>
                 ArrivalFor(localLeg).Contains(playerPosition, localLeg.Position) &&
                 (localLeg.QuestObjectId == 0 || verdict == WarpVerdict.Pending)
                     ? localLeg.QuestObjectId == 0 ? "its holder is not present at its placement"
@@ -1207,7 +1207,7 @@ internal sealed class NavTarget
             // One unread verdict holds back the whole plan, so no route is ever built on a guess.
             if (verdict == WarpVerdict.Loading)
                 return null;
-            usable[i] = verdict == WarpVerdict.Offered || verdict == WarpVerdict.Pending;
+            usable[i] = verdict == WarpVerdict.Allowed || verdict == WarpVerdict.Pending;
         }
 
         return new TerritoryGraph.Plan(edges, usable, chosen.Territory, chosen.Position);

@@ -306,7 +306,7 @@ internal sealed class ZoneTransitionMap
             if (warp.DestinationTerritory == source || warp.Duty != 0)
                 continue;
             var (verdict, _) = gate.Evaluate(warp);
-            if (verdict is WarpVerdict.MightReach or WarpVerdict.Pending)
+            if (verdict is WarpVerdict.Allowed or WarpVerdict.Pending)
                 offered.Add(warp);
         }
         return offered;
@@ -339,7 +339,7 @@ internal sealed class ZoneTransitionMap
             var (verdict, reason) = gate.Evaluate(warp);
             diagnostics.Add($"{warp.Label} {verdict}{(reason.Length > 0 ? ": " + reason : string.Empty)}");
             loading |= verdict is WarpVerdict.Loading;
-            if (verdict is WarpVerdict.MightReach or WarpVerdict.Pending)
+            if (verdict is WarpVerdict.Allowed or WarpVerdict.Pending)
                 offered.Add(warp);
         }
         log.Debug(
@@ -440,7 +440,7 @@ internal sealed class ZoneTransitionMap
             var (verdict, reason) = gate.Evaluate(warp);
             diagnostics.Add($"{warp.Label} {verdict}{(reason.Length > 0 ? ": " + reason : string.Empty)}");
             loading |= verdict is WarpVerdict.Loading;
-            if (verdict is WarpVerdict.MightReach or WarpVerdict.Pending)
+            if (verdict is WarpVerdict.Allowed or WarpVerdict.Pending)
                 offered.Add(
                     new Passage(
                         warp.SourceInstance,
