@@ -24,3 +24,25 @@ namespace FFXIVClientStructs.FFXIV.Client.Game.Character
         public StatusManager StatusManager;
     }
 }
+
+namespace FFXIVClientStructs.FFXIV.Client.Game.Character
+{
+    /// <summary>How the character moves: 2 while diving.</summary>
+    public enum MovementStateOptions : byte
+    {
+        Normal = 0,
+        Swimming = 1,
+        Diving = 2,
+    }
+
+    public partial struct MoveControllerState
+    {
+        public MovementStateOptions MovementState;
+    }
+
+    public partial struct Character
+    {
+        public FFXIVClientStructs.FFXIV.Client.Game.Object.GameObject GameObject;
+        public MoveControllerState MoveController;
+    }
+}

@@ -542,6 +542,28 @@ internal sealed class DestinationFinder
         }
     }
 
+    /// <summary>One place a quest marker points at, as the map holds it.</summary>
+    private readonly record struct MarkerPosition(Vector3 Position, uint TerritoryId, uint LevelId,
+        float Radius, byte Type, uint IconId);
+
+    /// <summary>
+    /// The places a marker points at, in the map's order; places with a coordinate that is not a
+    /// finite number are left out.
+    /// </summary>
+    private static unsafe List<MarkerPosition> Positions(ref MarkerInfo marker)
+    {
+        var positions = new List<MarkerPosition>();
+        foreach (var data in marker.MarkerData.AsSpan())
+        {
+            var position = new Vector3(data.X, data.Y, data.Z);
+            if (!float.IsFinite(position.X) || !float.IsFinite(position.Y) || !float.IsFinite(position.Z))
+                continue;
+            positions.Add(new MarkerPosition(position, data.TerritoryTypeId, data.LevelId, data.Radius,
+                data.MarkerType, data.IconId));
+        }
+        return positions;
+    }
+
     /// <summary>Returns the marker label converted from the game's SeString.</summary>
     private static unsafe string ReadLabel(ref MarkerInfo marker) =>
         marker.Label.ToString().Trim();

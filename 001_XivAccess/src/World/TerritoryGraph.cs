@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Lumina.Excel;
 using Lumina.Excel.Sheets;
 using XivAccess.Diagnostics;
-using XivAccess.Navigation;
 
 namespace XivAccess.World;
 
@@ -139,10 +138,10 @@ internal sealed class TerritoryGraph : IDisposable
             foreach (var file in layouts.Files)
                 if (file.Path == planmap)
                     lines[row.RowId] = ZoneTransitionMap.ZoneLines(file.Layout, layer =>
-                        file.Loads[layer] == LayerLoad.Always && file.Layout.Layers[layer].FestivalID == 0);
-            popRanges[row.RowId] = WarpPassages.PopRanges(layouts);
+                        file.Loads[layer] == LayerLoad.Loaded && file.Layout.Layers[layer].FestivalID == 0);
+            popRanges[row.RowId] = WarpPassages.PopRanges(layouts, null);
 
-            var (passages, note) = await warps.ReadAsync(row.RowId, ct: cancellation).ConfigureAwait(false);
+            var (passages, note) = await warps.ReadAsync(row.RowId, cancellation: cancellation).ConfigureAwait(false);
             // A failed warp read is only counted; the territory keeps its zone lines.
             if (note.StartsWith("warp passages could not be read", StringComparison.Ordinal)) warpFailures++;
             // Warps into their own territory are dropped, so every edge crosses territories. A
@@ -326,7 +325,7 @@ internal sealed class TerritoryGraph : IDisposable
         /// Which crossing to take first, with the whole chain of labels behind it so
         /// the reader hears every hop rather than only the next one.
         /// </summary>
-        public (uint To, Cost Cost, string Then)? First(uint here, Vector3 player)
+        public (uint Next, Cost Cost, string Description)? First(uint here, Vector3 player)
         {
             var chosen = -1;
             var total = default(Cost);
