@@ -244,7 +244,7 @@ namespace Lumina.Excel.Sheets
         public RowRef TerritoryIntendedUse { get; init; }
 
         /// <summary>The duty played in the zone; 0 for a zone outside duties.</summary>
-        public RowRef<ContentFinderCondition> ContentFinderCondition { get; init; }
+        public RowRef ContentFinderCondition { get; init; }
     }
 
     /// <summary>One shared layout group a zone's quests switch; a subrow of its zone's group row.</summary>
