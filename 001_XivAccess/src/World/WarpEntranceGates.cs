@@ -54,15 +54,19 @@ internal sealed class QuestEntranceGate
         var accepted = quests->NormalQuests.ToArray().Where(work => work.QuestId != 0).ToArray();
         var id = (ushort)warp.Quest;
         var completed = Completed(quests, id);
+        var slot = accepted.Where(work => work.QuestId == id).Select(work => (QuestWork?)work).FirstOrDefault();
+        var host = new QuestScriptHost(row, accepted, quest => Completed(quests, quest));
+        // The quest's own state decides before its script is read at all.
+        var decided = Decide(warp, slot, completed, null, "not read yet", host);
+        if (decided.Verdict != WarpVerdict.Unknown)
+            return decided;
         var read = Script(row);
         if (!read.IsCompleted)
             return (WarpVerdict.Loading, "the quest's script is still being read");
         var (script, failure) = read.IsCompletedSuccessfully
             ? read.Result
             : (null, "reading it failed: " + read.Exception?.GetBaseException().Message);
-        var host = new QuestScriptHost(row, accepted, quest => Completed(quests, quest));
-        return Decide(warp, accepted.Where(work => work.QuestId == id).Select(work => (QuestWork?)work).FirstOrDefault(),
-            completed, script, failure, host);
+        return Decide(warp, slot, completed, script, failure, host);
     }
 
     /// <summary>
