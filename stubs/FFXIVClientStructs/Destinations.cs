@@ -102,28 +102,6 @@ namespace FFXIVClientStructs.STD.Helper
     }
 }
 
-namespace FFXIVClientStructs.FFXIV.Client.System.String
-{
-    /// <summary>The game's text: UTF-8 bytes in unmanaged memory.</summary>
-    public unsafe partial struct Utf8String
-    {
-        public byte* StringPtr;
-        public long BufUsed;
-
-        /// <summary>Points the text at a new unmanaged copy of <paramref name="text"/>.</summary>
-        public void SetString(string text)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            StringPtr = (byte*)NativeMemory.AllocZeroed((nuint)bytes.Length + 1);
-            bytes.CopyTo(new Span<byte>(StringPtr, bytes.Length));
-            BufUsed = bytes.Length + 1;
-        }
-
-        public override string ToString() =>
-            StringPtr == null || BufUsed <= 1 ? string.Empty : Encoding.UTF8.GetString(StringPtr, (int)BufUsed - 1);
-    }
-}
-
 namespace FFXIVClientStructs.FFXIV.Application.Network.WorkDefinitions
 {
     /// <summary>One accepted quest: its id (the quest row's low 16 bits) and current sequence.</summary>
@@ -247,11 +225,10 @@ namespace FFXIVClientStructs.FFXIV.Client.Game.Control
 {
     public unsafe partial struct Control
     {
-        public BattleChara* LocalPlayer;
+        [FieldOffset(0x7700)] public BattleChara* LocalPlayer;
 
-        public static Control* Instance() => GameInstance<Control>.Pointer;
-
-        public static Control* Create() => GameInstance<Control>.Create();
+        /// <summary>The control instance (Routes.Objects.cs), for the host to fill.</summary>
+        public static Control* Create() => Instance();
     }
 }
 

@@ -1,14 +1,18 @@
 // Stand-in for the game's object and movement structures: the character (with its movement
 // controller, timeline container and flags), the battle character and the control instance, at
-// the offsets the plugin reads. The host allocates a character with Character.Allocate, sets its
+// the offsets the plugin reads (a character's render flags are its game object's). The host allocates a character with Character.Allocate, sets its
 // fields, and hands the address to the stand-in framework's game object.
 using System.Runtime.InteropServices;
 
 namespace FFXIVClientStructs.FFXIV.Client.Game.Object
 {
-    [StructLayout(LayoutKind.Explicit, Size = 0x100)]
+    [StructLayout(LayoutKind.Explicit, Size = 0x1A0)]
     public unsafe partial struct GameObject
     {
+        /// <summary>Non-zero when the object carries a gimmick, which shortens its interaction reach.</summary>
+        [FieldOffset(0x80)] public uint GimmickId;
+        /// <summary>Zero while the game draws the object.</summary>
+        [FieldOffset(0x124)] public int RenderFlags;
     }
 }
 
@@ -56,6 +60,7 @@ namespace FFXIVClientStructs.FFXIV.Client.Game.Character
     public unsafe partial struct BattleChara
     {
         [FieldOffset(0)] public Character Character;
+        [FieldOffset(0x1000)] public StatusManager StatusManager;
     }
 }
 

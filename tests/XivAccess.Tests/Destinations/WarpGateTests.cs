@@ -13,7 +13,7 @@ public class WarpGateTests
     private static WarpPassage Warp => new(131073, 5, 2, ObjectKind.EventNpc, 1000, 7, default, null);
 
     [Fact]
-    public void OnAnUncheckedBuildTheGateRefusesWithThePinsReason()
+    public void UntilTheGameStateIsReadTheGateRefusesWithItsReason()
     {
         var data = new DataManager();
         data.Excel.Add(new WarpCondition { RowId = 5 });
@@ -21,10 +21,11 @@ public class WarpGateTests
         var journal = new Journal(Path.Combine(Path.GetTempPath(), $"xivaccess-gate-{Guid.NewGuid():N}.log"));
         var gate = new WarpGate(data, new QuestSessionWatcher(new SigScanner(), journal), journal);
 
-        Assert.False(ClientBuildPin.Matches);
-        Assert.Equal((WarpVerdict.Unknown, "warps are off on an unchecked game build: " + ClientBuildPin.Refusal), gate.Evaluate(Warp));
+        // The stand-in game is the audited build, so the gate goes on to the game state it has not loaded.
+        Assert.True(ClientBuildPin.Matches);
+        Assert.Equal((WarpVerdict.Loading, "the player's state for this session has not finished loading"), gate.Evaluate(Warp));
         Assert.Equal((WarpVerdict.Unknown, "the quest-list anchors are not resolved"), gate.Evaluate(Warp with { Quest = 65540 }));
-        Assert.Equal(WarpVerdict.Unknown, gate.Evaluate(Warp with { Duty = 1900545 }).Verdict);
+        Assert.Equal((WarpVerdict.Unknown, "duty 1900545 entrance has no unlock bit"), gate.Evaluate(Warp with { Duty = 1900545 }));
     }
 
     [Fact]
