@@ -135,9 +135,6 @@ namespace FFXIVClientStructs.FFXIV.Component.GUI
 
     public partial struct ByteColor
     {
-        public byte R;
-        public byte G;
-        public byte B;
         public byte A;
     }
 
@@ -164,8 +161,6 @@ namespace FFXIVClientStructs.FFXIV.Component.GUI
         public float Y;
         public float ScreenX;
         public float ScreenY;
-        public ushort Width;
-        public ushort Height;
         public ByteColor Color;
         public short AddRed;
         public short AddGreen;
@@ -301,11 +296,7 @@ namespace FFXIVClientStructs.FFXIV.Component.GUI
 
         public bool IsEnabled { get => isEnabled != 0; set => isEnabled = value ? (byte)1 : (byte)0; }
 
-        public ref AtkUldManager UldManager => ref AtkComponentBase.UldManager;
-
         public AtkComponentNode* OwnerNode => AtkComponentBase.OwnerNode;
-
-        public AtkTextNode* GetTextNodeById(uint nodeId) => AtkComponentBase.GetTextNodeById(nodeId);
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -314,8 +305,6 @@ namespace FFXIVClientStructs.FFXIV.Component.GUI
         public AtkComponentButton AtkComponentButton;
 
         public AtkTextNode* ButtonTextNode => AtkComponentButton.ButtonTextNode;
-
-        public bool IsChecked => AtkComponentButton.IsChecked;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -342,8 +331,6 @@ namespace FFXIVClientStructs.FFXIV.Component.GUI
         public AtkComponentListItemRenderer** ItemRenderers;
 
         public AtkComponentNode* OwnerNode => AtkComponentBase.OwnerNode;
-
-        public ref AtkUldManager UldManager => ref AtkComponentBase.UldManager;
 
         public AtkComponentListItemRenderer* GetItemRenderer(int index) =>
             ItemRenderers == null || index < 0 || index >= ListLength ? null : ItemRenderers[index];

@@ -14,14 +14,7 @@ namespace Dalamud.Game.Text
     public enum XivChatType : ushort
     {
         None = 0,
-        Debug = 1,
-        Urgent = 2,
-        Notice = 3,
         Say = 10,
-        Echo = 56,
-        SystemMessage = 57,
-        ErrorMessage = 60,
-        GatheringSystemMessage = 67,
     }
 }
 
