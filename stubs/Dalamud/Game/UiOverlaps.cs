@@ -1,15 +1,6 @@
-// Stand-in for the framework's map projection (Dalamud.Utility.MapUtil) and the namespace of its
-// ImGui bindings, which MainCrossSelection names. Overlap: the Destinations and Plugin windows parts
-// own these; this is the minimal copy the UI narration needs.
+// Stand-in for the framework's map projection (Dalamud.Utility.MapUtil). Overlap: the Destinations
+// part owns it; this is the minimal copy the target and compass readers need.
 using System.Numerics;
-
-namespace Dalamud.Bindings.ImGui
-{
-    /// <summary>The ImGui bindings; the UI narration calls none of them.</summary>
-    public static partial class ImGui
-    {
-    }
-}
 
 namespace Dalamud.Utility
 {
