@@ -229,6 +229,38 @@ public sealed unsafe class UiNarrationTests : IDisposable
     }
 
     [Fact]
+    public void AnOccupiedGearSlotWaitsForItsTooltipAndIsNamedByIt()
+    {
+        var board = StandInUi.Open<AddonArmouryBoard>("ArmouryBoard");
+        var window = (AtkUnitBase*)board;
+        board->CategoryLabelNode = StandInUi.AddText(window, null, 3, "Main Hand");
+        var grid = StandInUi.AddRes(window, null, 9);
+        var slot = StandInUi.AddComponent(window, grid, 10, ComponentType.DragDrop);
+        StandInUi.AddImage(window, (AtkResNode*)slot, 3, 30001, "ui/icon/030000/030001.tex");
+        var empty = StandInUi.AddComponent(window, grid, 11, ComponentType.DragDrop, 40);
+        StandInUi.Focus(window, (AtkResNode*)slot);
+        var watcher = Watcher();
+
+        watcher.OnUpdate();
+        watcher.OnUpdate();
+        Assert.Equal(0, speech.Utterances);
+
+        // The game shows the slot's tooltip: the category, then the item it names.
+        var tooltip = StandInUi.Open("Tooltip");
+        StandInUi.AddText(tooltip, null, 2, "Bronze Sword");
+        StandInUi.ShowTooltipFor((AtkResNode*)slot);
+        watcher.OnUpdate();
+        Assert.Equal(2, speech.Utterances);
+        Assert.Equal("Bronze Sword", speech.LastSpoken);
+
+        // An empty slot has no tooltip to wait for, and says so.
+        StandInUi.ShowTooltipFor(null);
+        StandInUi.MoveCursor(window, (AtkResNode*)empty);
+        watcher.OnUpdate();
+        Assert.Equal("empty", speech.LastSpoken);
+    }
+
+    [Fact]
     public void DialogueNamesTheSpeakerOnlyWhenAsked()
     {
         var talk = StandInUi.Open<AddonTalk>("Talk");
