@@ -8,11 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dalamud.Game;
 using Dalamud.Plugin.Services;
-using FFXIVClientStructs.FFXIV.Client.UI.Agent;
 using Lumina.Data;
 using Lumina.Excel;
 using Lumina.Excel.Sheets;
-using Dalamud.Bindings.ImGui;
 using XivAccess.Diagnostics;
 
 namespace XivAccess.World

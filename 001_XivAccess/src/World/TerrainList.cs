@@ -23,7 +23,11 @@ internal readonly record struct TerrainList(Vector3 Min, Vector3 Max, GroundTile
 
 /// <summary>A single mesh's share of the terrain list.</summary>
 /// <param name="Min">This subzone only, not the whole mesh.</param>
-internal readonly record struct GroundTile(int MeshId, Vector3 Min, Vector3 Max);
+internal readonly record struct GroundTile(int MeshId, Vector3 Min, Vector3 Max)
+{
+    /// <summary>Whether the point lies over this subzone, seen from above; its edges count.</summary>
+    public bool Covers(float x, float z) => x >= Min.X && x <= Max.X && z >= Min.Z && z <= Max.Z;
+}
 
 /// <summary>Decodes that layout. Any file that does not match it exactly is rejected outright.</summary>
 internal static class TerrainListReader
