@@ -251,6 +251,9 @@ namespace DotRecast.Detour
             {
                 var left = lefts[i];
                 var right = rights[i];
+                // A start lying on the first portal has nothing to turn at there.
+                if (i == 1 && SegmentDistanceSquared2D(apex, left, right) < 1e-6f)
+                    continue;
                 if (TriArea2(apex, portalRight, right) <= 0)
                 {
                     if (Same(apex, portalRight) || TriArea2(apex, portalLeft, right) > 0)

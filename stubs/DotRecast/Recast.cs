@@ -141,6 +141,7 @@ namespace DotRecast.Recast.Toolset.Builder
 
             if (polys.Count == 0)
                 return null;
+            MergeConvex(polys, outVerts);
 
             var data = new DtMeshData
             {
@@ -197,6 +198,82 @@ namespace DotRecast.Recast.Toolset.Builder
                 }
                 return index;
             }
+        }
+
+        // Polygons hold at most this many vertices, as Recast's do.
+        private const int MaxPolyVerts = 6;
+
+        /// <summary>
+        /// Joins neighbouring pieces that lie in one plane into convex polygons of up to six vertices,
+        /// longest shared edge first, so a path crosses few, wide portals.
+        /// </summary>
+        private static void MergeConvex(List<int[]> polys, List<float> verts)
+        {
+            Vector3 At(int index) => new(verts[index * 3], verts[index * 3 + 1], verts[index * 3 + 2]);
+            while (true)
+            {
+                var edges = new Dictionary<(int, int), (int Poly, int Edge)>();
+                var best = (Length: 0f, P: -1, I: -1, Q: -1, J: -1);
+                for (var p = 0; p < polys.Count; p++)
+                {
+                    var poly = polys[p];
+                    for (var i = 0; i < poly.Length; i++)
+                    {
+                        var va = poly[i];
+                        var vb = poly[(i + 1) % poly.Length];
+                        if (edges.TryGetValue((vb, va), out var other) && other.Poly != p
+                            && poly.Length + polys[other.Poly].Length - 2 <= MaxPolyVerts)
+                        {
+                            var length = Vector3.DistanceSquared(At(va), At(vb));
+                            if (length > best.Length && Mergeable(polys[other.Poly], other.Edge, poly, i, At))
+                                best = (length, other.Poly, other.Edge, p, i);
+                        }
+                        edges[(va, vb)] = (p, i);
+                    }
+                }
+                if (best.P < 0)
+                    return;
+                polys[best.P] = Merged(polys[best.P], best.I, polys[best.Q], best.J);
+                polys.RemoveAt(best.Q);
+            }
+        }
+
+        // P's edge i runs va to vb and Q's edge j runs vb to va; the merged polygon walks P from vb round
+        // to va, then Q's other vertices.
+        private static int[] Merged(int[] p, int i, int[] q, int j)
+        {
+            var merged = new List<int>(p.Length + q.Length - 2);
+            for (var k = 0; k < p.Length; k++)
+                merged.Add(p[(i + 1 + k) % p.Length]);
+            for (var k = 2; k < q.Length; k++)
+                merged.Add(q[(j + k) % q.Length]);
+            return [.. merged];
+        }
+
+        private static bool Mergeable(int[] p, int i, int[] q, int j, Func<int, Vector3> at)
+        {
+            var merged = Merged(p, i, q, j);
+            var normal = Vector3.Normalize(Vector3.Cross(at(p[1]) - at(p[0]), at(p[2]) - at(p[1])));
+            var origin = at(p[0]);
+            float sign = 0;
+            for (var k = 0; k < merged.Length; k++)
+            {
+                var a = at(merged[(k + merged.Length - 1) % merged.Length]);
+                var b = at(merged[k]);
+                var c = at(merged[(k + 1) % merged.Length]);
+                // One plane: every vertex within a centimetre of P's plane.
+                if (MathF.Abs(Vector3.Dot(b - origin, normal)) > 0.01f)
+                    return false;
+                // Convex seen from above: every corner turns the same way (straight corners allowed).
+                var turn = (b.X - a.X) * (c.Z - b.Z) - (b.Z - a.Z) * (c.X - b.X);
+                if (MathF.Abs(turn) < 1e-6f)
+                    continue;
+                if (sign == 0)
+                    sign = MathF.Sign(turn);
+                else if (MathF.Sign(turn) != sign)
+                    return false;
+            }
+            return true;
         }
 
         private static Vector3 Vertex(float[] verts, int index) => new(verts[index * 3], verts[index * 3 + 1], verts[index * 3 + 2]);
