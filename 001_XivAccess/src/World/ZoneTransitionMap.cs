@@ -2,7 +2,7 @@ using System.Numerics;
 using Dalamud.Plugin.Services;
 using Lumina.Data.Files;
 using Lumina.Data.Parsing.Layer;
-using Lumina.Data.Parsing.Layer.LayerCommon;
+using static Lumina.Data.Parsing.Layer.LayerCommon;
 using Lumina.Excel;
 using Lumina.Excel.Sheets;
 using XivAccess.Diagnostics;
