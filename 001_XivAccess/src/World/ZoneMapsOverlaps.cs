@@ -57,6 +57,10 @@ internal static class MaterialFilters
 
 internal static partial class MovementRules
 {
+    public const float BodyCentreHeight = 1.01f;
+
+    public static Vector3 BodyCentre(Vector3 root) => root with { Y = root.Y + BodyCentreHeight };
+
     public static float SlopeRadians(Vector3 normal)
     {
         // Walls and downward-facing surfaces are not standable supports.
