@@ -44,6 +44,7 @@ internal sealed class ArchiveZoneMaps : IDisposable
     private double refusalNeeded;
     private long refusalFree = -1;
     private Task? estimating;
+    private ArchiveMapEstimate.RootShape[]? shapes;
     private (DateTime At, List<(string Root, long Bytes, DateTime LastUsedUtc)> Zones)? storedZones;
     private int tilesNoted;
     private double tileMilliseconds;
@@ -198,11 +199,12 @@ internal sealed class ArchiveZoneMaps : IDisposable
         try
         {
             var roots = catalog.Roots();
-            var shapes = await ArchiveMapEstimate.ReadShapesAsync(Source, roots, lifetime.Token).ConfigureAwait(false);
-            Dictionary<string, MapObservation> seen;
+            var read = await ArchiveMapEstimate.ReadShapesAsync(Source, roots, lifetime.Token).ConfigureAwait(false);
             lock (gate)
-                seen = new Dictionary<string, MapObservation>(observed, StringComparer.Ordinal);
-            Estimate = ArchiveMapEstimate.Compute(shapes, seen, Workers);
+            {
+                shapes = read;
+                Estimate = ArchiveMapEstimate.Compute(read, observed, Workers);
+            }
         }
         catch (OperationCanceledException)
         {
@@ -332,6 +334,9 @@ internal sealed class ArchiveZoneMaps : IDisposable
                 var observation = map.Observation();
                 observed[map.Root] = observation;
                 map.MarkObserved(observation.BuiltTiles, observation.BusyMilliseconds);
+                // Measured zones replace the defaults in the estimate as they finish.
+                if (shapes is not null)
+                    Estimate = ArchiveMapEstimate.Compute(shapes, observed, Workers);
             }
             if (ReferenceEquals(preparing, map))
             {
