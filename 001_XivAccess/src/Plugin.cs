@@ -6,8 +6,6 @@ using Dalamud.Plugin;
 using Dalamud.Plugin.Services;
 using Dalamud.Game.Addon.Lifecycle;
 using Dalamud.Game.Addon.Lifecycle.AddonArgTypes;
-using Dalamud.Game.ClientState.Keys;
-using Dalamud.Game.Gui;
 using Dalamud;
 using System.Runtime.InteropServices;
 using System.Diagnostics;

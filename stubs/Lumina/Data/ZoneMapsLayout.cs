@@ -302,7 +302,7 @@ namespace Lumina.Data.Files
     /// <summary>A layout file: its one group of layers starts at byte 20.</summary>
     public partial class LgbFile : FileResource
     {
-        public Layer[] Layers { get; private set; } = [];
+        public Layer[] Layers { get; set; } = [];
 
         public override void LoadFile()
         {
