@@ -163,6 +163,10 @@ internal sealed partial class StandInGame
         {
             return Activator.CreateInstance(type, Data.Excel, value.Value<uint>());
         }
+        if (type == typeof(RowRef))
+        {
+            return new RowRef(value.Value<uint>());
+        }
         if (type == typeof(Lumina.Text.ReadOnly.ReadOnlySeString))
         {
             return new Lumina.Text.ReadOnly.ReadOnlySeString(value.Value<string>() ?? string.Empty);

@@ -1,0 +1,139 @@
+// The stand-in game's windows, collision scene, camera and map markers, from the description file
+// and from typed lines.
+using System.Globalization;
+using System.Numerics;
+using Dalamud.Game.Addon.Lifecycle;
+using Dalamud.Game.Addon.Lifecycle.AddonArgTypes;
+using Dalamud.Game.ClientState.Objects.Types;
+using Dalamud.Game.NativeWrapper;
+using Dalamud.Game.Text;
+using Dalamud.Plugin.Services;
+using FFXIVClientStructs.FFXIV.Client.Game;
+using FFXIVClientStructs.FFXIV.Client.Game.Control;
+using FFXIVClientStructs.FFXIV.Client.UI;
+using FFXIVClientStructs.FFXIV.Common.Component.BGCollision;
+using FFXIVClientStructs.FFXIV.Component.GUI;
+using Newtonsoft.Json.Linq;
+using Character = FFXIVClientStructs.FFXIV.Client.Game.Character.Character;
+
+namespace XivAccess.Host;
+
+internal sealed unsafe partial class StandInGame
+{
+    private readonly Dictionary<string, nint> windows = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<(string Window, uint Node), nint> nodes = new();
+
+    public GameGui Gui { get; } = new();
+
+    public ChatGui Chat { get; } = new();
+
+    partial void LoadMore(JObject root)
+    {
+        // One game at a time: what an earlier one left in the process-wide structures goes.
+        StandInUi.Reset();
+        CollisionScene.Clear();
+        // The player stands in game memory in its ordinary walking state, as the movement reads expect.
+        Player.Address = (nint)Character.Allocate();
+        foreach (var box in root["collision"] ?? new JArray())
+        {
+            CollisionScene.AddBox(Vector(box["min"]!), Vector(box["max"]!));
+        }
+        CollisionScene.SetStreamingSphere(Player.Position, 500);
+        Aim(Player.Rotation);
+        foreach (var window in root["windows"] ?? new JArray())
+        {
+            Open((JObject)window);
+        }
+    }
+
+    private partial string? ApplyMore(string verb, string[] words)
+    {
+        switch (verb)
+        {
+            case "open":
+                // open <window> [button:<id>:<text> | text:<id>:<text>]...
+                var description = new JObject { ["name"] = words[0], ["nodes"] = new JArray(words.Skip(1).Select(Node)) };
+                Open(description);
+                return $"[game] window {words[0]} is open";
+            case "focus":
+                // focus <window> <node id>
+                var addon = (AtkUnitBase*)windows[words[0]];
+                StandInUi.Focus(addon, (AtkResNode*)nodes[(words[0], uint.Parse(words[1], CultureInfo.InvariantCulture))]);
+                Raise(AddonEvent.PostFocusChanged, words[0]);
+                return $"[game] focus on {words[0]} node {words[1]}";
+            case "close":
+                Raise(AddonEvent.PreFinalize, words[0]);
+                StandInUi.Close((AtkUnitBase*)windows[words[0]]);
+                windows.Remove(words[0]);
+                return $"[game] window {words[0]} is closed";
+            case "chat":
+                // chat <kind number> <text>
+                Chat.Post((XivChatType)ushort.Parse(words[0], CultureInfo.InvariantCulture), string.Join(' ', words.Skip(1)));
+                return "[game] chat message posted";
+            case "camera":
+                Aim(float.Parse(words[0], CultureInfo.InvariantCulture));
+                return $"[game] the camera looks along {words[0]} radians";
+            case "wall":
+                CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()));
+                return "[game] a wall is added";
+            default:
+                return null;
+        }
+    }
+
+    private static JObject Node(string word)
+    {
+        var parts = word.Split(':', 3);
+        return new JObject { ["kind"] = parts[0], ["id"] = uint.Parse(parts[1], CultureInfo.InvariantCulture), ["text"] = parts.Length > 2 ? parts[2].Replace('_', ' ') : string.Empty };
+    }
+
+    /// <summary>Opens a window: buttons (a button component with its text) and plain texts, each at its own row; the first button takes focus.</summary>
+    private void Open(JObject description)
+    {
+        var name = (string)description["name"]!;
+        var addon = StandInUi.Open(name);
+        windows[name] = (nint)addon;
+        AtkResNode* first = null;
+        var row = 0;
+        foreach (var node in description["nodes"] ?? new JArray())
+        {
+            var id = node.Value<uint>("id");
+            var text = node.Value<string>("text") ?? string.Empty;
+            AtkResNode* made;
+            if (node.Value<string>("kind") == "button")
+            {
+                var button = StandInUi.AddComponent(addon, null, id, ComponentType.Button, 0, row * 20);
+                ((AtkComponentButton*)button->Component)->ButtonTextNode = StandInUi.AddText(addon, (AtkResNode*)button, id * 100, text);
+                made = (AtkResNode*)button;
+                if (first == null)
+                {
+                    first = made;
+                }
+            }
+            else
+            {
+                made = (AtkResNode*)StandInUi.AddText(addon, null, id, text, 0, row * 20);
+            }
+            nodes[(name, id)] = (nint)made;
+            row++;
+        }
+        Raise(AddonEvent.PostSetup, name);
+        if (first != null)
+        {
+            StandInUi.Focus(addon, first);
+            Raise(AddonEvent.PostFocusChanged, name);
+        }
+    }
+
+    private void Raise(AddonEvent type, string window) =>
+        AddonLifecycle.Raise(type, new AddonArgs { AddonName = window, Addon = new AtkUnitBasePtr(windows.GetValueOrDefault(window)) });
+
+    /// <summary>Puts the player's camera behind the player, looking along <paramref name="yaw"/> (0 looks south, +Z).</summary>
+    private void Aim(float yaw)
+    {
+        var forward = new Vector3(MathF.Sin(yaw), 0, MathF.Cos(yaw));
+        CameraManager.Aim(Player.Position - forward * 5 + Vector3.UnitY * 2, forward, CameraZoomMode.ThirdPerson);
+    }
+
+    private static Vector3 Vector(JToken value) => new(value[0]!.Value<float>(), value[1]!.Value<float>(), value[2]!.Value<float>());
+}
