@@ -6,7 +6,6 @@ using Lumina.Data.Files;
 using Lumina.Data.Parsing.Layer;
 using static Lumina.Data.Parsing.Layer.LayerCommon;
 
-
 namespace XivAccess.World;
 
 // Reads what a layout file holds beyond Lumina's typed parse: the raw record offset of every
