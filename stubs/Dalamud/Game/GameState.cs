@@ -46,21 +46,13 @@ namespace Dalamud.Game.ClientState.Objects.Enums
         Aetheryte = 5,
         GatheringPoint = 6,
         EventObj = 7,
-        MountType = 8,
-        Companion = 9,
-        Retainer = 10,
-        Area = 11,
         Housing = 12,
-        Cutscene = 13,
-        CardStand = 14,
-        Ornament = 15,
     }
 
     [Flags]
     public enum StatusFlags : byte
     {
         None = 0,
-        Hostile = 1,
         InCombat = 2,
     }
 }
@@ -172,10 +164,7 @@ namespace Dalamud.Game.ClientState.Conditions
     public enum ConditionFlag
     {
         None = 0,
-        NormalConditions = 1,
         Unconscious = 2,
-        InCombat = 26,
-        Casting = 27,
         OccupiedInEvent = 31,
         OccupiedInQuestEvent = 32,
         BetweenAreas = 45,
@@ -212,40 +201,19 @@ namespace Dalamud.Game.ClientState.GamePad
 namespace Dalamud.Game.NativeWrapper
 {
     /// <summary>The address of one of the game's windows (an AtkUnitBase).</summary>
-    public readonly partial record struct AtkUnitBasePtr(nint Address)
-    {
-        public bool IsNull => Address == 0;
-    }
+    public readonly partial record struct AtkUnitBasePtr(nint Address);
 }
 
 namespace Dalamud.Game.Addon.Lifecycle
 {
     public enum AddonEvent
     {
-        PreSetup,
         PostSetup,
-        PreUpdate,
-        PostUpdate,
-        PreDraw,
-        PostDraw,
         PreFinalize,
-        PreRequestedUpdate,
-        PostRequestedUpdate,
-        PreRefresh,
         PostRefresh,
-        PreReceiveEvent,
-        PostReceiveEvent,
-        PreOpen,
-        PostOpen,
-        PreClose,
         PostClose,
-        PreShow,
         PostShow,
-        PreHide,
         PostHide,
-        PreMove,
-        PostMove,
-        PreFocusChanged,
         PostFocusChanged,
     }
 }
@@ -433,7 +401,6 @@ namespace Dalamud.Plugin.Services
             }
             var file = Activator.CreateInstance<T>();
             file.Data = data;
-            file.FilePath = path;
             file.LoadFile();
             return Task.FromResult(file);
         }

@@ -6,8 +6,6 @@ namespace Lumina.Data
     {
         public byte[] Data { get; set; } = [];
 
-        public string FilePath { get; set; } = string.Empty;
-
         /// <summary>Reads <see cref="Data"/> into the file type's members; the base type keeps only the bytes.</summary>
         public virtual void LoadFile()
         {

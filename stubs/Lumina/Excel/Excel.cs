@@ -40,11 +40,6 @@ namespace Lumina.Excel
 
         public T? GetRowOrDefault(uint rowId) => rows.TryGetValue(rowId, out var row) ? row : null;
 
-        public T GetRow(uint rowId) =>
-            rows.TryGetValue(rowId, out var row) ? row : throw new ArgumentOutOfRangeException(nameof(rowId), $"{typeof(T).Name} has no row {rowId}");
-
-        public bool HasRow(uint rowId) => rows.ContainsKey(rowId);
-
         internal void Add(T row) => rows[row.RowId] = row;
 
         public IEnumerator<T> GetEnumerator() => rows.Values.GetEnumerator();
@@ -66,8 +61,6 @@ namespace Lumina.Excel
 
         public uint RowId { get; }
 
-        public bool IsValid => ValueNullable != null;
-
         public T? ValueNullable => module?.GetSheet<T>().GetRowOrDefault(RowId);
 
         public T Value => ValueNullable ?? throw new InvalidOperationException($"{typeof(T).Name} has no row {RowId}");
@@ -85,8 +78,6 @@ namespace Lumina.Text.ReadOnly
         {
             this.text = text;
         }
-
-        public bool IsEmpty => string.IsNullOrEmpty(text);
 
         public string ExtractText() => text ?? string.Empty;
 
