@@ -150,7 +150,9 @@ internal sealed unsafe partial class NavObstruction : IDisposable
    private NativeTick* tick;
    private bool inside;
    private bool stopped;
-   private bool paused;
+   // Starts paused, so the first developer tick opens the first interval (else the first report
+   // would span from the clock's zero).
+   private bool paused = true;
    private long lastMilliseconds;
    private bool timed;
    private long intervalStart;
