@@ -1,0 +1,76 @@
+// The stand-in game's dialogue box, text changes in an open window, health and combat, and the
+// keyboard focus in the plugin's own windows, from typed lines.
+using System.Globalization;
+using Dalamud.Bindings.ImGui;
+using Dalamud.Game.Addon.Lifecycle;
+using Dalamud.Game.ClientState.Objects.Enums;
+using Dalamud.Game.ClientState.Objects.Types;
+using FFXIVClientStructs.FFXIV.Client.UI;
+using FFXIVClientStructs.FFXIV.Component.GUI;
+
+namespace XivAccess.Host;
+
+internal sealed unsafe partial class StandInGame
+{
+    private string? ApplyJobsUi(string verb, string[] words)
+    {
+        switch (verb)
+        {
+            case "talk":
+                // talk <speaker> <words> (underscores for spaces; "-" for no speaker): the dialogue box opens or shows the next line
+                var speaker = words[0] == "-" ? string.Empty : words[0].Replace('_', ' ');
+                var line = string.Join(' ', words.Skip(1)).Replace('_', ' ');
+                if (!windows.TryGetValue("Talk", out var open))
+                {
+                    var talk = StandInUi.Open<AddonTalk>("Talk");
+                    talk->AtkTextNode220 = StandInUi.AddText((AtkUnitBase*)talk, null, 2, speaker);
+                    talk->AtkTextNode228 = StandInUi.AddText((AtkUnitBase*)talk, null, 3, line, 0, 20);
+                    windows["Talk"] = (nint)talk;
+                    Raise(AddonEvent.PostSetup, "Talk");
+                }
+                else
+                {
+                    StandInUi.SetText(((AddonTalk*)open)->AtkTextNode220, speaker);
+                    StandInUi.SetText(((AddonTalk*)open)->AtkTextNode228, line);
+                    Raise(AddonEvent.PostRefresh, "Talk");
+                }
+                return $"[game] {(speaker.Length > 0 ? speaker + " says" : "the dialogue box shows")}: {line}";
+            case "text":
+                // text <window> <node id> <text>: a text (or a button's text) of an open window changes
+                var node = (AtkResNode*)nodes[(words[0], uint.Parse(words[1], CultureInfo.InvariantCulture))];
+                var textNode = node->Type == NodeType.Text ? (AtkTextNode*)node : ((AtkComponentButton*)((AtkComponentNode*)node)->Component)->ButtonTextNode;
+                StandInUi.SetText(textNode, string.Join(' ', words.Skip(2)).Replace('_', ' '));
+                Raise(AddonEvent.PostRefresh, words[0]);
+                return $"[game] {words[0]} node {words[1]} reads {string.Join(' ', words.Skip(2))}";
+            case "hp":
+                // hp <object id | player> <current health>
+                var character = words[0] == "player" ? Player : Objects.SearchById(ulong.Parse(words[0], CultureInfo.InvariantCulture)) as GameObject;
+                character!.CurrentHp = uint.Parse(words[1], CultureInfo.InvariantCulture);
+                return $"[game] {character.Name.TextValue} has {character.CurrentHp} of {character.MaxHp} health";
+            case "combat":
+                // combat on|off: the player enters or leaves combat
+                Player.StatusFlags = words[0] == "off" ? Player.StatusFlags & ~StatusFlags.InCombat : Player.StatusFlags | StatusFlags.InCombat;
+                return $"[game] the player is {(words[0] == "off" ? "out of" : "in")} combat";
+            case "imgui":
+                // imgui next|prev|activate: keyboard focus moves in the focused plugin window, or activates its focused item
+                var context = ImGui.GetCurrentContext().Handle;
+                if (words[0] == "activate")
+                {
+                    context->NavInputSource = ImGuiInputSource.Keyboard;
+                    ImGuiP.ActivateItem(context->NavId);
+                    return "[game] the focused plugin-window item is activated";
+                }
+                var items = ImGuiHost.ItemsOf(context->NavWindow);
+                if (items.Count == 0)
+                {
+                    return "[game] no plugin window has focus";
+                }
+                var at = items.ToList().IndexOf(context->NavId);
+                var next = Math.Clamp(at + (words[0] == "prev" ? -1 : 1), 0, items.Count - 1);
+                ImGuiHost.Focus(context->NavWindow, items[next], ImGuiInputSource.Keyboard);
+                return $"[game] plugin-window focus on item {next + 1} of {items.Count}";
+            default:
+                return null;
+        }
+    }
+}
