@@ -1,0 +1,34 @@
+// The stand-in game's keybind table, from the description file: "keybinds" lists the game's actions,
+// each the one or two controller inputs it is bound to, written "KEY" or "MODIFIER+...+KEY" with the
+// names of SeVirtualKey and GamepadModifierFlag (for example ["LB+PAD_DPAD_UP", "PAD_START"]).
+using FFXIVClientStructs.FFXIV.Client.System.Input;
+using FFXIVClientStructs.FFXIV.Client.UI;
+using Newtonsoft.Json.Linq;
+
+namespace XivAccess.Host;
+
+internal sealed partial class StandInGame
+{
+    private static void LoadKeybinds(JObject root)
+    {
+        if (root["keybinds"] is not JArray actions)
+        {
+            return;
+        }
+        var table = new Keybind[actions.Count];
+        for (var action = 0; action < actions.Count; action++)
+        {
+            var inputs = (JArray)actions[action];
+            for (var slot = 0; slot < Math.Min(2, inputs.Count); slot++)
+            {
+                var parts = ((string)inputs[slot]!).Split('+');
+                table[action].GamepadSettings[slot] = new KeySetting
+                {
+                    Key = Enum.Parse<SeVirtualKey>(parts[^1], ignoreCase: true),
+                    GamepadModifier = parts[..^1].Aggregate(GamepadModifierFlag.NoModifier, (all, part) => all | Enum.Parse<GamepadModifierFlag>(part, ignoreCase: true)),
+                };
+            }
+        }
+        UIInputData.SetKeybinds(table);
+    }
+}
