@@ -349,6 +349,9 @@ public sealed class Plugin : IDalamudPlugin
         // narration whether the focus watcher already spoke this frame, so the watcher must keep
         // running before UpdateNarration.
         long utterancesBefore = speech.Utterances;
+        // Widget reads its own copy of the unavailable-speech option; refreshed each tick so
+        // "/xiva set unavailable" and the settings window apply at once.
+        Widget.SpeakUnavailable = config.SpeakUnavailable;
         watcher.OnUpdate();
         UpdateNarration(speech.Utterances != utterancesBefore);
         chatNotices.OnUpdate();

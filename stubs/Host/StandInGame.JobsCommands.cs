@@ -1,14 +1,27 @@
 // The stand-in game's keybind table, from the description file: "keybinds" lists the game's actions,
 // each the one or two controller inputs it is bound to, written "KEY" or "MODIFIER+...+KEY" with the
 // names of SeVirtualKey and GamepadModifierFlag (for example ["LB+PAD_DPAD_UP", "PAD_START"]).
+// And the typed line "disable <window> <button id>", which greys a window's button out.
 using FFXIVClientStructs.FFXIV.Client.System.Input;
 using FFXIVClientStructs.FFXIV.Client.UI;
+using FFXIVClientStructs.FFXIV.Component.GUI;
 using Newtonsoft.Json.Linq;
 
 namespace XivAccess.Host;
 
-internal sealed partial class StandInGame
+internal sealed unsafe partial class StandInGame
 {
+    private string? ApplyJobsCommands(string verb, string[] words)
+    {
+        if (verb != "disable")
+        {
+            return null;
+        }
+        var button = (AtkComponentNode*)nodes[(words[0], uint.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture))];
+        ((AtkComponentButton*)button->Component)->IsEnabled = false;
+        return $"[game] button {words[1]} of {words[0]} is unavailable";
+    }
+
     private static void LoadKeybinds(JObject root)
     {
         if (root["keybinds"] is not JArray actions)

@@ -78,7 +78,7 @@ internal sealed unsafe partial class StandInGame
                 CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()));
                 return "[game] a wall is added";
             default:
-                return null;
+                return ApplyJobsCommands(verb, words);
         }
     }
 

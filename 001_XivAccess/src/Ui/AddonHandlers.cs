@@ -83,8 +83,8 @@ internal sealed class AddonHandlers
     {
         this.log = log;
         this.config = config;
-        // The unavailable-speech toggle is pushed into Widget once here, at construction, so a
-        // later change to the configuration is not seen until a new AddonHandlers is built.
+        // The unavailable-speech toggle is pushed into Widget here, at construction; the plugin
+        // pushes it again each tick, so a later change to the configuration is seen at once.
         Widget.SpeakUnavailable = config.SpeakUnavailable;
         Register(new Screens.TitleDcWorldMap(new Journalist(log.Line)));
         Register(new Screens.CharaMakeRaceGender(new Journalist(log.Line)));

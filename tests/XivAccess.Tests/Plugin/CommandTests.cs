@@ -32,7 +32,8 @@ public sealed class CommandTests
             var plugin = (DalamudPluginInterface)typeof(FrameworkHost).GetField("pluginInterface", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
             var file = plugin.ConfigDirectory.FullName + ".json";
             plugin.UiBuilder.Draw += () => saved = File.Exists(file) ? File.ReadAllText(file) : null;
-        }, "/xiva set position group", "/xiva set roles off", "/xiva set beaconvolume 0.25", "/xiva set beaconvolume 2", "/xiva set", "/xiva");
+        }, "open SelectYesno button:1:Yes button:2:No", "disable SelectYesno 2", "/xiva set position group", "/xiva set roles off", "/xiva set unavailable off",
+            "/xiva set beaconvolume 0.25", "/xiva set beaconvolume 2", "/xiva set", "/xiva", "focus SelectYesno 2");
 
         Assert.Contains("[chat] [XivAccess] position set to group", output);
         Assert.Contains("[chat] [XivAccess] roles set to off", output);
@@ -40,9 +41,12 @@ public sealed class CommandTests
         Assert.Contains("[chat] [XivAccess] usage: /xiva set position window|group", output);
         // A bare /xiva is the status.
         Assert.Contains("; position counts the group; developer mode off; journal at ", output);
+        // Roles and unavailable controls are no longer spoken.
+        Assert.Contains("[speech] No, 2 of 2", output);
         var config = JObject.Parse(saved!);
         Assert.Equal(1, (int)config["PositionScope"]!);
         Assert.False((bool)config["SpeakRoles"]!);
+        Assert.False((bool)config["SpeakUnavailable"]!);
         Assert.Equal(0.25f, (float)config["BeaconVolume"]!);
     }
 
