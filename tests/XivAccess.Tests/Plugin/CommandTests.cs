@@ -29,6 +29,7 @@ public sealed class CommandTests
         string? saved = null;
         var output = PluginRun.Run(PluginRun.SampleGame, host =>
         {
+            // The saved settings file, read after each frame drawn (the host keeps its plugin interface private).
             var plugin = (DalamudPluginInterface)typeof(FrameworkHost).GetField("pluginInterface", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
             var file = plugin.ConfigDirectory.FullName + ".json";
             plugin.UiBuilder.Draw += () => saved = File.Exists(file) ? File.ReadAllText(file) : null;
@@ -74,7 +75,7 @@ public sealed class CommandTests
         Assert.DoesNotContain(" queued for the next ", output);
         Assert.DoesNotContain("said: hi", output);
         Assert.Contains("[chat] [XivAccess] the route search was stopped", output);
-        Assert.Equal(2, Count(output, "[chat] [XivAccess] collision benchmark will stop on the next tick"));
+        Assert.Equal(2, Count(output, "[chat] [XivAccess] the collision benchmark is not running"));
         Assert.Contains("[chat] [XivAccess] audio probe stopped", output);
     }
 
