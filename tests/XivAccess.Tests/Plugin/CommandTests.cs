@@ -82,10 +82,12 @@ public sealed class CommandTests
     [Fact]
     public void ComboListensWithDeveloperModeAndStopsWithout()
     {
-        var output = PluginRun.Run(PluginRun.SampleGame, "/xiva set developer on", "/xiva combo", "/xiva set developer off", "/xiva combo");
+        var output = PluginRun.Run(PluginRun.SampleGame, "/xiva set developer on", "/xiva combo", "press L1 R1", "press South", "release South",
+            "/xiva set developer off", "/xiva combo");
 
         Assert.Contains("[speech] Combo test on. Hold two shoulder buttons and press a face button", output);
         Assert.Contains("[chat] [XivAccess] combo test on; /xiva combo again to stop", output);
+        Assert.Contains("[speech] L1 plus R1, A, cross", output);
         Assert.Contains("[chat] [XivAccess] combo test off", output);
     }
 
