@@ -15,7 +15,8 @@ public sealed class CommandTests
     [Fact]
     public void SayRepeatsAndStopSilences()
     {
-        var output = PluginRun.Run(PluginRun.SampleGame, "tick 5", "/xiva set developer on", "/xiva say hello there", "/xiva repeat", "/xiva stop");
+        // An empty game: nothing else speaks between say and repeat.
+        var output = PluginRun.Run(null, "/xiva set developer on", "/xiva say hello there", "/xiva repeat", "/xiva stop");
 
         Assert.Contains("[chat] [XivAccess] said: hello there", output);
         Assert.Equal(2, Count(output, "[speech] hello there"));
