@@ -1,7 +1,10 @@
 // The stand-in game's keybind table, from the description file: "keybinds" lists the game's actions,
 // each the one or two controller inputs it is bound to, written "KEY" or "MODIFIER+...+KEY" with the
 // names of SeVirtualKey and GamepadModifierFlag (for example ["LB+PAD_DPAD_UP", "PAD_START"]).
+// The game's sound manager, which plays the sounds the plugin asks for (SoundManager.Played lists them).
 // And the typed line "disable <window> <button id>", which greys a window's button out.
+using FFXIVClientStructs.FFXIV.Client.Sound;
+using FFXIVClientStructs.FFXIV.Client.System.Framework;
 using FFXIVClientStructs.FFXIV.Client.System.Input;
 using FFXIVClientStructs.FFXIV.Client.UI;
 using FFXIVClientStructs.FFXIV.Component.GUI;
@@ -22,8 +25,12 @@ internal sealed unsafe partial class StandInGame
         return $"[game] button {words[1]} of {words[0]} is unavailable";
     }
 
-    private static void LoadKeybinds(JObject root)
+    private static void LoadJobsCommands(JObject root)
     {
+        if (Framework.Instance()->SoundManager == null)
+        {
+            Framework.Set(SoundManager.Create());
+        }
         if (root["keybinds"] is not JArray actions)
         {
             return;

@@ -44,7 +44,7 @@ internal sealed unsafe partial class StandInGame
         {
             Open((JObject)window);
         }
-        LoadKeybinds(root);
+        LoadJobsCommands(root);
     }
 
     private partial string? ApplyMore(string verb, string[] words)

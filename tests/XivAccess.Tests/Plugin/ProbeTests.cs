@@ -38,7 +38,7 @@ public sealed class ProbeTests
     [Fact]
     public void AudioProbesAndTheGameSoundNullTest()
     {
-        var output = PluginRun.Run(PluginRun.SampleGame, Developer, "/xiva audio", "tick 2", "/xiva audio stop", "/xiva audioprobe",
+        var output = PluginRun.Run(PluginRun.SampleGame, Developer, "/xiva audio", "tick 95", "/xiva audio stop", "/xiva audioprobe",
             "/xiva gamesound null", "tick 3", "/xiva gamesound null", "/xiva gamesound");
 
         Assert.Contains("[speech] Audio probe. Nine tests. Do not move or turn the camera until it finishes.", output);
@@ -49,6 +49,8 @@ public sealed class ProbeTests
         Assert.Contains("[chat] [XivAccess] game sound null test requested: one line a second to the journal", output);
         Assert.Contains("[chat] [XivAccess] the game sound null test is unavailable for this session; the journal says why", output);
         Assert.Contains("[chat] [XivAccess] usage: /xiva gamesound null", output);
-        Assert.Contains("[gamesound] unavailable: ", PluginJournal.Read());
+        var journal = PluginJournal.Read();
+        Assert.Contains("[audio] PlaySound acquired a slot at ", journal);
+        Assert.Contains("[gamesound] unavailable: ", journal);
     }
 }
