@@ -1,3 +1,4 @@
+using Dalamud.Bindings.ImGui;
 using Xunit;
 
 namespace XivAccess.Tests.Plugin;
@@ -21,6 +22,29 @@ public sealed class ProbeTests
         Assert.Contains("[chat] [XivAccess] choose a destination first with /xiva nav, then run this again", output);
         Assert.Contains("[chat] [XivAccess] there is no route to re-check - run /xiva route to first", output);
         Assert.Contains("[chat] [XivAccess] the route search was stopped", output);
+    }
+
+    [Fact]
+    public unsafe void RouteToWorksOutARouteToTheChosenDestinationAndRecheckChecksIt()
+    {
+        var output = PluginRun.Run(PluginRun.SampleGame, host =>
+        {
+            // The user picks the first entry as soon as the destination menu has focus.
+            var chosen = false;
+            CommandTests.PluginInterface(host).UiBuilder.Draw += () =>
+            {
+                var context = ImGui.GetCurrentContext().Handle;
+                if (!chosen && context->NavWindow != null && context->NavId != 0)
+                {
+                    chosen = true;
+                    ImGuiP.ActivateItem(context->NavId);
+                }
+            };
+        }, Developer, "/xiva set routems 50", "/xiva nav nearby", "tick 3", "/xiva route to", "tick 60", "/xiva status", "/xiva nav off", "/xiva route recheck");
+
+        Assert.Contains("[chat] [XivAccess] working out a route to Guard. /xiva status says how it is going", output);
+        Assert.Contains("; search: Arrived: a route to Guard was certified one step at a time against the game's own collision;", output);
+        Assert.Contains("[chat] [XivAccess] the next 6.3 yalms of the route still check out", output);
     }
 
     [Fact]
