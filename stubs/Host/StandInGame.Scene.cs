@@ -44,6 +44,7 @@ internal sealed unsafe partial class StandInGame
         {
             Open((JObject)window);
         }
+        LoadNavigation(root);
     }
 
     private partial string? ApplyMore(string verb, string[] words)
@@ -77,7 +78,7 @@ internal sealed unsafe partial class StandInGame
                 CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()));
                 return "[game] a wall is added";
             default:
-                return null;
+                return ApplyImGui(verb, words);
         }
     }
 

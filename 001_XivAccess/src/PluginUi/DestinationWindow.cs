@@ -413,6 +413,7 @@ internal sealed class DestinationWindow
         DestinationCategory.ZoneTransitions => "Zone transitions",
         DestinationCategory.Aetherytes => "Aetherytes",
         DestinationCategory.Nearby => "NPCs nearby",
+        DestinationCategory.Objects => "Objects",
         _ => "Gathering points",
     };
 
