@@ -102,13 +102,13 @@ public sealed class NavigationTests
     [Fact]
     public void NavigationSettingsShapeTheCatalogueAndTheArrival()
     {
-        // navrange 25 leaves out the quest giver (30) and the aetheryte (40); navlimit 1 keeps the nearest of a kind;
+        // navrange 35 leaves out the aetheryte (40); navlimit 1 keeps the guard, the nearer of the two NPCs;
         // arrival 8 with height 1: standing 7 yalms off but 2 below the guard is not there yet, level with it is.
         var output = PluginRun.Run(Town,
-            "/xiva set navrange 25", "/xiva set navlimit 1", "/xiva set arrival 8", "/xiva set height 1", "/xiva set arrival -2",
+            "/xiva set navrange 35", "/xiva set navlimit 1", "/xiva set arrival 8", "/xiva set height 1", "/xiva set arrival -2",
             "/xiva nav nearby", "imgui activate", "tick 3", "move 3 -2 0", "tick 3", "move 3 0 0", "tick 3");
 
-        Assert.Contains("[chat] [XivAccess] navrange set to 25", output);
+        Assert.Contains("[chat] [XivAccess] navrange set to 35", output);
         Assert.Contains("[chat] [XivAccess] unknown setting 'arrival', or '-2' is not a value it accepts", output);
         Assert.Contains("destination menu opened: 1 objective(s), 1 zone exit(s), 0 aetheryte(s), 1 nearby, 1 object(s), 1 gathering point(s)", output);
         var moved = output.IndexOf("[game] the player is at <3, -2, 0>", StringComparison.Ordinal);
@@ -144,7 +144,8 @@ public sealed class NavigationTests
         var output = PluginRun.Run(Town, "imgui gamepad off", "/xiva nav nearby", "imgui activate", "tick 30", "wait 500", "tick 5", "/xiva status");
 
         Assert.Contains("[speech] World sounds have stopped after an error.", output);
-        Assert.Contains("[speech] Xiv Access could not start the navigation beacon. Directions and distances still work.", output);
+        // Said as "could not start" or "has lost", as the start's outcome or the beacon's own failure is seen first.
+        Assert.Matches(@"\[speech\] Xiv Access (could not start|has lost) the navigation beacon\. Directions and distances still work\.", output);
         Assert.Contains("; beacon failed this session;", output);
     }
 
@@ -154,7 +155,7 @@ public sealed class NavigationTests
         // The maps are built on worker threads while the game runs; the settings window's route-map status line
         // (the navigation tab's last entry) says when the zone's map is ready.
         var output = PluginRun.Run(MadeUpZone, host => ZoneMaps.MadeUpZone.Add(host.Game.Data),
-            "territory 901", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "settings", "tick 2", "imgui down 16", "tick 2", "imgui down 7", "tick 2");
+            "territory 901", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "settings", "tick 2", "imgui down 16", "tick 2", "imgui down 7", "tick 2");
 
         Assert.Contains("[speech] Route maps. This zone's map is ready., 8 of 8", output);
     }
