@@ -197,10 +197,10 @@ internal sealed class DestinationWindow
         }
 
         // Toggle requests post -1, so only RequestOpenOn moves to a tab, and only when the result
-        // is open.
+        // is open. Like any tab switch it focuses the tab's first entry, also in a window already open.
         if (open && category >= 0)
         {
-            pendingTab = category;
+            SelectTab(category);
         }
     }
 

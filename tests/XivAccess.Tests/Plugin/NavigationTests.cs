@@ -61,11 +61,10 @@ public sealed class NavigationTests
     [Fact]
     public void NavOpensTheDestinationMenuOnEachCategoryWithItsEntries()
     {
-        // "/xiva nav" again closes the menu, so each category opens afresh on its first entry.
+        // Each category moves the open menu to its tab and first entry.
         var output = PluginRun.Run(Town, "tick 3",
-            "/xiva nav quests", "/xiva nav", "/xiva nav available", "/xiva nav", "/xiva nav zones", "/xiva nav",
-            "/xiva nav aetherytes", "/xiva nav", "/xiva nav nearby", "/xiva nav", "/xiva nav objects", "/xiva nav",
-            "/xiva nav gathering", "/xiva nav", "/xiva nav shops");
+            "/xiva nav quests", "/xiva nav available", "/xiva nav zones", "/xiva nav aetherytes", "/xiva nav nearby",
+            "/xiva nav objects", "/xiva nav gathering", "/xiva nav shops");
 
         Assert.Contains("[chat] [XivAccess] destination menu opened: 1 objective(s), 1 zone exit(s), 1 aetheryte(s), 2 nearby, 1 object(s), 1 gathering point(s)", output);
         Assert.Contains("[speech] Where to?. Quests. Talk to the Quest Giver, 30 yalms East, 1 of 1", output);
