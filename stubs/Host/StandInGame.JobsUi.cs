@@ -51,24 +51,6 @@ internal sealed unsafe partial class StandInGame
                 // combat on|off: the player enters or leaves combat
                 Player.StatusFlags = words[0] == "off" ? Player.StatusFlags & ~StatusFlags.InCombat : Player.StatusFlags | StatusFlags.InCombat;
                 return $"[game] the player is {(words[0] == "off" ? "out of" : "in")} combat";
-            case "imgui":
-                // imgui next|prev|activate: keyboard focus moves in the focused plugin window, or activates its focused item
-                var context = ImGui.GetCurrentContext().Handle;
-                if (words[0] == "activate")
-                {
-                    context->NavInputSource = ImGuiInputSource.Keyboard;
-                    ImGuiP.ActivateItem(context->NavId);
-                    return "[game] the focused plugin-window item is activated";
-                }
-                var items = ImGuiHost.ItemsOf(context->NavWindow);
-                if (items.Count == 0)
-                {
-                    return "[game] no plugin window has focus";
-                }
-                var at = items.ToList().IndexOf(context->NavId);
-                var next = Math.Clamp(at + (words[0] == "prev" ? -1 : 1), 0, items.Count - 1);
-                ImGuiHost.Focus(context->NavWindow, items[next], ImGuiInputSource.Keyboard);
-                return $"[game] plugin-window focus on item {next + 1} of {items.Count}";
             default:
                 return null;
         }

@@ -45,6 +45,7 @@ internal sealed unsafe partial class StandInGame
             Open((JObject)window);
         }
         LoadJobsCommands(root);
+        LoadNavigation(root);
     }
 
     private partial string? ApplyMore(string verb, string[] words)
@@ -78,7 +79,7 @@ internal sealed unsafe partial class StandInGame
                 CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()));
                 return "[game] a wall is added";
             default:
-                return ApplyJobsUi(verb, words) ?? ApplyJobsCommands(verb, words);
+                return ApplyJobsUi(verb, words) ?? ApplyImGui(verb, words) ?? ApplyJobsCommands(verb, words);
         }
     }
 
