@@ -33,6 +33,9 @@ internal sealed class FrameworkHost : IDisposable
 
     public StandInGame Game { get; }
 
+    /// <summary>The plugin's handle: its config directory and its UI builder.</summary>
+    public DalamudPluginInterface PluginInterface => pluginInterface;
+
     /// <summary>One frame: the framework tick, then the UI draw.</summary>
     public void Frame()
     {

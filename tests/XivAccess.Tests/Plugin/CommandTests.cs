@@ -1,4 +1,3 @@
-using System.Reflection;
 using Dalamud.Plugin;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -9,10 +8,6 @@ namespace XivAccess.Tests.Plugin;
 public sealed class CommandTests
 {
     private const string NeedsDeveloperMode = "needs developer mode. Turn it on in the settings, or with slash xiva set developer on.";
-
-    /// <summary>The plugin interface the host made (it keeps it private).</summary>
-    internal static DalamudPluginInterface PluginInterface(FrameworkHost host) =>
-        (DalamudPluginInterface)typeof(FrameworkHost).GetField("pluginInterface", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
 
     private static int Count(string output, string line) => output.Split('\n').Count(printed => printed == line);
 
@@ -35,7 +30,7 @@ public sealed class CommandTests
         var output = PluginRun.Run(PluginRun.SampleGame, host =>
         {
             // The saved settings file, read after each frame drawn.
-            var plugin = PluginInterface(host);
+            var plugin = host.PluginInterface;
             var file = plugin.ConfigDirectory.FullName + ".json";
             plugin.UiBuilder.Draw += () => saved = File.Exists(file) ? File.ReadAllText(file) : null;
         }, "open SelectYesno button:1:Yes button:2:No", "disable SelectYesno 2", "/xiva set position group", "/xiva set roles off", "/xiva set unavailable off",

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Dalamud.Plugin;
 using XivAccess.Host;
 using Xunit;
@@ -15,7 +14,7 @@ public sealed class PluginWindowTests
         var saved = new List<bool?>();
         var output = PluginRun.Run(PluginRun.SampleGame, host =>
         {
-            var plugin = (DalamudPluginInterface)typeof(FrameworkHost).GetField("pluginInterface", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
+            var plugin = host.PluginInterface;
             plugin.UiBuilder.Draw += () => saved.Add((plugin.GetPluginConfig() as Configuration)?.SpeakRoles);
         }, "/xiva settings", "tick 3", "imgui activate", "tick 3", "open Inventory button:3:Sort", "tick 5");
 

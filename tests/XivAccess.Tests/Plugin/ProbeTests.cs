@@ -31,7 +31,7 @@ public sealed class ProbeTests
         {
             // The user picks the first entry as soon as the destination menu has focus.
             var chosen = false;
-            CommandTests.PluginInterface(host).UiBuilder.Draw += () =>
+            host.PluginInterface.UiBuilder.Draw += () =>
             {
                 var context = ImGui.GetCurrentContext().Handle;
                 if (!chosen && context->NavWindow != null && context->NavId != 0)
