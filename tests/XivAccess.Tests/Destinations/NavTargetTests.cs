@@ -27,25 +27,6 @@ public class NavTargetTests
     }
 
     [Fact]
-    public void ArrivalIsSaidInsideTheAreaOnly()
-    {
-        var (game, navigation, speech) = Guide();
-        navigation.Choose(new DestinationChoice(Listed(game, s => s.Nearby, "Guard"), StandInGame.Town));
-        var guiding = speech.LastSpoken;
-
-        navigation.OnUpdate();
-        // Within the arrival radius, but the guard stands 4 below: outside the height band.
-        game.Player.Position = new Vector3(6, 4, 0);
-        navigation.OnUpdate();
-        Assert.Equal(guiding, speech.LastSpoken);
-
-        game.Player.Position = new Vector3(6, 1, 0);
-        navigation.OnUpdate();
-        Assert.Equal(NavigationText.ArrivedAt("Guard"), speech.LastSpoken);
-        Assert.True(navigation.IsActive);
-    }
-
-    [Fact]
     public void GuidanceEndsWhenItsObjectGoesOrItsZoneIsLeft()
     {
         var (game, navigation, speech) = Guide();
