@@ -311,6 +311,8 @@ internal sealed partial class RouteGuide : IDisposable
         previousGrounded = grounded;
 
         var self = objects.LocalPlayer;
+        // An aetheryte's arrival is left to its guide: said once the player stands in its arrival area.
+        if (self != null) navigation.AnnounceGuidedArrival(destination, self.Position);
         if (self != null && navigation.WalkingGoalReached(destination, self.Position))
         {
             // The hold makes this Reset happen once on entering the arrival area. It is set after

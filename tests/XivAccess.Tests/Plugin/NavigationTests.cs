@@ -127,6 +127,16 @@ public sealed class NavigationTests
     }
 
     [Fact]
+    public void ReachingAnAetherytesArrivalAreaSaysSoOnce()
+    {
+        // No zone maps here: 3 yalms short of the aetheryte is inside its arrival area, and no whole-zone route is sought.
+        var output = PluginRun.Run(Town, "/xiva nav aetherytes", "imgui activate", "tick 3", "move 0 0 -37", "tick 3", "wait 10500", "tick 3");
+
+        Assert.Single(output.Split('\n'), line => line == "[speech] Near the aetheryte Aetheryte Plaza.");
+        Assert.DoesNotContain("I cannot work out a way", output);
+    }
+
+    [Fact]
     public void RouteGuidanceLeadsAroundAWall()
     {
         // Without the wall the route to the guard's arrival area is 6 yalms straight east.
