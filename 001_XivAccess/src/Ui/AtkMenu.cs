@@ -4,6 +4,22 @@ using FFXIVClientStructs.FFXIV.Component.GUI;
 
 namespace XivAccess.Ui;
 
+/// <summary>Which routes the position lookup may take.</summary>
+public enum PositionScope
+{
+    /// <summary>Every route, down to counting all named controls across the window.</summary>
+    List,
+
+    /// <summary>Every route except the whole-window count of named controls.</summary>
+    Subtree,
+
+    /// <summary>The setting's name for <see cref="List"/>: positions count the whole window.</summary>
+    Window = List,
+
+    /// <summary>The setting's name for <see cref="Subtree"/>: positions count the control's group.</summary>
+    Group = Subtree,
+}
+
 /// <summary>
 /// Works out where a control stands among its peers in a game window, and logs what was counted.
 /// </summary>

@@ -209,3 +209,14 @@ internal sealed class ArchiveLayoutWatcher
         }
     }
 }
+
+
+/// <summary>A snapshot for one archive: tiles with input, stored tiles and bytes, built tiles, busy time and the number of workers.</summary>
+internal sealed record MapObservation(string Root, int TilesWithInput, int StoredTiles, long StoredBytes, int BuiltTiles, double BusyMilliseconds, int Workers);
+
+/// <summary>A low and a high bound for an estimate; sums and products combine the bounds pairwise.</summary>
+internal readonly record struct EstimateRange(double Low, double High)
+{
+    public static EstimateRange operator +(EstimateRange a, EstimateRange b) => new(a.Low + b.Low, a.High + b.High);
+    public EstimateRange Times(EstimateRange other) => new(Low * other.Low, High * other.High);
+}
