@@ -119,12 +119,15 @@ public sealed class AudioTests : IDisposable
     [Fact]
     public void RenderersRefuseARendererThatIsNotThePinnedSteamAudio()
     {
-        // The shipped renderer is a stand-in, so the SHA-256 pin of Steam Audio refuses it before
+        // A renderer that is not the pinned Steam Audio build is refused by its SHA-256 before
         // anything is loaded, for the beacon and for world sound alike.
+        var unpinned = Directory.CreateDirectory(Path.Combine(folder, "unpinned")).FullName;
+        File.Copy(Path.Combine(PluginFolder, "pathfinder.wav"), Path.Combine(unpinned, "pathfinder.wav"));
+        File.WriteAllBytes(Path.Combine(unpinned, "phonon.dll"), [0x4D, 0x5A]);
         var journalPath = Path.Combine(folder, "journal.log");
         using (var journal = new Journal(journalPath))
         {
-            var beacon = new Beacon(PluginFolder, journal, new NavRoute());
+            var beacon = new Beacon(unpinned, journal, new NavRoute());
             Assert.Equal("phonon.hash", Assert.Throws<BeaconAudioException>(beacon.Start).Code);
             Assert.True(beacon.HasFailed);
             Assert.Null(beacon.Tone);
@@ -133,7 +136,7 @@ public sealed class AudioTests : IDisposable
         }
         Assert.Contains("[beacon.failure:phonon.hash]", File.ReadAllText(journalPath));
 
-        Assert.Equal("phonon.hash", Assert.Throws<BeaconAudioException>(() => new WorldSpatialRenderer(PluginFolder, new NavRoute())).Code);
+        Assert.Equal("phonon.hash", Assert.Throws<BeaconAudioException>(() => new WorldSpatialRenderer(unpinned, new NavRoute())).Code);
         // A bad tone is refused before the renderer is even looked at.
         Assert.Equal("tone.missing", Assert.Throws<BeaconAudioException>(() => new WorldSpatialRenderer(folder, new NavRoute())).Code);
     }

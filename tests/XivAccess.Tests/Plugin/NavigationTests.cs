@@ -152,16 +152,19 @@ public sealed class NavigationTests
     }
 
     [Fact]
-    public void TheBeaconAndWorldSoundsRefuseTheUnpinnedRenderer()
+    public void TheBeaconAndWorldSoundsStopWithoutTheRenderer()
     {
         // With the controller driving the game, a chosen destination starts the beacon; people nearby start the
-        // world sounds. Both drivers load the Steam Audio renderer, whose stand-in fails its SHA-256 pin here.
+        // world sounds. Both drivers load the Steam Audio renderer, which is not beside the plugin here.
         var output = PluginRun.Run(Town, "imgui gamepad off", "/xiva nav nearby", "imgui activate", "tick 30", "wait 500", "tick 5", "/xiva status");
 
         Assert.Contains("[speech] World sounds have stopped after an error.", output);
         // Said as "could not start" or "has lost", as the start's outcome or the beacon's own failure is seen first.
         Assert.Matches(@"\[speech\] Xiv Access (could not start|has lost) the navigation beacon\. Directions and distances still work\.", output);
         Assert.Contains("; beacon failed this session;", output);
+        var journal = PluginJournal.Read();
+        Assert.Contains("[beacon.failure:phonon.missing] BeaconAudioException: phonon.dll is not beside the plugin", journal);
+        Assert.Contains("[world.audio] failed to start: BeaconAudioException: phonon.dll is not beside the plugin", journal);
     }
 
     [Fact]
