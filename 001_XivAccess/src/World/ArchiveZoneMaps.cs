@@ -46,8 +46,6 @@ internal sealed class ArchiveZoneMaps : IDisposable
     private Task? estimating;
     private ArchiveMapEstimate.RootShape[]? shapes;
     private (DateTime At, List<(string Root, long Bytes, DateTime LastUsedUtc)> Zones)? storedZones;
-    private int tilesNoted;
-    private double tileMilliseconds;
     private bool disposed;
 
     public ArchiveZoneMaps(IArchiveFileSource source, IArchiveRootCatalog catalog, Action<string> report, Configuration config,
@@ -314,15 +312,6 @@ internal sealed class ArchiveZoneMaps : IDisposable
             return config.MapsPreparePaused || prepareStopped || Volatile.Read(ref plans) > 0
                 || Current is { State: ZoneMapState.Building } ? 0 : Workers;
         return moving || Volatile.Read(ref plans) > 0 ? 1 : Workers;
-    }
-
-    public void NoteTile(double milliseconds)
-    {
-        lock (gate)
-        {
-            tilesNoted++;
-            tileMilliseconds += milliseconds;
-        }
     }
 
     public void OnMapFinished(ZoneMap map, TimeSpan elapsed)

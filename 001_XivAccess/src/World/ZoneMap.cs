@@ -705,7 +705,6 @@ internal sealed partial class ZoneMap
                 busyMilliseconds += milliseconds;
                 worstTileMilliseconds = Math.Max(worstTileMilliseconds, milliseconds);
             }
-            owner.NoteTile(milliseconds);
         }
         finally
         {
