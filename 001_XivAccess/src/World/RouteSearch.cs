@@ -1455,7 +1455,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
     }
 }
 
-public enum RouteSearchState
+internal enum RouteSearchState
 {
     /// <summary>Nothing has been asked yet.</summary>
     Idle,
@@ -1465,5 +1465,5 @@ public enum RouteSearchState
     Finished,
 }
 
-public sealed record RouteStats(int NodesExpanded, int NodesDiscovered, int EdgesCertified, int EdgesRejected, int Indeterminate, int StepsEvaluated, long QueriesUsed,
+internal sealed record RouteStats(int NodesExpanded, int NodesDiscovered, int EdgesCertified, int EdgesRejected, int Indeterminate, int StepsEvaluated, long QueriesUsed,
     int Slices, double Milliseconds, int Merges, float LargestMergedHeight);

@@ -1,6 +1,7 @@
 using System;
 using FFXIVClientStructs.FFXIV.Client.UI;
 using FFXIVClientStructs.FFXIV.Component.GUI;
+using XivAccess.PluginUi;
 
 namespace XivAccess.Ui.Screens;
 
@@ -111,7 +112,7 @@ internal sealed partial class ArmouryBoard : IAddonHandler
         {
             // An empty slot draws no content icon and has no tooltip to be named by.
             if (string.IsNullOrWhiteSpace(announcement.Label))
-                announcement.Label = "empty";
+                announcement.Label = AccessibilityText.ItemSlot;
             return;
         }
 
