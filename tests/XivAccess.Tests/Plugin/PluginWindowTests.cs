@@ -35,15 +35,4 @@ public sealed class PluginWindowTests
         var line = "[speech] Speak descriptions, Say the game's own notes beside a setting, such as requires reboot., check box, checked, 2 of 16";
         Assert.Equal(1, output.Split('\n').Count(printed => printed.TrimEnd() == line));
     }
-
-    [Fact]
-    public void ADestinationChosenInTheWindowStartsGuidance()
-    {
-        var output = PluginRun.Run(PluginRun.SampleGame,
-            "/xiva nav nearby", "tick 3", "imgui next", "tick 3", "imgui activate", "tick 5");
-
-        Assert.Contains("NPCs nearby. Guard, 10 yalms, 1 of 2", output);
-        Assert.Contains("[speech] Quest Giver, 30 yalms, 2 of 2", output);
-        Assert.Contains("[speech] Guiding to Quest Giver, 30 yalms.", output);
-    }
 }

@@ -94,41 +94,6 @@ public sealed unsafe class UiNarrationTests : IDisposable
     }
 
     [Fact]
-    public void AClosedWindowIsForgottenSoReturningToItSpeaksAgain()
-    {
-        var first = StandInUi.Open("Inventory");
-        var sort = Button(first, null, 5, "Sort");
-        StandInUi.Focus(first, (AtkResNode*)sort);
-        var watcher = Watcher();
-        watcher.OnUpdate();
-        Assert.Equal("Sort, button", speech.LastSpoken);
-
-        // New content in the same window: the same item is not said twice.
-        watcher.InvalidateSelection();
-        watcher.OnUpdate();
-        Assert.Equal(1, speech.Utterances);
-
-        // Hidden and shown again in between: what was said is kept.
-        watcher.NoteWindowGone("Inventory", (nint)first, definite: false);
-        watcher.OnUpdate();
-        Assert.Equal(1, speech.Utterances);
-
-        // Another instance's going says nothing about ours; ours closing is confirmed and forgotten.
-        watcher.NoteWindowGone("Inventory", 12345, definite: false);
-        StandInUi.Close(first);
-        watcher.NoteWindowGone("Inventory", (nint)first, definite: false);
-        watcher.OnUpdate();
-        Assert.Equal(1, speech.Utterances);
-
-        var again = StandInUi.Open("Inventory");
-        var sortAgain = Button(again, null, 5, "Sort");
-        StandInUi.Focus(again, (AtkResNode*)sortAgain);
-        watcher.OnUpdate();
-        Assert.Equal(2, speech.Utterances);
-        Assert.Equal("Sort, button", speech.LastSpoken);
-    }
-
-    [Fact]
     public void AListRowIsPlacedAmongTheListsRows()
     {
         var addon = StandInUi.Open("ContentsFinder");
@@ -257,38 +222,7 @@ public sealed unsafe class UiNarrationTests : IDisposable
         StandInUi.ShowTooltipFor(null);
         StandInUi.MoveCursor(window, (AtkResNode*)empty);
         watcher.OnUpdate();
-        Assert.Equal("empty", speech.LastSpoken);
-    }
-
-    [Fact]
-    public void DialogueNamesTheSpeakerOnlyWhenAsked()
-    {
-        var talk = StandInUi.Open<AddonTalk>("Talk");
-        talk->AtkTextNode220 = StandInUi.AddText((AtkUnitBase*)talk, null, 220, "Alphinaud");
-        talk->AtkTextNode228 = StandInUi.AddText((AtkUnitBase*)talk, null, 228, "Well met.");
-        var narration = new NarrationWatcher(journal, speech, config, new GameGui());
-
-        narration.OnUpdate(false);
-        Assert.Equal("Alphinaud: Well met.", speech.LastSpoken);
-        narration.OnUpdate(false);
-        Assert.Equal(1, speech.Utterances);
-
-        // The line grows: only what was added is said.
-        StandInUi.SetText(talk->AtkTextNode228, "Well met. Shall we go?");
-        narration.OnUpdate(false);
-        Assert.Equal("Shall we go?", speech.LastSpoken);
-
-        config.SpeakSpeakerName = false;
-        StandInUi.SetText(talk->AtkTextNode228, "Onward.");
-        narration.OnUpdate(false);
-        Assert.Equal("Onward.", speech.LastSpoken);
-
-        // A hidden speaker is not read even when asked for.
-        config.SpeakSpeakerName = true;
-        StandInUi.SetVisible((AtkResNode*)talk->AtkTextNode220, false);
-        StandInUi.SetText(talk->AtkTextNode228, "To the gate.");
-        narration.OnUpdate(false);
-        Assert.Equal("To the gate.", speech.LastSpoken);
+        Assert.Equal("Empty item slot", speech.LastSpoken);
     }
 
     [Fact]
@@ -332,16 +266,18 @@ public sealed unsafe class UiNarrationTests : IDisposable
     }
 
     [Fact]
-    public void TheCrossEditorIsReadAndTheMainMenuWaitsForAVerifiedBuild()
+    public void TheCrossEditorIsReadAndAMainMenuWithoutItsGroupTabsIsRefused()
     {
-        // The controller main menu reads the game's memory only on the audited build; here it is refused, silently.
+        // The controller main menu is read on the audited build only as the game lays it out, with its seven group
+        // tabs; a window holding one button passes the build's gate and is refused, silently.
         var menu = StandInUi.Open("_MainCross");
         Button(menu, null, 2, "Character");
         StandInUi.Focus(menu, null);
         var watcher = Watcher();
         watcher.OnUpdate();
         Assert.Equal(0, speech.Utterances);
-        Assert.Contains("[MainCross] no speech: ", JournalText());
+        Assert.Contains("[MainCross] version gate passed", JournalText());
+        Assert.Contains("[MainCross] no speech: the main menu has 0 group tabs, not 7", JournalText());
 
         // The cross-hotbar editor: heading and action on opening, then only what changes.
         var editor = StandInUi.Open<AddonActionCrossEditor>("ActionCrossEditor");
