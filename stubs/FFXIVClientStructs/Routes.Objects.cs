@@ -1,6 +1,6 @@
 // Stand-in for the game's object and movement structures: the character (with its movement
 // controller, timeline container and flags), the battle character and the control instance, at
-// the offsets the plugin reads (a character's render flags are its game object's). The host allocates a character with Character.Allocate, sets its
+// the offsets the plugin reads (a character's render flags are its game object's). The host allocates the player with BattleChara.Allocate, sets its
 // fields, and hands the address to the stand-in framework's game object.
 using System.Runtime.InteropServices;
 
@@ -61,6 +61,14 @@ namespace FFXIVClientStructs.FFXIV.Client.Game.Character
     {
         [FieldOffset(0)] public Character Character;
         [FieldOffset(0x1000)] public StatusManager StatusManager;
+
+        /// <summary>A battle character of the stand-in game (the player): its character walking as Character.Allocate's, no statuses.</summary>
+        public static BattleChara* Allocate()
+        {
+            var chara = (BattleChara*)NativeMemory.AllocZeroed((nuint)sizeof(BattleChara));
+            chara->Character.Timeline = (int*)NativeMemory.AllocZeroed(sizeof(int));
+            return chara;
+        }
     }
 }
 

@@ -14,7 +14,7 @@ using FFXIVClientStructs.FFXIV.Client.UI;
 using FFXIVClientStructs.FFXIV.Common.Component.BGCollision;
 using FFXIVClientStructs.FFXIV.Component.GUI;
 using Newtonsoft.Json.Linq;
-using Character = FFXIVClientStructs.FFXIV.Client.Game.Character.Character;
+using BattleChara = FFXIVClientStructs.FFXIV.Client.Game.Character.BattleChara;
 
 namespace XivAccess.Host;
 
@@ -32,8 +32,8 @@ internal sealed unsafe partial class StandInGame
         // One game at a time: what an earlier one left in the process-wide structures goes.
         StandInUi.Reset();
         CollisionScene.Clear();
-        // The player stands in game memory in its ordinary walking state, as the movement reads expect.
-        Player.Address = (nint)Character.Allocate();
+        // The player stands in game memory as a battle character in its ordinary walking state, as the movement and status reads expect.
+        Player.Address = (nint)BattleChara.Allocate();
         foreach (var box in root["collision"] ?? new JArray())
         {
             CollisionScene.AddBox(Vector(box["min"]!), Vector(box["max"]!));
