@@ -138,27 +138,51 @@ internal sealed partial class StandInGame
     }
 
     /// <summary>
-    /// Adds a sheet's rows, each a JSON object of its columns: text columns are strings, and a
-    /// reference to another sheet's row is that row's id.
+    /// Adds a sheet's rows, each a JSON object of its columns: text columns are strings, a reference
+    /// to another sheet's row is that row's id, and a list column is a JSON array. A sheet of no row
+    /// type is read by name as raw rows.
     /// </summary>
     private void AddRows(string sheetName, JArray rows)
     {
-        var rowType = typeof(IExcelRow).Assembly.GetTypes().Single(type => type.Name == sheetName && typeof(IExcelRow).IsAssignableFrom(type));
+        if (typeof(IExcelRow).Assembly.GetTypes().SingleOrDefault(type => type.Name == sheetName && typeof(IExcelRow).IsAssignableFrom(type)) is not { } rowType)
+        {
+            AddRawRows(sheetName, rows);
+            return;
+        }
         var add = typeof(ExcelModule).GetMethod(nameof(ExcelModule.Add))!.MakeGenericMethod(rowType);
         foreach (JObject row in rows)
         {
-            object value = Activator.CreateInstance(rowType)!;
-            foreach (var column in row.Properties())
-            {
-                var property = rowType.GetProperty(column.Name) ?? throw new InvalidDataException($"{sheetName} has no column {column.Name}");
-                property.SetValue(value, Column(property.PropertyType, column.Value));
-            }
-            add.Invoke(Data.Excel, [value]);
+            add.Invoke(Data.Excel, [Row(rowType, row)]);
         }
+    }
+
+    /// <summary>A row, or a structure within one (a JSON object of its fields).</summary>
+    private object Row(Type type, JObject fields)
+    {
+        object value = Activator.CreateInstance(type)!;
+        foreach (var column in fields.Properties())
+        {
+            var property = type.GetProperty(column.Name) ?? throw new InvalidDataException($"{type.Name} has no column {column.Name}");
+            property.SetValue(value, Column(property.PropertyType, column.Value));
+        }
+        return value;
     }
 
     private object? Column(Type type, JToken value)
     {
+        if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IReadOnlyList<>))
+        {
+            var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type.GenericTypeArguments))!;
+            foreach (var item in value)
+            {
+                list.Add(Column(type.GenericTypeArguments[0], item));
+            }
+            return list;
+        }
+        if (value is JObject fields)
+        {
+            return Row(type, fields);
+        }
         if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(RowRef<>))
         {
             return Activator.CreateInstance(type, Data.Excel, value.Value<uint>());
