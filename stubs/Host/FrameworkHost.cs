@@ -86,7 +86,11 @@ internal sealed class FrameworkHost : IDisposable
         }
     }
 
-    public void Dispose() => plugin.Dispose();
+    public void Dispose()
+    {
+        plugin.Dispose();
+        Game.Leave();
+    }
 
     /// <summary>Loads the plugin assembly from its folder and creates its IDalamudPlugin with the services its constructor asks for.</summary>
     private static IDalamudPlugin Load(string folder, object[] services)

@@ -46,6 +46,7 @@ internal sealed unsafe partial class StandInGame
         }
         LoadJobsCommands(root);
         LoadNavigation(root);
+        LoadLayout(root);
     }
 
     private partial string? ApplyMore(string verb, string[] words)

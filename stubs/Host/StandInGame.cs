@@ -81,6 +81,7 @@ internal sealed partial class StandInGame
                 return $"[game] the player faces {Player.Rotation} radians";
             case "territory":
                 ClientState.TerritoryType = ushort.Parse(words[0], CultureInfo.InvariantCulture);
+                EnterTerritory();
                 return $"[game] territory {ClientState.TerritoryType}";
             case "target":
                 Targets.Target = words.Length == 0 ? null : Objects.SearchById(ulong.Parse(words[0], CultureInfo.InvariantCulture));

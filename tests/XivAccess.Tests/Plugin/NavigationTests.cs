@@ -1,3 +1,6 @@
+using System.Numerics;
+using Lumina.Data.Parsing.Layer;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace XivAccess.Tests.Plugin;
@@ -47,16 +50,69 @@ public sealed class NavigationTests
 
     /// <summary>
     /// The made-up zone of the zone-map tests, with the player on its floor and an aetheryte beyond its
-    /// door; the game starts in no territory, so the test puts the zone's files in the archive first.
+    /// door, its active layout with filter key 3 and festival 5 in phase 1; the game starts in no
+    /// territory, so the test puts the zone's files in the archive first.
     /// </summary>
     private const string MadeUpZone = """
         {
           "player": { "name": "Player", "position": [5, 0, 10] },
           "objects": [ { "id": 1001, "baseId": 1001, "name": "Far Aetheryte", "kind": "Aetheryte", "position": [35, 0, 10] } ],
           "sheets": { "TerritoryType": [ { "RowId": 901, "Bg": "test/zone/fld/z1/level/z1" } ] },
+          "layout": { "filterKey": 3, "festivals": [ [5, 1] ] },
           "collision": [ { "min": [0, -1, 0], "max": [40, 0, 20] } ]
         }
         """;
+
+    /// <summary>
+    /// Four fields, each a scene of a base layout and a planmap: zone lines join 1 and 2, and 2 and 3; in 1 an NPC
+    /// holds a warp to 4, landing on a pop range there; quest markers in 3 and 4. No quest has a way in (the
+    /// QuestLinkMarkerSet sheet has no rows).
+    /// </summary>
+    private static string FourFields()
+    {
+        var game = JObject.Parse("""
+            {
+              "territory": 1,
+              "player": { "name": "Player", "position": [0, 0, 0] },
+              "sheets": {
+                "PlaceName": [ { "RowId": 10, "Name": "Low Field" }, { "RowId": 20, "Name": "Mid Field" }, { "RowId": 30, "Name": "High Field" }, { "RowId": 40, "Name": "Vault" } ],
+                "TerritoryType": [
+                  { "RowId": 1, "Bg": "ffxiv/fld/f1/level/f1", "PlaceName": 10 }, { "RowId": 2, "Bg": "ffxiv/fld/f2/level/f2", "PlaceName": 20 },
+                  { "RowId": 3, "Bg": "ffxiv/fld/f3/level/f3", "PlaceName": 30 }, { "RowId": 4, "Bg": "ffxiv/fld/f4/level/f4", "PlaceName": 40 }
+                ],
+                "Warp": [ { "RowId": 131073, "TerritoryType": 4, "PopRange": 41, "WarpCondition": 1, "WarpLogic": 1 } ],
+                "WarpCondition": [ { "RowId": 1 } ],
+                "ENpcBase": [ { "RowId": 1010, "ENpcData": [ 131073 ] } ]
+              },
+              "questMarkers": [
+                { "objective": 7, "label": "Lost Cat", "position": [10, 0, 0], "territory": 3 },
+                { "objective": 8, "label": "Sealed Door", "position": [0, 0, 0], "territory": 4 }
+              ],
+              "zoneLines": [
+                { "territory": 1, "instance": 11, "position": [0, 0, 40], "to": 2, "arrival": 21, "back": 12 },
+                { "territory": 2, "instance": 22, "position": [0, 0, -40], "to": 1, "arrival": 12, "back": 21 },
+                { "territory": 2, "instance": 23, "position": [0, 0, 40], "to": 3, "arrival": 31, "back": 24 },
+                { "territory": 3, "instance": 32, "position": [0, 0, -40], "to": 2, "arrival": 24, "back": 31 }
+              ],
+              "collision": [ { "min": [-60, -1, -60], "max": [60, 0, 60] } ]
+            }
+            """);
+        var files = new JObject();
+        for (var field = 1; field <= 4; field++)
+        {
+            var level = $"bg/ffxiv/fld/f{field}/level/";
+            ZoneMaps.MadeUpZone.Instance[] placed = field switch
+            {
+                1 => [new(LayerEntryType.EventNPC, 0x71, "warden", new(-10, 0, 0), Vector3.One, (record, _) => BitConverter.TryWriteBytes(record.AsSpan(0x30), 1010))],
+                4 => [new(LayerEntryType.PopRange, 41, "landing", new(0, 0, 5), Vector3.One, (_, _) => { })],
+                _ => [],
+            };
+            files[level + $"f{field}.lvb"] = Convert.ToBase64String(ZoneMaps.MadeUpZone.Scene(level + "bg.lgb", level + "planmap.lgb"));
+            files[level + "bg.lgb"] = Convert.ToBase64String(ZoneMaps.MadeUpZone.Layout("LGB1", "LGP1", 0, placed));
+        }
+        game["files"] = files;
+        return game.ToString();
+    }
 
     [Fact]
     public void NavOpensTheDestinationMenuOnEachCategoryWithItsEntries()
@@ -160,9 +216,11 @@ public sealed class NavigationTests
         // The maps are built on worker threads while the game runs; the settings window's route-map status line
         // (the navigation tab's last entry) says when the zone's map is ready.
         var output = PluginRun.Run(MadeUpZone, host => ZoneMaps.MadeUpZone.Add(host.Game.Data),
-            "territory 901", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "settings", "tick 2", "imgui down 16", "tick 2", "imgui down 7", "tick 2");
+            "/xiva set developer on", "territory 901", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "wait 1000", "tick 20", "settings", "tick 2", "imgui down 16", "tick 2", "imgui down 7", "tick 2");
 
         Assert.Contains("[speech] Route maps. This zone's map is ready., 8 of 8", output);
+        // The layer-selection watcher reads the game's territory and active layout, as the description gives them.
+        Assert.Contains("[map state] ready: territory 901, layout type 2, territory field 901, content 0, filter key 3, housing 0 variant 0, festivals [5/1,", PluginJournal.Read());
     }
 
     [Fact]
@@ -182,5 +240,19 @@ public sealed class NavigationTests
 
         Assert.Contains("[speech queued] Guard, 10 yalms, East", output);
         Assert.Contains("[speech queued] Mineral Deposit, 20 yalms, West", output);
+    }
+
+    [Fact]
+    public void GuidanceTwoZonesAwayGoesThroughTheZoneLinesAndArrives()
+    {
+        // The plan waits for the live layout of each field and for the warp's verdict, which needs the player's state.
+        var output = PluginRun.Run(FourFields(), "/xiva set developer on", "/xiva nav quests", "imgui activate", "tick 30", "wait 500", "tick 30",
+            "move 0 0 40", "territory 2", "move 0 0 -38", "tick 30", "wait 500", "tick 30", "move 0 0 40", "territory 3", "move 0 0 -38", "tick 10",
+            "move 10 0 0", "tick 10");
+
+        var journal = PluginJournal.Read();
+        Assert.Contains("[nav] from 1 towards 3: 2 by zone line, then 3 by zone line", journal);
+        Assert.Contains("[nav] 1 passages from 2 to 3;", journal);
+        Assert.Contains("[speech] Arrived at Lost Cat.", output);
     }
 }

@@ -170,10 +170,10 @@ internal static class MadeUpZone
         return bytes;
     }
 
-    /// <summary>A scene whose one external layer group is the base layout.</summary>
-    private static byte[] Scene(string layout)
+    /// <summary>A scene whose external layer groups are the layouts, the base layout first.</summary>
+    public static byte[] Scene(params string[] layouts)
     {
-        var head = new byte[100];
+        var head = new byte[96 + 4 * layouts.Length];
         Encoding.ASCII.GetBytes("LVB1").CopyTo(head, 0);
         Encoding.ASCII.GetBytes("SCN1").CopyTo(head, 12);
         // Scene section at 20: +8 external flag, +12 filter header, +20 layer group paths.
@@ -183,9 +183,13 @@ internal static class MadeUpZone
         Put(head, 88, 0);
         Put(head, 92, 0);
         Put(head, 40, 76);
-        Put(head, 44, 1);
-        Put(head, 96, 4);
-        var text = Encoding.UTF8.GetBytes(layout + "\0");
+        Put(head, 44, layouts.Length);
+        var text = new List<byte>();
+        for (var i = 0; i < layouts.Length; i++)
+        {
+            Put(head, 96 + 4 * i, 4 * layouts.Length + text.Count);
+            text.AddRange(Encoding.UTF8.GetBytes(layouts[i] + "\0"));
+        }
         return [.. head, .. text];
     }
 
@@ -193,7 +197,7 @@ internal static class MadeUpZone
     /// A layout (LGB1) or shared group (SGB1) of one layer holding the instances; the group header
     /// stands at byte 20, or <paramref name="groupOffset"/> past it for a shared group.
     /// </summary>
-    private static byte[] Layout(string magic, string section, int groupOffset, Instance[] instances)
+    public static byte[] Layout(string magic, string section, int groupOffset, Instance[] instances)
     {
         const int RecordSize = 0x58;
         var group = 20 + groupOffset;
