@@ -936,8 +936,8 @@ internal sealed class WarpPassages
         var holders = new Dictionary<(ObjectKind Kind, uint BaseId), HashSet<uint>>();
         var sets = this.excel.GetSheet<RawRow>(name: "QuestLinkMarkerSet");
         var markers = this.excel.GetSubrowSheet<RawSubrow>(name: "QuestLinkMarker");
-        RawRow? firstSet = sets.FirstOrDefault();
-        RawSubrow? firstMarker = markers.SelectMany(rows => rows).FirstOrDefault();
+        RawRow? firstSet = sets.Cast<RawRow?>().FirstOrDefault();
+        RawSubrow? firstMarker = markers.SelectMany(rows => rows).Cast<RawSubrow?>().FirstOrDefault();
         // The way-in sheets are checked only by their first row's column offsets. An empty sheet
         // also turns quest entrances off.
         if (firstSet is not { } set

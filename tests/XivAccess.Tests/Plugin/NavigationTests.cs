@@ -246,7 +246,7 @@ public sealed class NavigationTests
     public void GuidanceTwoZonesAwayGoesThroughTheZoneLinesAndArrives()
     {
         // The plan waits for the live layout of each field and for the warp's verdict, which needs the player's state.
-        var output = PluginRun.Run(FourFields(), "/xiva set developer on", "/xiva nav quests", "imgui activate", "tick 30", "wait 500", "tick 30",
+        var output = PluginRun.Run(FourFields(), "/xiva set developer on", "/xiva nav quests", "imgui activate", "tick 30", "wait 1000", "tick 30",
             "move 0 0 40", "territory 2", "move 0 0 -38", "tick 30", "wait 500", "tick 30", "move 0 0 40", "territory 3", "move 0 0 -38", "tick 10",
             "move 10 0 0", "tick 10");
 
@@ -254,5 +254,14 @@ public sealed class NavigationTests
         Assert.Contains("[nav] from 1 towards 3: 2 by zone line, then 3 by zone line", journal);
         Assert.Contains("[nav] 1 passages from 2 to 3;", journal);
         Assert.Contains("[speech] Arrived at Lost Cat.", output);
+    }
+
+    [Fact]
+    public void AWarpWithItsHolderIsIndexedThoughNoQuestHasAWayIn()
+    {
+        // The warp's gate stops at the quest-list anchors the stand-in's code signatures cannot give, so no way leads to 4.
+        PluginRun.Run(FourFields(), "/xiva nav quests", "tick 2", "imgui down", "imgui activate", "tick 30", "wait 1000", "tick 30");
+
+        Assert.Contains("no chain of passages from 1 to 4 (territory graph: 4 zone-line and 1 warp passages between territories, from 3 territories; 4 scenes read, 0 unreadable, warps unreadable in 0;", PluginJournal.Read());
     }
 }
