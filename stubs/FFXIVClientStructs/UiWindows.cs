@@ -2,6 +2,7 @@
 // hangs nodes, texts, pictures and components under it, moves the cursor, shows a tooltip and closes
 // the window again. Everything is allocated in native memory and registered with the unit manager,
 // where the plugin finds it as it finds the game's windows.
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using FFXIVClientStructs.FFXIV.Component.GUI;
@@ -22,10 +23,17 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
 
         /// <summary>Opens a window of type <typeparamref name="T"/> (an addon that starts with AtkUnitBase): ready, visible, with a root node.</summary>
         public static T* Open<T>(string name, ushort id = 0)
-            where T : unmanaged
+            where T : unmanaged => (T*)Open(name, id, sizeof(T));
+
+        /// <summary>Opens a window of its own addon type where one is declared here (AddonSelectOk for "SelectOk"), else a plain one.</summary>
+        public static AtkUnitBase* Open(string name, ushort id = 0) =>
+            Open(name, id, typeof(AtkUnitBase).Assembly.GetType($"{typeof(StandInUi).Namespace}.Addon{name}") is { IsValueType: true } own
+                ? (int)typeof(Unsafe).GetMethod(nameof(Unsafe.SizeOf))!.MakeGenericMethod(own).Invoke(null, null)!
+                : 0);
+
+        private static AtkUnitBase* Open(string name, ushort id, int size)
         {
-            var size = Math.Max(sizeof(T), sizeof(AtkUnitBase));
-            var addon = (AtkUnitBase*)NativeMemory.AllocZeroed((nuint)size);
+            var addon = (AtkUnitBase*)NativeMemory.AllocZeroed((nuint)Math.Max(size, sizeof(AtkUnitBase)));
             var bytes = Encoding.UTF8.GetBytes(name);
             for (var i = 0; i < bytes.Length && i < 31; i++)
             {
@@ -40,10 +48,8 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
             addon->IsReady = true;
             addon->IsVisible = true;
             AddTo(ref Manager->AllLoadedUnitsList, addon);
-            return (T*)addon;
+            return addon;
         }
-
-        public static AtkUnitBase* Open(string name, ushort id = 0) => Open<AtkUnitBase>(name, id);
 
         /// <summary>A plain container node under <paramref name="parent"/> (the window's root when null).</summary>
         public static AtkResNode* AddRes(AtkUnitBase* addon, AtkResNode* parent, uint id, float x = 0, float y = 0)
@@ -219,7 +225,8 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
         }
 
         // Hangs the node under its parent: a component's own nodes go on the component's tree, the rest
-        // on the parent's child chain. Each node is listed where GetNodeById looks for it.
+        // on the parent's child chain. Each node is listed where GetNodeById looks for it: in the nearest
+        // component above it, or else the window.
         private static void Attach(AtkUnitBase* addon, AtkResNode* parent, AtkResNode* node, float x, float y)
         {
             if (parent == null)
@@ -234,35 +241,34 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
             var owner = parent->GetAsAtkComponentNode();
             if (owner != null && owner->Component != null)
             {
-                ref var uld = ref owner->Component->UldManager;
-                Append(ref uld.RootNode, node);
-                uld.NodeList[uld.NodeListCount++] = node;
+                Append(ref owner->Component->UldManager.RootNode, node);
             }
             else
             {
                 Append(ref parent->ChildNode, node);
             }
-            // Nodes are also found through the window's own list, as its node ids are.
-            if (owner == null || owner->Component == null)
+            ref var list = ref addon->UldManager;
+            for (var up = parent; up != null; up = up->ParentNode)
             {
-                addon->UldManager.NodeList[addon->UldManager.NodeListCount++] = node;
+                if (up->GetAsAtkComponentNode() is var component && component != null && component->Component != null)
+                {
+                    list = ref component->Component->UldManager;
+                    break;
+                }
             }
+            list.NodeList[list.NodeListCount++] = node;
         }
 
-        private static void Append(ref AtkResNode* head, AtkResNode* node)
+        // As the game links them: the parent holds its last child, each child's PrevSiblingNode the one
+        // before it, and NextSiblingNode the one after.
+        private static void Append(ref AtkResNode* last, AtkResNode* node)
         {
-            if (head == null)
+            if (last != null)
             {
-                head = node;
-                return;
+                last->NextSiblingNode = node;
+                node->PrevSiblingNode = last;
             }
-            var last = head;
-            while (last->NextSiblingNode != null)
-            {
-                last = last->NextSiblingNode;
-            }
-            last->NextSiblingNode = node;
-            node->PrevSiblingNode = last;
+            last = node;
         }
 
         private static void AddTo(ref AtkUnitList list, AtkUnitBase* addon)
