@@ -559,7 +559,7 @@ public static unsafe partial class ImGuiHost
 
     /// <summary>
     /// Starts a frame: the frame count goes up, the last frame's items become what navigation
-    /// moves between, keys pressed last frame are let go, and a queued activation takes effect.
+    /// moves between, and a queued activation takes effect.
     /// </summary>
     public static void NewFrame()
     {
@@ -572,9 +572,14 @@ public static unsafe partial class ImGuiHost
         }
 
         CurrentItems.Clear();
-        Pressed.Clear();
         PendingMove = 0;
-        sliderStep = 0;
+        // Focus leaves a window that was not drawn in the last frame.
+        if (context->NavWindow != null && context->NavWindow->LastFrameActive < context->FrameCount - 1)
+        {
+            context->NavWindow = null;
+            context->NavId = 0;
+        }
+
         context->NavActivateId = context->NavActivatePressedId = context->NavActivateInputId = 0;
         if (context->NavNextActivateId != 0)
         {
@@ -605,6 +610,8 @@ public static unsafe partial class ImGuiHost
         }
 
         PendingMove = 0;
+        Pressed.Clear();
+        sliderStep = 0;
         context->CurrentWindow = null;
     }
 
@@ -680,8 +687,18 @@ public static unsafe partial class ImGuiHost
         }
     }
 
-    /// <summary>Presses a key or button for this frame.</summary>
-    public static void PressKey(ImGuiKey key) => Pressed.Add(key);
+    /// <summary>
+    /// Presses a key or button for this frame (between frames: for the next). Cancel (the gamepad's
+    /// cancel button or Escape) first lets go of the focused item.
+    /// </summary>
+    public static void PressKey(ImGuiKey key)
+    {
+        Pressed.Add(key);
+        if (key is ImGuiKey.GamepadFaceRight or ImGuiKey.Escape && RequireContext()->ActiveId == 0)
+        {
+            Context->NavId = 0;
+        }
+    }
 
     /// <summary>Activates the focused item in this frame: a button presses, a check box flips.</summary>
     public static void Activate(ImGuiInputSource source)
@@ -695,7 +712,7 @@ public static unsafe partial class ImGuiHost
         }
     }
 
-    /// <summary>Moves the focused slider a step (+1 right, -1 left) in this frame.</summary>
+    /// <summary>Moves the focused slider a step (+1 right, -1 left) in this frame (between frames: the next).</summary>
     public static void Adjust(int step, ImGuiInputSource source)
     {
         var context = RequireContext();

@@ -134,11 +134,11 @@ public sealed class NavigationTests
 
         Assert.Contains("route: guiding along a 13 yalm route (sounding);", output);
 
-        // Walled in, the guide says it found no way and reopens the destination menu.
+        // Walled in, the guide says it found no way and reopens the destination menu, named again.
         var walledIn = PluginRun.Run(Town, "wall 2 0 -3 3 3 3", "wall -3 0 -3 -2 3 3", "wall -3 0 2 3 3 3", "wall -3 0 -3 3 3 -2",
             "/xiva nav nearby", "imgui activate", "tick 600");
         var failed = walledIn.IndexOf("[speech] I cannot work out a way to Guard.", StringComparison.Ordinal);
-        Assert.True(failed > 0 && walledIn.IndexOf("[speech] NPCs nearby. Guard, 10 yalms East, 1 of 2", failed, StringComparison.Ordinal) > failed, walledIn);
+        Assert.True(failed > 0 && walledIn.IndexOf("[speech] Where to?. NPCs nearby. Guard, 10 yalms East, 1 of 2", failed, StringComparison.Ordinal) > failed, walledIn);
     }
 
     [Fact]
