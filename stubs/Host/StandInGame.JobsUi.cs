@@ -36,11 +36,21 @@ internal sealed unsafe partial class StandInGame
                 }
                 return $"[game] {(speaker.Length > 0 ? speaker + " says" : "the dialogue box shows")}: {line}";
             case "text":
-                // text <window> <node id> <text>: a text (or a button's text) of an open window changes
-                var node = (AtkResNode*)nodes[(words[0], uint.Parse(words[1], CultureInfo.InvariantCulture))];
-                var textNode = node->Type == NodeType.Text ? (AtkTextNode*)node : ((AtkComponentButton*)((AtkComponentNode*)node)->Component)->ButtonTextNode;
-                StandInUi.SetText(textNode, string.Join(' ', words.Skip(2)).Replace('_', ' '));
-                Raise(AddonEvent.PostRefresh, words[0]);
+                // text <window> <node id> <text>: a text (a component's text, a text input's contents) of an open window changes
+                var id = uint.Parse(words[1], CultureInfo.InvariantCulture);
+                var node = (AtkResNode*)nodes[(words[0], id)];
+                var component = node->GetAsAtkComponentNode() == null ? null : ((AtkComponentNode*)node)->Component;
+                var said = string.Join(' ', words.Skip(2)).Replace('_', ' ');
+                if (component != null && component->ComponentKind == ComponentType.TextInput)
+                {
+                    // Typed into: the window is not refreshed.
+                    ((AtkComponentTextInput*)component)->Text.SetString(said);
+                }
+                else
+                {
+                    StandInUi.SetText(component == null ? (AtkTextNode*)node : component->GetTextNodeById(id * 100), said);
+                    Raise(AddonEvent.PostRefresh, words[0]);
+                }
                 return $"[game] {words[0]} node {words[1]} reads {string.Join(' ', words.Skip(2))}";
             case "hp":
                 // hp <object id | player> <current health>

@@ -83,30 +83,60 @@ internal sealed unsafe partial class StandInGame
         }
     }
 
+    private static readonly Dictionary<string, ComponentType> Components = new()
+    {
+        ["button"] = ComponentType.Button, ["check"] = ComponentType.CheckBox, ["checked"] = ComponentType.CheckBox,
+        ["input"] = ComponentType.TextInput, ["base"] = ComponentType.Base, ["canvas"] = ComponentType.JournalCanvas,
+    };
+
     private static JObject Node(string word)
     {
         var parts = word.Split(':', 3);
         return new JObject { ["kind"] = parts[0], ["id"] = uint.Parse(parts[1], CultureInfo.InvariantCulture), ["text"] = parts.Length > 2 ? parts[2].Replace('_', ' ') : string.Empty };
     }
 
-    /// <summary>Opens a window: buttons (a button component with its text) and plain texts, each at its own row; the first button takes focus.</summary>
+    /// <summary>
+    /// Opens a window: plain texts and components (button, check box, ticked check box, text input, plain
+    /// component, journal canvas; each with its text), each at its own row; the first component takes focus.
+    /// A group (on the root, or in the node its text names) holds the nodes after it (group 0: the root again).
+    /// </summary>
     private void Open(JObject description)
     {
         var name = (string)description["name"]!;
         var addon = StandInUi.Open(name);
         windows[name] = (nint)addon;
         AtkResNode* first = null;
+        AtkResNode* group = null;
         var row = 0;
         foreach (var node in description["nodes"] ?? new JArray())
         {
             var id = node.Value<uint>("id");
             var text = node.Value<string>("text") ?? string.Empty;
+            var kind = node.Value<string>("kind") ?? "text";
             AtkResNode* made;
-            if (node.Value<string>("kind") == "button")
+            if (kind == "group")
             {
-                var button = StandInUi.AddComponent(addon, null, id, ComponentType.Button, 0, row * 20);
-                ((AtkComponentButton*)button->Component)->ButtonTextNode = StandInUi.AddText(addon, (AtkResNode*)button, id * 100, text);
-                made = (AtkResNode*)button;
+                group = id == 0 ? null : StandInUi.AddRes(addon, text.Length > 0 ? (AtkResNode*)nodes[(name, uint.Parse(text, CultureInfo.InvariantCulture))] : null, id);
+                nodes[(name, id)] = (nint)group;
+                continue;
+            }
+            if (Components.TryGetValue(kind, out var type))
+            {
+                var component = StandInUi.AddComponent(addon, group, id, type, 0, row * 20);
+                if (type == ComponentType.TextInput)
+                {
+                    ((AtkComponentTextInput*)component->Component)->Text.SetString(text);
+                }
+                else
+                {
+                    var label = StandInUi.AddText(addon, (AtkResNode*)component, id * 100, text);
+                    if (type != ComponentType.Base)
+                    {
+                        ((AtkComponentButton*)component->Component)->ButtonTextNode = label;
+                        ((AtkComponentButton*)component->Component)->IsChecked = kind == "checked";
+                    }
+                }
+                made = (AtkResNode*)component;
                 if (first == null)
                 {
                     first = made;
@@ -114,7 +144,7 @@ internal sealed unsafe partial class StandInGame
             }
             else
             {
-                made = (AtkResNode*)StandInUi.AddText(addon, null, id, text, 0, row * 20);
+                made = (AtkResNode*)StandInUi.AddText(addon, group, id, text, 0, row * 20);
             }
             nodes[(name, id)] = (nint)made;
             row++;

@@ -18,6 +18,16 @@ public sealed class NarrationTests
     }
 
     [Fact]
+    public void AStatIsNumberedAmongTheStatsOfItsGroup()
+    {
+        var output = PluginRun.Run(PluginRun.SampleGame,
+            "open CharacterStatus group:10 base:11:Strength base:12:Dexterity base:13:Vitality", "tick 5", "focus CharacterStatus 12", "tick 5");
+
+        Assert.Contains("[speech] Strength, 1 of 3", output);
+        Assert.Contains("[speech] Dexterity, 2 of 3", output);
+    }
+
+    [Fact]
     public void TheYesNoHandlerSpeaksOnlyWhatChangedInItsPrompt()
     {
         var output = PluginRun.Run(PluginRun.SampleGame,
