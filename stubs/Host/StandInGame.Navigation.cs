@@ -119,9 +119,15 @@ internal sealed unsafe partial class StandInGame
         BitConverter.TryWriteBytes(bytes.AsSpan(at + 8), value.Z);
     }
 
+    private static readonly Dictionary<string, ImGuiKey> ImGuiKeys = new()
+    {
+        ["l1"] = ImGuiKey.GamepadL1, ["r1"] = ImGuiKey.GamepadR1, ["cancel"] = ImGuiKey.GamepadFaceRight, ["escape"] = ImGuiKey.Escape,
+    };
+
     /// <summary>
     /// imgui down|up [n]: moves focus n items (1 by default) in the focused ImGui window, among the
-    /// items of the last frame; imgui activate: the focused item acts in the next frame; imgui gamepad on|off.
+    /// items of the last frame; imgui activate: the focused item acts in the next frame; imgui left|right:
+    /// the focused slider steps; imgui l1|r1|cancel|escape: that key is pressed in the next frame; imgui gamepad on|off.
     /// </summary>
     private static string? ApplyImGui(string verb, string[] words)
     {
@@ -154,12 +160,26 @@ internal sealed unsafe partial class StandInGame
             ImGuiP.ActivateItem(context->NavId);
             return "[game] the focused ImGui item is activated";
         }
+        if (words[0] is "left" or "right")
+        {
+            ImGuiHost.Adjust(words[0] == "right" ? 1 : -1, ImGuiInputSource.Keyboard);
+            return $"[game] the focused ImGui slider steps {words[0]}";
+        }
+        if (ImGuiKeys.TryGetValue(words[0], out var key))
+        {
+            ImGuiHost.PressKey(key);
+            return $"[game] {words[0]} is pressed";
+        }
         var items = ImGuiHost.ItemsOf(context->NavWindow);
         var step = (words.Length > 1 ? int.Parse(words[1], CultureInfo.InvariantCulture) : 1) * (words[0] is "up" or "prev" ? -1 : 1);
         var at = items.ToList().IndexOf(context->NavId);
-        if (items.Count == 0 || words[0] is not ("down" or "up" or "next" or "prev"))
+        if (words[0] is not ("down" or "up" or "next" or "prev"))
         {
             return null;
+        }
+        if (items.Count == 0)
+        {
+            return "[game] the focused ImGui window has no items: focus stays";
         }
         ImGuiHost.Focus(context->NavWindow, items[Math.Clamp(at + step, 0, items.Count - 1)], ImGuiInputSource.Keyboard);
         return $"[game] ImGui focus moves {words[0]} {Math.Abs(step)}";

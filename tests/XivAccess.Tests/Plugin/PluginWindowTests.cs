@@ -37,6 +37,16 @@ public sealed class PluginWindowTests
     }
 
     [Fact]
+    public void CancelClosesTheSettingsWindowWhichIsNamedAgainWhenReopened()
+    {
+        var output = PluginRun.Run(PluginRun.SampleGame, "/xiva settings", "tick 3", "imgui cancel", "tick 3", "/xiva settings", "tick 3");
+
+        // Closed by cancel, so the command opens it again rather than closing it.
+        Assert.DoesNotContain("settings window closed", output);
+        Assert.Equal(2, output.Split('\n').Count(printed => printed.StartsWith("[speech] XivAccess. What XivAccess says about a control.", StringComparison.Ordinal)));
+    }
+
+    [Fact]
     public void ADestinationChosenInTheWindowStartsGuidance()
     {
         var output = PluginRun.Run(PluginRun.SampleGame,
