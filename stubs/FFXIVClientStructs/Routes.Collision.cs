@@ -217,6 +217,9 @@ namespace FFXIVClientStructs.FFXIV.Common.Component.BGCollision
         /// <summary>The ordinary walkable, blocking material: bit 13.</summary>
         public const ulong Ground = 0x2000;
 
+        /// <summary>A wall: blocking as the ground is, with the wall bit (14) the plugin's sonar listens for.</summary>
+        public const ulong Wall = Ground | 0x4000;
+
         /// <summary>Virtual-table offsets of the collider classes in the audited client build.</summary>
         private static readonly Dictionary<ColliderType, nint> VirtualTables = new()
         {

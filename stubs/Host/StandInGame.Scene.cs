@@ -36,7 +36,7 @@ internal sealed unsafe partial class StandInGame
         Player.Address = (nint)Character.Allocate();
         foreach (var box in root["collision"] ?? new JArray())
         {
-            CollisionScene.AddBox(Vector(box["min"]!), Vector(box["max"]!));
+            CollisionScene.AddBox(Vector(box["min"]!), Vector(box["max"]!), box.Value<bool?>("wall") == true ? CollisionScene.Wall : CollisionScene.Ground);
         }
         CollisionScene.SetStreamingSphere(Player.Position, 500);
         Aim(Player.Rotation);
@@ -76,7 +76,7 @@ internal sealed unsafe partial class StandInGame
                 Aim(float.Parse(words[0], CultureInfo.InvariantCulture));
                 return $"[game] the camera looks along {words[0]} radians";
             case "wall":
-                CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()));
+                CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()), CollisionScene.Wall);
                 return "[game] a wall is added";
             default:
                 return ApplyJobsUi(verb, words) ?? ApplyImGui(verb, words) ?? ApplyJobsCommands(verb, words);
