@@ -81,7 +81,14 @@ internal sealed class FrameworkHost : IDisposable
                 pluginInterface.UiBuilder.RaiseOpenMainUi();
                 break;
             default:
-                Console.WriteLine(Game.Apply(words[0].ToLowerInvariant(), words.Length > 1 ? words[1] : string.Empty));
+                try
+                {
+                    Console.WriteLine(Game.Apply(words[0].ToLowerInvariant(), words.Length > 1 ? words[1] : string.Empty));
+                }
+                catch (KeyNotFoundException)
+                {
+                    Console.WriteLine("[host] no such window, node or object: " + line);
+                }
                 break;
         }
     }

@@ -73,13 +73,14 @@ internal sealed unsafe partial class StandInGame
                 Chat.Post((XivChatType)ushort.Parse(words[0], CultureInfo.InvariantCulture), string.Join(' ', words.Skip(1)));
                 return "[game] chat message posted";
             case "camera":
-                Aim(float.Parse(words[0], CultureInfo.InvariantCulture));
+                // camera <radians> [first]: first person, or else third
+                Aim(float.Parse(words[0], CultureInfo.InvariantCulture), words.Length > 1 && words[1] == "first" ? CameraZoomMode.FirstPerson : CameraZoomMode.ThirdPerson);
                 return $"[game] the camera looks along {words[0]} radians";
             case "wall":
                 CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()), CollisionScene.Wall);
                 return "[game] a wall is added";
             default:
-                return ApplyJobsUi(verb, words) ?? ApplyImGui(verb, words) ?? ApplyJobsCommands(verb, words);
+                return ApplyJobsUi(verb, words) ?? ApplyImGui(verb, words) ?? ApplyJobsCommands(verb, words) ?? ApplyInputs(verb, words);
         }
     }
 
@@ -161,10 +162,10 @@ internal sealed unsafe partial class StandInGame
         AddonLifecycle.Raise(type, new AddonArgs { AddonName = window, Addon = new AtkUnitBasePtr(windows.GetValueOrDefault(window)) });
 
     /// <summary>Puts the player's camera behind the player, looking along <paramref name="yaw"/> (0 looks south, +Z).</summary>
-    private void Aim(float yaw)
+    private void Aim(float yaw, CameraZoomMode mode = CameraZoomMode.ThirdPerson)
     {
         var forward = new Vector3(MathF.Sin(yaw), 0, MathF.Cos(yaw));
-        CameraManager.Aim(Player.Position - forward * 5 + Vector3.UnitY * 2, forward, CameraZoomMode.ThirdPerson);
+        CameraManager.Aim(Player.Position - forward * 5 + Vector3.UnitY * 2, forward, mode);
     }
 
     private static Vector3 Vector(JToken value) => new(value[0]!.Value<float>(), value[1]!.Value<float>(), value[2]!.Value<float>());

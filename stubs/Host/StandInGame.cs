@@ -64,8 +64,12 @@ internal sealed partial class StandInGame
 
     public DataManager Data { get; } = new();
 
-    /// <summary>Ends a frame of the game.</summary>
-    public void EndFrame() => Gamepad.EndFrame();
+    /// <summary>Ends a frame of the game: the UI sounds played in it are printed.</summary>
+    public void EndFrame()
+    {
+        Gamepad.EndFrame();
+        PrintSounds();
+    }
 
     /// <summary>Applies one typed game change, and says what it did.</summary>
     public string Apply(string verb, string rest)
