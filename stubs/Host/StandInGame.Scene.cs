@@ -36,7 +36,7 @@ internal sealed unsafe partial class StandInGame
         Player.Address = (nint)BattleChara.Allocate();
         foreach (var box in root["collision"] ?? new JArray())
         {
-            CollisionScene.AddBox(Vector(box["min"]!), Vector(box["max"]!));
+            CollisionScene.AddBox(Vector(box["min"]!), Vector(box["max"]!), box.Value<bool?>("wall") == true ? CollisionScene.Wall : CollisionScene.Ground);
         }
         CollisionScene.SetStreamingSphere(Player.Position, 500);
         Aim(Player.Rotation);
@@ -74,15 +74,22 @@ internal sealed unsafe partial class StandInGame
                 Chat.Post((XivChatType)ushort.Parse(words[0], CultureInfo.InvariantCulture), string.Join(' ', words.Skip(1)));
                 return "[game] chat message posted";
             case "camera":
-                Aim(float.Parse(words[0], CultureInfo.InvariantCulture));
+                // camera <radians> [first]: first person, or else third
+                Aim(float.Parse(words[0], CultureInfo.InvariantCulture), words.Length > 1 && words[1] == "first" ? CameraZoomMode.FirstPerson : CameraZoomMode.ThirdPerson);
                 return $"[game] the camera looks along {words[0]} radians";
             case "wall":
-                CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()));
+                CollisionScene.AddBox(Vector(words), Vector(words.Skip(3).ToArray()), CollisionScene.Wall);
                 return "[game] a wall is added";
             default:
-                return ApplyJobsUi(verb, words) ?? ApplyImGui(verb, words) ?? ApplyJobsCommands(verb, words);
+                return ApplyJobsUi(verb, words) ?? ApplyImGui(verb, words) ?? ApplyJobsCommands(verb, words) ?? ApplyInputs(verb, words);
         }
     }
+
+    private static readonly Dictionary<string, ComponentType> Components = new()
+    {
+        ["button"] = ComponentType.Button, ["check"] = ComponentType.CheckBox, ["checked"] = ComponentType.CheckBox,
+        ["input"] = ComponentType.TextInput, ["base"] = ComponentType.Base, ["canvas"] = ComponentType.JournalCanvas,
+    };
 
     private static JObject Node(string word)
     {
@@ -90,24 +97,48 @@ internal sealed unsafe partial class StandInGame
         return new JObject { ["kind"] = parts[0], ["id"] = uint.Parse(parts[1], CultureInfo.InvariantCulture), ["text"] = parts.Length > 2 ? parts[2].Replace('_', ' ') : string.Empty };
     }
 
-    /// <summary>Opens a window: buttons (a button component with its text) and plain texts, each at its own row; the first button takes focus.</summary>
+    /// <summary>
+    /// Opens a window: plain texts and components (button, check box, ticked check box, text input, plain
+    /// component, journal canvas; each with its text), each at its own row; the first component takes focus.
+    /// A group (on the root, or in the node its text names) holds the nodes after it (group 0: the root again).
+    /// </summary>
     private void Open(JObject description)
     {
         var name = (string)description["name"]!;
         var addon = StandInUi.Open(name);
         windows[name] = (nint)addon;
         AtkResNode* first = null;
+        AtkResNode* group = null;
         var row = 0;
         foreach (var node in description["nodes"] ?? new JArray())
         {
             var id = node.Value<uint>("id");
             var text = node.Value<string>("text") ?? string.Empty;
+            var kind = node.Value<string>("kind") ?? "text";
             AtkResNode* made;
-            if (node.Value<string>("kind") == "button")
+            if (kind == "group")
             {
-                var button = StandInUi.AddComponent(addon, null, id, ComponentType.Button, 0, row * 20);
-                ((AtkComponentButton*)button->Component)->ButtonTextNode = StandInUi.AddText(addon, (AtkResNode*)button, id * 100, text);
-                made = (AtkResNode*)button;
+                group = id == 0 ? null : StandInUi.AddRes(addon, text.Length > 0 ? (AtkResNode*)nodes[(name, uint.Parse(text, CultureInfo.InvariantCulture))] : null, id);
+                nodes[(name, id)] = (nint)group;
+                continue;
+            }
+            if (Components.TryGetValue(kind, out var type))
+            {
+                var component = StandInUi.AddComponent(addon, group, id, type, 0, row * 20);
+                if (type == ComponentType.TextInput)
+                {
+                    ((AtkComponentTextInput*)component->Component)->Text.SetString(text);
+                }
+                else
+                {
+                    var label = StandInUi.AddText(addon, (AtkResNode*)component, id * 100, text);
+                    if (type != ComponentType.Base)
+                    {
+                        ((AtkComponentButton*)component->Component)->ButtonTextNode = label;
+                        ((AtkComponentButton*)component->Component)->IsChecked = kind == "checked";
+                    }
+                }
+                made = (AtkResNode*)component;
                 if (first == null)
                 {
                     first = made;
@@ -115,7 +146,7 @@ internal sealed unsafe partial class StandInGame
             }
             else
             {
-                made = (AtkResNode*)StandInUi.AddText(addon, null, id, text, 0, row * 20);
+                made = (AtkResNode*)StandInUi.AddText(addon, group, id, text, 0, row * 20);
             }
             nodes[(name, id)] = (nint)made;
             row++;
@@ -132,10 +163,10 @@ internal sealed unsafe partial class StandInGame
         AddonLifecycle.Raise(type, new AddonArgs { AddonName = window, Addon = new AtkUnitBasePtr(windows.GetValueOrDefault(window)) });
 
     /// <summary>Puts the player's camera behind the player, looking along <paramref name="yaw"/> (0 looks south, +Z).</summary>
-    private void Aim(float yaw)
+    private void Aim(float yaw, CameraZoomMode mode = CameraZoomMode.ThirdPerson)
     {
         var forward = new Vector3(MathF.Sin(yaw), 0, MathF.Cos(yaw));
-        CameraManager.Aim(Player.Position - forward * 5 + Vector3.UnitY * 2, forward, CameraZoomMode.ThirdPerson);
+        CameraManager.Aim(Player.Position - forward * 5 + Vector3.UnitY * 2, forward, mode);
     }
 
     private static Vector3 Vector(JToken value) => new(value[0]!.Value<float>(), value[1]!.Value<float>(), value[2]!.Value<float>());

@@ -35,4 +35,14 @@ public sealed class PluginWindowTests
         var line = "[speech] Speak descriptions, Say the game's own notes beside a setting, such as requires reboot., check box, checked, 2 of 16";
         Assert.Equal(1, output.Split('\n').Count(printed => printed.TrimEnd() == line));
     }
+
+    [Fact]
+    public void CancelClosesTheSettingsWindowWhichIsNamedAgainWhenReopened()
+    {
+        var output = PluginRun.Run(PluginRun.SampleGame, "/xiva settings", "tick 3", "imgui cancel", "tick 3", "/xiva settings", "tick 3");
+
+        // Closed by cancel, so the command opens it again rather than closing it.
+        Assert.DoesNotContain("settings window closed", output);
+        Assert.Equal(2, output.Split('\n').Count(printed => printed.StartsWith("[speech] XivAccess. What XivAccess says about a control.", StringComparison.Ordinal)));
+    }
 }
