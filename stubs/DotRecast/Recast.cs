@@ -23,8 +23,6 @@ namespace DotRecast.Recast
     /// <summary>One solid span of a voxel column; spans of a column are chained through next.</summary>
     public partial class RcSpan
     {
-        public int smin;
-        public int smax;
         public int area;
         public RcSpan? next;
     }

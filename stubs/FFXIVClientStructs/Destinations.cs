@@ -146,7 +146,6 @@ namespace FFXIVClientStructs.FFXIV.Client.Game
     public partial struct Status
     {
         public ushort StatusId;
-        public float RemainingTime;
     }
 
     [InlineArray(60)]

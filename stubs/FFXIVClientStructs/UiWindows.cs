@@ -184,20 +184,6 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
             }
         }
 
-        /// <summary>Attaches a tooltip text to a node, as the game does for hover help.</summary>
-        public static void AttachTooltip(AtkResNode* node, string text)
-        {
-            ref var tooltips = ref AtkStage.Instance()->TooltipManager;
-            var list = Alloc<AtkTooltipInfo>(tooltips.TooltipCount + 1);
-            for (var i = 0; i < tooltips.TooltipCount; i++)
-            {
-                list[i] = tooltips.Tooltips[i];
-            }
-            list[tooltips.TooltipCount] = new AtkTooltipInfo { Node = node, Text = new CStringPointer(Utf8(text)) };
-            tooltips.Tooltips = list;
-            tooltips.TooltipCount++;
-        }
-
         /// <summary>The node the game is showing a tooltip for (null: none).</summary>
         public static void ShowTooltipFor(AtkResNode* node) => AtkStage.Instance()->TooltipManager.TargetNode = node;
 

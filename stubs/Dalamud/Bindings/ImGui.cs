@@ -203,7 +203,6 @@ public unsafe partial struct ImGuiWindow
 
 public unsafe partial struct ImGuiPopupData
 {
-    public uint PopupId;
     public ImGuiWindow* Window;
 }
 
@@ -464,7 +463,10 @@ public static unsafe partial class ImGuiP
     /// <summary>Queues the item's activation: it acts when next submitted.</summary>
     public static void ActivateItem(uint id) => ImGuiHost.RequireContext()->NavNextActivateId = id;
 
-    public static void NavMoveRequestCancel() => ImGuiHost.PendingMove = 0;
+    /// <summary>The stand-in's focus moves at once, as the host moves it, so no move request waits to be cancelled.</summary>
+    public static void NavMoveRequestCancel()
+    {
+    }
 
     /// <summary>Scrolls the window just enough to bring the rectangle's height into view.</summary>
     public static Vector2 ScrollToRect(ImGuiWindowPtr window, ImRect rect, ImGuiScrollFlags flags)
@@ -510,8 +512,6 @@ public static unsafe partial class ImGuiHost
     internal static uint LastItemId { get; private set; }
 
     internal static bool FocusNextItem { get; set; }
-
-    internal static int PendingMove { get; set; }
 
     internal static bool CurrentAppearing =>
         Context->CurrentWindow != null && Appeared.TryGetValue(Context->CurrentWindow->ID, out var frame) && frame == Context->FrameCount;
@@ -572,7 +572,6 @@ public static unsafe partial class ImGuiHost
         }
 
         CurrentItems.Clear();
-        PendingMove = 0;
         // Focus leaves a window that was not drawn in the last frame.
         if (context->NavWindow != null && context->NavWindow->LastFrameActive < context->FrameCount - 1)
         {
@@ -594,25 +593,12 @@ public static unsafe partial class ImGuiHost
         }
     }
 
-    /// <summary>Ends a frame: a focus move the plugin did not cancel takes effect.</summary>
+    /// <summary>Ends a frame: the keys and slider steps given for it are let go.</summary>
     public static void EndFrame()
     {
-        var context = RequireContext();
-        if (PendingMove != 0 && context->NavWindow != null)
-        {
-            var items = (CurrentItems.TryGetValue(context->NavWindow->ID, out var drawn) ? drawn : ItemsOf(context->NavWindow)).ToList();
-            if (items.Count > 0)
-            {
-                var at = items.IndexOf(context->NavId);
-                var next = at < 0 ? (PendingMove > 0 ? 0 : items.Count - 1) : Math.Clamp(at + PendingMove, 0, items.Count - 1);
-                context->NavId = items[next];
-            }
-        }
-
-        PendingMove = 0;
         Pressed.Clear();
         sliderStep = 0;
-        context->CurrentWindow = null;
+        RequireContext()->CurrentWindow = null;
     }
 
     /// <summary>
@@ -652,14 +638,6 @@ public static unsafe partial class ImGuiHost
         window->Hidden = 0;
     }
 
-    /// <summary>Submits an item to a window in this frame, as its owner draws it; returns its id.</summary>
-    public static uint SubmitItem(ImGuiWindow* window, string label)
-    {
-        var id = Hash(label, window->ID);
-        Record(window, id);
-        return id;
-    }
-
     /// <summary>The window's items of the last frame, in the order they were drawn.</summary>
     public static IReadOnlyList<uint> ItemsOf(ImGuiWindow* window) =>
         window != null && LastItems.TryGetValue(window->ID, out var items) ? items : Array.Empty<uint>();
@@ -674,20 +652,6 @@ public static unsafe partial class ImGuiHost
     }
 
     /// <summary>
-    /// Moves focus <paramref name="step"/> items on in the focused window at the end of this frame
-    /// (negative moves back). With the gamepad, the d-pad press is seen in this frame.
-    /// </summary>
-    public static void MoveFocus(int step, ImGuiInputSource source)
-    {
-        RequireContext()->NavInputSource = source;
-        PendingMove = step;
-        if (source == ImGuiInputSource.Gamepad)
-        {
-            Pressed.Add(step > 0 ? ImGuiKey.GamepadDpadDown : ImGuiKey.GamepadDpadUp);
-        }
-    }
-
-    /// <summary>
     /// Presses a key or button for this frame (between frames: for the next). Cancel (the gamepad's
     /// cancel button or Escape) first lets go of the focused item.
     /// </summary>
@@ -697,18 +661,6 @@ public static unsafe partial class ImGuiHost
         if (key is ImGuiKey.GamepadFaceRight or ImGuiKey.Escape && RequireContext()->ActiveId == 0)
         {
             Context->NavId = 0;
-        }
-    }
-
-    /// <summary>Activates the focused item in this frame: a button presses, a check box flips.</summary>
-    public static void Activate(ImGuiInputSource source)
-    {
-        var context = RequireContext();
-        context->NavInputSource = source;
-        context->NavActivateId = context->NavActivatePressedId = context->NavId;
-        if (source == ImGuiInputSource.Gamepad)
-        {
-            Pressed.Add(ImGuiKey.GamepadFaceDown);
         }
     }
 

@@ -81,10 +81,6 @@ namespace Lumina.Excel
             return (SubrowExcelSheet<T>)sheet;
         }
 
-        /// <summary>Adds or replaces a subrow of the stand-in game's data.</summary>
-        public void AddSubrow<T>(T subrow)
-            where T : struct, IExcelSubrow => GetSubrowSheet<T>().Add(subrow);
-
         private readonly Dictionary<string, object> namedSheets = new(StringComparer.Ordinal);
 
         /// <summary>A sheet read by its name, for sheets read as raw rows.</summary>
