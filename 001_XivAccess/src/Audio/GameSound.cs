@@ -1217,6 +1217,12 @@ internal sealed unsafe partial class GameSound : IDisposable
             && (downmixSite == 0 || Matches(downmixSite + 7, DownmixSiteTail)))
             return true;
 
+        preInsertHook.Disable();
+        sourceHook.Disable();
+        busPreHook.Disable();
+        busHook.Disable();
+        downmixHook?.Disable();
+        hooksActive = false;
         broken = true;
         log.Line("[gamesound] a hook overwrote more than the instructions it was proved safe to relocate; game sound hooks stay disarmed for this session");
         return false;
@@ -1266,6 +1272,15 @@ internal sealed unsafe partial class GameSound : IDisposable
         if (Matches(anglesSite + 9, VoiceAnglesTail))
             return null;
 
+        try
+        {
+            anglesHook.Dispose();
+        }
+        catch
+        {
+        }
+
+        anglesHook = null;
         renderBroken = true;
         return "the angle hook overwrote more than the instructions it was proved safe to relocate";
     }
