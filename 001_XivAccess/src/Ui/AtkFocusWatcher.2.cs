@@ -1491,6 +1491,11 @@ internal sealed unsafe partial class AtkFocusWatcher
         dumpedAddons.Remove(name);
         log.Section($"manual dump of \"{name}\"");
         DumpOnce(addon, name);
+        if (!dumpedAddons.Contains(name))
+        {
+            return $"\"{name}\" was not dumped: the limit of {MaxAddonDumps} addon dumps has been reached";
+        }
+
         return $"dumped \"{name}\" to {log.Path}";
     }
 }
