@@ -752,6 +752,7 @@ internal static partial class AtkMenu
         int AllCount = addon->UldManager.NodeListCount;
         if ((nint)All == 0 || AllCount <= 0) return false;
         ushort ReadType = (ushort)node->Type;
+        bool Found = false;
         int Before = 0;
         int Total = 0;
         for (int Index = 0; Index < AllCount && Index < MaxSiblings; Index++)
@@ -759,12 +760,12 @@ internal static partial class AtkMenu
             AtkResNode* Entry = All[Index];
             if ((nint)Entry == 0 || (ushort)Entry->Type != ReadType || (Entry->NodeFlags & NodeFlags.Visible) == 0 || !IsChoosable(Entry) || !HasLabel(Entry)) continue;
             Total++;
-            if ((nint)Entry == (nint)node) continue;
+            if ((nint)Entry == (nint)node) { Found = true; continue; }
             // Reading order here uses the half-pixel row rule. Same-type nodes in the first 256
             // entries of the list are compared.
             if (Entry->ScreenY < node->ScreenY || Math.Abs(Entry->ScreenY - node->ScreenY) < 0.5f && Entry->ScreenX < node->ScreenX) Before++;
         }
-        if (Total <= 1) return false;
+        if (!Found || Total <= 1) return false;
         index = Before + 1;
         count = Total;
         return true;
