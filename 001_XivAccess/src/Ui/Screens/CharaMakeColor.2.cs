@@ -87,9 +87,9 @@ namespace XivAccess.Ui.Screens
                     triples.Add((r, g, b));
             }
 
-            // The caption may hold an earlier value as well; fewer than two triples is taken as no
+            // The caption may hold an earlier value as well; no triple at all is taken as no
             // current swatch.
-            if (triples.Count < 2)
+            if (triples.Count < 1)
             {
                 log.Invoke($"    [color] only {triples.Count} colour value(s) in \"{printed}\" — no current swatch to name");
                 return;
