@@ -105,11 +105,11 @@ internal sealed partial class CharaMakeRaceGender : IAddonHandler
         this.Survey(context.Addon);
 
         // When the cursor did not move but the value did, only the new value is said.
-        var lineBefore = announcement.Value ?? string.Empty;
+        var lineBefore = this.lastGender;
         this.Position(context.Widget, announcement);
-        // A changed Value without a cursor move is a gender toggle. Everything but the value is
+        // A changed gender without a cursor move is a gender toggle. Everything but the value is
         // cleared so the label and description are not said again.
-        if (!context.FocusMoved && !string.Equals(announcement.Value, lineBefore, StringComparison.Ordinal))
+        if (!context.FocusMoved && !string.Equals(this.lastGender, lineBefore, StringComparison.Ordinal))
         {
             var line = announcement.Value;
             announcement.Reset();
