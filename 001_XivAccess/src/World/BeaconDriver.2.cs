@@ -40,7 +40,6 @@ internal sealed class BeaconDriver
     private static readonly ConditionFlag[] CannotMove =
     {
         ConditionFlag.Jumping,
-        ConditionFlag.Mounted,
         ConditionFlag.Casting,
         ConditionFlag.InFlight,
         ConditionFlag.Unconscious,
