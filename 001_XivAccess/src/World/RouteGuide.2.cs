@@ -1826,6 +1826,7 @@ internal sealed class RouteGuide : IDisposable
                 {
                     plan = null;
                     state = GuideState.Preparing;
+                    startPending = false;
                     doorWaitStartedTicks = Stopwatch.GetTimestamp();
                     log.Line($"[guide] checking Auto door 0x{checkpoint.DoorAfter:X8} " +
                              $"from player ({player.Position.X:F2},{player.Position.Y:F2},{player.Position.Z:F2}) toward " +
