@@ -1887,6 +1887,7 @@ internal sealed partial class RouteGuide : IDisposable
                     chain = null;
                     state = GuideState.Preparing;
                     doorWaitStartedTicks = Stopwatch.GetTimestamp();
+                    doorClosedSinceTicks = 0;
                     log.Debug($"[guide] checking Auto door 0x{next.DoorAfter:X8} " +
                         $"from player ({player.Position.X:F2},{player.Position.Y:F2},{player.Position.Z:F2}) toward " +
                         $"({next.Position.X:F2},{next.Position.Y:F2},{next.Position.Z:F2})");
