@@ -247,7 +247,7 @@ internal sealed class ZoneTransitionMap
                 log.Line($"[zone passages] {source} to {target}: {status}");
             }
         }
-        if (IsPending)
+        if (pending is not null || warpPending is not null || linePending is not null)
             return Array.Empty<Passage>();
         var warped = OfferedWarps(source, target, out bool loading);
         // Warps still loading keep the map pending.

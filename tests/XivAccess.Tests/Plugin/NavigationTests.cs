@@ -1,4 +1,5 @@
 using System.Numerics;
+using FFXIVClientStructs.FFXIV.Client.Game.UI;
 using Lumina.Data.Parsing.Layer;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -270,11 +271,25 @@ public sealed class NavigationTests
     }
 
     [Fact]
-    public void AWarpWithItsHolderIsIndexedThoughNoQuestHasAWayIn()
+    public unsafe void AWarpWithItsHolderIsIndexedThoughNoQuestHasAWayIn()
     {
         // The warp's gate stops at the quest-list anchors the stand-in's code signatures cannot give, so no way leads to 4.
         PluginRun.Run(FourFields(), "/xiva nav quests", "tick 2", "imgui down", "imgui activate", "tick 30", "wait 1000", "tick 30");
 
         Assert.Contains("no chain of passages from 1 to 4 (territory graph: 4 zone-line and 1 warp passages between territories, from 3 territories; 4 scenes read, 0 unreadable, warps unreadable in 0;", PluginJournal.Read());
+
+        // The player's state loads only after guidance asked for the warp's verdict: the plan goes on once it has.
+        PluginRun.Run(FourFields(), host =>
+        {
+            PlayerState.Instance()->IsLoaded = false;
+            foreach (var line in new[] { "/xiva nav quests", "tick 2", "imgui down", "imgui activate", "tick 30", "wait 1000", "tick 30" })
+            {
+                host.Handle(line);
+                host.Frame();
+            }
+            PlayerState.Instance()->IsLoaded = true;
+        }, "tick 30");
+
+        Assert.Contains("no chain of passages from 1 to 4", PluginJournal.Read());
     }
 }
