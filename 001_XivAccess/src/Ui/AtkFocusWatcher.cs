@@ -1471,6 +1471,10 @@ internal sealed unsafe partial class AtkFocusWatcher
         dumpedAddons.Remove(name); // explicit request — dump it even if it fired before
         log.DebugSection($"manual dump of \"{name}\"");
         DumpOnce(addon, name);
+        if (Journal.Developer && !dumpedAddons.Contains(name))
+        {
+            return $"\"{name}\" was not dumped: the limit of {MaxAddonDumps} addon dumps has been reached";
+        }
         return $"dumped \"{name}\" to {log.Path}";
     }
 }
