@@ -95,9 +95,9 @@ internal sealed class CharaMakeColor : IAddonHandler
                 triples.Add((r, g, b));
             }
         }
-        // At least two triples are needed. For example, "12, 34, 56 … 200, 10, 10" names the
-        // swatch from 200,10,10.
-        if (triples.Count < 2)
+        // At least one triple is needed; the caption may hold an earlier value as well. For
+        // example, "12, 34, 56 … 200, 10, 10" names the swatch from 200,10,10.
+        if (triples.Count < 1)
         {
             log.Invoke($"    [color] only {triples.Count} colour value(s) in \"{title}\" — no current swatch to name");
             return;
