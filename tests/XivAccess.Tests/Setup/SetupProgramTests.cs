@@ -154,11 +154,11 @@ public sealed class SetupProgramTests : IDisposable
 
     private static string ProgramPath(string program)
     {
-        // The test runs from tests/XivAccess.Tests/bin/<configuration>/net10.0; the programs build to 002_Setup[/Install]/bin/<configuration>/net10.0.
+        // The test runs from tests/XivAccess.Tests/bin/<configuration>/net10.0; the programs build to Setup[/Install]/bin/<configuration>/net10.0.
         var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var configuration = here.Parent!.Name;
         var repository = here.Parent.Parent!.Parent!.Parent!.Parent!.FullName;
-        var folder = program == "XivAccess.Install" ? Path.Combine("002_Setup", "Install") : "002_Setup";
+        var folder = program == "XivAccess.Install" ? Path.Combine("Setup", "Install") : "Setup";
         return Path.Combine(repository, folder, "bin", configuration, "net10.0", program + ".dll");
     }
 }
