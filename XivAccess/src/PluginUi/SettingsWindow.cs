@@ -400,14 +400,14 @@ internal sealed class SettingsWindow
 
         // The first option shows as chosen only when the scope is Window, and the second
         // otherwise.
-        var group = this.config.PositionScope == PositionScope.Window;
-        if (this.RadioButton("Everything in the window", group))
+        var everything = this.config.PositionScope == PositionScope.Window;
+        if (this.RadioButton("Everything in the window", everything))
         {
             this.config.PositionScope = PositionScope.Window;
             this.Save();
         }
 
-        if (this.RadioButton("Only the group you are in", !group))
+        if (this.RadioButton("Only the group you are in", !everything))
         {
             this.config.PositionScope = PositionScope.Group;
             this.Save();
