@@ -98,7 +98,7 @@ internal sealed class SettingsWindow
 
             var context = ImGui.GetCurrentContext().Handle;
             // With no current context or window the id is 0, and Record then records nothing.
-            this.windowId = context != null && context->CurrentWindow != null ? (uint)context->CurrentWindow->ID : 0;
+            this.windowId = context != null && context->CurrentWindow != null ? context->CurrentWindow->ID : 0;
             this.frameCount = context != null ? context->FrameCount : 0;
 
             var appearing = ImGui.IsWindowAppearing();
