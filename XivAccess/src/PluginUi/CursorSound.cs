@@ -12,7 +12,7 @@ internal sealed class CursorSound
     private readonly Configuration config;
     private const int None = -1;
     private bool failed;
-    private int pending = -1;
+    private int pending = None;
 
     public CursorSound(Journal journal, Configuration config)
     {
