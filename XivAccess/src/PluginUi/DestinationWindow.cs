@@ -97,8 +97,8 @@ internal sealed class DestinationWindow
 
         ImGui.SetNextWindowSize(new Vector2(460, 420), ImGuiCond.FirstUseEver);
 
-        bool register = open;
-        bool drawn = ImGui.Begin(WindowTitle, ref register, ImGuiWindowFlags.None);
+        bool windowOpen = open;
+        bool drawn = ImGui.Begin(WindowTitle, ref windowOpen, ImGuiWindowFlags.None);
         // Reset before the body runs; Escape, Close, the empty-list button or a chosen destination
         // set it again this frame.
         closeRequested = false;
@@ -134,7 +134,7 @@ internal sealed class DestinationWindow
             ImGui.End();
             // Open stays true only if ImGui's close box left it set and nothing this frame asked
             // to close. A closed window drops any pending tab so a later open doesn't reuse it.
-            System.Threading.Volatile.Write(ref open, register && !closeRequested);
+            System.Threading.Volatile.Write(ref open, windowOpen && !closeRequested);
             if (!open)
             {
                 pendingTab = -1;
