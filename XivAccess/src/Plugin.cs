@@ -405,10 +405,10 @@ public sealed class Plugin : IDalamudPlugin
                 Report(gameSound.Toggle());
             }
 
-            string? set = gameSound.OnUpdate();
-            if (set != null)
+            string? message = gameSound.OnUpdate();
+            if (message != null)
             {
-                Report(set);
+                Report(message);
             }
         }
         catch (Exception ex)
