@@ -37,7 +37,7 @@ internal static class ArchiveAreaSearch {
         if (arrival.ExitVolume is { } arriving) broadHeight = MathF.Max(broadHeight, arriving.HalfExtents.Y * 2f + 3f);
         var halfExtents = new RcVec3f(3, 3, 3);
         var broadHalfExtents = new RcVec3f(3, broadHeight, 3);
-        var candidates = new List<(long DescentRef, RcVec3f Point, float DirectLine)>();
+        var candidates = new List<(long PolygonRef, RcVec3f Point, float DirectLine)>();
         var (columnLow, columnHigh) = ColumnSpan(start, marker, arrival, broadHeight);
 
         var columnPolygons = new long[ColumnPolygons];
@@ -64,7 +64,7 @@ internal static class ArchiveAreaSearch {
 
         var byPolygon = new Dictionary<long, List<int>>();
         for (var index = 0; index < candidates.Count; index++) {
-            if (!byPolygon.TryGetValue(candidates[index].DescentRef, out var list)) byPolygon.Add(candidates[index].DescentRef, list = new List<int>());
+            if (!byPolygon.TryGetValue(candidates[index].PolygonRef, out var list)) byPolygon.Add(candidates[index].PolygonRef, list = new List<int>());
             list.Add(index);
         }
 
@@ -95,7 +95,7 @@ internal static class ArchiveAreaSearch {
             // search.
             found = new AreaSearchCounts(candidates.Count, evaluator.Evaluated, evaluator.Reachable, evaluator.FindPaths, expanded) { GenerateMs = generateMs, EvaluateMs = evaluator.EvaluateMs, FindPathMs = evaluator.FindPathMs, Batches = evaluator.Batches, BoundMs = measured - generateMs - evaluator.EvaluateMs, ColumnOverflows = overflowed };
             var best = evaluator.BestIndex;
-            chosenRef = best < 0 ? 0 : candidates[best].DescentRef;
+            chosenRef = best < 0 ? 0 : candidates[best].PolygonRef;
             chosenPoint = best < 0 ? default : candidates[best].Point;
             return best >= 0;
         }
@@ -163,8 +163,8 @@ internal static class ArchiveAreaSearch {
             // bound without waiting for a full batch.
             if (batch.Count > 0 && expanded - batchStart >= BatchHold) FlushBatch();
 
-            var descent = item.To;
-            if (byPolygon.TryGetValue(descent, out var slice)) {
+            var reached = item.To;
+            if (byPolygon.TryGetValue(reached, out var slice)) {
                 foreach (var candidate in slice) {
                     // The key is the portal's settled cost plus the planar distance from that
                     // portal to the point, raised to the straight line when that is larger. Both
@@ -172,15 +172,15 @@ internal static class ArchiveAreaSearch {
                     if (!evaluator.Done(candidate)) queue.Enqueue((candidate, 0, 0, 0, default), Math.Max(candidates[candidate].DirectLine, item.Cost + item.Portal.DistanceTo(candidates[candidate].Point.X, candidates[candidate].Point.Z)));
                 }
             }
-            Neighbours(mesh, descent, neighbours);
+            Neighbours(mesh, reached, neighbours);
             foreach (var onward in neighbours) {
                 // The portal just crossed is not walked back through.
-                if (onward == item.From || !Portal(query, descent, onward, out var onwardPortal)) continue;
+                if (onward == item.From || !Portal(query, reached, onward, out var onwardPortal)) continue;
                 // Portal-to-portal planar distance is a floor on the walk between them. It is zero
                 // when the two portals cross or touch.
                 var onwardCost = item.Cost + item.Portal.DistanceTo(onwardPortal);
-                if (!Improves(settled, descent, onward, onwardCost)) continue;
-                queue.Enqueue((-1, descent, onward, onwardCost, onwardPortal), onwardCost);
+                if (!Improves(settled, reached, onward, onwardCost)) continue;
+                queue.Enqueue((-1, reached, onward, onwardCost, onwardPortal), onwardCost);
             }
         }
         // Measures whatever is still held. Its key still lets the evaluator skip members the bound
@@ -208,7 +208,7 @@ internal static class ArchiveAreaSearch {
     /// height there lies within the span and inside the arrival, skipping polygons the sample
     /// already produced. Returns false when the query filled the buffer, so polygons may have
     /// been missed.
-    private static bool AddColumn(ArchivePortalQuery query, IDtQueryFilter filter, Vector3 sample, float low, float high, Vector3 marker, ArrivalArea arrival, RcVec3f startPoint, int sampleFirst, List<(long DescentRef, RcVec3f Point, float DirectLine)> candidates, long[] column) {
+    private static bool AddColumn(ArchivePortalQuery query, IDtQueryFilter filter, Vector3 sample, float low, float high, Vector3 marker, ArrivalArea arrival, RcVec3f startPoint, int sampleFirst, List<(long PolygonRef, RcVec3f Point, float DirectLine)> candidates, long[] column) {
         // An inverted or NaN span adds nothing but does not count as an overflow. The negated
         // comparison catches NaN.
         if (!(high >= low) || !float.IsFinite(low) || !float.IsFinite(high)) return true;
@@ -225,7 +225,7 @@ internal static class ArchiveAreaSearch {
             var seen = false;
             // Duplicates are checked only against this sample's own candidates. The same polygon
             // reached from another sample stays a separate candidate at a different point.
-            for (var earlier = sampleFirst; earlier < sampleEnd && !seen; earlier++) seen = candidates[earlier].DescentRef == polygonRef;
+            for (var earlier = sampleFirst; earlier < sampleEnd && !seen; earlier++) seen = candidates[earlier].PolygonRef == polygonRef;
             if (seen) continue;
             if (!query.GetPolyHeight(polygonRef, center, out var height).Succeeded() || !float.IsFinite(height) || height < low || height > high) continue;
 
@@ -321,7 +321,7 @@ internal static class ArchiveAreaSearch {
         private readonly IDtQueryFilter filter;
         private readonly long startRef;
         private readonly RcVec3f startPoint;
-        private readonly List<(long DescentRef, RcVec3f Point, float DirectLine)> candidates;
+        private readonly List<(long PolygonRef, RcVec3f Point, float DirectLine)> candidates;
         private readonly ArchivePortalQuery[] queries;
         private readonly long[][] polygons;
         private readonly DtStraightPath[][] straight;
@@ -333,7 +333,7 @@ internal static class ArchiveAreaSearch {
         private long findPathTicks;
         private long evaluateTicks;
 
-        public Evaluator(ArchivePortalQuery first, IDtQueryFilter filter, long startRef, RcVec3f startPoint, List<(long DescentRef, RcVec3f Point, float DirectLine)> candidates, int workers) {
+        public Evaluator(ArchivePortalQuery first, IDtQueryFilter filter, long startRef, RcVec3f startPoint, List<(long PolygonRef, RcVec3f Point, float DirectLine)> candidates, int workers) {
             (query, this.filter, this.startRef, this.startPoint, this.candidates) = (first, filter, startRef, startPoint, candidates);
             Workers = workers;
             queries = new ArchivePortalQuery[Workers];
@@ -375,7 +375,7 @@ internal static class ArchiveAreaSearch {
                 ++Evaluated;
                 // Counted as evaluated even when a known disconnected polygon skips the path
                 // search.
-                if (!disconnected.Contains(candidates[index].DescentRef)) work.Add(index);
+                if (!disconnected.Contains(candidates[index].PolygonRef)) work.Add(index);
             }
             if (work.Count == 0) return;
             FindPaths += work.Count;
@@ -392,7 +392,7 @@ internal static class ArchiveAreaSearch {
             // worker writes only its own candidate's slots, and completion order never affects the
             // choice.
             foreach (var index in work) {
-                if (disconnectedAt[index]) disconnected.Add(candidates[index].DescentRef);
+                if (disconnectedAt[index]) disconnected.Add(candidates[index].PolygonRef);
                 else if (float.IsFinite(lengths[index])) {
                     ++Reachable;
                     // An equal length goes to the lower candidate index, so the result is the same
@@ -418,18 +418,18 @@ internal static class ArchiveAreaSearch {
             // never competes for the best.
             lengths[index] = float.PositiveInfinity;
 
-            var (descentRef, descent, _) = candidates[index];
-            var status = query.FindCorridor(startRef, descentRef, startPoint, descent, filter, found, out var pathLength, found.Length);
+            var (candidateRef, candidatePoint, _) = candidates[index];
+            var status = query.FindCorridor(startRef, candidateRef, startPoint, candidatePoint, filter, found, out var pathLength, found.Length);
             // A complete corridor that ends elsewhere means the polygon cannot be reached.
-            if (status.Succeeded() && pathLength > 0 && pathLength < found.Length && found[pathLength - 1] != descentRef) {
+            if (status.Succeeded() && pathLength > 0 && pathLength < found.Length && found[pathLength - 1] != candidateRef) {
                 disconnectedAt[index] = true;
                 return;
             }
             // A corridor that fills the buffer may be truncated, so it leaves the length infinite
             // without marking the polygon disconnected.
-            if (!status.Succeeded() || status.IsPartial() || pathLength == 0 || pathLength == found.Length || found[pathLength - 1] != descentRef) return;
+            if (!status.Succeeded() || status.IsPartial() || pathLength == 0 || pathLength == found.Length || found[pathLength - 1] != candidateRef) return;
 
-            var pointStatus = query.FindStraightPath(startPoint, descent, found, pathLength, points, out var count, points.Length);
+            var pointStatus = query.FindStraightPath(startPoint, candidatePoint, found, pathLength, points, out var count, points.Length);
             // Fewer than two corners leaves no segment to sum. A full buffer may be truncated, so
             // the length stays infinite.
             if (!pointStatus.Succeeded() || count < 2 || count == points.Length) return;
