@@ -287,7 +287,7 @@ internal static class ArchiveAreaSearch {
         mesh.GetTileAndPolyByRefUnsafe(polygonRef, out var tile, out var poly);
         // Walks the polygon's link chain until the -1 terminator. Zero refs, which are links
         // without a neighbour, are dropped.
-        for (var index = poly.firstLink; index != -1; index = tile.links[index].next) {
+        for (var index = poly.firstLink; index != DtDetour.DT_NULL_LINK; index = tile.links[index].next) {
             var next = tile.links[index].refs;
             if (next != 0) result.Add(next);
         }

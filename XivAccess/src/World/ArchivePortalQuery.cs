@@ -66,7 +66,7 @@ internal sealed class ArchivePortalQuery : DtNavMeshQuery
             if (nodes[bestNode].Parent != 0) parentRef = nodes[nodes[bestNode].Parent - 1].Id;
             if (parentRef != 0) m_nav.GetTileAndPolyByRefUnsafe(parentRef, out parentTile, out parentPoly);
             var i = bestPoly.firstLink;
-            while (i != -1)
+            while (i != DtDetour.DT_NULL_LINK)
             {
                 var neighbourRef = bestTile.links[i].refs;
                 // Skips the polygon this node was reached from, avoiding immediate back-tracking.
