@@ -234,8 +234,7 @@ internal sealed class ArchivePortalQuery : DtNavMeshQuery
     /// </summary>
     private void Reposition(int node)
     {
-        var index = nodes[node].HeapIndex;
-        SiftUp(index);
+        SiftUp(nodes[node].HeapIndex);
         SiftDown(nodes[node].HeapIndex);
     }
 
