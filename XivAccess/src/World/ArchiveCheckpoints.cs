@@ -192,7 +192,7 @@ internal static class ArchiveCheckpoints
         var placed = new List<float>();
         var distances = new float[corridor.Points.Length];
         // distances holds cumulative horizontal length, with distances[0] = 0. Zero-length
-        // segments are rejected because At and JAt divide by segment length.
+        // segments are rejected because At and RawAt divide by segment length.
         for (var index = 1; index < corridor.Points.Length; index++)
         {
             var previous = corridor.Points[index - 1];
@@ -286,7 +286,7 @@ internal static class ArchiveCheckpoints
             // Probe the door plane across the whole padded window. Clearance keeps the hold beyond
             // the door's half-thickness. Narrowing the width by the body radius keeps the body
             // within the opening.
-            if (DoorPlane(print, JAt(windowStart - playerReach), JAt(windowEnd + playerReach),
+            if (DoorPlane(print, RawAt(windowStart - playerReach), RawAt(windowEnd + playerReach),
                 out var centre, out var doorNormal, out var halfThickness, out var halfWidth) &&
                 RouteAlignedCheckpoint(
                     centre,
@@ -395,7 +395,7 @@ internal static class ArchiveCheckpoints
             }
             if (crossing < 0 || !(halfWidth > 0))
                 return false;
-            var route = JAt(approach);
+            var route = RawAt(approach);
             var sidewaysAxis = new Vector3(-normal.Z, 0, normal.X);
             var printed = route;
             printed.Y = 0;
@@ -464,7 +464,7 @@ internal static class ArchiveCheckpoints
             return false;
         }
         // Past the total length this returns the last vertex. At projects onto the floor, while
-        // JAt returns raw corridor points.
+        // RawAt returns raw corridor points.
         Vector3 At(float distance)
         {
             for (var index = 1; index < distances.Length; index++)
@@ -490,7 +490,7 @@ internal static class ArchiveCheckpoints
             }
             return new Vector3(point.X, floor, point.Z);
         }
-        Vector3 JAt(float distance)
+        Vector3 RawAt(float distance)
         {
             for (var index = 1; index < distances.Length; index++)
                 if (distance <= distances[index])
