@@ -562,10 +562,10 @@ internal static class ArchiveCheckpoints
                 var segment = distances[index] - distances[index - 1];
                 // For example, a 5-unit segment gives ceil(2.5) = 3 parts: samples at 1/3 and 2/3,
                 // then the vertex.
-                var spacing = Math.Max(1, (int)MathF.Ceiling(segment / PathSpacing));
-                for (var segment2 = 1; segment2 < spacing; segment2++)
+                var parts = Math.Max(1, (int)MathF.Ceiling(segment / PathSpacing));
+                for (var part = 1; part < parts; part++)
                 {
-                    var fraction = (float)segment2 / spacing;
+                    var fraction = (float)part / parts;
                     AddPath(
                         Vector3.Lerp(corridor.Points[index - 1], corridor.Points[index], fraction),
                         float.Lerp(distances[index - 1], distances[index], fraction),
