@@ -474,8 +474,7 @@ internal static class ArchiveCheckpoints
                 var fraction = (distance - distances[index - 1]) / (distances[index] - distances[index - 1]);
                 return ProjectedAt(Vector3.Lerp(corridor.Points[index - 1], corridor.Points[index], fraction));
             }
-            var last = corridor.Points[corridor.Points.Length - 1];
-            return ProjectedAt(last);
+            return ProjectedAt(corridor.Points[corridor.Points.Length - 1]);
         }
         // On a miss the raw point is returned, so placement can continue.
         Vector3 ProjectedAt(Vector3 point)
