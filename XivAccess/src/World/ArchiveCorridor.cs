@@ -35,7 +35,7 @@ internal sealed record ArchiveCorridor(Vector3[] Points, string Failure, int Omi
 internal readonly record struct ArchiveCheckpoint(Vector3 Position, ulong DoorKey, bool ConditionalCheck)
 {
     /// <summary>How close counts as reached: tighter on a door crossing than on an ordinary checkpoint.</summary>
-    public float Radius => DoorKey != 0 ? ArchiveCheckpoints.DoorCrossingRadius : 0.70f;
+    public float Radius => DoorKey != 0 ? ArchiveCheckpoints.DoorCrossingRadius : ArchiveCheckpoints.Radius;
 
     public bool DoorApproach => ConditionalCheck;
 
