@@ -11,7 +11,7 @@ internal sealed class ArchiveBodyRoom
 {
     /// How far below a walking surface we still attribute a triangle to it; 0.025 m covers float rounding.
     private static readonly float SupportWindow = 0.025F +
-        0.1F / MathF.Sqrt(2F) * MathF.Tan(0.9616765F);
+        0.1F / MathF.Sqrt(2F) * MathF.Tan(MovementRules.MaxSupportSlopeRadians);
     /// Bucket size in world units: one player diameter.
     private const float BucketSize = 1F;
 
