@@ -730,8 +730,8 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
 
         var largestPathCorrection = 0f;
         var largestPathAt = default(Vector3);
-        if (!ArchiveCheckpoints.TryBuild(proposed, bodyRadius, Age, out var checkpoints, out var path, out var failure,
-                AgePath)) {
+        if (!ArchiveCheckpoints.TryBuild(proposed, bodyRadius, MeshHeight, out var checkpoints, out var path, out var failure,
+                PathMeshHeight)) {
             return RefuseEndpoints("archive checkpoints could not be placed: " + failure, 0, unknown.Length, triangles);
         }
 
@@ -753,7 +753,7 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
         // answered from the polygons between that chord's two turns, without a
         // height limit; any other point from the whole corridor within six
         // yalms. Failing those, the nearest polygon directly beneath or above.
-        float? Age(Vector3 point) {
+        float? MeshHeight(Vector3 point) {
             var center = ToRecast(point);
             var firstPolygon = 0;
             var lastPolygon = polygonCount - 1;
@@ -803,19 +803,19 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
             return heightPoint.Y;
         }
 
-        // The same measurement as Age, with the largest correction of the
+        // The same measurement as MeshHeight, with the largest correction of the
         // polyline kept apart from that of the checkpoints.
-        float? AgePath(Vector3 point) {
+        float? PathMeshHeight(Vector3 point) {
             var checkpointLargest = largestCorrection;
             var checkpointAt = largestAt;
-            var age = Age(point);
-            if (age is { } found && MathF.Abs(found - point.Y) > largestPathCorrection) {
+            var height = MeshHeight(point);
+            if (height is { } found && MathF.Abs(found - point.Y) > largestPathCorrection) {
                 largestPathCorrection = MathF.Abs(found - point.Y);
                 largestPathAt = point;
             }
             largestCorrection = checkpointLargest;
             largestAt = checkpointAt;
-            return age;
+            return height;
         }
 
         // When the start's connected polygons do not include the destination,
@@ -956,10 +956,10 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
                                 .ToArray();
                             var lowerDoors = conditionalDoors.Where(door => Enumerable.Range(1, lowerTurns - 1).Any(index => SegmentNearBounds(
                                 lowerStraight[index - 1].pos, lowerStraight[index].pos, door.Min, door.Max, bodyRadius))).ToArray();
-                            // The lower leg's heights come from Oracle. Age only answers along the
+                            // The lower leg's heights come from HeightBeneathOrAbove. MeshHeight only answers along the
                             // main corridor.
                             if (!ArchiveCheckpoints.TryBuild(new ArchiveCorridor(lowerPoints, string.Empty, 0, unknown.Length,
-                                    triangles, 0, lowerDoors), bodyRadius, Oracle, out var keys, out var pathPoints, out _, null)) {
+                                    triangles, 0, lowerDoors), bodyRadius, HeightBeneathOrAbove, out var keys, out var pathPoints, out _, null)) {
                                 continue;
                             }
 
@@ -982,9 +982,9 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
             return continuations > 0;
         }
 
-        // This is the same beneath-or-above lookup as Age's last step, with no corridor and no
+        // This is the same beneath-or-above lookup as MeshHeight's last step, with no corridor and no
         // correction statistics.
-        float? Oracle(Vector3 point) {
+        float? HeightBeneathOrAbove(Vector3 point) {
             var found = query.FindNearestPoly(ToRecast(point), new RcVec3f(0.2f, 6, 0.2f), filter,
                 out var polyRef, out var resolved, out _);
             return found.Succeeded() && polyRef != 0 && float.IsFinite(resolved.Y)
