@@ -959,7 +959,7 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
                             // The lower leg's heights come from HeightBeneathOrAbove. MeshHeight only answers along the
                             // main corridor.
                             if (!ArchiveCheckpoints.TryBuild(new ArchiveCorridor(lowerPoints, string.Empty, 0, unknown.Length,
-                                    triangles, 0, lowerDoors), bodyRadius, HeightBeneathOrAbove, out var keys, out var pathPoints, out _, null)) {
+                                    triangles, 0, lowerDoors), bodyRadius, HeightBeneathOrAbove, out var continuation, out var pathPoints, out _, null)) {
                                 continue;
                             }
 
@@ -971,7 +971,7 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
                                 selected = new ArchiveDrop(
                                     new Vector3(upperX, upperY, upperZ),
                                     new Vector3(landing.X, landing.Y, landing.Z),
-                                    lowerPolygonCount, keys, pathPoints);
+                                    lowerPolygonCount, continuation, pathPoints);
                             }
                         }
                     }
