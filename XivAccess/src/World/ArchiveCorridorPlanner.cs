@@ -218,9 +218,9 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
                                 + $"planning on the whole zone");
                 }
 
-                var whole2 = await this.PrepareAsync(map, whole, true, (inputs.MinX, inputs.MaxX, inputs.MinZ, inputs.MaxZ),
+                var wholeZone = await this.PrepareAsync(map, whole, true, (inputs.MinX, inputs.MaxX, inputs.MinZ, inputs.MaxZ),
                     "whole-zone", settings, building).ConfigureAwait(false);
-                return this.Query(whole2, "whole-zone", start, goal, arrival, bodyRadius, settings.Workers, building);
+                return this.Query(wholeZone, "whole-zone", start, goal, arrival, bodyRadius, settings.Workers, building);
             }
 
             var margin = FirstPassMargin;
