@@ -243,8 +243,7 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
 
                 // A bounded range that already spans every tile is marked whole. Later plans then
                 // reuse it for any endpoints, and the whole-zone retry below is skipped.
-                var firstPass = firstRange == whole;
-                first = await this.PrepareAsync(map, firstRange, firstPass, (minX, maxX, minZ, maxZ),
+                first = await this.PrepareAsync(map, firstRange, firstRange == whole, (minX, maxX, minZ, maxZ),
                     "bounded", settings, building).ConfigureAwait(false);
             }
 
