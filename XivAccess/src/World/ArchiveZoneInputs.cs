@@ -1146,8 +1146,7 @@ internal sealed class ArchiveZoneInputs
         Quaternion rotation = ExitVolume.FileRotation(euler);
         // System.Numerics multiplies row vectors on the left, so scale applies first, then
         // rotation, then translation.
-        Matrix4x4 kind = Matrix4x4.CreateScale(scale) * Matrix4x4.CreateFromQuaternion(rotation) * Matrix4x4.CreateTranslation(translation);
-        return kind;
+        return Matrix4x4.CreateScale(scale) * Matrix4x4.CreateFromQuaternion(rotation) * Matrix4x4.CreateTranslation(translation);
     }
 
     /// <summary>A child's effective world matrix and source SRT: a plain matrix product for uniform chains, the client's composition otherwise.</summary>
