@@ -710,13 +710,13 @@ internal sealed class ArchiveZoneInputs
                     var step = Member(instance.Transform, parent, owner, uniformChain, out string why);
                     if (!step.HasValue) { unknown.Add($"{why}: {path}"); continue; }
                     // The member address: one byte per nesting level, from the top byte down.
-                    uint? update = depth < 4 && instance.InstanceId is > 0 and <= 255
+                    uint? address = depth < 4 && instance.InstanceId is > 0 and <= 255
                         ? subPrefix | instance.InstanceId << (24 - 8 * depth) : null;
 
                     if (instance.Object is BGInstanceObject background)
                     {
                         // A member whose address is null never receives an override.
-                        ArchiveBgOverride? memberOverride = update is { } uid && root.Overrides.TryGetValue(uid, out ArchiveBgOverride ov) ? ov : null;
+                        ArchiveBgOverride? memberOverride = address is { } uid && root.Overrides.TryGetValue(uid, out ArchiveBgOverride ov) ? ov : null;
                         if (memberOverride.HasValue) root.Applied++;
                         if (raw.BgColliderType != 0)
                             await AddBackground(raw, background, step.Value.World, step.Value.Source, "shared-group background",
@@ -729,10 +729,10 @@ internal sealed class ArchiveZoneInputs
                         // This is counted only when the root has overrides that could have reached
                         // into this group. The nested group then inherits the parent prefix and is
                         // marked inexact.
-                        if (update is null && root.Overrides.Count > 0) root.Unaddressable++;
+                        if (address is null && root.Overrides.Count > 0) root.Unaddressable++;
                         await ReadShared(nested.AssetPath, step.Value.World, step.Value.Source,
                             uniformChain && Uniform(scale), depth + 1,
-                            nested.InitialDoorState, root, update ?? subPrefix, update is not null, chain);
+                            nested.InitialDoorState, root, address ?? subPrefix, address is not null, chain);
                         continue;
                     }
 
