@@ -21,7 +21,7 @@ internal sealed class ArchiveBodyRoom
     private readonly List<int>[] buckets;
     private readonly int bucketsX;
     private readonly int bucketsZ;
-    private readonly RcVec3fBounds bounds;
+    private readonly HeightfieldOrigin bounds;
     private readonly int width;
     private readonly float cellSize;
     private readonly float cellHeight;
@@ -159,5 +159,5 @@ internal sealed class ArchiveBodyRoom
         Math.Clamp((int)MathF.Floor((x - bounds.MinX) / BucketSize), 0, bucketsX - 1),
         Math.Clamp((int)MathF.Floor((z - bounds.MinZ) / BucketSize), 0, bucketsZ - 1));
 
-    private readonly record struct RcVec3fBounds(float MinX, float MinY, float MinZ);
+    private readonly record struct HeightfieldOrigin(float MinX, float MinY, float MinZ);
 }
