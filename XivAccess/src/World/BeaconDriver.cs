@@ -128,9 +128,9 @@ internal sealed class BeaconDriver
         // AimFor gives a source only for a tick it accepts; otherwise the beacon stays quiet with the guide's own reason.
         if (this.guide.AimFor(tick) is not { } source)
         {
-            // While the guide's engine is idle or ready, the device is warmed up, so it may
-            // already be running when the guide first gives a source.
-            if (this.guide.State is GuideState.EngineIdle or GuideState.EngineReady)
+            // While the guide is preparing or searching for a route, the device is warmed up, so it
+            // may already be running when the guide first gives a source.
+            if (this.guide.State is GuideState.Preparing or GuideState.Searching)
             {
                 this.EnsureStarted();
             }
