@@ -222,7 +222,7 @@ internal sealed class BeaconDriver
     private Vector3? lastSoundPlayer;
     private long lastSoundTick;
     private bool quietSinceLastSound;
-    private (Vector2 Facing, Vector2 Bearing, Vector3 Source, Vector3 Player, long Tick)? lastOrientationSample;
+    private (Vector2 Audible, Vector2 Bearing, Vector3 Source, Vector3 Player, long Tick)? lastOrientationSample;
 
     private void ReportSoundDirection(Vector3 source, Vector3 listenerLocal, long tick)
     {
@@ -243,35 +243,35 @@ internal sealed class BeaconDriver
 
         var reference = player.Position;
         // Listener-local front is -z, so flipping z makes straight ahead +y in this 2D heading.
-        var facing = new Vector2(listenerLocal.X, -listenerLocal.Z);
+        var audible = new Vector2(listenerLocal.X, -listenerLocal.Z);
         var bearing = new Vector2(source.X - reference.X, source.Z - reference.Z);
         // Near-zero vectors (length under 0.1) are skipped, because normalizing them gives
         // meaningless or non-finite directions.
-        if (facing.LengthSquared() > 0.01f && bearing.LengthSquared() > 0.01f)
+        if (audible.LengthSquared() > 0.01f && bearing.LengthSquared() > 0.01f)
         {
-            facing = Vector2.Normalize(facing);
+            audible = Vector2.Normalize(audible);
             bearing = Vector2.Normalize(bearing);
             if (this.lastOrientationSample is { } sample)
             {
                 // The clamp keeps rounding from pushing the dot product of unit vectors past ±1,
                 // where Acos returns NaN.
-                var field = MathF.Acos(Math.Clamp(Vector2.Dot(sample.Facing, facing), -1f, 1f)) * 180f / MathF.PI;
-                if (field >= 60f)
+                var soundTurn = MathF.Acos(Math.Clamp(Vector2.Dot(sample.Audible, audible), -1f, 1f)) * 180f / MathF.PI;
+                if (soundTurn >= 60f)
                 {
-                    var world = MathF.Acos(Math.Clamp(Vector2.Dot(sample.Bearing, bearing), -1f, 1f)) * 180f / MathF.PI;
+                    var worldTurn = MathF.Acos(Math.Clamp(Vector2.Dot(sample.Bearing, bearing), -1f, 1f)) * 180f / MathF.PI;
                     this.log.Debug(
-                        $"[beacon orientation] sound moved {field:F0} degrees " +
-                        $"around you over {tick - sample.Tick} ticks; world direction changed {world:F0} degrees; source ({sample.Source.X:F2},{sample.Source.Z:F2}) " +
+                        $"[beacon orientation] sound moved {soundTurn:F0} degrees " +
+                        $"around you over {tick - sample.Tick} ticks; world direction changed {worldTurn:F0} degrees; source ({sample.Source.X:F2},{sample.Source.Z:F2}) " +
                         $"to ({source.X:F2},{source.Z:F2}); player ({sample.Player.X:F2},{sample.Player.Z:F2}) to " +
                         $"({reference.X:F2},{reference.Z:F2}); {this.guide.Status}");
                     // The sample is replaced only when a swing is logged. Slow drift therefore
                     // adds up against the last logged orientation until it reaches 60 degrees.
-                    this.lastOrientationSample = (facing, bearing, source, reference, tick);
+                    this.lastOrientationSample = (audible, bearing, source, reference, tick);
                 }
             }
             else
             {
-                this.lastOrientationSample = (facing, bearing, source, reference, tick);
+                this.lastOrientationSample = (audible, bearing, source, reference, tick);
             }
         }
 
