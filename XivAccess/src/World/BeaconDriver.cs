@@ -280,14 +280,14 @@ internal sealed class BeaconDriver
             var anchor = this.lastSoundPlayer;
             if (anchor is { } before)
             {
-                var targetStep = new Vector2(previous.X - before.X, previous.Z - before.Z);
-                var beaconStep = new Vector2(source.X - reference.X, source.Z - reference.Z);
-                var bothStepped = targetStep.Length() * beaconStep.Length();
-                // This skips zero-length steps and products that overflowed, where the cosine
+                var oldOffset = new Vector2(previous.X - before.X, previous.Z - before.Z);
+                var newOffset = new Vector2(source.X - reference.X, source.Z - reference.Z);
+                var lengths = oldOffset.Length() * newOffset.Length();
+                // This skips zero-length offsets and products that overflowed, where the cosine
                 // below would be undefined.
-                if (float.IsFinite(bothStepped) && bothStepped > 0)
+                if (float.IsFinite(lengths) && lengths > 0)
                 {
-                    var agreement = Math.Clamp(Vector2.Dot(targetStep, beaconStep) / bothStepped, -1f, 1f);
+                    var agreement = Math.Clamp(Vector2.Dot(oldOffset, newOffset) / lengths, -1f, 1f);
                     // A negative cosine means the player-to-source direction turned more than 90
                     // degrees between soundings.
                     if (agreement < 0)
