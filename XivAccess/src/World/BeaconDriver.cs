@@ -277,8 +277,7 @@ internal sealed class BeaconDriver
 
         if (this.lastSoundSource is { } previous)
         {
-            var anchor = this.lastSoundPlayer;
-            if (anchor is { } before)
+            if (this.lastSoundPlayer is { } before)
             {
                 var oldOffset = new Vector2(previous.X - before.X, previous.Z - before.Z);
                 var newOffset = new Vector2(source.X - reference.X, source.Z - reference.Z);
