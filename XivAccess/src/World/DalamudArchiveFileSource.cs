@@ -80,9 +80,9 @@ internal sealed class DalamudArchiveFileSource(IDataManager data) : IArchiveFile
                 ? groups.Select(subrow => subrow.LGBSharedGroup).ToArray()
                 : [];
         }
-        catch (Exception failureValue)
+        catch (Exception error)
         {
-            failure = failureValue.GetType().Name + ": " + failureValue.Message;
+            failure = error.GetType().Name + ": " + error.Message;
             return [];
         }
     }
