@@ -260,15 +260,15 @@ internal sealed class DestinationFinder
 
         ref readonly var structList = ref map->UnacceptedQuestMarkers.WithOps;
         var expectedSize = structList.Size;
-        var first = structList.Head;
+        var head = structList.Head;
         if (expectedSize == 0)
             return;
         // The size cap bounds the walk to at most 512 nodes even if the size field holds garbage.
         // An empty list returns above without logging, so a null head with size 0 is not reported.
-        if (first == null || expectedSize > MaxUnacceptedQuestMarkers)
+        if (head == null || expectedSize > MaxUnacceptedQuestMarkers)
         {
             log.Line($"[nav offer] invalid unaccepted marker list: size {expectedSize}, " +
-                $"head {(first == null ? "null" : "present")}");
+                $"head {(head == null ? "null" : "present")}");
             return;
         }
 
@@ -280,15 +280,15 @@ internal sealed class DestinationFinder
         var invalidPositionCount = 0;
         var zeroTarget = 0;
         var icons = new SortedDictionary<uint, int>();
-        var previous = first;
-        var current = first->Next;
+        var previous = head;
+        var current = head->Next;
         // The unaccepted markers form a circular doubly linked list whose head is a sentinel, so
         // the walk starts at the head's Next and expects exactly expectedSize nodes. Each step
         // checks that the node's Previous points back at the node just left; a null link, an early
         // return to the head or a broken back link ends the walk.
         for (ulong offset = 0; offset < expectedSize; offset++)
         {
-            if (current == null || current == first || current->Previous != previous)
+            if (current == null || current == head || current->Previous != previous)
             {
                 log.Line($"[nav offer] unaccepted marker link failed at {offset} of {expectedSize}");
                 return;
@@ -318,7 +318,7 @@ internal sealed class DestinationFinder
         // After expectedSize nodes the next link must be the head again, and the head's Previous
         // must be the last node visited. Otherwise the reported size and the links disagree, and
         // nothing is added.
-        if (current != first || first->Previous != previous)
+        if (current != head || head->Previous != previous)
         {
             log.Line($"[nav offer] unaccepted marker list did not close after {expectedSize} nodes");
             return;
