@@ -275,10 +275,10 @@ internal sealed class DestinationFinder
         // Offers are gathered into a local list and appended only after the whole list has checked
         // out, so a walk that fails partway adds no offers at all.
         var candidates = new List<Destination>();
-        var blockedCount = 0;
+        var notRenderedCount = 0;
         var unnamedCount = 0;
         var invalidPositionCount = 0;
-        var zeroTarget = 0;
+        var zeroLevelCount = 0;
         var icons = new SortedDictionary<uint, int>();
         var previous = head;
         var current = head->Next;
@@ -296,7 +296,7 @@ internal sealed class DestinationFinder
 
             ref var marker = ref current->Value;
             if (!marker.ShouldRender)
-                blockedCount++;
+                notRenderedCount++;
             // These counts only feed the diagnostic line below and do not filter anything.
             if (ReadLabel(ref marker).Length == 0)
                 unnamedCount++;
@@ -309,7 +309,7 @@ internal sealed class DestinationFinder
                 // counts.
                 icons[position.IconId] = icons.GetValueOrDefault(position.IconId) + 1;
                 if (position.LevelId == 0)
-                    zeroTarget++;
+                    zeroLevelCount++;
             }
             CollectQuestMarker(candidates, ref marker, origin, sourceTerritory, true);
             previous = current;
@@ -325,9 +325,9 @@ internal sealed class DestinationFinder
         }
         into.AddRange(candidates);
         log.Debug($"[nav offer] {expectedSize} unaccepted markers yielded {candidates.Count} " +
-            $"visible, unlocked quest destinations; notRendered={blockedCount}, " +
+            $"visible, unlocked quest destinations; notRendered={notRenderedCount}, " +
             $"emptyLabel={unnamedCount}, emptyPositions={invalidPositionCount}, " +
-            $"zeroLevel={zeroTarget}, icons=[{string.Join(", ", icons.Select(icon => $"{icon.Key}:{icon.Value}"))}]");
+            $"zeroLevel={zeroLevelCount}, icons=[{string.Join(", ", icons.Select(icon => $"{icon.Key}:{icon.Value}"))}]");
     }
 
     /// <summary>
