@@ -348,14 +348,14 @@ internal sealed class DestinationFinder
             return;
 
         var ordinal = 0;
-        foreach (var slice in Positions(ref marker))
+        foreach (var place in Positions(ref marker))
         {
-            var position = slice.Position;
-            var territoryId = slice.TerritoryId;
-            var levelId = slice.LevelId;
-            var radius = slice.Radius;
-            var type = slice.Type;
-            var iconId = slice.IconId;
+            var position = place.Position;
+            var territoryId = place.TerritoryId;
+            var levelId = place.LevelId;
+            var radius = place.Radius;
+            var type = place.Type;
+            var iconId = place.IconId;
             var offer = unaccepted ? OfferKind(iconId) : QuestOfferKind.None;
             if (unaccepted && offer == QuestOfferKind.None)
             {
