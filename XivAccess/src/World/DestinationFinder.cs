@@ -381,8 +381,7 @@ internal sealed class DestinationFinder
             ObjectKind questObjectKind = 0;
             // 0 means no unique live object was found.
             ulong questObjectId = 0;
-            var level = levels?.GetRowOrDefault(levelId);
-            if (level is { } spawn)
+            if (levels?.GetRowOrDefault(levelId) is { } spawn)
             {
                 // Level.Object is the base of whatever stands in the world: an
                 // ENpc for an NPC, an EObj for a door, an Aetheryte for an
