@@ -73,33 +73,33 @@ internal sealed class GameDirections
             // No player yet: the state stays Unchecked so a later call tries again.
             if (player == null) return;
 
-            var placename = data.GetExcelSheet<Map>()?.GetRowOrDefault(clientState.MapId);
+            var map = data.GetExcelSheet<Map>()?.GetRowOrDefault(clientState.MapId);
             // No map row: same as above, left unsettled for a retry.
-            if (placename == null) return;
+            if (map == null) return;
 
             var here = player.Position;
-            var m = MapUtil.WorldToMap(new(here.X, here.Z), placename.Value);
-            var northward = MapUtil.WorldToMap(new(here.X, here.Z - ProbeDistance), placename.Value);
-            var eastward = MapUtil.WorldToMap(new(here.X + ProbeDistance, here.Z), placename.Value);
+            var hereOnMap = MapUtil.WorldToMap(new(here.X, here.Z), map.Value);
+            var northward = MapUtil.WorldToMap(new(here.X, here.Z - ProbeDistance), map.Value);
+            var eastward = MapUtil.WorldToMap(new(here.X + ProbeDistance, here.Z), map.Value);
 
             // Comparisons are strict, so a probe that leaves the map coordinate unchanged counts
             // as a refutation.
-            var northIsNegativeZ = northward.Y < m.Y;
-            var eastIsPositiveX = eastward.X > m.X;
+            var northIsNegativeZ = northward.Y < hereOnMap.Y;
+            var eastIsPositiveX = eastward.X > hereOnMap.X;
 
             if (northIsNegativeZ && eastIsPositiveX)
             {
                 state = Verification.Confirmed;
                 log.Line($"[directions] confirmed on map {clientState.MapId}: world -Z is north "
-                         + $"(map Y {m.Y:F2} -> {northward.Y:F2}) and world +X is east "
-                         + $"(map X {m.X:F2} -> {eastward.X:F2}); direction words are now spoken");
+                         + $"(map Y {hereOnMap.Y:F2} -> {northward.Y:F2}) and world +X is east "
+                         + $"(map X {hereOnMap.X:F2} -> {eastward.X:F2}); direction words are now spoken");
             }
             else
             {
                 state = Verification.Refuted;
                 log.Line($"[directions] REFUTED on map {clientState.MapId}: stepping {ProbeDistance} yalms "
-                         + $"along world -Z moved map Y {m.Y:F2} -> {northward.Y:F2} and along world +X moved "
-                         + $"map X {m.X:F2} -> {eastward.X:F2}. One of the axis assumptions is wrong, so no "
+                         + $"along world -Z moved map Y {hereOnMap.Y:F2} -> {northward.Y:F2} and along world +X moved "
+                         + $"map X {hereOnMap.X:F2} -> {eastward.X:F2}. One of the axis assumptions is wrong, so no "
                          + "direction will be spoken at all until it is corrected.");
             }
         }
