@@ -16,7 +16,7 @@ internal static class MaterialFilters
     /// <summary>
     /// Masks bits 12, 27 and 28 with a value of zero, so it accepts any material carrying at least one of them.
     /// </summary>
-    public static RaycastMaterialFilter StageA => new() { Mask = 0x18001000, Value = 0x0 };
+    public static RaycastMaterialFilter StageA => new() { Mask = MovementRules.StageAMask, Value = 0x0 };
 
     /// <summary>Masks every bit with a value of zero — accepts any material that is not zero.</summary>
     public static RaycastMaterialFilter Anything => new() { Mask = ulong.MaxValue, Value = 0x0 };
