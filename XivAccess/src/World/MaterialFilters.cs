@@ -11,7 +11,7 @@ internal static class MaterialFilters
     /// Masks bits 11 and 13 with a value of bit 13, so it accepts only a material that has bit 13 set and
     /// bit 11 clear.
     /// </summary>
-    public static RaycastMaterialFilter BodyContact => new() { Mask = 0x2800, Value = 0x2000 };
+    public static RaycastMaterialFilter BodyContact => new() { Mask = MovementRules.StageBMask, Value = MovementRules.StageBValue };
 
     /// <summary>
     /// Masks bits 12, 27 and 28 with a value of zero, so it accepts any material carrying at least one of them.
