@@ -1409,7 +1409,7 @@ internal sealed class NavTarget
         if (player.Address == IntPtr.Zero)
             return false;
         var character = (FFXIVClientStructs.FFXIV.Client.Game.Character.Character*)player.Address;
-        return character->MoveController.MovementState == (FFXIVClientStructs.FFXIV.Client.Game.Character.MovementStateOptions)2;
+        return character->MoveController.MovementState == FFXIVClientStructs.FFXIV.Client.Game.Character.MovementStateOptions.Diving;
     }
 
     public string Where()
