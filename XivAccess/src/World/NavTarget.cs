@@ -1390,7 +1390,7 @@ internal sealed class NavTarget
         // Horizontal centre distance less 0.5 and the hitbox radius. For example, centre distance
         // 4 with hitbox 1.5 gives a gap of 2.0; against a horizontal reach of 1.0 it reads "1
         // yalms too far to use".
-        var gap = MathF.Sqrt(dx * dx + dz * dz) - 0.5f - target.HitboxRadius;
+        var gap = MathF.Sqrt(dx * dx + dz * dz) - InteractionRange.PlayerRadius - target.HitboxRadius;
         if (Journal.Developer)
         {
             log.Debug($"[nav] interact range for {chosen.Name} ({interaction.Source}): horizontal gap {gap:F2} " +
