@@ -1171,8 +1171,7 @@ internal sealed class NavTarget
         {
             // Stopping here ends the journey, because every hop that remains has failed or is
             // unusable.
-            var reason = NavigationText.NoVerifiedPassage;
-            Stop(reason, $"no chain of passages from {here} to {chosen.Territory} " +
+            Stop(NavigationText.NoVerifiedPassage, $"no chain of passages from {here} to {chosen.Territory} " +
                 $"(territory graph: {graph.Status}; failed hops: {string.Join(", ", failedHops.Select(hop => $"{hop.From} to {hop.To}"))})");
             return false;
         }
