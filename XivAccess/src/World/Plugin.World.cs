@@ -329,8 +329,7 @@ namespace XivAccess.World
                     failure = $"TerritoryType row {territory} is absent";
                     return null;
                 }
-                var bg = row.Value.Bg;
-                var bgText = bg.ExtractText();
+                var bgText = row.Value.Bg.ExtractText();
                 if (string.IsNullOrWhiteSpace(bgText))
                 {
                     failure = $"TerritoryType row {territory} has an empty Bg field";
