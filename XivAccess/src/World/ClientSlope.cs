@@ -143,13 +143,13 @@ internal static class ClientSlope
             var turns = (Pi - a) / Tau;
             // For example, with a = -4 the turns come to (Pi + 4) / Tau, about 1.14; truncation
             // gives 1, and the result is about 2.28.
-            return a + (uint)Truncate(turns) * Tau;
+            return a + Truncate(turns) * Tau;
         }
 
         if (a > Pi)
         {
             var turns = (a + Pi) / Tau;
-            return a - (uint)Truncate(turns) * Tau;
+            return a - Truncate(turns) * Tau;
         }
 
         return a;
