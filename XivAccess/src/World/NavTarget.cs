@@ -1194,15 +1194,15 @@ internal sealed class NavTarget
         {
             if (failedHops.Contains((edges[i].From, edges[i].To)))
                 continue;
-            if (edges[i].Warp is not { } shared)
+            if (edges[i].Warp is not { } warp)
             {
                 usable[i] = true;
                 continue;
             }
             // A duty warp is allowed only as the final hop into the destination's territory.
-            if (shared.Duty != 0 && edges[i].To != chosen.Territory)
+            if (warp.Duty != 0 && edges[i].To != chosen.Territory)
                 continue;
-            var verdict = transitions.Gate(shared).Verdict;
+            var verdict = transitions.Gate(warp).Verdict;
             // One unread verdict holds back the whole plan, so no route is ever built on a guess.
             if (verdict == WarpVerdict.Loading)
                 return null;
