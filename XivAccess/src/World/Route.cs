@@ -163,7 +163,7 @@ internal sealed class RouteCertifier
         Vector3 current = from;
         int usableUpTo = 0;
         int queries = 0;
-        float blenderWalked = 0f;
+        float walked = 0f;
         // Only the first maxSteps steps are checked; any later steps are left uncertified and are
         // counted in neither usableUpTo nor the walked distance.
         int verified = Math.Min(maxSteps, route.Steps.Count);
@@ -179,7 +179,7 @@ internal sealed class RouteCertifier
             // same step, so the route needs working out again.
             if (test.Walkable && test.GroundedTarget != stop)
             {
-                return new RouteLead(usableUpTo, current, blenderWalked, StepVerdict.Unknown, $"step {i + 1} still certifies, but the ground it reaches is at height {test.GroundedTarget.Y:F3} where the route was worked out at {stop.Y:F3} — so this " +
+                return new RouteLead(usableUpTo, current, walked, StepVerdict.Unknown, $"step {i + 1} still certifies, but the ground it reaches is at height {test.GroundedTarget.Y:F3} where the route was worked out at {stop.Y:F3} — so this " +
                                                                                               "is not the same place any more and the route needs working out again", queries);
             }
 
@@ -191,16 +191,16 @@ internal sealed class RouteCertifier
                     ? "you are no longer close enough to where this route starts for it to " +
                       "be re-checked from here, so it needs working out again from where you are"
                     : $"step {i + 1} of the route no longer certifies: {test.Detail}";
-                return new RouteLead(usableUpTo, current, blenderWalked, test.Verdict, reason, queries);
+                return new RouteLead(usableUpTo, current, walked, test.Verdict, reason, queries);
             }
 
             var certified = test.GroundedTarget;
             // Height is left out, so climbing or dropping adds nothing to the walked distance.
-            blenderWalked += new Vector3(certified.X - current.X, 0f, certified.Z - current.Z).Length();
+            walked += new Vector3(certified.X - current.X, 0f, certified.Z - current.Z).Length();
             current = certified;
             usableUpTo = i + 1;
         }
 
-        return new RouteLead(usableUpTo, current, blenderWalked, StepVerdict.Walkable, usableUpTo == route.Steps.Count ? "the whole route still certifies" : $"the first {usableUpTo} steps still certify", queries);
+        return new RouteLead(usableUpTo, current, walked, StepVerdict.Walkable, usableUpTo == route.Steps.Count ? "the whole route still certifies" : $"the first {usableUpTo} steps still certify", queries);
     }
 }
