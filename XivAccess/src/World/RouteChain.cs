@@ -234,11 +234,11 @@ internal sealed class RouteChain
         // one straight run across the lookahead.
         int certifyCost = (ChainCertifier.NominalSubSteps(System.Numerics.Vector3.Zero, new(lookahead, 0.0f, 0.0f)) + 2) * StepTest.MaxQueriesPerStep;
         int reserved = System.Math.Max(0, available - certifyCost);
-        int spent = reserved;
-        this.CertifyAhead(tick, ref spent, reach, this.progressAlong + lookahead);
+        int unspent = reserved;
+        this.CertifyAhead(tick, ref unspent, reach, this.progressAlong + lookahead);
         // Only what this certification spent leaves the budget; the reserved part it left unused
         // stays available.
-        available -= reserved - spent;
+        available -= reserved - unspent;
 
         // Aim is never chosen at or beyond a drop; the step before the drop is the furthest
         // allowed.
@@ -263,7 +263,7 @@ internal sealed class RouteChain
 
         var candidates = new System.Collections.Generic.List<(int Index, int Vertex, System.Numerics.Vector3 Point, float Along, float Separation)>();
         bool anyBehind = false;
-        void Arg(int index, int vertex, System.Numerics.Vector3 point, float along, bool passed)
+        void Consider(int index, int vertex, System.Numerics.Vector3 point, float along, bool passed)
         {
             int cost = ChainCertifier.NominalSubSteps(player, point);
             // A negative cost marks a distance that is not finite; such points, and those beyond
@@ -290,13 +290,13 @@ internal sealed class RouteChain
             // it at all.
             if (player == this.Origin)
             {
-                Arg(-1, -1, this.Origin, 0.0f, false);
+                Consider(-1, -1, this.Origin, 0.0f, false);
             }
 
             for (int index = 0; index < this.steps.Count; index++)
             {
                 var step = this.steps[index];
-                Arg(index, -1, step.To, this.alongs[index], this.Passed(index, player));
+                Consider(index, -1, step.To, this.alongs[index], this.Passed(index, player));
             }
         }
 
@@ -307,7 +307,7 @@ internal sealed class RouteChain
             // gap from the end to the next proposal point plus the proposal's own distances
             // between points.
             float along = start + Horizontal(this.End, this.proposal[this.nextVertex].Position) + this.proposal[vertex].Along - this.proposal[this.nextVertex].Along;
-            Arg(-2, vertex, this.proposal[vertex].Position, along, this.ProposalPassed(vertex, player));
+            Consider(-2, vertex, this.proposal[vertex].Position, along, this.ProposalPassed(vertex, player));
         }
 
         if (candidates.Count is 0)
@@ -439,7 +439,7 @@ internal sealed class RouteChain
         return true;
     }
 
-    private void JoinAt(int index, int vertex, System.Collections.Generic.List<RouteStep> none, System.Numerics.Vector3 player)
+    private void JoinAt(int index, int vertex, System.Collections.Generic.List<RouteStep> connector, System.Numerics.Vector3 player)
     {
         // Standing on a route point needs no connecting stretch.
         this.passedFloor = this.PassedVertex;
@@ -465,7 +465,7 @@ internal sealed class RouteChain
             }
         }
 
-        this.steps.InsertRange(0, none);
+        this.steps.InsertRange(0, connector);
         this.Origin = player;
         this.RecomputeAlongs();
         this.ResetFollowing();
@@ -580,7 +580,7 @@ internal sealed class RouteChain
         far = far < 0 ? nearest : far;
 
         // The valid point between the nearest and the far one closest to half the lookahead.
-        int apron = -1;
+        int middle = -1;
         if (nearest >= 0 && far > nearest + 1)
         {
             float target = this.progressAlong + lookahead * 0.5f;
@@ -596,7 +596,7 @@ internal sealed class RouteChain
                 if (separation < gap)
                 {
                     gap = separation;
-                    apron = index;
+                    middle = index;
                 }
             }
         }
@@ -659,7 +659,7 @@ internal sealed class RouteChain
             }
         }
 
-        foreach (int index in new[] { far, apron, nearest })
+        foreach (int index in new[] { far, middle, nearest })
         {
             // The hash set keeps any point from being certified twice in one frame.
             if (index < 0 || !outcomes.Add(index))
@@ -772,9 +772,9 @@ internal sealed class RouteChain
         var target = this.Point(index);
         int cost = ChainCertifier.NominalSubSteps(player, target);
         // The measured count refines the nominal one and is what must fit the budget.
-        int nominal = cost < 0 ? -1 : ChainCertifier.MeasuredSubSteps(player, target, cost);
+        int measured = cost < 0 ? -1 : ChainCertifier.MeasuredSubSteps(player, target, cost);
         int allowed = budget / StepTest.MaxQueriesPerStep;
-        if (nominal < 0 || nominal > allowed)
+        if (measured < 0 || measured > allowed)
         {
             return RunResult.Unaffordable;
         }
@@ -1206,8 +1206,8 @@ internal sealed class RouteChain
 
         var point = this.proposal[target].Position;
         int perFrame = budget / StepTest.MaxQueriesPerStep;
-        int sides = ChainCertifier.NominalSubSteps(player, point);
-        if (sides < 0 || sides > perFrame)
+        int subSteps = ChainCertifier.NominalSubSteps(player, point);
+        if (subSteps < 0 || subSteps > perFrame)
         {
             // One sub-step covers 0.2 units, so the reach shown is the sub-steps one frame affords
             // times 0.2.
@@ -1218,7 +1218,7 @@ internal sealed class RouteChain
         return new(player, point, this.RadiusFor(target), 0.5f, target, string.Empty);
     }
 
-    private static float Horizontal(System.Numerics.Vector3 low, System.Numerics.Vector3 high) => new System.Numerics.Vector2(high.X - low.X, high.Z - low.Z).Length();
+    private static float Horizontal(System.Numerics.Vector3 a, System.Numerics.Vector3 b) => new System.Numerics.Vector2(b.X - a.X, b.Z - a.Z).Length();
 
     /// <summary>
     /// Distance between two points in all three dimensions.
