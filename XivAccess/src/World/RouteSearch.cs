@@ -161,14 +161,14 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         // While running, the start node always exists, so bestNode indexes a real node.
         if (!Journal.Developer || State != RouteSearchState.Running) return;
         var nearest = nodes[bestNode].Position;
-        var (across, along) = Extent;
+        var (along, across) = Extent;
         var reach = StreamingReach();
         var streaming = reach is { } loaded
             ? $"streaming centre ({loaded.Centre.X:F1}, {loaded.Centre.Y:F1}, {loaded.Centre.Z:F1}) " +
               $"radius {loaded.Radius:F1}; "
             : "streaming reach unavailable; ";
         log.Debug($"[route progress] nearest certified point ({nearest.X:F2}, {nearest.Y:F2}, {nearest.Z:F2}), " +
-            $"{bestDistance:F1} yalms to arrival; explored {across:F1} by {along:F1} yalms; open entries {open.Count}; " +
+            $"{bestDistance:F1} yalms to arrival; explored {along:F1} by {across:F1} yalms; open entries {open.Count}; " +
             streaming +
             (frontierNode >= 0 ? $"loaded frontier nearest {frontierDistance:F1} yalms from goal" : "loaded frontier not yet reached"));
         foreach (var example in boundaryExamples.OrderBy(entry => entry.Remaining).Take(4))
