@@ -270,16 +270,16 @@ namespace XivAccess.World
             if (className == null) throw new FormatException("no loader reads a class table");
 
             // The run-time scan covers every function under each loader, recursively.
-            var recomputed = new HashSet<string>(StringComparer.Ordinal);
+            var runtimeKeys = new HashSet<string>(StringComparer.Ordinal);
             foreach (var loader in main.Children)
                 foreach (var candidate in loader.Children)
-                    ScanRuntime(candidate, recomputed);
+                    ScanRuntime(candidate, runtimeKeys);
 
             var resolved = new Dictionary<string, Prototype>(StringComparer.Ordinal);
             var undefined = new Dictionary<string, string>(StringComparer.Ordinal);
             // Every stored key becomes a class field, whether it resolved or not, along with every
             // key written at run time.
-            var classFields = new HashSet<string>(recomputed, StringComparer.Ordinal);
+            var classFields = new HashSet<string>(runtimeKeys, StringComparer.Ordinal);
             foreach (var (key, candidates) in stores)
             {
                 classFields.Add(key);
@@ -289,7 +289,7 @@ namespace XivAccess.World
                 {
                     undefined[key] = $"the class table's {key} is stored {candidates.Count} times";
                 }
-                else if (recomputed.Contains(key))
+                else if (runtimeKeys.Contains(key))
                 {
                     undefined[key] = $"a function in the script writes a table's {key} at run time";
                 }
@@ -305,7 +305,7 @@ namespace XivAccess.World
 
             // Keys that are only written at run time, and never stored by a loader, still get a
             // reason for Run to report.
-            foreach (var key in recomputed) undefined.TryAdd(key, $"a function in the script writes a table's {key} at run time");
+            foreach (var key in runtimeKeys) undefined.TryAdd(key, $"a function in the script writes a table's {key} at run time");
 
             return new QuestScript(className, resolved, undefined, classFields);
         }
