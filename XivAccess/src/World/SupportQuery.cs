@@ -145,7 +145,7 @@ internal sealed class SupportQuery
 
         // With contact Y 11.511 and the broad radius 0.5, raw = 11.511 - (0.5 + 1.011) = 10.0.
         float raw = hit.Point.Y - (radius + SupportLift);
-        float candidateZ = candidate.Y;
+        float candidateHeight = candidate.Y;
         Vector3 normal = hit.SupportNormal;
         float slopeRadians = MovementRules.SlopeRadians(normal);
 
@@ -154,15 +154,15 @@ internal sealed class SupportQuery
 
         // On a valid slope, the height where the vertical line through the origin meets the
         // triangle replaces the closest point's height.
-        if (slopeValid && Geometry.VerticalLineOnTriangle(new Vector3(origin.X, 0f, origin.Z), hit.V1, hit.V2, hit.V3, normal, out float z))
+        if (slopeValid && Geometry.VerticalLineOnTriangle(new Vector3(origin.X, 0f, origin.Z), hit.V1, hit.V2, hit.V3, normal, out float y))
         {
-            candidateZ = z;
+            candidateHeight = y;
         }
 
         // The closest-point height caps the result, and raw is the floor beneath the vertical-line
-        // or closest-point height. For example, with candidate.Y 10.2, candidateZ 10.1 and raw
-        // 10.0 the result is 10.1. If candidateZ is 9.8, raw lifts it to 10.0.
-        float height = MathF.Min(candidate.Y, MathF.Max(candidateZ, raw));
+        // or closest-point height. For example, with candidate.Y 10.2, candidateHeight 10.1 and raw
+        // 10.0 the result is 10.1. If candidateHeight is 9.8, raw lifts it to 10.0.
+        float height = MathF.Min(candidate.Y, MathF.Max(candidateHeight, raw));
         return new SupportProbe(true, height, slopeValid, hit);
     }
 
