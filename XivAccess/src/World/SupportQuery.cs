@@ -120,9 +120,7 @@ internal sealed class SupportQuery
             acceptNarrow = (angle < 0f || MathF.Abs(angle) > SelectorAngle) && near;
         }
 
-        float fHeight = acceptNarrow ? refinement.Height : primary.Height;
-
-        return new SupportResult(true, fHeight, acceptNarrow, near, primary, refinement, spent, string.Empty);
+        return new SupportResult(true, acceptNarrow ? refinement.Height : primary.Height, acceptNarrow, near, primary, refinement, spent, string.Empty);
     }
 
     /// <summary>The angle of a surface normal from the vertical, signed by the normal's Y.</summary>
