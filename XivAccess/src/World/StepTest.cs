@@ -5,7 +5,7 @@ namespace XivAccess.World;
 /// whose outcome this library can certify as the client's own result.
 /// </summary>
 /// <remarks>
-/// A step here is a horizontal move of no more than <see cref="MaxCertifiableRise"/> yalms. It runs
+/// A step here is a horizontal move of no more than <see cref="MaxStepLength"/> yalms. It runs
 /// a body sweep over the segment, evaluates the support at the destination, checks the slope and the
 /// endpoint classifier certificate, rejects a drop past the client's threshold, and checks the upward
 /// clearance and the diagonal transition before certifying the move.
@@ -15,7 +15,7 @@ internal sealed class StepTest
     /// <summary>
     /// The longest horizontal step, in yalms, that this test reproduces.
     /// </summary>
-    public const float MaxCertifiableRise = 0.2f;
+    public const float MaxStepLength = 0.2f;
 
     private readonly CollisionQuery collision;
     private readonly SupportQuery support;
@@ -30,7 +30,7 @@ internal sealed class StepTest
 
     /// <summary>
     /// Returns <paramref name="from"/> advanced along <paramref name="direction"/> scaled by
-    /// <see cref="MaxCertifiableRise"/>, or, when that overshoots <see cref="MaxCertifiableRise"/>
+    /// <see cref="MaxStepLength"/>, or, when that overshoots <see cref="MaxStepLength"/>
     /// horizontally, by the longest scale a 32-iteration bisection finds that stays within it.
     /// </summary>
     public static System.Numerics.Vector3 StepWithin(System.Numerics.Vector3 from, System.Numerics.Vector3 direction)
@@ -41,7 +41,7 @@ internal sealed class StepTest
         float horizontal(System.Numerics.Vector3 reference, System.Numerics.Vector3 candidate)
             => ClientGeometry.Length(new(candidate.X - reference.X, 0, candidate.Z - reference.Z));
 
-        var full = MaxCertifiableRise;
+        var full = MaxStepLength;
         var atFull = from + (direction * full);
         // A NaN or infinite direction fails this comparison and every one in the bisection, so the
         // method then returns from unchanged.
@@ -143,7 +143,7 @@ internal sealed class StepTest
         var sweptGroundFound = false;
 
         // This check must come before the range checks, because NaN fails both <= 0 and >
-        // MaxCertifiableRise and would otherwise reach the sweep.
+        // MaxStepLength and would otherwise reach the sweep.
         if (!float.IsFinite(requestedLength))
         {
             return new StepResult(
@@ -159,11 +159,11 @@ internal sealed class StepTest
                 default, false);
         }
 
-        if (requestedLength > MaxCertifiableRise)
+        if (requestedLength > MaxStepLength)
         {
             return new StepResult(
                 StepVerdict.NotCertifiable, default, 0.0f, float.NaN, queries, default, false,
-                $"the step is {requestedLength:R} yalms, longer than the client's {MaxCertifiableRise:R} " +
+                $"the step is {requestedLength:R} yalms, longer than the client's {MaxStepLength:R} " +
                 $"subdivision limit, so its segmented movement prefix and the contact response between its segments would have to be reproduced first",
                 default, false);
         }
