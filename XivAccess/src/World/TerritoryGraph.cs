@@ -160,8 +160,8 @@ internal sealed class TerritoryGraph : IDisposable
             {
                 // A line back into its own territory, or into one whose planmap gave no lines,
                 // pairs with nothing.
-                var destination = target == source || !lines.TryGetValue(target, out var en)
-                    ? [] : ZoneTransitionMap.PairLines(originLines, en, source, target);
+                var paired = target == source || !lines.TryGetValue(target, out var theirs)
+                    ? [] : ZoneTransitionMap.PairLines(originLines, theirs, source, target);
                 var sheet = excel.GetSheet<TerritoryType>();
                 ZoneTransitionMap.Passage[] arrivals =
                     popRanges.TryGetValue(target, out var ranges)
@@ -170,13 +170,13 @@ internal sealed class TerritoryGraph : IDisposable
                     ? ZoneTransitionMap.LandedLines(originLines, source, target, ranges) : [];
                 // A paired line takes the landed arrival point for the same source instance when
                 // one resolved to a real territory.
-                foreach (var passage in destination)
+                foreach (var passage in paired)
                     result.Add(new(source, target, passage.SourcePoint,
                         arrivals.FirstOrDefault(line => line.SourceInstance == passage.SourceInstance) is { DestinationTerritory: not 0 } landed
                             ? landed.ArrivalPoint : passage.ArrivalPoint, null));
                 // Landed lines with no paired counterpart are added too, so each source instance
                 // gives one edge per target.
-                foreach (var passage in arrivals.Where(line => !destination.Any(p => p.SourceInstance == line.SourceInstance)))
+                foreach (var passage in arrivals.Where(line => !paired.Any(p => p.SourceInstance == line.SourceInstance)))
                     result.Add(new(source, target, passage.SourcePoint, passage.ArrivalPoint, null));
             }
         var territories = result.Select(edge => edge.From).Distinct().Count();
