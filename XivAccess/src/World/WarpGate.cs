@@ -144,8 +144,8 @@ internal sealed class WarpGate
         // Only Warp event ids (kind 2) are checked here.
         if (warpRow >> 16 != 2) return (WarpVerdict.Unknown, $"row {warpRow} is not a Warp event id");
 
-        var lobby = Control.Instance();
-        var player = (byte*)(lobby == null ? null : lobby->LocalPlayer);
+        var control = Control.Instance();
+        var player = (byte*)(control == null ? null : control->LocalPlayer);
         if (player == null) return (WarpVerdict.Unknown, "availability: no local player");
         if (player[144] != 1 || *(nint*)(player + 344) == 0)
             return (WarpVerdict.Unknown, "availability: the player's Lua actor is absent");
@@ -347,8 +347,8 @@ internal sealed class WarpGate
     {
         // Byte id >> 3 holds the quest, most significant bit first. For example, id 10 reads byte
         // 1 with mask 32. Ids of 6008 and above read as not complete.
-        var id32 = id16 >> 3;
-        return id32 < CompletedQuestBytes &&
-            ((quests->CompletedQuests[(int)id32] & (128 >> ((int)id16 & 7))) != 0);
+        var index = id16 >> 3;
+        return index < CompletedQuestBytes &&
+            ((quests->CompletedQuests[(int)index] & (128 >> ((int)id16 & 7))) != 0);
     }
 }
