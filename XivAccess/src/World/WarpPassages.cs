@@ -198,8 +198,8 @@ internal sealed class WarpPassages
 
         // One holding per instance object and row.
         var seen = new HashSet<(uint Row, uint InstanceId)>();
-        var ready = new List<WarpPassage>();
-        var enters = 0;
+        var dutyPassages = new List<WarpPassage>();
+        var holderPlacements = 0;
         foreach (var file in layout.Files)
         {
             for (var layer = 0; layer < file.Layout.Layers.Length; layer++)
@@ -309,7 +309,7 @@ internal sealed class WarpPassages
 
                             // Duty entrances carry no Warp row or condition and no landing; the
                             // duty row supplies the destination.
-                            ready.Add(new WarpPassage(
+                            dutyPassages.Add(new WarpPassage(
                                 0,
                                 0,
                                 row.Destination,
@@ -335,7 +335,7 @@ internal sealed class WarpPassages
                         continue;
                     }
 
-                    enters++;
+                    holderPlacements++;
 
                     foreach (var holding in holdings)
                     {
@@ -371,8 +371,8 @@ internal sealed class WarpPassages
 
         // A null value means the destination's layouts could not be read. An empty map means none
         // of its passages names a PopRange, so nothing was read.
-        var forBuilding = new Dictionary<uint, Dictionary<uint, List<(Vector3 Position, LayerLoad Load)>>?>();
-        var forBuildingWhy = new Dictionary<uint, string>();
+        var reads = new Dictionary<uint, Dictionary<uint, List<(Vector3 Position, LayerLoad Load)>>?>();
+        var unread = new Dictionary<uint, string>();
         var destinations = placed
             .Select(place => sheets.Rows[place.Holding.Target].Destination)
             .Concat(quested.Select(entry => entry.Link.Destination))
@@ -392,7 +392,7 @@ internal sealed class WarpPassages
             // without a read.
             if (wanted.Count == 0)
             {
-                forBuilding[destination] = new();
+                reads[destination] = new();
                 continue;
             }
 
@@ -401,14 +401,14 @@ internal sealed class WarpPassages
             var (landing, why) = destination == sourceTerritory
                 ? (layout, string.Empty)
                 : await this.Layouts(destination, ArchiveLayoutState.Predicted(destination), cancellation).ConfigureAwait(false);
-            forBuilding[destination] = landing is null ? null : PopRanges(landing, wanted);
+            reads[destination] = landing is null ? null : PopRanges(landing, wanted);
             if (landing is null)
             {
-                forBuildingWhy[destination] = why;
+                unread[destination] = why;
             }
         }
 
-        var wheres = new SortedDictionary<string, int>(StringComparer.Ordinal);
+        var landed = new SortedDictionary<string, int>(StringComparer.Ordinal);
         var result = new WarpPassage[placed.Count];
         for (var index = 0; index < placed.Count; index++)
         {
@@ -416,7 +416,7 @@ internal sealed class WarpPassages
             var row = sheets.Rows[holding.Target];
             // Every destination of a placed holding was filled in above, so this lookup always
             // finds its key.
-            var arrives = Landing(row, forBuilding[row.Destination], wheres);
+            var arrives = Landing(row, reads[row.Destination], landed);
             result[index] = new WarpPassage(
                 holding.Target,
                 row.Condition,
@@ -436,7 +436,7 @@ internal sealed class WarpPassages
         var questPaired = new HashSet<(uint Quest, uint InstanceId, uint Destination)>();
         foreach (var (link, kind, baseId, instanceId, position) in quested)
         {
-            var loaded = forBuilding[link.Destination];
+            var loaded = reads[link.Destination];
             if (loaded is null)
             {
                 Count(excluded, "quest entrance: destination layouts unread");
@@ -447,14 +447,14 @@ internal sealed class WarpPassages
             var pair = (quest, instanceId, link.Destination);
             // Landings from every PopRange the quest names are merged, and only places in loaded
             // layers count. Two ranges at the same spot count as one landing.
-            var placeLists = link.PopRanges
+            var landingPoints = link.PopRanges
                 .SelectMany(id => loaded.TryGetValue(id, out var found) ? found : new List<(Vector3 Position, LayerLoad Load)>())
                 .Where(place => place.Load == LayerLoad.Loaded)
                 .Select(place => place.Position)
                 .Distinct()
                 .ToArray();
 
-            if (placeLists.Length == 0)
+            if (landingPoints.Length == 0)
             {
                 Count(excluded, "quest entrance: the quest names no landing in the way-in table's destination");
                 continue;
@@ -470,8 +470,8 @@ internal sealed class WarpPassages
 
             // With more than one distinct landing the passage is still offered, but with no
             // landing position.
-            Count(wheres, placeLists.Length == 1 ? "quest landing found" : "quest names more than one landing there");
-            // First cannot fail here, because a non-empty placeLists means some listed PopRange
+            Count(landed, landingPoints.Length == 1 ? "quest landing found" : "quest names more than one landing there");
+            // First cannot fail here, because a non-empty landingPoints means some listed PopRange
             // has a loaded place. The earliest such id in quest parameter order is the one used.
             var popped = link.PopRanges.First(id => loaded.TryGetValue(id, out var found) &&
                 found.Any(place => place.Load == LayerLoad.Loaded));
@@ -483,7 +483,7 @@ internal sealed class WarpPassages
                 baseId,
                 instanceId,
                 position,
-                placeLists.Length == 1 ? placeLists[0] : null)
+                landingPoints.Length == 1 ? landingPoints[0] : null)
             {
                 PopRange = popped,
                 Quest = quest,
@@ -492,11 +492,11 @@ internal sealed class WarpPassages
             });
         }
 
-        var unresolved = forBuildingWhy.Count == 0
+        var unresolved = unread.Count == 0
             ? string.Empty
             : "; destination layouts unread: " + string.Join(
                 ", ",
-                forBuildingWhy.Select(entry => entry.Key.ToString(CultureInfo.InvariantCulture) +
+                unread.Select(entry => entry.Key.ToString(CultureInfo.InvariantCulture) +
                     " (" + entry.Value + ")"));
 
         // For example, "4 passages (3 warp rows) from 6 warp-holder placements, 1 quest entrances
@@ -504,11 +504,11 @@ internal sealed class WarpPassages
         var status = string.Create(
             CultureInfo.InvariantCulture,
             $"{result.Length} passages ({result.Select(passage => passage.WarpRow).Distinct().Count()} warp rows) " +
-            $"from {enters} warp-holder placements, {questPassages.Count} quest entrances and {ready.Count} duty entrances; " +
-            $"excluded: {Describe(excluded)}; landings: {Describe(wheres)}{unresolved}");
+            $"from {holderPlacements} warp-holder placements, {questPassages.Count} quest entrances and {dutyPassages.Count} duty entrances; " +
+            $"excluded: {Describe(excluded)}; landings: {Describe(landed)}{unresolved}");
 
         // Warp passages come first, then quest entrances, then duty entrances.
-        return (result.Concat(questPassages).Concat(ready).ToArray(), status);
+        return (result.Concat(questPassages).Concat(dutyPassages).ToArray(), status);
     }
 
     /// <summary>
@@ -610,7 +610,7 @@ internal sealed class WarpPassages
         try
         {
             var rows = new Dictionary<uint, WarpRow>();
-            var wheres = new SortedDictionary<string, int>(StringComparer.Ordinal);
+            var counts = new SortedDictionary<string, int>(StringComparer.Ordinal);
             foreach (var row in this.excel.GetSheet<Warp>())
             {
                 var logic = row.WarpLogic.RowId;
@@ -626,7 +626,7 @@ internal sealed class WarpPassages
                                 ? "no destination territory"
                                 : null;
                 rows[row.RowId] = new WarpRow(row.WarpCondition.RowId, row.TerritoryType.RowId, row.PopRange.RowId, excluded);
-                Count(wheres, excluded ?? "in scope");
+                Count(counts, excluded ?? "in scope");
             }
 
             var (duties, dutyOutcome) = this.BuildDuties();
@@ -750,10 +750,10 @@ internal sealed class WarpPassages
                 Hold(ObjectKind.EventObj, obj.RowId, obj.Data.RowId);
             }
 
-            var best2 = new SortedDictionary<string, int>(StringComparer.Ordinal);
+            var bestWarp = new SortedDictionary<string, int>(StringComparer.Ordinal);
             foreach (var row in rows.Keys)
             {
-                Count(best2, best.TryGetValue(row, out var holding)
+                Count(bestWarp, best.TryGetValue(row, out var holding)
                     ? holding.Excluded ?? (holding.ArrayHandler != 0 ? "held through ArrayEventHandler" : "held directly")
                     : "no holder in ENpcBase or EObj");
             }
@@ -771,7 +771,7 @@ internal sealed class WarpPassages
 
             var status = string.Create(
                 CultureInfo.InvariantCulture,
-                $"{rows.Count} Warp rows: {Describe(wheres)}; best holder per row: {Describe(best2)}; " +
+                $"{rows.Count} Warp rows: {Describe(counts)}; best holder per row: {Describe(bestWarp)}; " +
                 $"{questStatus}; {dutyOutcome}; best holder per duty row: {Describe(bestDuty)}");
             return new Index(rows, holdings, questLinks, questHolders, duties, dutyHoldings, status, string.Empty);
         }
