@@ -737,7 +737,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         // under the failed target horizontally, so the landing is a point the chain was actually
         // heading for.
         if (!run.HasProposedSupport || run.CertifiedPrefix is null || !float.IsFinite(run.ProposedSlopeDegrees) ||
-            run.ProposedSupport.Y >= run.FailedFrom.Y - 0.51f ||
+            run.ProposedSupport.Y >= run.FailedFrom.Y - MovementRules.StepHeight ||
             run.ProposedSupport.X != run.FailedTarget.X || run.ProposedSupport.Z != run.FailedTarget.Z)
             return;
         var landing = run.ProposedSupport;
@@ -1161,7 +1161,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
                 hasDrop = true;
                 // A Drop must fall more than the same 0.51 step threshold that ConsiderDrop
                 // required.
-                if (step.From.Y - step.To.Y <= 0.51f)
+                if (step.From.Y - step.To.Y <= MovementRules.StepHeight)
                     return $"step {index + 1} is marked Drop but does not cross the client's step threshold";
             }
         }

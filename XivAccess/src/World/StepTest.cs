@@ -265,7 +265,7 @@ internal sealed class StepTest
         if (sweptGroundFound)
         {
             var movedEarly = float.IsFinite(providedHeight) &&
-                             System.MathF.Abs(providedHeight - from.Y) <= 0.51f;
+                             System.MathF.Abs(providedHeight - from.Y) <= MovementRules.StepHeight;
             return new StepResult(
                 StepVerdict.Obstructed,
                 certifiedPosition,
@@ -322,14 +322,14 @@ internal sealed class StepTest
         var selectedPosition = new System.Numerics.Vector3(towards.X, selectedHeight, towards.Z);
         // Only descents are limited here. From a start of 10, a selected height of 9.4 drops 0.6
         // and is rejected, while 9.5 drops 0.5 and passes.
-        var dropTooFar = from.Y - selectedHeight > 0.51f;
+        var dropTooFar = from.Y - selectedHeight > MovementRules.StepHeight;
         var move = selectedHeight - from.Y;
 
         if (dropTooFar)
         {
             return new StepResult(
                 StepVerdict.DangerousDropRejected, selectedPosition, move, slope, queries, default, true,
-                $"the drop of {from.Y - selectedHeight:F4} is past the client's {0.51f:F7} " +
+                $"the drop of {from.Y - selectedHeight:F4} is past the client's {MovementRules.StepHeight:F7} " +
                 "threshold, so it restores the starting height and advances only sideways - the lower " +
                 "ground is never its endpoint, so there is nothing here to step onto",
                 afterSweep,
@@ -363,7 +363,7 @@ internal sealed class StepTest
 
         // Moves smaller than single-precision machine epsilon count as level and skip the
         // transition sweep. A positive difference is a descent.
-        if (System.MathF.Abs(verticalDifference) >= 1.1920929e-07f && verticalDifference <= 0.51f)
+        if (System.MathF.Abs(verticalDifference) >= 1.1920929e-07f && verticalDifference <= MovementRules.StepHeight)
         {
             // The offset runs diagonally from the starting body centre to the body centre at the
             // selected endpoint.

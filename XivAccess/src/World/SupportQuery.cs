@@ -307,20 +307,20 @@ internal sealed class SupportQuery
             {
                 // The first arm allows exactly 0.51. The second arm below requires strictly less
                 // than 0.51.
-                if (!(history.PriorRootY - broadHeight <= 0.51f))
+                if (!(history.PriorRootY - broadHeight <= MovementRules.StepHeight))
                 {
                     return ClassifierCertificate.Refused(
                         $"the prior root is {history.PriorRootY - broadHeight:F4} above the broad height, past " +
-                        $"the {0.51f:F7} step threshold, so the status-2A certificate " +
+                        $"the {MovementRules.StepHeight:F7} step threshold, so the status-2A certificate " +
                         "does not apply");
                 }
             }
-            else if (!(closest.Y - history.PriorRootY < 0.51f))
+            else if (!(closest.Y - history.PriorRootY < MovementRules.StepHeight))
             {
                 return ClassifierCertificate.Refused(
                     $"the closest broad-triangle point is {closest.Y - history.PriorRootY:F4} above the " +
                     "prior root, and the status-2A certificate needs strictly under " +
-                    $"{0.51f:F7}");
+                    $"{MovementRules.StepHeight:F7}");
             }
 
             // Checked only after both arms pass, so a step-threshold refusal takes precedence over
