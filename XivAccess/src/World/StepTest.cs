@@ -363,7 +363,7 @@ internal sealed class StepTest
 
         // Moves smaller than single-precision machine epsilon count as level and skip the
         // transition sweep. A positive difference is a descent.
-        if (System.MathF.Abs(verticalDifference) >= 1.1920929e-07f && verticalDifference <= MovementRules.StepHeight)
+        if (System.MathF.Abs(verticalDifference) >= SupportQuery.CompareEpsilon && verticalDifference <= MovementRules.StepHeight)
         {
             // The offset runs diagonally from the starting body centre to the body centre at the
             // selected endpoint.
