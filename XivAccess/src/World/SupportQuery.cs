@@ -148,7 +148,7 @@ internal sealed class SupportQuery
         float slopeRadians = MovementRules.SlopeRadians(normal);
 
         // A NaN slope counts as invalid, so no vertical-line height is tried for it.
-        bool slopeValid = !float.IsNaN(slopeRadians) && slopeRadians < 0.9616765f;
+        bool slopeValid = !float.IsNaN(slopeRadians) && slopeRadians < MovementRules.MaxSupportSlopeRadians;
 
         // On a valid slope, the height where the vertical line through the origin meets the
         // triangle replaces the closest point's height.
