@@ -1011,7 +1011,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         // The height beyond the threshold is divided by the tangent of a fixed angle, which
         // expresses it as a horizontal-equivalent distance. The larger of the two gaps is what
         // remains, and a height gap within the threshold adds nothing.
-        return MathF.Max(across, vertical / MathF.Tan(0.9616765f));
+        return MathF.Max(across, vertical / MathF.Tan(MovementRules.MaxSupportSlopeRadians));
     }
 
     private float RemainingToArrival(Vector3 position)
@@ -1019,7 +1019,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         var across = MathF.Max(0, HorizontalDistance(position, goal) - arrivalRadius);
         var vertical = new ArrivalArea(arrivalRadius, heightThreshold, lowerThreshold, horizontalArrival, false, null)
             .VerticalGap(position, goal);
-        return MathF.Max(across, vertical / MathF.Tan(0.9616765f));
+        return MathF.Max(across, vertical / MathF.Tan(MovementRules.MaxSupportSlopeRadians));
     }
 
     internal static float Gain(Vector3 origin, Vector3 end, Vector3 goal, float arrivalRadius, float heightThreshold) =>
