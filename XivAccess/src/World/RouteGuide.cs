@@ -622,13 +622,13 @@ internal sealed partial class RouteGuide : IDisposable
 
         var direction = offset / distance;
         var centre = MovementRules.BodyCentre(from);
-        var body = collision.Sweep(centre, 0.5f, direction, distance, MaterialFilters.BodyContact, out _);
+        var body = collision.Sweep(centre, MovementRules.BodyRadius, direction, distance, MaterialFilters.BodyContact, out _);
         if (body != QueryOutcome.Miss)
         {
             Mute(body == QueryOutcome.Hit ? "the airborne route direction meets a body obstacle" : "the airborne body collision check was refused");
             return 1;
         }
-        var stageA = collision.Sweep(centre, 0.5f, direction, distance, MaterialFilters.StageA, out _);
+        var stageA = collision.Sweep(centre, MovementRules.BodyRadius, direction, distance, MaterialFilters.StageA, out _);
         if (stageA != QueryOutcome.Miss)
         {
             Mute(stageA == QueryOutcome.Hit ? "the airborne route direction meets a Stage A obstacle" : "the airborne Stage A collision check was refused");
@@ -734,13 +734,13 @@ internal sealed partial class RouteGuide : IDisposable
 
         var direction = offset / distance;
         var centre = MovementRules.BodyCentre(from);
-        var body = collision.Sweep(centre, 0.5f, direction, distance, MaterialFilters.BodyContact, out _);
+        var body = collision.Sweep(centre, MovementRules.BodyRadius, direction, distance, MaterialFilters.BodyContact, out _);
         if (body != QueryOutcome.Miss)
         {
             refusal = body == QueryOutcome.Hit ? "BodyContact meets an obstacle" : "BodyContact collision check was refused";
             return false;
         }
-        var stageA = collision.Sweep(centre, 0.5f, direction, distance, MaterialFilters.StageA, out _);
+        var stageA = collision.Sweep(centre, MovementRules.BodyRadius, direction, distance, MaterialFilters.StageA, out _);
         if (stageA != QueryOutcome.Miss)
         {
             refusal = stageA == QueryOutcome.Hit ? "Stage A meets an obstacle" : "Stage A collision check was refused";

@@ -185,7 +185,7 @@ internal sealed class StepTest
             var sweepDistance = requestedLength + sweepClearance;
             var sweepOutcome = collision.Sweep(
                 body,
-                0.5f,
+                MovementRules.BodyRadius,
                 sweepDirection,
                 sweepDistance,
                 MaterialFilters.BodyContact,
@@ -210,7 +210,7 @@ internal sealed class StepTest
                 // one query or two.
                 var stageASweep = collision.Sweep(
                     body,
-                    0.5f,
+                    MovementRules.BodyRadius,
                     sweepDirection,
                     sweepDistance,
                     MaterialFilters.StageA,
@@ -341,7 +341,7 @@ internal sealed class StepTest
         if (selectedHeight > from.Y)
         {
             var clearanceOutcome = collision.Sweep(
-                restoredBody, 0.5f, System.Numerics.Vector3.UnitY, move, MaterialFilters.BodyContact, out var clearanceHit);
+                restoredBody, MovementRules.BodyRadius, System.Numerics.Vector3.UnitY, move, MaterialFilters.BodyContact, out var clearanceHit);
             queries++;
 
             if (clearanceOutcome == QueryOutcome.Refused)
@@ -386,7 +386,7 @@ internal sealed class StepTest
                 }
 
                 var transitionOutcome = collision.Sweep(
-                    body, 0.5f, direction, span + 0.01f, MaterialFilters.BodyContact, out var transitionHit);
+                    body, MovementRules.BodyRadius, direction, span + 0.01f, MaterialFilters.BodyContact, out var transitionHit);
                 queries++;
 
                 if (transitionOutcome == QueryOutcome.Refused)
