@@ -232,7 +232,7 @@ internal sealed class RouteChain
 
         // Certifying the lookahead ahead of the player only spends what is left above the cost of
         // one straight run across the lookahead.
-        int certifyCost = (ChainCertifier.NominalSubSteps(System.Numerics.Vector3.Zero, new(lookahead, 0.0f, 0.0f)) + 2) * StepTest.MaxQueriesPerStep;
+        int certifyCost = (ChainCertifier.NominalSubSteps(System.Numerics.Vector3.Zero, new(lookahead, 0.0f, 0.0f)) + ChainCertifier.MaxExtraSubSteps) * StepTest.MaxQueriesPerStep;
         int reserved = System.Math.Max(0, available - certifyCost);
         int unspent = reserved;
         this.CertifyAhead(tick, ref unspent, reach, this.progressAlong + lookahead);
@@ -869,10 +869,10 @@ internal sealed class RouteChain
             // Two sub-steps beyond the nominal count are kept spare; only a stretch that fits
             // whole is checked against the proposed point's height and counts the point as
             // reached.
-            bool checkFar = cost + 2 <= allowed;
+            bool checkFar = cost + ChainCertifier.MaxExtraSubSteps <= allowed;
             if (!checkFar)
             {
-                int load = allowed - 2;
+                int load = allowed - ChainCertifier.MaxExtraSubSteps;
                 if (load < 1)
                 {
                     // Fewer than three sub-steps left in the budget: the stretch waits for the

@@ -1664,10 +1664,10 @@ internal sealed partial class RouteGuide : IDisposable
         var subSteps = ChainCertifier.NominalSubSteps(from, crossing.Position);
         // The run needs sub-steps + 2 steps inside the budget. For example, with room for 10
         // steps, only crossings of up to 8 nominal sub-steps are tried.
-        if (subSteps < 1 || subSteps > budget / StepTest.MaxQueriesPerStep - 2) return false;
+        if (subSteps < 1 || subSteps > budget / StepTest.MaxQueriesPerStep - ChainCertifier.MaxExtraSubSteps) return false;
 
         aimChain.Clear();
-        var run = runs.Certify(from, crossing.Position, grounded, tick, aimChain, subSteps + 2);
+        var run = runs.Certify(from, crossing.Position, grounded, tick, aimChain, subSteps + ChainCertifier.MaxExtraSubSteps);
         queries += run.QueriesUsed;
         if (!run.Certified || MathF.Abs(run.End.Y - crossing.Position.Y) > 0.5f) return false;
 

@@ -309,7 +309,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         // spacing gives a diagonal of ceil(1.414 / 0.2) = 8 sub-steps, so 10 steps' worth of
         // questions. A budget below this could never complete one move, and every slice would stop
         // without progress.
-        var worstEdgeQueries = (diagonalSubSteps + 2) * StepTest.MaxQueriesPerStep;
+        var worstEdgeQueries = (diagonalSubSteps + ChainCertifier.MaxExtraSubSteps) * StepTest.MaxQueriesPerStep;
         if (config.RouteQueryBudget < worstEdgeQueries)
             return $"one move on a {spacing:F2} yalm lattice can cost {worstEdgeQueries} collision questions " +
                 $"and the budget is {config.RouteQueryBudget} a frame, so the search could never " +
@@ -481,7 +481,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
             if (!preciseArrivalAttempted && PreciseArrivalTarget(nodes[expanding].Position) is { } target)
             {
                 var nominal = ChainCertifier.NominalSubSteps(nodes[expanding].Position, target);
-                var cost = nominal < 1 ? int.MaxValue : (nominal + 2) * StepTest.MaxQueriesPerStep;
+                var cost = nominal < 1 ? int.MaxValue : (nominal + ChainCertifier.MaxExtraSubSteps) * StepTest.MaxQueriesPerStep;
                 // A finish that could never fit the configured per-frame allowance is refused for
                 // good and counted, which can turn the outcome into Refused.
                 if (cost > config.RouteQueryBudget)
@@ -590,7 +590,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         if (reach is { } loaded && HorizontalDistance(target, loaded.Centre) > loaded.Radius)
             return 0;
         var poolStart = stepPool.Count;
-        var run = chains.Certify(node.Position, target, grounded, tick, stepPool, nominal + 2);
+        var run = chains.Certify(node.Position, target, grounded, tick, stepPool, nominal + ChainCertifier.MaxExtraSubSteps);
         stepsEvaluated += run.StepsEvaluated;
         // The finish must both certify and end inside the arrival area, including its height band.
         // Otherwise its steps are removed from the tail of the pool.
@@ -664,7 +664,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         var nominal = ChainCertifier.NominalSubSteps(node.Position, target);
         if (nominal < 0) return 0;
         var poolStart = stepPool.Count;
-        var run = chains.Certify(node.Position, target, grounded, tick, stepPool, nominal + 2);
+        var run = chains.Certify(node.Position, target, grounded, tick, stepPool, nominal + ChainCertifier.MaxExtraSubSteps);
         var spent = run.QueriesUsed;
         stepsEvaluated += run.StepsEvaluated;
         if (!run.Certified)
@@ -992,7 +992,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         var (di, dj) = neighbour != Neighbours.Length ? Neighbours[neighbour] : (0, 0);
         var target = LatticePoint(node.I + di, node.J + dj);
         var nominal = ChainCertifier.NominalSubSteps(node.Position, target);
-        return nominal >= 0 ? (nominal + 2) * StepTest.MaxQueriesPerStep : int.MaxValue;
+        return nominal >= 0 ? (nominal + ChainCertifier.MaxExtraSubSteps) * StepTest.MaxQueriesPerStep : int.MaxValue;
     }
 
     private static float HorizontalDistance(Vector3 a, Vector3 b) =>
@@ -1280,7 +1280,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         // questions, and 2 sub-steps are kept back to match the nominal + 2 ceiling passed to
         // Certify. For example, at 8 questions per step a full slice gives 320 / 8 - 2 = 38
         // sub-steps.
-        var allowance = Math.Min(budget, 320) / StepTest.MaxQueriesPerStep - 2;
+        var allowance = Math.Min(budget, 320) / StepTest.MaxQueriesPerStep - ChainCertifier.MaxExtraSubSteps;
         if (allowance < 1)
         {
             DiscardDirectArrival("the configured question allowance cannot fit one direct segment");
@@ -1305,7 +1305,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
             return false;
         }
         var poolStart = stepPool.Count;
-        var run = chains.Certify(directPosition, next, grounded, tick, stepPool, nominal + 2);
+        var run = chains.Certify(directPosition, next, grounded, tick, stepPool, nominal + ChainCertifier.MaxExtraSubSteps);
         budget -= run.QueriesUsed;
         queriesUsed += run.QueriesUsed;
         stepsEvaluated += run.StepsEvaluated;
