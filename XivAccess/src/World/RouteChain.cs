@@ -883,7 +883,7 @@ internal sealed class RouteChain
                 // Each budgeted sub-step covers 0.2 units, with 5% held back; e.g. 10 sub-steps
                 // allowed leave a load of 8, so 8 * 0.2 * 0.95 = 1.52 units of a 4-unit stretch, a
                 // fraction of 0.38.
-                float fraction = load * 0.2f * 0.95f / separation;
+                float fraction = load * StepTest.MaxStepLength * 0.95f / separation;
                 // The partial advance keeps the certified end's height, because the ground under
                 // an intermediate point is not known from the proposal.
                 advance = new(float.Lerp(certifiedEnd.X, point.Position.X, fraction), certifiedEnd.Y, float.Lerp(certifiedEnd.Z, point.Position.Z, fraction));
@@ -1211,7 +1211,7 @@ internal sealed class RouteChain
         {
             // One sub-step covers 0.2 units, so the reach shown is the sub-steps one frame affords
             // times 0.2.
-            refusal = $"the route's next point ahead of your progress is {Horizontal(player, point):F1} yalms away, " + $"beyond the {perFrame * 0.2f:F1} yalms one frame's straight runs can reach";
+            refusal = $"the route's next point ahead of your progress is {Horizontal(player, point):F1} yalms away, " + $"beyond the {perFrame * StepTest.MaxStepLength:F1} yalms one frame's straight runs can reach";
             return null;
         }
 

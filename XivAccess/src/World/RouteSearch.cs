@@ -1029,7 +1029,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
     /// This is the 0.2-yalm subdivision that Audit also enforces, with at least one sub-step. For
     /// example, 0.5 yalm needs ceil(2.5) = 3 sub-steps.
     /// </summary>
-    private static int NominalFor(float length) => Math.Max(1, (int)MathF.Ceiling(length / 0.2f));
+    private static int NominalFor(float length) => Math.Max(1, (int)MathF.Ceiling(length / StepTest.MaxStepLength));
 
     /// <summary>
     /// The streamed radius is shrunk by one lattice spacing plus 0.5 yalm so an edge's target is
@@ -1151,8 +1151,8 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
             var length = step.Length;
             if (!float.IsFinite(length) || length <= 0)
                 return $"step {index + 1} has a length of {length}, which is not a distance that was walked";
-            if (length > 0.2f)
-                return $"step {index + 1} measures {length:R} yalms, past the client's own {0.2f:R} subdivision limit, so its certificate cannot hold";
+            if (length > StepTest.MaxStepLength)
+                return $"step {index + 1} measures {length:R} yalms, past the client's own {StepTest.MaxStepLength:R} subdivision limit, so its certificate cannot hold";
             if (index > 0 && chain[index - 1].To != step.From)
                 return $"step {index + 1} does not start where step {index} ended, so the chain is not continuous " +
                     "and the induction every certificate rests on is broken";
@@ -1291,7 +1291,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         // stays within the allowance. For example, 38 sub-steps reach 38 * 0.2 * 0.95 = 7.22
         // yalms. If the remaining run is shorter than that, the fraction clamps to 1 and this
         // segment is the last.
-        var reachable = allowance * 0.2f * 0.95f;
+        var reachable = allowance * StepTest.MaxStepLength * 0.95f;
         var fraction = MathF.Min(1, reachable / remaining);
         var last = fraction >= 1;
         var next = new Vector3(float.Lerp(directPosition.X, directTarget.X, fraction), directPosition.Y,
