@@ -1414,7 +1414,7 @@ internal sealed unsafe partial class AtkFocusWatcher
     }
 
     // One line every HeartbeatTicks ticks, and only the first MaxHeartbeats of those.
-    private bool ShouldHeartbeat() => ticks % 300 == 0 && heartbeats < 60;
+    private bool ShouldHeartbeat() => ticks % HeartbeatTicks == 0 && heartbeats < MaxHeartbeats;
 
     private void HeartbeatLine(string state)
     {
