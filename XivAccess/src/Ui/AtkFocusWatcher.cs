@@ -445,15 +445,15 @@ internal sealed unsafe partial class AtkFocusWatcher
         AtkResNode* focusTarget = NodeText.ResolveFocusTarget(chosen, owner);
 
         // A window introduced before but not the source of the last spoken line.
-        bool settleFocus = introducedWindows.Contains(ownerName) && lastSpokenAddon != ownerName;
+        bool returningToAddon = introducedWindows.Contains(ownerName) && lastSpokenAddon != ownerName;
 
         FocusContext context = new(
-            owner, ownerName, chosen, focusTarget, focusMoved, settleFocus);
+            owner, ownerName, chosen, focusTarget, focusMoved, returningToAddon);
         DumpAncestry((nuint)focusTarget == 0 ? chosen : focusTarget, ownerName);
         handlers.Describe(context, announcement, fragments);
 
         // The cursor did not move but a value-bearing widget reports a value: only the value is said.
-        if (!focusMoved && Widget.TryValue(focusTarget, out int moved) && !string.IsNullOrWhiteSpace(announcement.Value))
+        if (!focusMoved && Widget.TryValue(focusTarget, out int value) && !string.IsNullOrWhiteSpace(announcement.Value))
         {
             string scrolled = announcement.Value;
             announcement.Reset();
