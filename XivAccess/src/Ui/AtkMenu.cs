@@ -537,7 +537,7 @@ internal static partial class AtkMenu
         if (Reached.Count != 1 || Reached[0] != (nint)node) return false;
 
         List<nint> Panels = new();
-        for (AtkResNode* Scan = ((AtkResNode*)addon->RootNode)->ChildNode; (nint)Scan != 0; Scan = Scan->PrevSiblingNode)
+        for (AtkResNode* Scan = addon->RootNode->ChildNode; (nint)Scan != 0; Scan = Scan->PrevSiblingNode)
         {
             if ((Scan->NodeFlags & NodeFlags.Visible) == 0) continue;
             List<nint> Held = new();
