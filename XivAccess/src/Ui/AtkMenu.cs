@@ -26,7 +26,7 @@ public enum PositionScope
 internal static partial class AtkMenu
 {
     /// <summary>Reusable scratch list passed to <see cref="WidgetName.Of"/>.</summary>
-    private static readonly List<(uint Tab, string Text)> LabelScratch = new();
+    private static readonly List<(uint Id, string Text)> LabelScratch = new();
 
     /// <summary>
     /// Caps on list slots, sibling walks and counted peers.
