@@ -21,7 +21,7 @@ internal static class WidgetName
     /// <summary>
     /// A widget's caption, or empty when none was found.
     /// </summary>
-    public static unsafe string Of(AtkResNode* widget, AtkResNode* focusedNode, List<(uint Id, string Path)> scratch)
+    public static unsafe string Of(AtkResNode* widget, AtkResNode* focusedNode, List<(uint Id, string Text)> scratch)
     {
         return Of(widget, focusedNode, scratch, out _);
     }
@@ -29,7 +29,7 @@ internal static class WidgetName
     /// <summary>
     /// The name and the place it was read from, so the log can say which kind of caption a widget has.
     /// </summary>
-    public static unsafe string Of(AtkResNode* widget, AtkResNode* focusedNode, List<(uint Id, string Path)> scratch, out string route)
+    public static unsafe string Of(AtkResNode* widget, AtkResNode* focusedNode, List<(uint Id, string Text)> scratch, out string route)
     {
         // The route is "none" whenever no caption is found.
         route = "none";
