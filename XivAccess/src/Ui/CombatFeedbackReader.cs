@@ -156,7 +156,7 @@ internal sealed class CombatFeedbackReader
     {
         var target = targets.Target as IBattleChara;
         // No target, or a target that is not a battle character, gives id 0 and health −1.
-        var id = (ulong?)target?.GameObjectId ?? 0;
+        var id = target?.GameObjectId ?? 0;
         var targetHealth = target is null ? -1 : HealthPercent(target.CurrentHp, target.MaxHp);
 
         // Dropping the target also counts as a change, to id 0. Picking the same target back up
