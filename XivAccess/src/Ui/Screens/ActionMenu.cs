@@ -247,7 +247,7 @@ internal sealed partial class ActionMenu : IAddonHandler
         var slots = new List<nint>();
         for (var listIndex = 0; listIndex < menu->CollisionNodeListCount; listIndex++)
         {
-            var source = (AtkResNode*)(nint)menu->CollisionNodeList[listIndex];
+            var source = menu->CollisionNodeList[listIndex];
             if (source == null || !NodeText.IsVisibleWithAncestors(source))
                 continue;
 
