@@ -109,14 +109,14 @@ internal sealed partial class CharaMakeRaceGender : IAddonHandler
 
         // Taken before Position runs, because Position may append the gender to the value; a
         // difference afterwards means a gender was read from this row.
-        string position = announcement.Value ?? string.Empty;
+        string valueBefore = announcement.Value ?? string.Empty;
         string previousGender = this.lastGender;
 
         this.Position(context.Widget, announcement);
 
         // When the cursor did not move but the value did, the press changed the
         // gender: only that is said.
-        if (!context.FocusMoved && !string.Equals(announcement.Value, position, StringComparison.Ordinal) &&
+        if (!context.FocusMoved && !string.Equals(announcement.Value, valueBefore, StringComparison.Ordinal) &&
             !string.Equals(this.lastGender, previousGender, StringComparison.Ordinal))
         {
             string gender = announcement.Value;
