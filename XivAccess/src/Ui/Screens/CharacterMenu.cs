@@ -86,10 +86,10 @@ internal sealed class CharacterMenu : IAddonHandler
             }
         }
 
-        AtkResNode* current2 = widget;
-        for (int depth = 0; current2 != null && depth < 32; depth++, current2 = current2->ParentNode)
+        AtkResNode* ancestor = widget;
+        for (int depth = 0; ancestor != null && depth < 32; depth++, ancestor = ancestor->ParentNode)
         {
-            AtkResNode* parent = current2->ParentNode;
+            AtkResNode* parent = ancestor->ParentNode;
             // Only the nearest ancestor whose parent is node 48 is judged. The loop returns at the
             // first one it finds.
             if (parent == null || parent->NodeId != 48)
@@ -101,7 +101,7 @@ internal sealed class CharacterMenu : IAddonHandler
             if (parent->ParentNode == null
                 || parent->ParentNode->NodeId != 10
                 || parent->ParentNode->ParentNode != addon->RootNode
-                || current2->NodeId < 49 || current2->NodeId > 62)
+                || ancestor->NodeId < 49 || ancestor->NodeId > 62)
             {
                 // Outside the installed layout, or outside slot ids 49–62, speech is never held.
                 return true;
