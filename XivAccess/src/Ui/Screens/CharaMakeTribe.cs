@@ -47,8 +47,8 @@ internal sealed class CharaMakeTribe : IAddonHandler
             // The cap is tested first, so once MaxClans are found no more nodes are resolved or
             // read.
             if ((ushort)node->Type == type && rows.Count < MaxClans &&
-                Widget.TryResolve(node, out AtkComponentBase* c, out ComponentType k) &&
-                k is ComponentType.CheckBox && AtkMenu.OnScreen(node, this.log) && this.HasName(node))
+                Widget.TryResolve(node, out AtkComponentBase* c, out ComponentType kind) &&
+                kind is ComponentType.CheckBox && AtkMenu.OnScreen(node, this.log) && this.HasName(node))
             {
                 rows.Add((nint)node);
             }
