@@ -166,16 +166,16 @@ internal static unsafe partial class NodeText
         var comp = node->GetAsAtkComponentNode();
         if ((nint)comp != 0)
         {
-            var typed = false;
+            var plainBase = false;
             if ((nint)comp->Component != 0)
             {
                 // Reading the component type can throw on a half-built component; that is treated
                 // as not plain base, so the node is skipped.
-                try { typed = comp->Component->GetComponentType() == ComponentType.Base; }
-                catch { typed = false; }
+                try { plainBase = comp->Component->GetComponentType() == ComponentType.Base; }
+                catch { plainBase = false; }
             }
 
-            if (!typed)
+            if (!plainBase)
             {
                 return;
             }
