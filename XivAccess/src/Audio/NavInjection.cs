@@ -7,8 +7,8 @@ namespace XivAccess.Audio;
 
 /// <summary>
 ///     Owns the thread that makes the mod's sounds come out of the game's own mixed audio: keeps
-///     the rings of <see cref="GameSound" />'s native side full (rung 2), and decides — by whether
-///     the game's audio delivers its blocks, and by nothing else — whether they do so (rung 3).
+///     the rings of <see cref="GameSound" />'s native side full, and decides — by whether
+///     the game's audio delivers its blocks, and by nothing else — whether they do so.
 /// </summary>
 internal sealed class NavInjection : IDisposable
 {
