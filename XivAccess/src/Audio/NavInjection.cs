@@ -654,7 +654,7 @@ internal sealed class NavInjection : IDisposable
         {
             // Voices past the renderer's sources get key 0, so they match only a slot that is
             // cleared.
-            var key = (ulong)(voice < sources.Length ? (long)Key(sources[voice]) : 0);
+            var key = voice < sources.Length ? Key(sources[voice]) : 0UL;
 
             // Only a voice currently holding that cue, and that the listener says is playing it.
             if (key != Volatile.Read(ref this.publishedSlots[voice]))
