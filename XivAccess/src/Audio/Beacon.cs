@@ -22,7 +22,7 @@ internal sealed class Beacon : IDisposable
     private readonly DirectionMailbox direction = new();
     private readonly FloatMailbox gain = new(1f);
     private readonly FloatMailbox cutoff = new(22050f);
-    private readonly FloatMailbox interval = new(1.5f);
+    private readonly FloatMailbox interval = new(SteamAudioRenderer.DefaultIntervalSeconds);
     private readonly BeepOnsets onsets = new();
     /// <summary>
     /// Shared with world sound and nav injection, so a tone is only ever mixed on one path.

@@ -157,7 +157,7 @@ internal sealed class BeaconTone(
 
     private int NextGapSamples()
     {
-        if (!interval.TryRead(out var seconds) || seconds <= 0) seconds = 1.5f;
+        if (!interval.TryRead(out var seconds) || seconds <= 0) seconds = SteamAudioRenderer.DefaultIntervalSeconds;
         seconds = Math.Clamp(seconds, 0f, 60f);
         var highest = (int)(seconds * SampleRate);
         // With a 1.5 s interval and a 4410-sample tone, the gap is 61740 samples and onsets stay
