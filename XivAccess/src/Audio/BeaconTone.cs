@@ -159,9 +159,8 @@ internal sealed class BeaconTone(
     {
         if (!interval.TryRead(out var seconds) || seconds <= 0) seconds = SteamAudioRenderer.DefaultIntervalSeconds;
         seconds = Math.Clamp(seconds, 0f, 60f);
-        var highest = (int)(seconds * SampleRate);
         // With a 1.5 s interval and a 4410-sample tone, the gap is 61740 samples and onsets stay
         // 66150 apart. Gaps never drop below 60 ms.
-        return Math.Max(MinimumGapSamples, highest - tone.Length);
+        return Math.Max(MinimumGapSamples, (int)(seconds * SampleRate) - tone.Length);
     }
 }
