@@ -181,7 +181,7 @@ internal sealed class SteamAudioRenderer : IBeaconAudioStream
         SteamAudioNative native = this.native ?? throw new BeaconAudioException("phonon.native_state", "phonon.dll was not loaded");
         SteamAudioInterop.IPLContextSettings contextSettings = new()
         {
-            version = 264193u,
+            version = SteamAudioInterop.Version,
             logCallback = 0,
             allocateCallback = 0,
             freeCallback = 0,
