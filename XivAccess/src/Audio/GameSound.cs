@@ -1366,9 +1366,9 @@ internal sealed unsafe partial class GameSound : IDisposable
             // Index next maps to elevation row next / 72 and azimuth column next % 72, in 5-degree
             // steps. Rows run from -90 to +90 degrees. For example, index 100 is row 1, column 28:
             // azimuth 140 degrees, elevation -85 degrees. The table holds 72 * 37 = 2664 entries.
-            int block = next / CalibrationAzimuths;
+            int row = next / CalibrationAzimuths;
             double azimuth = next % CalibrationAzimuths * 5.0 * Math.PI / 180;
-            double elevation = (block * 5.0 - 90) * Math.PI / 180;
+            double elevation = (row * 5.0 - 90) * Math.PI / 180;
             var parameters = new SteamAudioInterop.IPLBinauralEffectParams
             {
                 direction = new SteamAudioInterop.IPLVector3(
@@ -1386,11 +1386,11 @@ internal sealed unsafe partial class GameSound : IDisposable
             p.BinauralEffectReset(effect);
             double energy = 0;
             double last = 0;
-            for (int block2 = 0; block2 < 4; block2++)
+            for (int block = 0; block < 4; block++)
             {
                 float* samples = (float*)*(nint*)input.data;
                 for (int sample = 0; sample < frames; sample++)
-                    samples[sample] = block2 == 0 && sample == 0 ? 1 : 0;
+                    samples[sample] = block == 0 && sample == 0 ? 1 : 0;
                 p.BinauralEffectApply(effect, ref parameters, ref input, ref output);
                 double blockEnergy = 0;
                 for (int sample = 0; sample < frames; sample++)
