@@ -317,7 +317,7 @@ internal sealed unsafe partial class GameSound : IDisposable
     private SteamAudioNative phonon;
     private nint phononContext;
     private nint phononHrtf;
-    private readonly nint[] phononEffects = new nint[64];
+    private readonly nint[] phononEffects = new nint[EffectPool];
 
     private bool renderPrepared;
     private bool renderReady;
@@ -345,7 +345,7 @@ internal sealed unsafe partial class GameSound : IDisposable
     private uint navSpeakerCount;
     private uint navSpeakerLfe;
     private int navSpeakerConfiguration = -1;
-    private readonly float[] navAngles = new float[6];
+    private readonly float[] navAngles = new float[ListenerMaxSpeakers];
     private readonly byte[] navMap = new byte[6];
     private bool navBaseline;
     private bool busTableEmpty;
@@ -1386,7 +1386,7 @@ internal sealed unsafe partial class GameSound : IDisposable
             p.BinauralEffectReset(effect);
             double energy = 0;
             double last = 0;
-            for (int block = 0; block < 4; block++)
+            for (int block = 0; block < CalibrationBlocks; block++)
             {
                 float* samples = (float*)*(nint*)input.data;
                 for (int sample = 0; sample < frames; sample++)
