@@ -702,9 +702,9 @@ internal sealed partial class GameAudioProbe : IDisposable
     private unsafe string DescribeReverb(int busId, nint reverb)
     {
         // The dry channels and whether the eight lanes carry one value.
-        var dry = new ReadOnlySpan<float>((void*)(reverb + ReverbDryGain), 8);
+        var dry = new ReadOnlySpan<float>((void*)(reverb + ReverbDryGain), Lanes);
         var equal = true;
-        for(var i = 1; i < 8; i++)
+        for(var i = 1; i < Lanes; i++)
             equal &= BitConverter.SingleToInt32Bits(dry[i]) == BitConverter.SingleToInt32Bits(dry[0]);
         return string.Create(CultureInfo.InvariantCulture,
             $"reverb 0x{reverb:X} on bus {busId}: dry gain D {dry[0]:G9}, lanes 0-7 {(equal ? "equal" : "DIFFER")}");
