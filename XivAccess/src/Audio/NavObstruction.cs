@@ -532,7 +532,7 @@ internal sealed unsafe partial class NavObstruction : IDisposable
       *config = new NativeConfig
       {
          Size = (uint)sizeof(NativeConfig),
-         Abi = 16,
+         Abi = GameSound.NativeAbi,
          EngineSlot = engineSlot,
          DriverLock = driverLock,
          Query = query,
