@@ -36,13 +36,13 @@ internal sealed class AudioProbe
     [
         ("Test one. No position, sound number zero.",                       new Vector3( 0, 0, 0), false, 0, SoundVolumeCategory.PositionalAmbience),
         ("Test two. No position, sound number one.",                        new Vector3( 0, 0, 0), false, 1, SoundVolumeCategory.PositionalAmbience),
-        ("Test three. Eight yalms, X plus.",                                new Vector3( 8, 0, 0), true,  0, SoundVolumeCategory.PositionalAmbience),
-        ("Test four. Eight yalms, X minus.",                                new Vector3(-8, 0, 0), true,  0, SoundVolumeCategory.PositionalAmbience),
-        ("Test five. Eight yalms, Z plus.",                                 new Vector3( 0, 0, 8), true,  0, SoundVolumeCategory.PositionalAmbience),
-        ("Test six. Eight yalms, Z minus.",                                 new Vector3( 0, 0,-8), true,  0, SoundVolumeCategory.PositionalAmbience),
-        ("Test seven. Eight yalms, Y plus. This should be above you.",      new Vector3(0,  8, 0), true,  0, SoundVolumeCategory.PositionalAmbience),
-        ("Test eight. Eight yalms, Y minus. This should be below you.",     new Vector3(0, -8, 0), true,  0, SoundVolumeCategory.PositionalAmbience),
-        ("Test nine. Same as test seven, on the bypass category.",          new Vector3(0,  8, 0), true,  0, SoundVolumeCategory.Unknown),
+        ("Test three. Eight yalms, X plus.",                                new Vector3( Offset, 0, 0), true,  0, SoundVolumeCategory.PositionalAmbience),
+        ("Test four. Eight yalms, X minus.",                                new Vector3(-Offset, 0, 0), true,  0, SoundVolumeCategory.PositionalAmbience),
+        ("Test five. Eight yalms, Z plus.",                                 new Vector3( 0, 0, Offset), true,  0, SoundVolumeCategory.PositionalAmbience),
+        ("Test six. Eight yalms, Z minus.",                                 new Vector3( 0, 0,-Offset), true,  0, SoundVolumeCategory.PositionalAmbience),
+        ("Test seven. Eight yalms, Y plus. This should be above you.",      new Vector3(0,  Offset, 0), true,  0, SoundVolumeCategory.PositionalAmbience),
+        ("Test eight. Eight yalms, Y minus. This should be below you.",     new Vector3(0, -Offset, 0), true,  0, SoundVolumeCategory.PositionalAmbience),
+        ("Test nine. Same as test seven, on the bypass category.",          new Vector3(0,  Offset, 0), true,  0, SoundVolumeCategory.Unknown),
     ];
 
     private const SoundVolumeCategory Ordinary = SoundVolumeCategory.PositionalAmbience;
