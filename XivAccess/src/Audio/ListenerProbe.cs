@@ -58,7 +58,7 @@ internal sealed class ListenerProbe
         var best = candidates[0];
         foreach (var candidate in candidates)
         {
-            this.Along(candidate.Name, candidate.Axis, forward);
+            this.LogCandidate(candidate.Name, candidate.Axis, forward);
             if (MathF.Abs(Dot(Normalise(candidate.Axis), forward)) > MathF.Abs(Dot(Normalise(best.Axis), forward)))
             {
                 best = candidate;
@@ -71,10 +71,10 @@ internal sealed class ListenerProbe
 
     private static Vector3 Normalise(Vector3 v)
     {
-        var l = v.Length();
+        var length = v.Length();
         // A candidate shorter than 1e-6 becomes the zero vector instead of being divided by its
         // tiny length, so its dot is 0 and it is never reported as a match.
-        return l < 1e-6f ? Vector3.Zero : v / l;
+        return length < 1e-6f ? Vector3.Zero : v / length;
     }
 
     private static float Dot(Vector3 a, Vector3 b)
@@ -82,26 +82,26 @@ internal sealed class ListenerProbe
         return Vector3.Dot(a, b);
     }
 
-    private void Along(string name, Vector3 candidate, Vector3 against)
+    private void LogCandidate(string name, Vector3 candidate, Vector3 against)
     {
         var n = Normalise(candidate);
-        var d = Dot(n, against);
-        string kind;
+        var dot = Dot(n, against);
+        string tag;
         // With a unit-length forward the dot is the cosine, so ±0.97 accepts axes within about 14
         // degrees of it or of its reverse.
-        if (d > 0.97f)
+        if (dot > 0.97f)
         {
-            kind = "  <-- MATCHES the geometric forward";
+            tag = "  <-- MATCHES the geometric forward";
         }
-        else if (d < -0.97f)
+        else if (dot < -0.97f)
         {
-            kind = "  <-- matches it NEGATED (this is backwards)";
+            tag = "  <-- matches it NEGATED (this is backwards)";
         }
         else
         {
-            kind = string.Empty;
+            tag = string.Empty;
         }
 
-        this.log.Debug($"[listener]   {name,-22} ({n.X,7:F3}, {n.Y,7:F3}, {n.Z,7:F3})  dot {d,7:F4}{kind}");
+        this.log.Debug($"[listener]   {name,-22} ({n.X,7:F3}, {n.Y,7:F3}, {n.Z,7:F3})  dot {dot,7:F4}{tag}");
     }
 }
