@@ -291,14 +291,14 @@ internal sealed class CollisionProbe
         var normal = surface.SupportNormal;
         // The sphere radius 0.5 must match the radius passed to Sweep. A sphere meeting a surface
         // square to its path stops 0.5 short, so a ray hit at 10 predicts 9.5.
-        var head_on = ray - 0.5f;
-        var difference = surface.Distance - head_on;
+        var headOn = ray - 0.5f;
+        var difference = surface.Distance - headOn;
 
         // cos of the angle between the ray and the surface normal. A sphere of radius r meets a surface
         // at that angle r / cos earlier along the ray.
         if (normal.LengthSquared() <= 0f)
         {
-            this.log.Debug($"[collision] {label}: ray {ray:F3}, sweep {surface.Distance:F3}; head-on prediction {head_on:F3} (out by {difference:+0.000;-0.000;0.000}); no usable normal so no angle correction");
+            this.log.Debug($"[collision] {label}: ray {ray:F3}, sweep {surface.Distance:F3}; head-on prediction {headOn:F3} (out by {difference:+0.000;-0.000;0.000}); no usable normal so no angle correction");
 
             return;
         }
@@ -315,7 +315,7 @@ internal sealed class CollisionProbe
         // up, so no figure is given.
         var corrected = cos > 0.0001f ? (ray - (0.5f / cos)).ToString("F3") : "not computable at this angle";
 
-        this.log.Debug($"[collision] {label}: ray {ray:F3}, sweep {surface.Distance:F3}; head-on prediction {head_on:F3} (out by {difference:+0.000;-0.000;0.000}); " +
+        this.log.Debug($"[collision] {label}: ray {ray:F3}, sweep {surface.Distance:F3}; head-on prediction {headOn:F3} (out by {difference:+0.000;-0.000;0.000}); " +
             $"angle-corrected prediction {corrected} at cos {cos:F3}");
     }
 
