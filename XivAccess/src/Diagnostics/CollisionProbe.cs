@@ -215,7 +215,7 @@ internal sealed class CollisionProbe
         }
 
         // The downward ray starts at the body centre, so a grounded actor's floor is expected 1.01 yalms below it.
-        var delta = rayDistance - 1.01f;
+        var delta = rayDistance - MovementRules.BodyCentreHeight;
 
         this.log.Debug($"[collision] grounding: the surface below sits {delta:F4} yalms from where a grounded actor's " +
             $"would be - " + (MathF.Abs(delta) <= 0.05f ? "geometrically consistent with standing on it, though that is consistency and not contact: an actor passing through this height while falling satisfies it too" : "NOT consistent with standing on it (airborne, mounted, or on something else)") +

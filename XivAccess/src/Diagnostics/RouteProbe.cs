@@ -160,7 +160,7 @@ internal sealed class RouteProbe
             why = "nothing below you passes the game's contact filter, so you are not on certified support";
             return false;
         }
-        var distance = System.MathF.Abs(surface.Distance - 1.01f);
+        var distance = System.MathF.Abs(surface.Distance - MovementRules.BodyCentreHeight);
         if (distance > 0.05f)
         {
             why = $"the surface below you is {distance:F3} yalms from where a grounded actor's would be, so you " +
@@ -293,7 +293,7 @@ internal sealed class RouteProbe
                     "allowed, or the wrong material",
                 StepVerdict.HeightChange => result.HeightChange > 0
                     ? $"a rise of {result.HeightChange:+0.00;-0.00;0.00} is at or past the game's own climb " +
-                      $"threshold of {0.51f:F2}, so THE GAME refuses this too - it is not our limit"
+                      $"threshold of {MovementRules.StepHeight:F2}, so THE GAME refuses this too - it is not our limit"
                     : $"a drop of {result.HeightChange:+0.00;-0.00;0.00} is steeper than the game will resolve " +
                       "while keeping you on your feet, so it would start a fall instead. We refuse because " +
                       "where a fall ends is not certifiable - you keep steering in the air",
