@@ -68,10 +68,9 @@ internal sealed class RouteProbe
             return "nothing found under that place - written to the journal";
         }
 
-        var chosen = result.Selected;
         // A hit that fails the slope test stops the probe here. Steps from a wall or a steep face
         // would mean nothing.
-        if (!chosen.SlopeValid)
+        if (!result.Selected.SlopeValid)
         {
             log.Debug($"[route] what is under that place is not a floor: the surface at {result.Height:F2} fails " +
                 "the slope test");
