@@ -470,10 +470,10 @@ internal sealed class GuidanceTrace(Journal log, IObjectTable objects, NavTarget
         var after = new Vector2(source.X - player.X, source.Z - player.Z);
         // This is the product of the lengths, the divisor for the cosine; a zero-length vector
         // leaves it zero and the turn is skipped.
-        var cosine = before.Length() * after.Length();
-        if (!float.IsFinite(cosine) || cosine <= 0f) return;
+        var lengths = before.Length() * after.Length();
+        if (!float.IsFinite(lengths) || lengths <= 0f) return;
 
-        var agreement = Math.Clamp(Vector2.Dot(before, after) / cosine, -1f, 1f);
+        var agreement = Math.Clamp(Vector2.Dot(before, after) / lengths, -1f, 1f);
         // Only turns beyond 90 degrees are counted.
         if (agreement >= 0f) return;
 
