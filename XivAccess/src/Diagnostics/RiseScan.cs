@@ -78,10 +78,9 @@ internal sealed class RiseScan
         log.Debug($"[rise] from ({origin.X:F2}, {origin.Y:F2}, {origin.Z:F2}), support at Y {here.Height:F4}");
         // The reach in the next line is computed as 20 × 0.2 = 4.00 yalms. The distance each
         // bearing actually walked is reported by Walk.
-        var totalSteps = StepsPerBearing;
         log.Debug(
-            $"[rise] walking up to {totalSteps * 0.2f:F2} yalms along each of the " +
-            $"eight bearings in {totalSteps} real steps of {0.2f:F3}, reporting " +
+            $"[rise] walking up to {StepsPerBearing * 0.2f:F2} yalms along each of the " +
+            $"eight bearings in {StepsPerBearing} real steps of {0.2f:F3}, reporting " +
             "every height change the step test measures");
 
         var certified = 0;
