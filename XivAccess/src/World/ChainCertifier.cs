@@ -23,7 +23,7 @@ internal sealed class ChainCertifier : IStraightRuns
     {
         // Marks where this call's steps begin, so a refusal can roll back exactly what this call
         // appended and nothing before it.
-        int length_at = into.Count;
+        int lengthAt = into.Count;
 
         int nominal = ChainCertifier.NominalSubSteps(from, target);
         if (nominal < 0) {
@@ -58,12 +58,12 @@ internal sealed class ChainCertifier : IStraightRuns
                 // The steps certified so far are copied out before the rollback only for a height
                 // change that found valid support, so the caller can still see the partial walk.
                 if (r.Verdict == StepVerdict.HeightChange && r.Support.HasValidSupport) {
-                    appendedSoFar = into.GetRange(length_at, into.Count - length_at).ToArray();
+                    appendedSoFar = into.GetRange(lengthAt, into.Count - lengthAt).ToArray();
                 }
 
                 // Any refusal removes every step this call added, so the list never holds a
                 // half-walked run.
-                into.RemoveRange(length_at, into.Count - length_at);
+                into.RemoveRange(lengthAt, into.Count - lengthAt);
                 return new ChainOutcome(false, from, subs, i, nQueriesRun, r.Verdict, r.Detail, r.Blocker.MeshPath ?? string.Empty, anchor, to, r.Support.HasSupport, r.GroundedTarget, r.Support.Selected.Surface.MeshPath ?? string.Empty, appendedSoFar, r.SlopeDegrees)
                 {
                     ProposedGround = GroundKey.Of(r.Support.Selected.Surface),
@@ -80,7 +80,7 @@ internal sealed class ChainCertifier : IStraightRuns
 
         return new ChainOutcome(true, anchor, subs, subs, nQueriesRun, StepVerdict.Walkable, string.Empty, string.Empty, default, default, false, default, string.Empty, null, float.NaN)
         {
-            EndGround = subs > 0 && into.Count > length_at ? into[into.Count - 1].Ground : default,
+            EndGround = subs > 0 && into.Count > lengthAt ? into[into.Count - 1].Ground : default,
         };
     }
 
