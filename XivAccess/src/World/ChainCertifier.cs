@@ -32,7 +32,7 @@ internal sealed class ChainCertifier : IStraightRuns
 
         int subs = ChainCertifier.MeasuredSubSteps(from, target, nominal);
         if (subs < 0) {
-            return new ChainOutcome(false, from, 0, 0, 0, StepVerdict.Unknown, $"the run could not be split into sub-steps that all measure within {0.2f:R} yalms, even with {ChainCertifier.MaxExtraSubSteps} spare", string.Empty, default, default, false, default, string.Empty, null, float.NaN);
+            return new ChainOutcome(false, from, 0, 0, 0, StepVerdict.Unknown, $"the run could not be split into sub-steps that all measure within {StepTest.MaxStepLength:R} yalms, even with {ChainCertifier.MaxExtraSubSteps} spare", string.Empty, default, default, false, default, string.Empty, null, float.NaN);
         }
 
         // Checked before any step is evaluated, so a run over budget costs no queries and leaves
@@ -109,7 +109,7 @@ internal sealed class ChainCertifier : IStraightRuns
 
         // For example, 1.0 yalms gives ceil(5) = 5. A zero distance still gives 1, so there is
         // never a zero divisor.
-        return System.Math.Max(1, (int)float.Ceiling(distance / 0.2f));
+        return System.Math.Max(1, (int)float.Ceiling(distance / StepTest.MaxStepLength));
     }
 
     private static bool GapsFit(System.Numerics.Vector3 from, System.Numerics.Vector3 target, int n)
@@ -122,7 +122,7 @@ internal sealed class ChainCertifier : IStraightRuns
             // count accepted here gives the same float gaps there.
             System.Numerics.Vector3 point = new(float.Lerp(from.X, target.X, frac), 0, float.Lerp(from.Z, target.Z, frac));
 
-            if (ChainCertifier.Horizontal(previous, point) > 0.2f) {
+            if (ChainCertifier.Horizontal(previous, point) > StepTest.MaxStepLength) {
                 return false;
             }
 
