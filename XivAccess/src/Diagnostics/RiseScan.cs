@@ -79,8 +79,8 @@ internal sealed class RiseScan
         // The reach in the next line is computed as 20 × 0.2 = 4.00 yalms. The distance each
         // bearing actually walked is reported by Walk.
         log.Debug(
-            $"[rise] walking up to {StepsPerBearing * 0.2f:F2} yalms along each of the " +
-            $"eight bearings in {StepsPerBearing} real steps of {0.2f:F3}, reporting " +
+            $"[rise] walking up to {StepsPerBearing * StepTest.MaxStepLength:F2} yalms along each of the " +
+            $"eight bearings in {StepsPerBearing} real steps of {StepTest.MaxStepLength:F3}, reporting " +
             "every height change the step test measures");
 
         var certified = 0;

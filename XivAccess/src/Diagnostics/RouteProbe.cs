@@ -113,7 +113,7 @@ internal sealed class RouteProbe
             $"filters as the two separate ordered queries they are, and finds support with the game's " +
             $"own paired probes. Where it is still stricter than the game: it refuses rather than " +
             $"sliding along a contact, refuses a step longer than one client movement segment " +
-            $"({0.2f:F3} yalms), refuses a rise whose body sweep touches " +
+            $"({StepTest.MaxStepLength:F3} yalms), refuses a rise whose body sweep touches " +
             $"anything on the way rather than modelling the game's back-off, refuses anything " +
             $"outside the traced endpoint-classifier certificates, and refuses a descent steeper " +
             $"than the game would resolve on foot because where a fall lands cannot be certified");
