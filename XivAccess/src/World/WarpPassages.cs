@@ -750,10 +750,10 @@ internal sealed class WarpPassages
                 Hold(ObjectKind.EventObj, obj.RowId, obj.Data.RowId);
             }
 
-            var bestWarp = new SortedDictionary<string, int>(StringComparer.Ordinal);
+            var bestHolders = new SortedDictionary<string, int>(StringComparer.Ordinal);
             foreach (var row in rows.Keys)
             {
-                Count(bestWarp, best.TryGetValue(row, out var holding)
+                Count(bestHolders, best.TryGetValue(row, out var holding)
                     ? holding.Excluded ?? (holding.ArrayHandler != 0 ? "held through ArrayEventHandler" : "held directly")
                     : "no holder in ENpcBase or EObj");
             }
@@ -771,7 +771,7 @@ internal sealed class WarpPassages
 
             var status = string.Create(
                 CultureInfo.InvariantCulture,
-                $"{rows.Count} Warp rows: {Describe(counts)}; best holder per row: {Describe(bestWarp)}; " +
+                $"{rows.Count} Warp rows: {Describe(counts)}; best holder per row: {Describe(bestHolders)}; " +
                 $"{questStatus}; {dutyOutcome}; best holder per duty row: {Describe(bestDuty)}");
             return new Index(rows, holdings, questLinks, questHolders, duties, dutyHoldings, status, string.Empty);
         }
