@@ -4,7 +4,7 @@ namespace XivAccess.World;
 
 /// <summary>
 /// One decision's worth of question-following, the verdict of
-/// <see cref="ChainWalk.Resolve"/> for the tick it was asked about.
+/// <see cref="RouteChain.Update"/> for the tick it was asked about.
 /// </summary>
 /// <param name="Event">The vertex pass's event for the tick, carried for speech.</param>
 /// <param name="Aim">The point the next step is sent at.</param>
