@@ -617,12 +617,12 @@ internal static class ArchiveCheckpoints
     {
         if (MathF.Abs(delta) < 0.000001f)
             return start >= minimum && start <= maximum;
-        var one = (minimum - start) / delta;
-        var two = (maximum - start) / delta;
-        if (one > two)
-            (one, two) = (two, one);
-        near = MathF.Max(near, one);
-        far = MathF.Min(far, two);
+        var enter = (minimum - start) / delta;
+        var exit = (maximum - start) / delta;
+        if (enter > exit)
+            (enter, exit) = (exit, enter);
+        near = MathF.Max(near, enter);
+        far = MathF.Min(far, exit);
         return near <= far;
     }
 }
