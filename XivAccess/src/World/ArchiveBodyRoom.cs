@@ -55,10 +55,10 @@ internal sealed class ArchiveBodyRoom
             box[b + 5] = MathF.Max(MathF.Max(vertices[i + 2], vertices[i + 5]), vertices[i + 8]);
             // The triangle is listed in every bucket its XZ box touches, so a lookup in one bucket
             // sees every triangle that could cross it.
-            var (lo, zLo) = Bucket(box[b], box[b + 2]);
-            var (hi, zHi) = Bucket(box[b + 3], box[b + 5]);
+            var (xLo, zLo) = Bucket(box[b], box[b + 2]);
+            var (xHi, zHi) = Bucket(box[b + 3], box[b + 5]);
             for (var z = zLo; z <= zHi; z++)
-                for (var x = lo; x <= hi; x++)
+                for (var x = xLo; x <= xHi; x++)
                     (buckets[x + z * bucketsX] ??= []).Add(t);
         }
     }
@@ -86,11 +86,11 @@ internal sealed class ArchiveBodyRoom
         // The ground: the highest supporting triangle under the column centre, no higher than the floor
         // and no more than SupportWindow below it.
         var height = float.NaN;
-        var (lo, zLo) = Bucket(cx, cz);
+        var (bucketX, bucketZ) = Bucket(cx, cz);
         var reference = new Vector3(cx, 0, cz);
         // Only the column centre's own bucket is read, since a vertical line through the centre
         // can only hit triangles listed there.
-        foreach (var t in buckets[lo + zLo * bucketsX] ?? [])
+        foreach (var t in buckets[bucketX + bucketZ * bucketsX] ?? [])
         {
             if (!support[t]) continue;
             var a = Vertex(t, 0);
@@ -107,7 +107,7 @@ internal sealed class ArchiveBodyRoom
         if (!float.IsFinite(height)) return false;
         // No triangle may cross the column between one cell above the ground and head height above it.
         const float absoluteHeadHeight = 1.51F;
-        foreach (var t in buckets[lo + zLo * bucketsX] ?? [])
+        foreach (var t in buckets[bucketX + bucketZ * bucketsX] ?? [])
         {
             var a = Vertex(t, 0);
             var b = Vertex(t, 1);
