@@ -21,7 +21,7 @@ internal sealed class ArchiveBodyRoom
     private readonly List<int>[] buckets;
     private readonly int bucketsX;
     private readonly int bucketsZ;
-    private readonly HeightfieldOrigin bounds;
+    private readonly HeightfieldOrigin origin;
     private readonly int width;
     private readonly float cellSize;
     private readonly float cellHeight;
@@ -31,7 +31,7 @@ internal sealed class ArchiveBodyRoom
     {
         this.vertices = vertices;
         this.support = support;
-        bounds = new(heightfield.bmin.X, heightfield.bmin.Y, heightfield.bmin.Z);
+        origin = new(heightfield.bmin.X, heightfield.bmin.Y, heightfield.bmin.Z);
         width = heightfield.width;
         cellSize = heightfield.cs;
         cellHeight = heightfield.ch;
@@ -80,9 +80,9 @@ internal sealed class ArchiveBodyRoom
     {
         // Column centre in world units: column 3 with a cell size of 0.3 lies 1.05 past the
         // minimum X.
-        var cx = bounds.MinX + (x + 0.5F) * cellSize;
-        var cz = bounds.MinZ + (z + 0.5F) * cellSize;
-        var floor = bounds.MinY + top * cellHeight;
+        var cx = origin.MinX + (x + 0.5F) * cellSize;
+        var cz = origin.MinZ + (z + 0.5F) * cellSize;
+        var floor = origin.MinY + top * cellHeight;
         // The ground: the highest supporting triangle under the column centre, no higher than the floor
         // and no more than SupportWindow below it.
         var height = float.NaN;
@@ -156,8 +156,8 @@ internal sealed class ArchiveBodyRoom
     }
 
     private (int X, int Z) Bucket(float x, float z) => (
-        Math.Clamp((int)MathF.Floor((x - bounds.MinX) / BucketSize), 0, bucketsX - 1),
-        Math.Clamp((int)MathF.Floor((z - bounds.MinZ) / BucketSize), 0, bucketsZ - 1));
+        Math.Clamp((int)MathF.Floor((x - origin.MinX) / BucketSize), 0, bucketsX - 1),
+        Math.Clamp((int)MathF.Floor((z - origin.MinZ) / BucketSize), 0, bucketsZ - 1));
 
     private readonly record struct HeightfieldOrigin(float MinX, float MinY, float MinZ);
 }
