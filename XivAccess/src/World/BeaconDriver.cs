@@ -444,8 +444,8 @@ internal sealed class BeaconDriver
         var forward = -new Vector3(view.M13, view.M23, view.M33);
         var delta = source - player.Position;
         heightDifference = delta.Y;
-        var length = delta.LengthSquared();
-        if (!float.IsFinite(length))
+        var lengthSquared = delta.LengthSquared();
+        if (!float.IsFinite(lengthSquared))
         {
             reason = "the world position is not a number";
             return false;
@@ -453,14 +453,14 @@ internal sealed class BeaconDriver
 
         // A squared length of 0.0001 is a distance of 1 cm; anything closer has no usable
         // direction.
-        if (length <= 0.0001f)
+        if (lengthSquared <= 0.0001f)
         {
             reason = "you are standing on it";
             return false;
         }
 
         // Normalizing makes listenerLocal a unit direction, so distance does not leak into it.
-        delta /= MathF.Sqrt(length);
+        delta /= MathF.Sqrt(lengthSquared);
         listenerLocal = new Vector3(Vector3.Dot(delta, right), Vector3.Dot(delta, up), -Vector3.Dot(delta, forward));
         // A camera matrix holding NaN or zeros would give a direction that cannot be used, so it
         // is refused.
