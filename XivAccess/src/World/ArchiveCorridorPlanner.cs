@@ -1115,13 +1115,13 @@ internal sealed class ArchiveCorridorPlanner : IDisposable {
     private static bool OnChord(Vector3 point, RcVec3f a, RcVec3f b) {
         var origin = new Vector3(a.X, a.Y, a.Z);
         var delta = new Vector3(b.X, b.Y, b.Z) - origin;
-        var length = delta.LengthSquared();
+        var lengthSquared = delta.LengthSquared();
         // The negated test also rejects a NaN length as well as a zero-length chord.
-        if (!(length > 0)) {
+        if (!(lengthSquared > 0)) {
             return false;
         }
 
-        var progress = Math.Clamp(Vector3.Dot(point - origin, delta) / length, 0, 1);
+        var progress = Math.Clamp(Vector3.Dot(point - origin, delta) / lengthSquared, 0, 1);
         // The squared tolerance of 0.0001 is 0.01 yalms of distance.
         return Vector3.DistanceSquared(origin + delta * progress, point) <= 0.0001f;
     }
