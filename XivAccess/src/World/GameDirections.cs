@@ -131,14 +131,14 @@ internal sealed class GameDirections
 
         // A fraction of a full turn clockwise from -Z. For example, (0, -10) gives Atan2(0, 10) =
         // 0, which is North, and (10, 0) gives 0.25, which is words[2].
-        double a = Math.Atan2(worldX, -worldZ) / (2 * Math.PI);
+        double turn = Math.Atan2(worldX, -worldZ) / (2 * Math.PI);
         // Atan2 returns values in (-pi, pi], so the fraction lands in (-0.5, 0.5]. Shifting the
         // negatives up puts every result in [0, 1).
-        if (a < 0) a++;
+        if (turn < 0) turn++;
         // Math.Round rounds halves to even, so a bearing exactly between two words goes to the
         // even index. The % 8 folds values near a full turn back to North, e.g. 0.97 * 8 = 7.76
         // rounds to 8, which becomes 0.
-        return words[(int)Math.Round(a * 8) % 8];
+        return words[(int)Math.Round(turn * 8) % 8];
     }
 
     private enum Verification { NoWords, Unchecked, Confirmed, Refuted }
