@@ -217,8 +217,8 @@ internal sealed class ArchivePortalQuery : DtNavMeshQuery
 
     private int Pop()
     {
-        var r = heap[0];
-        nodes[r].HeapIndex = -1;
+        var top = heap[0];
+        nodes[top].HeapIndex = -1;
         heapCount--;
         if (heapCount > 0)
         {
@@ -226,7 +226,7 @@ internal sealed class ArchivePortalQuery : DtNavMeshQuery
             nodes[heap[0]].HeapIndex = 0;
             SiftDown(0);
         }
-        return r;
+        return top;
     }
 
     /// <summary>
