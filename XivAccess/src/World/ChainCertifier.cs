@@ -50,32 +50,32 @@ internal sealed class ChainCertifier : IStraightRuns
             // sub-step starts at the height the last one actually reached.
             System.Numerics.Vector3 to = new(float.Lerp(from.X, target.X, frac), anchor.Y, float.Lerp(from.Z, target.Z, frac));
 
-            StepResult r = this.steps.Evaluate(anchor, to, grounded);
-            nQueriesRun += r.QueriesUsed;
+            StepResult result = this.steps.Evaluate(anchor, to, grounded);
+            nQueriesRun += result.QueriesUsed;
 
-            if (!r.Walkable) {
+            if (!result.Walkable) {
                 RouteStep[] appendedSoFar = null;
                 // The steps certified so far are copied out before the rollback only for a height
                 // change that found valid support, so the caller can still see the partial walk.
-                if (r.Verdict == StepVerdict.HeightChange && r.Support.HasValidSupport) {
+                if (result.Verdict == StepVerdict.HeightChange && result.Support.HasValidSupport) {
                     appendedSoFar = into.GetRange(lengthAt, into.Count - lengthAt).ToArray();
                 }
 
                 // Any refusal removes every step this call added, so the list never holds a
                 // half-walked run.
                 into.RemoveRange(lengthAt, into.Count - lengthAt);
-                return new ChainOutcome(false, from, subs, i, nQueriesRun, r.Verdict, r.Detail, r.Blocker.MeshPath ?? string.Empty, anchor, to, r.Support.HasSupport, r.GroundedTarget, r.Support.Selected.Surface.MeshPath ?? string.Empty, appendedSoFar, r.SlopeDegrees)
+                return new ChainOutcome(false, from, subs, i, nQueriesRun, result.Verdict, result.Detail, result.Blocker.MeshPath ?? string.Empty, anchor, to, result.Support.HasSupport, result.GroundedTarget, result.Support.Selected.Surface.MeshPath ?? string.Empty, appendedSoFar, result.SlopeDegrees)
                 {
-                    ProposedGround = GroundKey.Of(r.Support.Selected.Surface),
-                    BlockerLayoutId = r.Blocker.LayoutObjectId,
-                    BlockerType = r.Blocker.Type,
+                    ProposedGround = GroundKey.Of(result.Support.Selected.Surface),
+                    BlockerLayoutId = result.Blocker.LayoutObjectId,
+                    BlockerType = result.Blocker.Type,
                 };
             }
 
-            into.Add(new RouteStep(anchor, r.GroundedTarget, RouteEdgeKind.Walk, r.HeightChange, r.SlopeDegrees, r.RiseCertified, tick) { Ground = GroundKey.Of(r.Support.Selected.Surface) });
+            into.Add(new RouteStep(anchor, result.GroundedTarget, RouteEdgeKind.Walk, result.HeightChange, result.SlopeDegrees, result.RiseCertified, tick) { Ground = GroundKey.Of(result.Support.Selected.Surface) });
             // The next sub-step starts from the grounded point rather than the interpolated one,
             // which carries terrain height forward.
-            anchor = r.GroundedTarget;
+            anchor = result.GroundedTarget;
         }
 
         return new ChainOutcome(true, anchor, subs, subs, nQueriesRun, StepVerdict.Walkable, string.Empty, string.Empty, default, default, false, default, string.Empty, null, float.NaN)
