@@ -83,8 +83,8 @@ internal static class ArchiveMeshCache
                     var omitted=ReadBounds(reader);var boxes=ReadBounds(reader);var doors=ReadDoors(reader);var unknown=ReadStrings(reader);
                     // The mesh must be the final field and fill the rest of the body exactly, so a
                     // length that disagrees with what remains marks a misaligned or padded file.
-                    int nav = reader.ReadInt32(); if (nav <= 0 || nav > MaxBytes || nav != body.Length - body.Position) continue;
-                    using var navStream = new MemoryStream(reader.ReadBytes(nav), false); using var navReader = new BinaryReader(navStream);
+                    int navLength = reader.ReadInt32(); if (navLength <= 0 || navLength > MaxBytes || navLength != body.Length - body.Position) continue;
+                    using var navStream = new MemoryStream(reader.ReadBytes(navLength), false); using var navReader = new BinaryReader(navStream);
                     var mesh = new DtMeshSetReader().Read(navReader);
                     // Bytes left unread after the mesh set means the stored length and the mesh
                     // disagree, so the file is skipped.
