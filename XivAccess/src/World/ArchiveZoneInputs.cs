@@ -250,14 +250,14 @@ internal sealed class ArchiveZoneInputs
                 AddClipped(band, synthesised: true);
             continue;
 
-            void AddClipped((float Min, float Max, float MinZ, float MaxZ) box, bool synthesised)
+            void AddClipped((float MinX, float MaxX, float MinZ, float MaxZ) box, bool synthesised)
             {
                 // This rejects triangles whose bounds miss the box. A triangle outside the inner
                 // region and every band is dropped.
-                if (high.X < box.Min || low.X > box.Max || high.Z < box.MinZ || low.Z > box.MaxZ)
+                if (high.X < box.MinX || low.X > box.MaxX || high.Z < box.MinZ || low.Z > box.MaxZ)
                     return;
                 // A triangle wholly inside the box is kept unclipped, with its original vertices.
-                if (low.X >= box.Min && high.X <= box.Max && low.Z >= box.MinZ && high.Z <= box.MaxZ)
+                if (low.X >= box.MinX && high.X <= box.MaxX && low.Z >= box.MinZ && high.Z <= box.MaxZ)
                 {
                     Emit(a, b, c, walkable);
                     return;
@@ -268,8 +268,8 @@ internal sealed class ArchiveZoneInputs
                 polygon[2] = c;
                 // The four passes alternate between polygon and scratch. After an even number of
                 // passes the result is back in polygon, which the fan below reads.
-                int count = Clip(polygon.AsSpan(0, 3), scratch, box.Min, keepGreater: true, xAxis: true);
-                count = Clip(scratch.AsSpan(0, count), polygon, box.Max, keepGreater: false, xAxis: true);
+                int count = Clip(polygon.AsSpan(0, 3), scratch, box.MinX, keepGreater: true, xAxis: true);
+                count = Clip(scratch.AsSpan(0, count), polygon, box.MaxX, keepGreater: false, xAxis: true);
                 count = Clip(polygon.AsSpan(0, count), scratch, box.MinZ, keepGreater: true, xAxis: false);
                 count = Clip(scratch.AsSpan(0, count), polygon, box.MaxZ, keepGreater: false, xAxis: false);
                 // The clipped polygon is convex, so a fan from its first vertex covers it. Fewer
