@@ -55,18 +55,18 @@ internal static class StrictPcbReader
             var max = new Vector3(F32(data, offset + 28), F32(data, offset + 32), F32(data, offset + 36));
             if (!Finite(min) || !Finite(max) || min.X > max.X || min.Y > max.Y || min.Z > max.Z)
                 throw new InvalidDataException($"Invalid PCB node bounds at 0x{offset:X}");
-            var vertexCount = U16(data, offset + 40);
-            var compressedVertexCount = U16(data, offset + 42);
+            var compressedVertexCount = U16(data, offset + 40);
+            var triangleCount = U16(data, offset + 42);
             var uncompressedVertexCount = U16(data, offset + 44);
             var padding = U16(data, offset + 46);
             // Triangle indices are single bytes, so raw and compressed vertices together must fit
             // in 256 slots.
-            if (uncompressedVertexCount + vertexCount > 256 || padding != 0)
+            if (uncompressedVertexCount + compressedVertexCount > 256 || padding != 0)
                 throw new InvalidDataException($"Invalid PCB vertex count or padding at 0x{offset:X}");
             // Computed in long so three 16-bit counts cannot overflow int; for example 2 raw, 3
             // compressed and 4 triangles end 48 + 24 + 18 + 48 = 138 bytes past the node.
             var endLong = offset + 48L + uncompressedVertexCount * 12L
-                + vertexCount * 6L + compressedVertexCount * 12L;
+                + compressedVertexCount * 6L + triangleCount * 12L;
             if (endLong > bytes.Length)
                 throw new InvalidDataException($"PCB node at 0x{offset:X} leaves the resource");
             var end = (int)endLong;
@@ -80,7 +80,7 @@ internal static class StrictPcbReader
             }
             // Raw vertices come first and compressed ones follow, so triangle indices address both
             // in that order.
-            var vertices = new Vector3[uncompressedVertexCount + vertexCount];
+            var vertices = new Vector3[uncompressedVertexCount + compressedVertexCount];
             var cursor = offset + 48;
             for (var i = 0; i < uncompressedVertexCount; ++i)
             {
@@ -90,7 +90,7 @@ internal static class StrictPcbReader
                 cursor += 12;
             }
             // Compressed coordinates map 0..65535 linearly onto min..max.
-            for (var i = 0; i < vertexCount; ++i)
+            for (var i = 0; i < compressedVertexCount; ++i)
             {
                 var vertex = new Vector3(
                     Decode(min.X, max.X, U16(data, cursor)),
@@ -102,7 +102,7 @@ internal static class StrictPcbReader
                 if (!Finite(vertex)) throw new InvalidDataException($"Nonfinite compressed PCB vertex at 0x{cursor:X}");
                 cursor += 6;
             }
-            for (var i = 0; i < compressedVertexCount; ++i)
+            for (var i = 0; i < triangleCount; ++i)
             {
                 var a = data[cursor]; var b = data[cursor + 1]; var c = data[cursor + 2];
                 // The fourth index byte must be zero; the eight bytes after it are kept as the
