@@ -133,7 +133,7 @@ internal sealed partial class WorldSoundDriver : IDisposable {
         // Horizontal look direction, taken from the view matrix's third column with its sign
         // flipped.
         var forward = new Vector2(-view.M13, -view.M33);
-        var hasFacing = sonar.Scan(player, forward, horizonRange, collision);
+        var scanned = sonar.Scan(player, forward, horizonRange, collision);
         if (!float.IsFinite(forward.X) || !float.IsFinite(forward.Y) || forward.LengthSquared() < 0.0001f)
             return;
         forward = Vector2.Normalize(forward);
@@ -156,7 +156,7 @@ internal sealed partial class WorldSoundDriver : IDisposable {
                 BeaconDriver.HeightCutoff(height), 0f, direct, horizon, directGain: gain,
                 wallDistance: hit.Distance);
         }
-        if (!hasFacing) return;
+        if (!scanned) return;
         var mask = 0;
         for (var index = 0; index < 4; index++) if (result[20 + index].Id != 0) mask |= 1 << index;
         if (mask != lastWallMask) {
