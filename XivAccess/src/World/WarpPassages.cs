@@ -114,10 +114,10 @@ internal sealed class WarpPassages
                         continue;
                     }
 
-                    var landed = ZoneTransitionMap.LandedRefusal(from, to);
-                    if (landed is not null)
+                    var refusal = ZoneTransitionMap.LandedRefusal(from, to);
+                    if (refusal is not null)
                     {
-                        unread.Add($"{target}: {landed}");
+                        unread.Add($"{target}: {refusal}");
                         continue;
                     }
 
