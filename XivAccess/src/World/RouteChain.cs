@@ -356,14 +356,14 @@ internal sealed class RouteChain
         foreach (int offset in order)
         {
             var candidate = forward[offset];
-            int cost = budget / StepTest.MaxQueriesPerStep;
-            if (cost < 1)
+            int affordable = budget / StepTest.MaxQueriesPerStep;
+            if (affordable < 1)
             {
                 break;
             }
 
             this.scratch.Clear();
-            var outcome = this.runs.Certify(player, candidate.Point, grounded, tick, this.scratch, cost);
+            var outcome = this.runs.Certify(player, candidate.Point, grounded, tick, this.scratch, affordable);
             budget -= outcome.QueriesUsed;
             // A join at a proposal point allows up to 0.5 units of height difference, since the
             // run ends on ground found live; a join at a certified point must land exactly on it.
