@@ -2182,7 +2182,7 @@ internal sealed partial class RouteGuide : IDisposable
         proofCancellation = null;
         proofTask = null;
         proofId = -1;
-        proofStage = 0;
+        proofStage = ProofHolder;
         proofTarget = 0;
     }
 
