@@ -933,7 +933,7 @@ namespace XivAccess.World
                                 if (b == 0) throw Unsupported("RETURN of a variable number of values");
 
                                 var values = new LuaValue[b - 1];
-                                for (var value = 0; value < values.Length; value++) values[value] = Read(a + value);
+                                for (var r = 0; r < values.Length; r++) values[r] = Read(a + r);
                                 return values;
                             }
                         default:
