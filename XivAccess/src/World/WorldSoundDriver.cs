@@ -145,15 +145,15 @@ internal sealed partial class WorldSoundDriver : IDisposable {
             if (gain <= 0f) continue;
             // The cue is placed at the player's height, so distance and bearing come from the wall
             // and elevation from the player.
-            var direct = new Vector3(hit.Point.X, player.Y, hit.Point.Z);
-            if (!control.TryDirection(direct, out var angles, out var height, out var refusal)) {
+            var anchor = new Vector3(hit.Point.X, player.Y, hit.Point.Z);
+            if (!control.TryDirection(anchor, out var angles, out var height, out var refusal)) {
                 Refuse("sonar direction: " + (refusal ?? "no reason")); continue;
             }
             // Wall voices always use slots 20 to 23. Their ids run 1 to 4 so that a filled slot is
             // never 0.
             result[20 + index] = new WorldCue((ulong)(index + 1),
                 WorldSound.WallSonarHorizonLeft + index, angles, volume,
-                BeaconDriver.HeightCutoff(height), 0f, direct, horizon, directGain: gain,
+                BeaconDriver.HeightCutoff(height), 0f, anchor, horizon, directGain: gain,
                 wallDistance: hit.Distance);
         }
         if (!scanned) return;
