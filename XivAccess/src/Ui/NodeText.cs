@@ -451,8 +451,8 @@ internal static unsafe partial class NodeText
             text += $" component=0x{(nint)comp->Component:x} kind={kind}{(isButton ? " (button)" : string.Empty)}";
             if (isButton)
             {
-                var button = node->GetAsAtkComponentButton()->ButtonTextNode;
-                text += (nint)button != 0 ? $" buttonText=\"{Read(button)}\"" : " buttonText=(null)";
+                var buttonText = node->GetAsAtkComponentButton()->ButtonTextNode;
+                text += (nint)buttonText != 0 ? $" buttonText=\"{Read(buttonText)}\"" : " buttonText=(null)";
             }
         }
 
@@ -461,11 +461,11 @@ internal static unsafe partial class NodeText
         // The component tree comes first, the node's own children after it.
         if ((nint)comp != 0 && (nint)comp->Component != 0)
         {
-            var bg = comp->Component->UldManager.RootNode;
-            if ((nint)bg != 0)
+            var componentRoot = comp->Component->UldManager.RootNode;
+            if ((nint)componentRoot != 0)
             {
                 line($"{indent}  (component tree)");
-                DumpSiblings(bg, depth + 2, ref budget, line);
+                DumpSiblings(componentRoot, depth + 2, ref budget, line);
             }
             else
             {
