@@ -578,8 +578,8 @@ internal sealed unsafe partial class AtkFocusWatcher
         string kind = "none";
         if (widget != null)
         {
-            string resolved = Widget.TryResolve(widget, out _, out ComponentType parentKind)
-                ? parentKind.ToString()
+            string resolved = Widget.TryResolve(widget, out _, out ComponentType widgetKind)
+                ? widgetKind.ToString()
                 : "unresolved";
             kind = $"{ownerName}:{(ushort)widget->Type}:{resolved}";
         }
