@@ -139,8 +139,8 @@ internal static partial class AtkMenu
         // The section lookup runs here only for its count. Its logging and its once-per-section
         // listing therefore take place during diagnosis, before TryGetPosition asks for the
         // section itself.
-        int SectionCount = TryPositionInSection(node, addon, log, out _, out int CountP)
-            ? CountP
+        int SectionCount = TryPositionInSection(node, addon, log, out _, out int Counted)
+            ? Counted
             : -1;
         log($"    [denominators] collision list {CollisionTotal} total; by node flag {CollisionVisible} visible " +
             $"and {CollisionVisibleFocusable} of those focusable; by the client's own IsVisible {CollisionOnScreen} on screen " +
