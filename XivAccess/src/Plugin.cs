@@ -590,10 +590,10 @@ public sealed class Plugin : IDalamudPlugin
             compass.Verify(objectTable, clientState, dataManager);
             zoneTransitions.Exits(clientState.TerritoryType);
 
-            var action = destinationWindow.TakeChoice();
-            if (action is not null)
+            var choice = destinationWindow.TakeChoice();
+            if (choice is not null)
             {
-                navigation.Choose(action);
+                navigation.Choose(choice);
             }
 
             navigation.OnUpdate();
