@@ -33,13 +33,13 @@ internal sealed unsafe class Macro : IAddonHandler {
             // Both tab buttons must resolve as radio buttons, or no section is named.
             if (!Widget.TryResolve(addon->GetNodeById(id), out var button, out var type) || type != ComponentType.RadioButton)
                 return string.Empty;
-            var checkbox = (AtkComponentButton*)button;
-            if (!checkbox->IsChecked) continue;
+            var radioButton = (AtkComponentButton*)button;
+            if (!radioButton->IsChecked) continue;
             // A second checked tab yields nothing. So does a label that is not the button's text
             // node 2.
-            if (section.Length > 0 || checkbox->ButtonTextNode is null
-                || checkbox->ButtonTextNode != button->GetTextNodeById(2)) return string.Empty;
-            section = NodeText.CollectFrom((AtkResNode*)checkbox->ButtonTextNode, this.fragments);
+            if (section.Length > 0 || radioButton->ButtonTextNode is null
+                || radioButton->ButtonTextNode != button->GetTextNodeById(2)) return string.Empty;
+            section = NodeText.CollectFrom((AtkResNode*)radioButton->ButtonTextNode, this.fragments);
         }
         return section;
     }
