@@ -143,9 +143,9 @@ internal sealed unsafe partial class AtkFocusWatcher
     // The instance was introduced, or last spoken about, at the given address.
     private bool IsRememberedAddress(string addonName, nint address)
     {
-        if (introducedAddresses.TryGetValue(addonName, out nint a))
+        if (introducedAddresses.TryGetValue(addonName, out nint introducedAt))
         {
-            return a == address;
+            return introducedAt == address;
         }
         if (string.Equals(addonName, lastContextAddon, StringComparison.Ordinal) && lastContextAddonAddress == address)
         {
