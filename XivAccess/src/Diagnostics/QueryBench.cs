@@ -246,7 +246,7 @@ internal sealed class QueryBench
             var outcome = kind switch
             {
                 0 => collision.Ray(origin, new Vector3(0f, -1f, 0f), 6.01f, MaterialFilters.BodyContact, out _),
-                1 => collision.Sweep(origin, 0.5f, along, 1f, MaterialFilters.BodyContact, out _),
+                1 => collision.Sweep(origin, MovementRules.BodyRadius, along, 1f, MaterialFilters.BodyContact, out _),
                 2 => collision.Ray(origin, along, 25f, MaterialFilters.BodyContact, out _),
                 _ => collision.Ray(origin, new Vector3(0f, 1f, 0f), 100f, MaterialFilters.BodyContact, out _),
             };
