@@ -56,7 +56,7 @@ internal sealed class SteamAudioRenderer : IBeaconAudioStream
             CreateNativeObjects();
             Reset();
         }
-        catch (Exception renderFailure)
+        catch (Exception startupFailure)
         {
             // Dispose skips handles that were never created, so it is safe after a failure at any
             // step.
@@ -68,9 +68,9 @@ internal sealed class SteamAudioRenderer : IBeaconAudioStream
             {
                 throw new BeaconAudioException(
                     "phonon.start_cleanup",
-                    $"Steam Audio startup failed ({renderFailure.GetType().Name}: {renderFailure.Message}) " +
+                    $"Steam Audio startup failed ({startupFailure.GetType().Name}: {startupFailure.Message}) " +
                     $"and cleanup also failed ({releaseFailure.GetType().Name}: {releaseFailure.Message})",
-                    new AggregateException(renderFailure, releaseFailure));
+                    new AggregateException(startupFailure, releaseFailure));
             }
             throw;
         }
