@@ -291,7 +291,7 @@ internal sealed class NavInjection : IDisposable
                     cue.Direction,
                     cue.DistanceGain,
                     cue.Curve is { } c ? cue.Distance : 0,
-                    cue.Curve is { } n ? n.Max : 0);
+                    cue.Curve is { } curve ? curve.Max : 0);
             }
             else
             {
