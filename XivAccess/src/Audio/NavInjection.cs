@@ -731,13 +731,13 @@ internal sealed class NavInjection : IDisposable
         var tones = renderer.Tones;
         for (var v = 0; v < tones.Count; v++)
         {
-            var c = feeds[1 + v].Find(this.gameSound.NavConsumed(1 + v));
-            var t = tones[v];
+            var voiceConsumed = feeds[1 + v].Find(this.gameSound.NavConsumed(1 + v));
+            var voiceTone = tones[v];
             // When the tone cannot be entered within the spin, its state is left as it is.
-            if (c >= 0 && EnterSpinning(() => t.TryEnter(this.route, true)))
+            if (voiceConsumed >= 0 && EnterSpinning(() => voiceTone.TryEnter(this.route, true)))
             {
-                t.Restore(in worldStates[v, c]);
-                t.Exit();
+                voiceTone.Restore(in worldStates[v, voiceConsumed]);
+                voiceTone.Exit();
             }
         }
     }
