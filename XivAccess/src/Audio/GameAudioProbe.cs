@@ -229,8 +229,8 @@ internal sealed partial class GameAudioProbe : IDisposable
         if(failures.Count > 0)
         {
             // Each refusal goes through Write and counts toward the session cap.
-            foreach(var c in failures)
-                Write($"[gameaudio] disabled: {c}");
+            foreach(var failure in failures)
+                Write($"[gameaudio] disabled: {failure}");
             return $"the game audio probe is unavailable: {failures[0]}"
                 + (failures.Count > 1 ? $" (and {failures.Count - 1} more reasons in the journal)" : string.Empty);
         }
