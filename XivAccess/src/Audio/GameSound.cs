@@ -1299,7 +1299,7 @@ internal sealed unsafe partial class GameSound : IDisposable
 
     private double SineLevel(nint hrtf, nint effect, ref SteamAudioInterop.IPLAudioBuffer input, ref SteamAudioInterop.IPLAudioBuffer output, int rate, int frames, double azimuthDegrees)
     {
-        SteamAudioNative p = phonon!;
+        SteamAudioNative steamAudio = phonon!;
         double azimuth = azimuthDegrees * Math.PI / 180;
         var parameters = new SteamAudioInterop.IPLBinauralEffectParams
         {
@@ -1315,7 +1315,7 @@ internal sealed unsafe partial class GameSound : IDisposable
         // loop runs 27 blocks to cover 6848 samples.
         int span = 100 * rate / NavRateFrequency;
         const int startAt = 2048;
-        p.BinauralEffectReset(effect);
+        steamAudio.BinauralEffectReset(effect);
         double energy = 0;
         for (int done = 0; done < startAt + span; done += frames)
         {
@@ -1324,7 +1324,7 @@ internal sealed unsafe partial class GameSound : IDisposable
             float* samples = (float*)*(nint*)input.data;
             for (int sample = 0; sample < frames; sample++)
                 samples[sample] = (float)Math.Sin(2 * Math.PI * NavRateFrequency * (done + sample) / rate);
-            p.BinauralEffectApply(effect, ref parameters, ref input, ref output);
+            steamAudio.BinauralEffectApply(effect, ref parameters, ref input, ref output);
 
             for (int sample = 0; sample < frames; sample++)
             {
@@ -1358,7 +1358,7 @@ internal sealed unsafe partial class GameSound : IDisposable
         ref double lastBlockShare, ref SteamAudioInterop.IPLAudioBuffer input,
         ref SteamAudioInterop.IPLAudioBuffer output, int frames)
     {
-        SteamAudioNative p = phonon!;
+        SteamAudioNative steamAudio = phonon!;
         // At 64 directions per call the full grid takes 42 calls, and the last call measures 40.
         int end = Math.Min(table.Length, next + CalibrationPerTick);
         while (next < end)
@@ -1383,7 +1383,7 @@ internal sealed unsafe partial class GameSound : IDisposable
 
             // The effect is reset for each direction so that no tail from the previous direction
             // leaks into this measurement.
-            p.BinauralEffectReset(effect);
+            steamAudio.BinauralEffectReset(effect);
             double energy = 0;
             double last = 0;
             for (int block = 0; block < CalibrationBlocks; block++)
@@ -1391,7 +1391,7 @@ internal sealed unsafe partial class GameSound : IDisposable
                 float* samples = (float*)*(nint*)input.data;
                 for (int sample = 0; sample < frames; sample++)
                     samples[sample] = block == 0 && sample == 0 ? 1 : 0;
-                p.BinauralEffectApply(effect, ref parameters, ref input, ref output);
+                steamAudio.BinauralEffectApply(effect, ref parameters, ref input, ref output);
                 double blockEnergy = 0;
                 for (int sample = 0; sample < frames; sample++)
                 {
