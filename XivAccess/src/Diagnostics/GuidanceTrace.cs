@@ -546,7 +546,7 @@ internal sealed class GuidanceTrace(Journal log, IObjectTable objects, NavTarget
 
         log.Debug(sb.ToString());
         lastTraceTick = tick;
-        if (position is { } stationary) lastTracePosition = stationary;
+        if (position is { } traced) lastTracePosition = traced;
         lastTraceState = state;
         lastTraceAudible = source.HasValue;
         windowQuestions = 0;
