@@ -792,7 +792,7 @@ internal sealed class ImGuiFocusReader
             context->FrameCount,
             out uint scrollWindowId,
             out uint scrollItemId,
-            out CaptureRect visible))
+            out CaptureRect clippedRect))
         {
             for (int index = 0; index < context->Windows.Size; index++)
             {
@@ -805,7 +805,7 @@ internal sealed class ImGuiFocusReader
                 ImGuiP.NavMoveRequestCancel();
                 ImGuiP.ScrollToRect(
                     new ImGuiWindowPtr(window),
-                    new ImRect(new(visible.MinX, visible.MinY), new(visible.MaxX, visible.MaxY)),
+                    new ImRect(new(clippedRect.MinX, clippedRect.MinY), new(clippedRect.MaxX, clippedRect.MaxY)),
                     ImGuiScrollFlags.None);
                 pendingInstallerActionWindow = scrollWindowId;
                 pendingInstallerActionItem = scrollItemId;
