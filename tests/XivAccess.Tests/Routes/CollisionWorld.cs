@@ -35,7 +35,7 @@ internal sealed class CollisionWorld : IDisposable
 
     public StepTest Steps { get; }
 
-    /// <summary>A box of ordinary ground from <paramref name="min"/> to <paramref name="max"/>.</summary>
+    /// <summary>A box of ordinary ground from corner (<paramref name="x0"/>, <paramref name="y0"/>, <paramref name="z0"/>) to corner (<paramref name="x1"/>, <paramref name="y1"/>, <paramref name="z1"/>).</summary>
     public CollisionWorld Box(float x0, float y0, float z0, float x1, float y1, float z1)
     {
         CollisionScene.AddBox(new Vector3(x0, y0, z0), new Vector3(x1, y1, z1));
