@@ -44,7 +44,7 @@ internal static class ArchiveCheckpoints
     public const float HeightTolerance = 0.5f;
 
     // Did the player walk fully past where the door was on its resolved floor, to the far end of
-    // the archved corridor? The planned checkpoints already run the full walk-past, so this is a
+    // the archived corridor? The planned checkpoints already run the full walk-past, so this is a
     // high-confidence away signal for testing rather than a guess at the doorway.
     public static bool ClearOfDoor(
         Vector3 player, Vector3 approach, Vector3 farSide, ArchiveDoor door)
