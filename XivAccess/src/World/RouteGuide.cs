@@ -2123,7 +2123,7 @@ internal sealed partial class RouteGuide : IDisposable
     {
         if (proof.Targets.Length != 1)
             return $"any of {proof.Targets.Length} passages onward";
-        return proof.Targets[0].Item1.Name;
+        return proof.Targets[0].Destination.Name;
     }
 
     private ArrivalArea DepartureArea() =>
