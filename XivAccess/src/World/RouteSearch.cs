@@ -1278,7 +1278,7 @@ internal sealed class RouteSearch(ChainCertifier chains, SupportQuery support, C
         }
         // The allowance is counted in sub-steps, not questions. The slice budget is capped at 320
         // questions, and 2 sub-steps are kept back to match the nominal + 2 ceiling passed to
-        // Certify. For example, at 8 questions per step a full slice gives 320 / 8 - 2 = 38
+        // Certify. For example, at 6 questions per step a full slice gives 320 / 6 - 2 = 51
         // sub-steps.
         var allowance = Math.Min(budget, 320) / StepTest.MaxQueriesPerStep - ChainCertifier.MaxExtraSubSteps;
         if (allowance < 1)
