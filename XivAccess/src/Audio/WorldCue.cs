@@ -36,7 +36,7 @@ internal readonly record struct WorldCue
         Vector3? position = null,
         PointSoundCurve? curve = null,
         float directGain = 1f,
-        float wallDistance = 0f)
+        float distance = 0f)
     {
         Id = id;
         Sound = sound;
@@ -47,7 +47,7 @@ internal readonly record struct WorldCue
         Position = position;
         Curve = curve;
         DistanceGain = directGain;
-        Distance = wallDistance;
+        Distance = distance;
     }
 
     internal ulong Id { get; }

@@ -62,7 +62,7 @@ internal sealed partial class WorldSoundDriver
             }
             result[slot] = new WorldCue(person.GameObjectId, WorldSound.Person, angles, volume,
                 BeaconDriver.HeightCutoff(height), 0f, person.Position, PersonCurve,
-                directGain: PersonCurve.DirectGain(distance), wallDistance: distance);
+                directGain: PersonCurve.DirectGain(distance), distance: distance);
         }
     }
 
@@ -96,6 +96,6 @@ internal sealed partial class WorldSoundDriver
         owners[slot] = target.GameObjectId;
         result[slot] = new WorldCue(target.GameObjectId, WorldSound.Tracking, angles, volume,
             BeaconDriver.HeightCutoff(height), 0f, target.Position, PersonCurve,
-            directGain: PersonCurve.DirectGain(distance), wallDistance: distance);
+            directGain: PersonCurve.DirectGain(distance), distance: distance);
     }
 }

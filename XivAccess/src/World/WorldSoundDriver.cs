@@ -154,7 +154,7 @@ internal sealed partial class WorldSoundDriver : IDisposable {
             result[20 + index] = new WorldCue((ulong)(index + 1),
                 WorldSound.WallSonarHorizonLeft + index, angles, volume,
                 BeaconDriver.HeightCutoff(height), 0f, anchor, horizon, directGain: gain,
-                wallDistance: hit.Distance);
+                distance: hit.Distance);
         }
         if (!scanned) return;
         var mask = 0;

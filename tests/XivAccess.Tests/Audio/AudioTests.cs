@@ -155,7 +155,7 @@ public sealed class AudioTests : IDisposable
     public void WorldVoiceFadesInANewCueAndOutAnEmptiedSlot()
     {
         var tone = new WorldVoiceTone(Tone(4410));
-        var person = new WorldCue(7, WorldSound.Person, -Vector3.UnitZ, 0.5f, 22050f, 0f, Vector3.Zero, PointSoundCurve.Linear(40f), directGain: 0.5f, wallDistance: 20f);
+        var person = new WorldCue(7, WorldSound.Person, -Vector3.UnitZ, 0.5f, 22050f, 0f, Vector3.Zero, PointSoundCurve.Linear(40f), directGain: 0.5f, distance: 20f);
 
         Assert.Equal((false, 0f, 0f, false), Frame(tone, [default], true));
         // The first frame of a cue ramps from silence to volume times distance gain.
