@@ -301,8 +301,8 @@ public sealed unsafe class UiNarrationTests : IDisposable
     public void TheStructureDumpIsWrittenOnlyInDeveloperMode()
     {
         var addon = StandInUi.Open("Character");
-        var ok = Button(addon, null, 3, "Close");
-        StandInUi.Focus(addon, (AtkResNode*)ok);
+        var close = Button(addon, null, 3, "Close");
+        StandInUi.Focus(addon, (AtkResNode*)close);
         var watcher = Watcher();
 
         Assert.StartsWith("dumped \"Character\"", watcher.DumpFocused());
